@@ -1,0 +1,37 @@
+using System.Collections.Generic;
+using App;
+using LayoutAudit;
+
+namespace Licensing;
+
+internal sealed class DeployPlanner
+{
+    public global::App.MainForm Owner;
+
+    /// <summary>
+    /// Returns a new list in DeployTargets order, empty when nothing matches; adding to or removing
+    /// from it leaves DeployTargets unchanged.
+    /// </summary>
+    public System.Collections.Generic.List<global::App.InstallTarget> FilterTargetsByKind(global::App.TargetKind kind)
+    {
+        var list = new System.Collections.Generic.List<global::App.InstallTarget>();
+        foreach (var target in DeployTargets)
+        {
+            if (target.Kind == kind)
+                list.Add(target);
+        }
+
+        return list;
+    }
+
+    public List<InstallTarget> DeployTargets = new();
+    public ProxyConfig Conn = new();
+    public List<VolumeRule> Symbols = new();
+    public string ConfigSourceNote = Resources.Messages.c();
+    public string ConfigFingerprint = Resources.Messages.c();
+    public List<string> ConfigWarnings = new();
+    /// <summary>
+    /// Resolved once, when the planner is constructed.
+    /// </summary>
+    public string ConfigPath = BridgeConfig.ResolveConfigPath();
+}
