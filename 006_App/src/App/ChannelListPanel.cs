@@ -74,7 +74,7 @@ internal sealed class ChannelListPanel : UserControl
         _sourceName = Label(Messages.SourceName, Theme.HeroFont(), Theme.Text2());
         _sourceKind = Label(Messages.exchangeSessionLoggedIntoTheATAS, Theme.BodyFont(), Theme.TextMuted2());
         _sourceState = Label(Messages.Stage, Theme.CaptionFont(), Theme.TextMuted2());
-        _operationChips = new[] { Messages.mt5, Messages.fix, Messages.api, Messages.ws }
+        _operationChips = new[] { Messages.mt5, Messages.fix, Messages.api(), Messages.ws }
             .Select((text, index) => Chip(text, index))
             .ToArray();
         _reconHeading = Label(Messages.ProofValidation, Theme.BodySmallBoldFont(), Theme.Text2());
@@ -109,7 +109,7 @@ internal sealed class ChannelListPanel : UserControl
     };
 
     internal string[] GetLineTitles() => [.. _lines.Select(static row => row.Data.Account)];
-    internal string[] GetLineDetails() => [.. _lines.Select(static row => row.Data.Account + Messages.FieldSeparator + row.StateText + Messages.FieldSeparator + row.DetailText)];
+    internal string[] GetLineDetails() => [.. _lines.Select(static row => row.Data.Account + Messages.FieldSeparator() + row.StateText + Messages.FieldSeparator() + row.DetailText)];
 
     internal void ApplyRows(
         List<AccountSnapshot> rows,

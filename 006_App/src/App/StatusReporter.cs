@@ -119,8 +119,8 @@ internal static class StatusReporter
             }
             else
             {
-                string mlHops = (fileEaHasMl ? Messages.SelfCheckMlHopFileEa : Messages.EmptyText)
-                              + (targetsCount > 0 ? Messages.SelfCheckMlHopTargetPrefix + targetsCount.ToString() + Messages.SelfCheckMlHopTargetSuffix : Messages.EmptyText);
+                string mlHops = (fileEaHasMl ? Messages.SelfCheckMlHopFileEa : Messages.EmptyText())
+                              + (targetsCount > 0 ? Messages.SelfCheckMlHopTargetPrefix + targetsCount.ToString() + Messages.SelfCheckMlHopTargetSuffix : Messages.EmptyText());
                 sb.AppendLine(Messages.SelfCheckMlHops + mlHops);
                 // 複数ターゲットは重複の可能性があるため警告
                 if (targetsCount > 1)
@@ -511,10 +511,10 @@ internal static class StatusReporter
         try
         {
             if (obj.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.String)
-                return v.GetString() ?? Messages.EmptyText;
+                return v.GetString() ?? Messages.EmptyText();
         }
         catch { /* ignore */ }
-        return Messages.EmptyText;
+        return Messages.EmptyText();
     }
 
     private static string FileSha256(string path) => ConfigFingerprint.Of(path);
