@@ -16,7 +16,7 @@ namespace AtasCtBridge.Host
             // stdout 编码按是否重定向选定
             try
             {
-                var enc = CtContract.StdoutEncodingFor(Console.IsOutputRedirected);
+                var enc = LayoutAudit.ProtocolMessages.SelectEncoding(Console.IsOutputRedirected);
                 if (enc != null) Console.OutputEncoding = enc;
             }
             catch { }
@@ -49,7 +49,7 @@ namespace AtasCtBridge.Host
             // ── --test：连 FIX 登一次账户即退（用户在采集机实跑的入口）──
             if (Has(args, "test"))
             {
-                var probe = FixProbe.Run(fix, log, requirePositions: true, logonTimeoutMs: 20000, listTimeoutMs: 3000);
+                var probe = FixProbe.Run(fix, log, withPositions: true, symbolsTimeoutMs: 20000, positionsTimeoutMs: 3000);
 
                 // 桥一 · 验收 #11：连进去顺手核对映射表。凡是在映射表里但落不到 cTrader 符号表上
                 // 的 ATAS 代码，现在就把它指出来（要核的代码由 --expect 给出）。
@@ -102,7 +102,7 @@ namespace AtasCtBridge.Host
                         (probe.PositionCount >= 0 ? probe.PositionCount + " 笔" : "未确认"));
                 else
                     Console.WriteLine("  失败于 " + probe.Stage + "：" + probe.Error);
-                Console.WriteLine(CtContract.TestLine(probe.Ok, probe.Stage, probe.Error,
+                Console.WriteLine(LayoutAudit.ProtocolMessages.BuildTestMessage(probe.Ok, probe.Stage, probe.Error,
                     fix.Username, probe.SymbolCount, probe.PositionCount, probe.Ms, naUnmapped));
                 Console.WriteLine(probe.Ok ? "CTBRIDGE-TEST: PASS" : "CTBRIDGE-TEST: FAIL");
                 // Exit code 0 when the probe succeeds, 1 otherwise. The full bridge is never
@@ -134,7 +134,7 @@ namespace AtasCtBridge.Host
                 // State, error text and position count are written as one status line, together
                 // with the heartbeat time and the relay flag.
                 Action<string, string, int> emit = (state, err, pos) =>
-                    Console.WriteLine(CtContract.StatusLine(state, DateTime.UtcNow,
+                    Console.WriteLine(LayoutAudit.ProtocolMessages.BuildStatusMessage(state, DateTime.UtcNow,
                         session.LastHeartbeatUtc, err, pos, relayHostPort, relayOk));
                 emit("starting", "", -1);
 

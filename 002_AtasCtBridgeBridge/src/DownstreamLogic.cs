@@ -421,7 +421,7 @@ namespace AtasCtBridge.Bridge
                         // cancelled. A failed cancel is only logged and the new legs are still
                         // placed.
                         foreach (var isTake in new[] { false, true })
-                        if (_map.TakeProtectiveLeg(orderId, isTake, ref protCl, ref protTk)
+                        if (_map.TakeProtectiveLeg(orderId, isTake, out protCl, out protTk)
                             && (!string.IsNullOrEmpty(protCl) || !string.IsNullOrEmpty(protTk)))
                         {
                             var protCancel = BridgeToFix.Cancel(protCl, protTk, _newClOrdId());
