@@ -9,6 +9,8 @@ internal static class Program
         string[] rest = args.Skip(1).ToArray();
         switch (mode)
         {
+            case "fix-server":
+                return FixServer.Run(rest);
             default:
                 Console.Error.WriteLine("usage: Peers <mode> [options]   modes: fix-server");
                 return 2;
