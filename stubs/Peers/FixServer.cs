@@ -146,8 +146,7 @@ public sealed class FixServer
 
     void SecurityList(NetworkStream s, string reqId)
     {
-        var body = new FixBody().Add(FixTag.SecurityReqID, reqId).Add(FixTag.SecurityResponseID, NextId())
-            .Add(560, 0).Add(FixTag.NoRelatedSym, _symbols.Count);
+        var body = new FixBody().Add(FixTag.SecurityReqID, reqId).Add(FixTag.NoRelatedSym, _symbols.Count);
         foreach (var sym in _symbols) body.Add(FixTag.Symbol, sym.Id).Add(FixTag.SymbolName, sym.Name);
         Send(s, "y", body);
     }
@@ -156,10 +155,9 @@ public sealed class FixServer
     void PositionReports(NetworkStream s, string reqId)
     {
         if (_positions.Count == 0)
-            Send(s, "AP", new FixBody().Add(FixTag.PosReqID, reqId).Add(FixTag.TotalNumPosReports, 0).Add(FixTag.PosReqResult, 2));
+            Send(s, "AP", new FixBody().Add(FixTag.PosReqID, reqId).Add(FixTag.PosReqResult, 2));
         foreach (var p in _positions.Values.ToList())
-            Send(s, "AP", new FixBody().Add(FixTag.PosReqID, reqId).Add(FixTag.PosMaintRptID, p.Id)
-                .Add(FixTag.TotalNumPosReports, _positions.Count).Add(FixTag.PosReqResult, 0).Add(FixTag.Symbol, p.SymbolId)
+            Send(s, "AP", new FixBody().Add(FixTag.PosReqID, reqId).Add(FixTag.PosMaintRptID, p.Id).Add(FixTag.Symbol, p.SymbolId)
                 .Add(FixTag.LongQty, p.Side == FixEnum.SideBuy ? p.Qty.ToString(CultureInfo.InvariantCulture) : "0")
                 .Add(FixTag.ShortQty, p.Side == FixEnum.SideSell ? p.Qty.ToString(CultureInfo.InvariantCulture) : "0"));
     }
@@ -213,28 +211,22 @@ public sealed class FixServer
         if (o == null)
         {
             Send(s, "9", new FixBody().Add(FixTag.OrderID, orderId ?? "NONE").Add(FixTag.ClOrdID, cl).Add(FixTag.OrigClOrdID, orig)
-                .Add(FixTag.OrdStatus, "8").Add(434, 1).Add(102, 1).Add(FixTag.Text58, "Unknown order"));
+                .Add(FixTag.Text58, "Unknown order"));
             return;
         }
         _resting.Remove(o.OrderId);
-        var canceled = new Order { OrderId = o.OrderId, ClOrdId = cl, SymbolId = o.SymbolId, Side = o.Side, OrdType = o.OrdType, PosId = o.PosId, Px = o.Px, Qty = o.Qty };
-        Exec(s, canceled, o.ClOrdId, "4", "4", 0, null, "Canceled");
+        string origCl = o.ClOrdId;
+        o.ClOrdId = cl;
+        Exec(s, o, origCl, "4", "4", 0, null, "Canceled");
     }
 
-    /// <summary>35=8 for order o; lastQty and the fill price go to 32/31/6, quantities in hundredths.</summary>
+    /// <summary>35=8 for order o with the tags the bridge reads; lastQty (32) in hundredths, px the fill price (6).</summary>
     void Exec(NetworkStream s, Order o, string origClOrdId, string execType, string ordStatus, long lastQty, string px, string text)
     {
         var body = new FixBody().Add(FixTag.OrderID, o.OrderId).Add(FixTag.ClOrdID, o.ClOrdId);
         if (origClOrdId != null) body.Add(FixTag.OrigClOrdID, origClOrdId);
-        body.Add(17, NextId()).Add(FixTag.ExecType, execType).Add(FixTag.OrdStatus, ordStatus)
-            .Add(FixTag.Symbol, o.SymbolId).Add(FixTag.Side, o.Side).Add(FixTag.OrderQty, o.Qty.ToString(CultureInfo.InvariantCulture))
-            .Add(FixTag.OrdType, o.OrdType);
-        if (o.OrdType == FixEnum.OrdTypeLimit) body.Add(FixTag.Price, o.Px);
-        if (o.OrdType == FixEnum.OrdTypeStop) body.Add(FixTag.StopPx, o.Px);
-        body.Add(32, lastQty.ToString(CultureInfo.InvariantCulture)).Add(31, px ?? "0")
-            .Add(14, (ordStatus == "2" ? o.Qty : 0).ToString(CultureInfo.InvariantCulture))
-            .Add(151, (ordStatus == "0" ? o.Qty : 0).ToString(CultureInfo.InvariantCulture))
-            .Add(6, px ?? "0");
+        body.Add(FixTag.ExecType, execType).Add(FixTag.OrdStatus, ordStatus).Add(FixTag.Symbol, o.SymbolId).Add(FixTag.Side, o.Side)
+            .Add(32, lastQty.ToString(CultureInfo.InvariantCulture)).Add(6, px ?? "0");
         if (o.PosId != null) body.Add(FixTag.PosMaintRptID, o.PosId);
         Send(s, "8", body.Add(FixTag.Text58, text));
     }
