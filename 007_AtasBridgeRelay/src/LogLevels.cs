@@ -77,5 +77,23 @@ namespace AtasBridgeRelay
             }
             return fallback;
         }
+
+        /// <summary>Like <see cref="Classify"/>, and also gives the span of the bracketed level token
+        /// (brackets included) and its severity; false when the line has none.</summary>
+        public static bool TryLocateLevel(string line, out int levelStart, out int levelLength, out int severity)
+        {
+            levelStart = levelLength = 0;
+            severity = Info;
+            for (int lb = line?.IndexOf('[') ?? -1, rb; lb >= 0 && lb < 40; lb = line.IndexOf('[', rb + 1))
+            {
+                rb = line.IndexOf(']', lb + 1);
+                if (rb < 0) return false;
+                if (!TryParse(line.Substring(lb + 1, rb - lb - 1), out severity)) continue;
+                levelStart = lb;
+                levelLength = rb - lb + 1;
+                return true;
+            }
+            return false;
+        }
     }
 }

@@ -1899,6 +1899,7 @@ namespace AtasBridgeRelay
         /// The source as read from this frame. It can be null when the frame carried none.
         /// </summary>
         public string Source;
+        public DateTime AtUtc = DateTime.UtcNow;
     }
 
     /// <summary>
@@ -1936,6 +1937,7 @@ namespace AtasBridgeRelay
         public string TradeBlockedReason;
         /// <summary>Value of `funds_available`; true when the field is absent or null.</summary>
         public bool FundsAvailable = true;
+        public DateTime AtUtc = DateTime.UtcNow;
         public readonly List<MtPosition> Positions = new List<MtPosition>();
         public readonly List<MtPosition> Orders = new List<MtPosition>();
     }

@@ -13,6 +13,8 @@ namespace AtasBridgeRelay
         public string HttpEndpoint;
         public string FileEndpoint;
         public bool FileEaAlive;
+        public bool TargetTradeBlocked;
+        public string TargetTradeBlockedReason;
         /// <summary>
         /// These counts are of unique live endpoints, so they can be less than the number of
         /// entries in Senders or Targets.
@@ -35,6 +37,7 @@ namespace AtasBridgeRelay
         public bool AcceptOrders;
     }
 
+#if RELAY_SERVICE_COPIES // second copies of TradeEvent, MtPosition, StateSnapshot; the build uses Relay.cs's
     public sealed class TradeEvent
     {
         public bool FromEa;
@@ -126,4 +129,5 @@ namespace AtasBridgeRelay
         /// </summary>
         public string MarginLevel;
     }
+#endif
 }
