@@ -94,6 +94,8 @@ internal sealed class DownstreamHub
         // Blank broker values are ignored, so an empty HELLO_ACK field never overwrites an
         // identity already recorded.
         if (string.IsNullOrWhiteSpace(broker)) return;
+        var key = Relay.TargetKeyForBroker(broker);
+        var accepts = _relay.TargetAcceptsOrders(key);
         lock (_gate)
         {
             foreach (var s in _sessions)
@@ -102,8 +104,7 @@ internal sealed class DownstreamHub
                 {
                     s.NoteBroker(broker);
                     // 身份一旦报到就明示一次——执行端「请求连接」的成败全靠这条落没落，掩盖掉反而难查。
-                    var key = Relay.TargetKeyForBroker(broker);
-                    Log.Info($"[{sessionName}] 执行端身份：broker={broker} → 目标={key}（接单={(_relay.TargetAcceptsOrders(key) ? "是" : "否")}）");
+                    Log.Info($"[{sessionName}] 执行端身份：broker={broker} → 目标={key}（接单={(accepts ? "是" : "否")}）");
                     return;
                 }
             }

@@ -274,14 +274,14 @@ namespace AtasBridgeRelay
                 Log.Info("[" + SessionName + "] MT EA alive on the file channel.");
             }
 
-            string evt = null, ackId = null;
+            string evt = null, msgId = null;
             try
             {
                 using (var doc = JsonDocument.Parse(line))
                 {
                     var root = doc.RootElement;
                     if (root.TryGetProperty("event", out var e) && e.ValueKind == JsonValueKind.String) evt = e.GetString();
-                    if (root.TryGetProperty("ack_id", out var a) && a.ValueKind == JsonValueKind.String) ackId = a.GetString();
+                    if (root.TryGetProperty("msg_id", out var m) && m.ValueKind == JsonValueKind.String) msgId = m.GetString();
                 }
             }
             catch
@@ -291,7 +291,7 @@ namespace AtasBridgeRelay
             }
             // PING is answered straight onto the down file and never reaches the relay's line
             // handler.
-            if (evt == "PING") { AppendDown(_relay.BuildPong(ackId)); return; }   // EA 的保活心跳，不计入业务统计
+            if (evt == "PING") { AppendDown(_relay.BuildPong(msgId)); return; }   // EA 的保活心跳，不计入业务统计
             _relay.OnDownstreamLine(SessionName, line);
         }
 

@@ -877,6 +877,7 @@ namespace AtasBridgeRelay
 
         private void Shutdown()
         {
+            try { _httpListener?.Close(); } catch { }
             if (_downstream != null) _downstream.Stop();
             if (_fileSpool != null) _fileSpool.Stop();
             lock (_gate) { foreach (SenderSession s in _senders.Values) s.Socket?.Close(); }
@@ -1771,7 +1772,7 @@ namespace AtasBridgeRelay
             // Content-Length counts UTF-8 bytes, not characters.
             byte[] payload = Encoding.UTF8.GetBytes(body ?? "");
             string head =
-                "HTTP/1.1 " + status + " " + (status == 200 ? "OK" : "Not Found") + "\r\n" +
+                "HTTP/1.1 " + status + " " + (status == 200 ? "OK" : status == 403 ? "Forbidden" : status == 413 ? "Payload Too Large" : "Not Found") + "\r\n" +
                 "Content-Type: application/json; charset=utf-8\r\n" +
                 "Content-Length: " + payload.Length + "\r\n" +
                 "Cache-Control: no-store\r\nConnection: close" + "\r\n\r\n";
