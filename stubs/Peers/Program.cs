@@ -9,8 +9,10 @@ internal static class Program
         string[] rest = args.Skip(1).ToArray();
         switch (mode)
         {
+            case "indicator": return Indicator.Run(rest);
+            case "ea": return Ea.Run(rest);
             default:
-                Console.Error.WriteLine("usage: Peers <mode> [options]   modes: fix-server");
+                Console.Error.WriteLine("usage: Peers <mode> [options]   modes: fix-server indicator ea");
                 return 2;
         }
     }
