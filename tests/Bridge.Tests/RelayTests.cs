@@ -251,6 +251,20 @@ public sealed class RelayTests : IDisposable
         Assert.Contains("AtasBridgeRelay 1.0.0", File.ReadAllText(log));
     }
 
+    [Fact]
+    public void AcceptSwitchFileIsReloadedAndSavedBack()
+    {
+        var relay = new Relay(Config());
+        File.WriteAllText(Relay.AcceptOrdersPath, "mt=0\nfile=0\nhttp=0\n");
+        Assert.True(relay.TickAcceptOrdersReload());
+        Assert.Equal(Relay.ModeCtOnly, relay.TargetMode);
+        Relay.PersistAcceptOrders = true;
+        relay.SetTargetAcceptOrders(Relay.TargetTcpCt, false);
+        Assert.True(relay.SaveAcceptOrdersToFile());
+        var read = Relay.ParseAcceptOrders(Relay.ReadAcceptOrdersFile(Relay.AcceptOrdersPath));
+        Assert.Equal(new[] { "ctrader=False", "file=False", "http=False", "mt=False" }, read.Select(kv => kv.Key + "=" + kv.Value).OrderBy(x => x));
+    }
+
     // ------------------------------------------------------------- faults mended
 
     /// <summary>GetStatus (relay lock, then hub lock) polled while EAs report brokers (hub lock, then relay lock).</summary>
