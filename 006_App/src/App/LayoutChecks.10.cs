@@ -34,21 +34,6 @@ internal static partial class LayoutChecks
 
     // ---- DPI -----------------------------------------------------------------
 
-    [DllImport("user32.dll")]
-    private static extern nint MonitorFromPoint(NativePoint p, uint flags);
-
-    [DllImport("shcore.dll")]
-    private static extern int GetDpiForMonitor(nint monitor, int dpiType, out uint dpiX, out uint dpiY);
-
-    [DllImport("shcore.dll")]
-    private static extern int GetProcessDpiAwareness(nint process, out int awareness);
-
-    [DllImport("user32.dll")]
-    private static extern uint GetGuiResources(nint process, uint flags);
-
-    [DllImport("user32.dll", CharSet = CharSet.Auto)]
-    private static extern nint SendMessage(nint hWnd, int msg, nint wParam, nint lParam);
-
     private sealed class FreezeTracker
     {
         public int Relayouts;

@@ -15,21 +15,6 @@ namespace App;
 
 internal static partial class LayoutChecks
 {
-	[DllImport("user32.dll")]
-	private static extern IntPtr MonitorFromPoint(NativePoint pt, uint flags);
-
-	[DllImport("shcore.dll")]
-	private static extern int GetDpiForMonitor(IntPtr monitor, int dpiType, out uint dpiX, out uint dpiY);
-
-	[DllImport("shcore.dll")]
-	private static extern int GetProcessDpiAwareness(IntPtr process, out int awareness);
-
-	[DllImport("user32.dll")]
-	private static extern uint GetGuiResources(IntPtr process, uint flags);
-
-	[DllImport("user32.dll", CharSet = CharSet.Auto)]
-	private static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
-
 	private static int RunChecks(bool bothThemes, bool strictText)
 	{
 		LayoutAuditor.StrictTextFit = strictText;

@@ -14,21 +14,6 @@ namespace App;
 
 internal static partial class LayoutChecks
 {
-    [DllImport("user32.dll")]
-    private static extern nint MonitorFromPoint(NativePoint point, uint flags);
-
-    [DllImport("shcore.dll")]
-    private static extern int GetDpiForMonitor(nint monitor, int dpiType, out uint dpiX, out uint dpiY);
-
-    [DllImport("shcore.dll")]
-    private static extern int GetProcessDpiAwareness(nint process, out int awareness);
-
-    [DllImport("user32.dll")]
-    private static extern uint GetGuiResources(nint process, uint flags);
-
-    [DllImport("user32.dll", CharSet = CharSet.Auto)]
-    private static extern nint SendMessage(nint hWnd, int message, nint wParam, nint lParam);
-
     /// <summary>Builds the panel headless and prints its status report.</summary>
     private static int RunSmokeTest()
     {

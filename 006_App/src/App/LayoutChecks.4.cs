@@ -8,24 +8,6 @@ namespace App;
 
 internal static partial class LayoutChecks
 {
-    [System.Runtime.InteropServices.DllImport("user32.dll")]
-    private static extern IntPtr MonitorFromPoint(NativePoint point, uint flags);
-
-    [System.Runtime.InteropServices.DllImport("shcore.dll")]
-    private static extern int GetDpiForMonitor(IntPtr monitor, int dpiType, out uint dpiX, out uint dpiY);
-
-    [System.Runtime.InteropServices.DllImport("shcore.dll")]
-    private static extern int GetProcessDpiAwareness(IntPtr process, out int awareness);
-
-    /// <summary>
-    /// Per the Win32 API, flags selects whether GDI or USER object handles are counted.
-    /// </summary>
-    [System.Runtime.InteropServices.DllImport("user32.dll")]
-    private static extern uint GetGuiResources(IntPtr process, uint flags);
-
-    [System.Runtime.InteropServices.DllImport("user32.dll", CharSet = System.Runtime.InteropServices.CharSet.Auto)]
-    private static extern IntPtr SendMessage(IntPtr window, int message, IntPtr wParam, IntPtr lParam);
-
     private static int RunLayoutCheck()
     {
         var state = new DialogBenchmark();

@@ -11,21 +11,6 @@ namespace App;
 
 internal static partial class LayoutChecks
 {
-    [DllImport("user32.dll", EntryPoint = "MonitorFromPoint")]
-    private static extern nint MonitorFromPoint(NativePoint point, uint flags);
-
-    [DllImport("shcore.dll", EntryPoint = "GetDpiForMonitor")]
-    private static extern int GetDpiForMonitor(nint monitor, int dpiType, out uint dpiX, out uint dpiY);
-
-    [DllImport("shcore.dll", EntryPoint = "GetProcessDpiAwareness")]
-    private static extern int GetProcessDpiAwareness(nint process, out int awareness);
-
-    [DllImport("user32.dll", EntryPoint = "GetGuiResources")]
-    private static extern uint GetGuiResources(nint process, uint flags);
-
-    [DllImport("user32.dll", EntryPoint = "SendMessage", CharSet = CharSet.Auto)]
-    private static extern nint SendMessage(nint hWnd, int msg, nint wParam, nint lParam);
-
     /// <summary>
     /// Checks the licence state descriptions and the licence cell of the main window.
     /// </summary>

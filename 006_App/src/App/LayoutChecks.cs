@@ -47,6 +47,9 @@ namespace App
         [DllImport("shcore.dll")]
         private static extern int GetProcessDpiAwareness(nint process, out int awareness);
 
+        /// <summary>
+        /// Per the Win32 API, flags selects whether GDI or USER object handles are counted.
+        /// </summary>
         [DllImport("user32.dll")]
         private static extern uint GetGuiResources(nint process, uint flags);
 

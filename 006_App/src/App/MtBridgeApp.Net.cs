@@ -16,20 +16,6 @@ namespace App
 {
     internal static partial class LayoutChecks
     {
-        [DllImport("user32.dll", EntryPoint = "MonitorFromPoint")]
-        private static extern nint MonitorFromPoint(NativePoint p0, uint p1);
-        [DllImport("shcore.dll", EntryPoint = "GetDpiForMonitor")]
-        private static extern int GetDpiForMonitor(global::System.IntPtr p0, int p1, out uint p2, out uint p3);
-        [DllImport("shcore.dll", EntryPoint = "GetProcessDpiAwareness")]
-        private static extern int GetProcessDpiAwareness(global::System.IntPtr p0, out int p1);
-        [DllImport("user32.dll", EntryPoint = "GetGuiResources")]
-        private static extern uint GetGuiResources(global::System.IntPtr p0, uint p1);
-        [DllImport("user32.dll", EntryPoint = "SendMessage", CharSet = global::System.Runtime.InteropServices.CharSet.Auto)]
-        private static extern global::System.IntPtr SendMessage(global::System.IntPtr p0,
-                                          int p1,
-                                          global::System.IntPtr p2,
-                                          global::System.IntPtr p3);
-
         // Collects visible containers whose children are all hidden.
         private static void CollectEmptyContainers(Control control, string prefix, List<string> results)
         {

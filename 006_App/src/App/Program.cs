@@ -10,12 +10,6 @@ namespace App
 {
     internal static partial class LayoutChecks
     {
-        [DllImport("user32.dll")] private static extern IntPtr MonitorFromPoint(NativePoint pt, uint dwFlags);
-        [DllImport("shcore.dll")] private static extern int GetDpiForMonitor(IntPtr hmon, int dpiType, out uint dpiX, out uint dpiY);
-        [DllImport("shcore.dll")] private static extern int GetProcessDpiAwareness(IntPtr hProcess, out int value);
-        [DllImport("user32.dll")] private static extern uint GetGuiResources(IntPtr hProcess, uint uiFlags);
-        [DllImport("user32.dll", CharSet = CharSet.Auto)] private static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
-
         /// <summary>
         /// Opens each of the three forms in turn and runs up to five sub-checks on it: control
         /// count and size, DPI-scaled width, clipped text and off-screen controls. Each failed

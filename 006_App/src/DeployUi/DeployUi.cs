@@ -10,8 +10,6 @@ namespace DeployUi
 {
     internal sealed partial class SetupPanel : UserControl, Theme.IKeyboardAware, IDeployHost
     {
-        private TableLayoutPanel _ctTable;
-
         private void HandleLayoutChanged(object s, LayoutEventArgs e)
         {
             // Each layout pass refits the summary height to the new size.

@@ -1,6 +1,7 @@
 using System;
 using System.Security.Cryptography;
 using System.Threading;
+using Timer = System.Threading.Timer;
 using AtasBridgeRelay;
 using LayoutAudit;
 
