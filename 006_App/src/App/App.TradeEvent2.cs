@@ -12,20 +12,20 @@ internal sealed class TradeEvent2
     public TradeEvent2 Parent;
     public bool Child;
     public OrderResult Result;
-    public bool IsRejected
+    public bool IsRejected()
     {
-        get { return Result == OrderResult.Rejected; }
+        return Result == OrderResult.Rejected;
     }
     /// <summary>
     /// Only these four results count as final. Rejected and any other result do not.
     /// </summary>
-    public bool IsFinal
+    public bool IsFinal()
     {
-        get { return Result == OrderResult.Accepted || Result == OrderResult.Protected || Result == OrderResult.Closed || Result == OrderResult.Cancelled; }
+        return Result == OrderResult.Accepted || Result == OrderResult.Protected || Result == OrderResult.Closed || Result == OrderResult.Cancelled;
     }
-    internal string ResultText
+    internal string ResultText()
     {
-        get { return OrderChainBuilder.ResultText(Result); }
+        return OrderChainBuilder.ResultText(Result);
     }
     /// <summary>
     /// Fields are joined in a fixed order with two kinds of separator. Reordering them changes the
@@ -33,7 +33,7 @@ internal sealed class TradeEvent2
     /// </summary>
     internal string ToLogLine()
     {
-        return Time + Messages.he() + EventText + Messages.CK() + OrderIdText + Messages.he() + Symbol + Messages.CK() + Direction + Messages.CK() + Volume + Messages.he() + Target + Messages.he() + this.ResultText;
+        return Time + Messages.he() + EventText + Messages.CK() + OrderIdText + Messages.he() + Symbol + Messages.CK() + Direction + Messages.CK() + Volume + Messages.he() + Target + Messages.he() + this.ResultText();
     }
     public readonly System.Collections.Generic.List<TradeEvent2> Children = new System.Collections.Generic.List<TradeEvent2>();
     public string Time = Messages.c();

@@ -956,7 +956,7 @@ internal static partial class LayoutChecks
 					{
 						// Dialog is null when no dialog round has run. The exception is swallowed
 						// and settingsSwapMin keeps its old value.
-						settingsSwapMin = Dialog.VisibleCount();
+						settingsSwapMin = Dialog.VisibleCount;
 					}
 					catch
 					{

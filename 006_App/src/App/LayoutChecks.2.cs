@@ -466,7 +466,7 @@ internal static partial class LayoutChecks
 		JsonObject config = LayoutAudit.BridgeConfig.LoadMergedSettings(false, out var configPath);
 		BridgeConfig.BridgeSettings settings = BridgeConfig.ParseSettings(config);
 		Console.WriteLine(Messages.zj() + configPath);
-		Console.WriteLine(Messages.zK() + settings.DownstreamPort + Messages.zk() + settings.PeerHost + Messages.nU() + settings.Magic + Messages.nu() + settings.DryRun + Messages.nV() + settings.HttpEndpoint());
+		Console.WriteLine(Messages.zK() + settings.DownstreamPort + Messages.zk() + settings.PeerHost + Messages.nU() + settings.Magic + Messages.nu() + settings.DryRun + Messages.nV() + settings.HttpEndpoint);
 		Console.WriteLine();
 		byte[] firstPreset = BridgeConfig.SerializeMt4Preset(config);
 		byte[] secondPreset = BridgeConfig.SerializeMt5Preset(config);

@@ -218,9 +218,9 @@ internal static partial class LayoutChecks
             Application.DoEvents();
             // The start height is read after navigation has been pumped, so the page has been laid
             // out.
-            int startHeight = panel.GridBoxHeight();
+            int startHeight = panel.GridBoxHeight;
             string startLayout = panel.GetLayoutDiagnostics();
-            int rowHeight = panel.GetGridRowHeight();
+            int rowHeight = panel.GetGridRowHeight;
             StringBuilder trace = new StringBuilder();
             trace.Append(Messages.aGi() + rowHeight + Messages.IL());
             trace.Append(Messages.aGJ() + panel.GetLayoutDiagnostics() + Messages.cd());
@@ -230,10 +230,10 @@ internal static partial class LayoutChecks
                 Application.DoEvents();
                 trace.Append(Messages.aGj() + (i + 1) + Messages.fU() + panel.GetLayoutDiagnostics() + Messages.cd());
             }
-            int grownHeight = panel.GridBoxHeight();
+            int grownHeight = panel.GridBoxHeight;
             string grownLayout = panel.GetLayoutDiagnostics();
             bool rowsVisible = panel.HasVisibleGridRows();
-            int grownRowHeight = panel.GetGridRowHeight();
+            int grownRowHeight = panel.GetGridRowHeight;
             // Takes the smaller of the two positive row heights, so rows that get shorter after
             // growing do not set a bar higher than four rows can reach.
             if (grownRowHeight > 0 && grownRowHeight < rowHeight)
@@ -251,7 +251,7 @@ internal static partial class LayoutChecks
                 Application.DoEvents();
                 trace.Append(Messages.aGK() + (j + 1) + Messages.fU() + panel.GetLayoutDiagnostics() + Messages.cd());
             }
-            int shrunkHeight = panel.GridBoxHeight();
+            int shrunkHeight = panel.GridBoxHeight;
             // After four commit and refresh rounds the grid must be no more than 2 pixels taller
             // than at the start.
             bool shrank = shrunkHeight <= startHeight + 2;
@@ -568,7 +568,7 @@ internal static partial class LayoutChecks
             return;
         }
         // The page must start with 14 days selected and a valid selection.
-        bool passed = panel.CurrentDays() == 14 && panel.DaysSelectionValid();
+        bool passed = panel.CurrentDays == 14 && panel.DaysSelectionValid;
         // Moving to 30, back to 14 and to 30 again tests each change and a return to an earlier
         // value. Every step must read back the chosen value and stay valid.
         int[] dayOptions = new int[3] { 30, 14, 30 };
@@ -576,7 +576,7 @@ internal static partial class LayoutChecks
         {
             panel.SelectDays(days);
             Application.DoEvents();
-            if (panel.CurrentDays() != days || !panel.DaysSelectionValid())
+            if (panel.CurrentDays != days || !panel.DaysSelectionValid)
             {
                 passed = false;
             }
@@ -588,7 +588,7 @@ internal static partial class LayoutChecks
         {
             failures++;
         }
-        Console.WriteLine((passed ? Messages.bi() : Messages.bI()) + Messages.agX() + panel.CurrentDays() + Messages.agx() + panel.DaysSelectionValid() + Messages.bl());
+        Console.WriteLine((passed ? Messages.bi() : Messages.bI()) + Messages.agX() + panel.CurrentDays + Messages.agx() + panel.DaysSelectionValid + Messages.bl());
     }
 
     private static void CheckNotificationText(MainForm form, ref int failures)
@@ -713,8 +713,8 @@ internal static partial class LayoutChecks
         Application.DoEvents();
         Thread.Sleep(80);
         Application.DoEvents();
-        string snapshot = page.LayoutSnapshot();
-        bool aligned = page.CardsAligned();
+        string snapshot = page.LayoutSnapshot;
+        bool aligned = page.CardsAligned;
         // Row height and window size are restored before the result is counted, so later checks
         // find the original layout.
         form.SetPageRowHeight(pageIndex, rowHeight);

@@ -359,7 +359,7 @@ namespace App
                 {
                     RefreshReport refresh = ArtifactSync.RefreshArtifacts(BridgeEnvironment.BuildInstallItems(true));
                     _startupNotice = ArtifactSync.DescribeSummary(refresh);
-                    if (refresh.AnyRefreshed() || refresh.Failures.Count > 0)
+                    if (refresh.AnyRefreshed || refresh.Failures.Count > 0)
                     {
                         AppLogger.LogWarning(Messages.YV() + ArtifactSync.DescribeReport(refresh));
                     }

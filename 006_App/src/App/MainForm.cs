@@ -1480,7 +1480,7 @@ namespace App
                 IDeployHost j = s.Body as IDeployHost;
                 if (j != null)
                 {
-                    try { body = j.A(); } catch { body = 0; }
+                    try { body = j.GetPreferredHeight(); } catch { body = 0; }
                 }
 
                 if (body <= 0 && s.Body.Controls.Count > 0)
@@ -1518,7 +1518,7 @@ namespace App
         public void SyncSectionLayout()
         {
             SetupPanel.LogDiagnostic(() => Messages.BtN());
-            if (SetupPanel.IsLayoutDiagnosticsEnabled())
+            if (SetupPanel.IsLayoutDiagnosticsEnabled)
             {
                 SectionSyncCountForDiagnostics++;
                 try
@@ -1551,7 +1551,7 @@ namespace App
                     Theme.IKeyboardAware sb = s.Body as Theme.IKeyboardAware;
                     // A body that reports keyboard activity keeps its row height, so the control
                     // in use is not moved under the user.
-                    if (sb != null && sb.KeyboardActive()) continue;
+                    if (sb != null && sb.KeyboardActive) continue;
                     int before = (int)s.Page.RowStyles[s.Row].Height;
                     SyncPageHeight(s);
                     if ((int)s.Page.RowStyles[s.Row].Height != before) moved = true;
@@ -2321,7 +2321,7 @@ namespace App
                 }
                 RegistrationPanel rp = _rithmic;
                 string fwSize = rp == null ? Messages.IG() : ((Control)rp).Width.ToString() + Messages.dE() + ((Control)rp).Height.ToString();
-                string fwTab = rp == null ? Messages.IG() : rp.DescribeLogSize();
+                string fwTab = rp == null ? Messages.IG() : rp.DescribeLogSize;
                 int fwPage = 0;
                 for (int i = 0; i < _sections.Count; i++)
                     if (_sections[i].Body == (Control)rp && _sections[i].Page != null) fwPage = _sections[i].Page.Height;
@@ -3908,7 +3908,7 @@ namespace App
                 BackColor = rowBack;
                 try
                 {
-                    if (_lit && AnimationSettings.AnimationsEnabled())
+                    if (_lit && AnimationSettings.AnimationsEnabled)
                     {
                         if (!_breathTimer.Enabled) _breathTimer.Start();
                     }

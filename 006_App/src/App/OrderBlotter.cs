@@ -116,8 +116,8 @@ internal sealed class OrderBlotter : Control
         Invalidate();
     }
 
-    internal int VisibleRowCount => VisibleLines;
-    internal int DisplayCount => _display.Count;
+    internal int VisibleRowCount() => VisibleLines;
+    internal int DisplayCount() => _display.Count;
     internal int TotalCount => _countAll;
     internal OrderFilter CurrentFilter => _filter;
     /// <summary>

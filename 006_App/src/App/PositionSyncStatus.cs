@@ -27,7 +27,7 @@ internal sealed class PositionSyncStatus
     /// <summary>
     /// Only the two lists decide sync; the counters do not affect it.
     /// </summary>
-    public bool IsInSync => MissingInMt.Count == 0 && UnknownInMt.Count == 0;
+    public bool IsInSync() => MissingInMt.Count == 0 && UnknownInMt.Count == 0;
     public int MismatchCount => MissingInMt.Count + UnknownInMt.Count;
 
     public string BuildSummary()
@@ -41,7 +41,7 @@ internal sealed class PositionSyncStatus
         // Other positions are mentioned only when there are some.
         if (OtherPositions > 0) text += Resources.Messages.aOD() + OtherPositions + Resources.Messages.aOd();
         text += Resources.Messages.jB();
-        if (IsInSync)
+        if (IsInSync())
             return text + Resources.Messages.aOE();
         // Lists the total mismatch count first, then the missing and unknown counts separately.
         return text + Resources.Messages.aOe() + MismatchCount + Resources.Messages.aOF() + target + Resources.Messages.aOf() + MissingInMt.Count + Resources.Messages.IL() + target +

@@ -217,9 +217,9 @@ namespace App
                 using var settings = new SettingsForm(null);
                 settings.CreateControl();
                 settings.Show(); Application.DoEvents();
-                var addrBox = settings.NotifyUrlBox();
-                var execBtn = settings.NotifyTestButton();
-                var statusLabel = settings.NotifyTestState();
+                var addrBox = settings.NotifyUrlBox;
+                var execBtn = settings.NotifyTestButton;
+                var statusLabel = settings.NotifyTestState;
                 if (addrBox == null || execBtn == null || statusLabel == null) { failures++; Console.WriteLine(Resources.Messages.ahP()); return; }
                 var original = addrBox.Text;
                 // The original address is restored in finally, even if the click throws.

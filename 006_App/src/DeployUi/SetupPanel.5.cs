@@ -23,7 +23,7 @@ internal sealed partial class SetupPanel : UserControl, Theme.IKeyboardAware, ID
         handlers.group = group;
         var row = new TableLayoutPanel
         {
-            Name = L.dj() + target.Id, ColumnCount = 5, RowCount = 2, Height = FallbackHeight(), AutoSize = false,
+            Name = L.dj() + target.Id, ColumnCount = 5, RowCount = 2, Height = FallbackHeight, AutoSize = false,
             Margin = new Padding(0, 3, 0, 3), Padding = new Padding(Theme.ScaleForDpi(4)),
             BackColor = Theme.Background(), CellBorderStyle = TableLayoutPanelCellBorderStyle.None,
         };

@@ -263,7 +263,7 @@ namespace DeployUi
         /// </summary>
         public string RunSelfTest()
         {
-            if (IsOwnerReady()) return Messages.BYM();
+            if (IsOwnerReady) return Messages.BYM();
             string host = null, port = null, user = null, sender = null, targetId = null, pass = null;
             bool startEnabled = false; string tempPath = null;
             try

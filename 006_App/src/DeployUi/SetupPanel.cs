@@ -57,7 +57,7 @@ namespace DeployUi
         /// Falls back to a fixed height when the page is missing, reports no positive preferred
         /// height, or measuring throws.
         /// </summary>
-        int IDeployHost.GetPreferredHeightPx()
+        int IDeployHost.GetPreferredHeight()
         {
             try
             {
@@ -82,7 +82,7 @@ namespace DeployUi
         private int _lastSeenWidthForDiagnostics = -1;
 
         internal string LastResizeForDiagnostics = Resources.Messages.BwE();
-        internal bool IsParametersDialogOpen => _ctParametersDialog != null;
+        internal bool IsParametersDialogOpen() => _ctParametersDialog != null;
 
         internal void SetLayoutHold(bool hold) { }
 
@@ -417,7 +417,7 @@ namespace DeployUi
             SetBusy(busy, reason);
         }
 
-        internal int GetRelayoutCount => _relayoutCount;
+        internal int GetRelayoutCount() => _relayoutCount;
 
         internal void RequestRelayout()
         {
@@ -429,7 +429,7 @@ namespace DeployUi
             _relayoutCount = 0;
         }
 
-        internal bool IsDetailsExpanded => _detailsToggle != null && _detailsToggle.Checked;
+        internal bool IsDetailsExpanded() => _detailsToggle != null && _detailsToggle.Checked;
 
         /// <summary>
         /// Full relayout. It does nothing while busy-state batching is on or another layout pass is

@@ -351,7 +351,7 @@ internal sealed partial class AcceptOrdersPanel : UserControl
                    " Help=" + FindLabelText(_tradeHelpRow, "Trade grid=") +
                    " Last=" + (_tradeLast == null ? UiText.Unknown : _tradeLast.Text) +
                    " Rows=" + (_tradeTable == null ? -1 : _tradeTable.DisplayCount()) +
-                   " Viewport=" + (_tradeTable == null ? -1 : _tradeTable.TotalCount()) +
+                   " Viewport=" + (_tradeTable == null ? -1 : _tradeTable.TotalCount) +
                    " EmptyText=" + (OrderBlotter.LastEmptyTextForDiagnostics ?? UiText.NoData) +
                    " EmptyBaseline=" + OrderBlotter.EmptyBaselineForDiagnostics +
                    " GridHelpRow=" + (_tradeCardTable != null && _tradeCardTable.RowStyles.Count > 2 ? _tradeCardTable.RowStyles[2].Height.ToString("0", CultureInfo.InvariantCulture) : "?") +
@@ -414,7 +414,7 @@ internal sealed partial class AcceptOrdersPanel : UserControl
                    " FillRows=" + _tradeTable.CountFor(TradeFilter.All) +
                    " OpenRows=" + _tradeTable.CountFor(TradeFilter.Accepted) +
                    " RejectedRows=" + _tradeTable.CountFor(TradeFilter.Rejected) +
-                   " Opaque=" + _tradeTable.CurrentFilter();
+                   " Opaque=" + _tradeTable.CurrentFilter;
         }
         catch (Exception ex)
         {

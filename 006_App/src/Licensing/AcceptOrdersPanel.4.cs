@@ -87,12 +87,12 @@ internal sealed partial class AcceptOrdersPanel : UserControl {
                     global::App.PositionSyncStatus status = byTarget[i].Value;
                     if (status != null && status.HasSnapshot) {
                         haveSnapshot = true;
-                        mismatches += status.MismatchCount();
+                        mismatches += status.MismatchCount;
                     }
                 }
                 if (!haveSnapshot && latest != null && latest.HasSnapshot) {
                     haveSnapshot = true;
-                    mismatches = latest.MismatchCount();
+                    mismatches = latest.MismatchCount;
                 }
                 _reconMetric.SetValue(haveSnapshot && audited ? mismatches.ToString(System.Globalization.CultureInfo.InvariantCulture) : "—",
                     !haveSnapshot || !audited ? global::Licensing.Theme.StatusIdle() : mismatches == 0 ? global::Licensing.Theme.StatusOk() : global::Licensing.Theme.StatusBad());

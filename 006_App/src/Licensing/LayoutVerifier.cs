@@ -39,7 +39,7 @@ internal static class LayoutVerifier
 			Console.WriteLine(BkS());
 			return;
 		}
-		String name = p.Title();
+		String name = p.Title;
 		try
 		{
 			foreach (String text in Texts)
@@ -47,8 +47,8 @@ internal static class LayoutVerifier
 				p.SetContent(text, c(), Theme.StatusIdle());
 				// Lets pending layout run before measuring.
 				Application.DoEvents();
-				int limit = p.TextWidthLimit();
-				int measured = p.MeasureTitleWidth();
+				int limit = p.TextWidthLimit;
+				int measured = p.MeasureTitleWidth;
 				// A width equal to the limit passes. Each overflowing text adds one failure.
 				bool flag = measured <= limit;
 				if (!flag)

@@ -980,7 +980,7 @@ namespace Licensing
             try { if (_list == null) return; _list.SelectLastLine(); } catch { }
         }
 
-        internal global::LayoutAudit.ComboPanel SelectedRole => _role;
+        internal global::LayoutAudit.ComboPanel SelectedRole() => _role;
 
         internal void ClickSyncButton()
         {
@@ -1110,7 +1110,7 @@ namespace Licensing
                     // result.
                     var deployInfo = global::App.BridgeConfig.InstallArtifacts(mergedRoot, _ctx.DeployTargets);
                     foreach (string dm in deployInfo.Messages) AppendResult(dm);
-                    AppendResult(Resources.Messages.InfoPrefix() + deployInfo.Summary());
+                    AppendResult(Resources.Messages.InfoPrefix() + deployInfo.Summary);
                     if (deployInfo.Written > 0) AppendResult(Resources.Messages.ArtifactsWritten());
                 }
                 catch (Exception depEx) { global::App.AppLogger.LogException(Resources.Messages.InstallFailedLog(), depEx); AppendResult(Resources.Messages.InstallFailedPrefix() + depEx.Message); }

@@ -441,7 +441,7 @@ internal sealed class SettingsForm : Form
 
     internal void GoToPage(int index) => ShowPage(index);
 
-    internal int PageCount
+    internal int PageCount()
         => _pages.Count;
 
     /// <summary>

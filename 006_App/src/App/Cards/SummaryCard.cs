@@ -29,7 +29,7 @@ internal sealed class SummaryCard : UserControl, IDeployHost
     /// The card row plus an 8-unit gap above and below. At identity scaling this is 104 + 2*8 =
     /// 120.
     /// </summary>
-    public int PreferredHeight()
+    public int GetPreferredHeight()
 	{
         return Theme.ScaleForDpi(CardHeight) + Theme.ScaleForDpi(8) * 2;
     }
