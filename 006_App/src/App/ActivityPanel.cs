@@ -172,7 +172,7 @@ internal sealed class ActivityPanel : Panel
         private readonly string _detail;
         private readonly string _target;
         private readonly string _result;
-        private readonly OrderResult _state;
+        private readonly OrderJournalResult _state;
         private bool _hover;
         internal Rectangle LastSymbolBox;
         internal Rectangle LastDetailBox;
@@ -279,8 +279,8 @@ internal sealed class ActivityPanel : Panel
             Draw(_target, Theme.CaptionFont(), new Rectangle(targetLeft, pad, targetWidth, Height - 2 * pad), Theme.TextFaint2());
             // Zero-valued and Ignored states share the idle colour; any state not listed gets the
             // OK colour.
-            using (var dot = new SolidBrush(_state == OrderResult.Rejected ? Theme.StatusBad()
-                : _state == OrderResult.Pending ? Theme.StatusWarn() : (int)_state == 0 || _state == OrderResult.Ignored ? Theme.StatusIdle() : Theme.StatusOk()))
+            using (var dot = new SolidBrush(_state == OrderJournalResult.Rejected ? Theme.StatusBad()
+                : _state == OrderJournalResult.Pending ? Theme.StatusWarn() : (int)_state == 0 || _state == OrderJournalResult.Ignored ? Theme.StatusIdle() : Theme.StatusOk()))
             {
                 g.FillEllipse(dot, resultLeft, pad + Theme.ScaleForDpi(5), Theme.ScaleForDpi(5), Theme.ScaleForDpi(5));
             }

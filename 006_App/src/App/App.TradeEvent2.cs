@@ -11,17 +11,17 @@ internal sealed class TradeEvent2
     public TradeJournal.TradeRecord Row;
     public TradeEvent2 Parent;
     public bool Child;
-    public OrderResult Result;
+    public OrderJournalResult Result;
     public bool IsRejected()
     {
-        return Result == OrderResult.Rejected;
+        return Result == OrderJournalResult.Rejected;
     }
     /// <summary>
     /// Only these four results count as final. Rejected and any other result do not.
     /// </summary>
     public bool IsFinal()
     {
-        return Result == OrderResult.Accepted || Result == OrderResult.Protected || Result == OrderResult.Closed || Result == OrderResult.Cancelled;
+        return Result == OrderJournalResult.Accepted || Result == OrderJournalResult.Protected || Result == OrderJournalResult.Closed || Result == OrderJournalResult.Cancelled;
     }
     internal string ResultText()
     {

@@ -286,7 +286,7 @@ internal static partial class LayoutChecks {
   private static class FormFactoryCache {
     public static Action<string> LogWriter;
 
-    public static H HostForm;
+    public static ActivationHandler HostForm;
   }
 
   /// <summary>

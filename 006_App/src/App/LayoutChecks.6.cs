@@ -643,7 +643,7 @@ internal static partial class LayoutChecks
           FromEa = false,
           Event = "OpenPersonalCircle",
           Symbol = "XAUUSD",
-          Volume = 0.01,
+          Volume = "0.01",
           Action = "collapse",
           Status = "clicked",
           Source = "personal-circle-native-panel"
@@ -653,10 +653,10 @@ internal static partial class LayoutChecks
           FromEa = true,
           Event = "BufferOrder",
           Status = "queued",
-          Ticket = 1278594340,
+          Ticket = "1278594340",
           MtSymbol = "XAUUSD",
-          MtVolume = 0.01,
-          LatencyMs = 12345
+          MtVolume = "0.01",
+          LatencyMs = "12345"
         });
         // Refreshed before each report so it includes the events just recorded.
         x.ForceRefresh();
@@ -670,7 +670,7 @@ internal static partial class LayoutChecks
           FromEa = true,
           Event = "BufferOrder",
           Status = "queued",
-          Ticket = 0,
+          Ticket = "0",
           Source = "pending-expiry"
         });
         TradeJournal.Record(new TradeEvent()
@@ -678,7 +678,7 @@ internal static partial class LayoutChecks
           FromEa = true,
           Event = "BufferOrder",
           Status = "queued",
-          Ticket = 9,
+          Ticket = "9",
           Source = "pair-link-settings",
           Target = "enabled"
         });

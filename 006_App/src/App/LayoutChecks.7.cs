@@ -8,6 +8,7 @@ using AtasBridgeRelay;
 using DeployUi;
 using LayoutAudit;
 using Licensing;
+using LayoutChecker = Licensing.LayoutChecker;
 using Resources;
 
 namespace App;
@@ -224,7 +225,7 @@ internal static partial class LayoutChecks
             // The acknowledged count is kept from before the filter change. After filtering it
             // must fall to exactly 2, the two replies given the alternate status.
             int acknowledgedCount = acked;
-            bool expansionReverted = orderTicketTab.MatchesTradeFilter(TradeFilter.Rejected);
+            bool expansionReverted = orderTicketTab.MatchesTradeFilter(OrderFilter.Rejected);
             Application.DoEvents();
             string reverted = orderTicketTab.BuildTableDiagnostics();
             int revertedAcked = ExtractNumberAfter(reverted, Messages.aU());
@@ -241,7 +242,7 @@ internal static partial class LayoutChecks
 
             // Switches the filter back to All. The return value is ignored; only the table marker
             // is checked.
-            orderTicketTab.MatchesTradeFilter(TradeFilter.All);
+            orderTicketTab.MatchesTradeFilter(OrderFilter.All);
             Application.DoEvents();
             bool sentAll = orderTicketTab.BuildTableDiagnostics().Contains(Messages.ajY());
             if (!sentAll)

@@ -152,7 +152,7 @@ internal static partial class LayoutChecks
             failures += 1;
         }
         Console.WriteLine((passed ? Messages.bi() : Messages.bI()) + Messages.aLL() + report.cards.ToString() + Messages.aLl() + report.aligned.ToString() + Messages.aLM() + report.contentOk.ToString() + Messages.aLm() + report.worstDelta.ToString() + Messages.uo() + (report.worst.Length == 0 ? Messages.c() : Messages.IJ() + TruncateText(report.worst)) + Messages.bl());
-        LayoutVerifier.CheckTextFieldPlacement(form, ref failures);
+        LayoutAudit.LayoutVerifier.CheckTextFieldPlacement(form, ref failures);
     }
 
     /// <summary>

@@ -8,6 +8,7 @@ using System.Windows.Forms;
 using DeployUi;
 using LayoutAudit;
 using Licensing;
+using LayoutChecker = Licensing.LayoutChecker;
 using Messages = Resources.Messages;
 
 namespace App;

@@ -1047,7 +1047,7 @@ namespace App
                 // arguments passed to RunLauncher.
                 string outputPath = GetArgumentValue(Environment.GetCommandLineArgs(), Messages.yv());
                 LicenseManager license;
-                using (ActivationForm form = new ActivationForm())
+                using (Licensing.ActivationForm form = new Licensing.ActivationForm())
                 {
                     if (outputPath == null)
                     {

@@ -13,6 +13,7 @@ using AtasMtBridge.Diagnostics;
 using DeployUi;
 using LayoutAudit;
 using Licensing;
+using LicenseManager = Licensing.LicenseManager;
 using Messages = global::Resources.Messages;
 
 namespace App
@@ -1725,7 +1726,7 @@ namespace App
         {
             try
             {
-                using (ActivationForm f = new ActivationForm(new H(ActivateLicense)))
+                using (ActivationForm f = new ActivationForm(new ActivationHandler(ActivateLicense)))
                 {
                     f.ShowDialog(this);
                 }
@@ -2172,11 +2173,11 @@ namespace App
                 }
                 if (e.CloseReason == CloseReason.UserClosing)
                 {
-                    LayoutAudit.Q action = ActionStorage.ResolveCloseAction(ActionStorage.LoadAction(null), _tray != null, HeadlessMode);
-                    if (action == LayoutAudit.Q.None) return;
+                    CloseDecision action = ActionStorage.ResolveCloseAction(ActionStorage.LoadAction(null), _tray != null, HeadlessMode);
+                    if (action == CloseDecision.Close) return;
                     e.Cancel = true;
-                    if (action == LayoutAudit.Q.Tray) HideToTray();
-                    else if (action == LayoutAudit.Q.Exit) ExitApplication();
+                    if (action == CloseDecision.Tray) HideToTray();
+                    else if (action == CloseDecision.Exit) ExitApplication();
                     else AskCloseAction();
                 }
             }
@@ -2217,13 +2218,13 @@ namespace App
                     choice = AskCloseWithMessageBox(message);
                 }
             }
-            if (choice.Remember && choice.Action != LayoutAudit.p.Ask) ActionStorage.SaveAction(choice.Action, null);
-            if (choice.Action == LayoutAudit.p.Tray)
+            if (choice.Remember && choice.Action != CloseAction.Ask) ActionStorage.SaveAction(choice.Action, null);
+            if (choice.Action == CloseAction.Tray)
             {
                 HideToTray();
                 return;
             }
-            if (choice.Action == LayoutAudit.p.Exit) ExitApplication();
+            if (choice.Action == CloseAction.Exit) ExitApplication();
         }
         /// <summary>
         /// Yes hides to the tray, No exits, Cancel returns Ask and the window stays. If even the
@@ -2232,18 +2233,18 @@ namespace App
         private LayoutAudit.q AskCloseWithMessageBox(string message)
         {
             LayoutAudit.q choice = default(LayoutAudit.q);
-            choice.Action = LayoutAudit.p.Ask;
+            choice.Action = CloseAction.Ask;
             choice.Remember = false;
             try
             {
                 DialogResult answer = MessageBox.Show(this, message, Messages.HX(), MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1);
-                if (answer == DialogResult.Yes) choice.Action = LayoutAudit.p.Tray;
-                else if (answer == DialogResult.No) choice.Action = LayoutAudit.p.Exit;
+                if (answer == DialogResult.Yes) choice.Action = CloseAction.Tray;
+                else if (answer == DialogResult.No) choice.Action = CloseAction.Exit;
             }
             catch (Exception e)
             {
                 AppLogger.LogException(Messages.tg(), e);
-                choice.Action = LayoutAudit.p.Exit;
+                choice.Action = CloseAction.Exit;
             }
             return choice;
         }
@@ -2965,7 +2966,7 @@ namespace App
                     Stopwatch sw = Stopwatch.StartNew();
                     _deploy.RefreshTargets(false);
                     sw.Stop();
-                    sb.AppendLine(Messages.ud() + i + Messages.uT() + sw.ElapsedMilliseconds + Messages.ut() + (_deploy.get_StatusText() ?? Messages.uU()));
+                    sb.AppendLine(Messages.ud() + i + Messages.uT() + sw.ElapsedMilliseconds + Messages.ut() + (_deploy.StatusText ?? Messages.uU()));
                 }
                 catch (Exception e) { sb.AppendLine(Messages.ud() + i + Messages.uu() + e.GetType().Name + Messages.ad() + e.Message); }
             }

@@ -490,7 +490,7 @@ internal sealed class OrderBlotter : Control
     private void PaintState(Graphics graphics, TradeEvent2 line, Rectangle rect)
     {
         // A row with no result gets no pill.
-        if (line.Result == OrderResult.None) return;
+        if (line.Result == OrderJournalResult.None) return;
         StateColors(line.Result, out Color background, out Color text, out bool filled);
         Font font = Theme.CaptionFont();
         var baseFormat = TextFormatFlags.NoPadding;
@@ -524,33 +524,33 @@ internal sealed class OrderBlotter : Control
     /// Pending, Closed and Rejected get a filled dot. Accepted, Protected, Cancelled and Ignored,
     /// like unknown states, get a hollow ring.
     /// </summary>
-    private static void StateColors(OrderResult state, out Color fill, out Color text, out bool filled)
+    private static void StateColors(OrderJournalResult state, out Color fill, out Color text, out bool filled)
     {
         switch (state)
         {
-            case OrderResult.Pending:
+            case OrderJournalResult.Pending:
                 fill = Theme.StatusWarnSoft();
                 text = Theme.StatusWarn();
                 filled = true;
                 break;
-            case OrderResult.Closed:
+            case OrderJournalResult.Closed:
                 fill = Theme.StatusOkSoft();
                 text = Theme.StatusOk();
                 filled = true;
                 break;
-            case OrderResult.Accepted:
-            case OrderResult.Protected:
-            case OrderResult.Cancelled:
+            case OrderJournalResult.Accepted:
+            case OrderJournalResult.Protected:
+            case OrderJournalResult.Cancelled:
                 fill = Theme.StatusOkSoft();
                 text = Theme.StatusOk();
                 filled = false;
                 break;
-            case OrderResult.Rejected:
+            case OrderJournalResult.Rejected:
                 fill = Theme.StatusBadSoft();
                 text = Theme.StatusBad();
                 filled = true;
                 break;
-            case OrderResult.Ignored:
+            case OrderJournalResult.Ignored:
                 fill = Theme.StatusIdleSoft();
                 text = Theme.StatusIdle();
                 filled = false;

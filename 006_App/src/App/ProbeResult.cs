@@ -3,7 +3,7 @@ namespace App
 {
     public sealed class ProbeResult
     {
-        public ProbeKind Kind;
+        public SourceKind Kind;
         public bool Found;
         public string Path = Messages.c();
         public string NotFoundNote = Messages.c();

@@ -7,6 +7,7 @@ using System.Windows.Forms;
 using App;
 using LayoutAudit;
 using Licensing;
+using LayoutChecker = Licensing.LayoutChecker;
 using Messages = global::Resources.Messages;
 
 namespace DeployUi

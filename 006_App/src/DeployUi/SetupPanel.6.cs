@@ -506,7 +506,7 @@ namespace DeployUi
             finally { if (dialog != null) ((IDisposable)dialog).Dispose(); }
         }
 
-        internal static readonly Func<SetupPanel, bool> CtAutoStartEntryForDiagnostics = g => g.IsAutoStartEntryEnabled();
+        internal static readonly Func<SetupPanel, bool> CtAutoStartEntryForDiagnostics = g => SetupPanel.IsAutoStartEntryEnabled();
 
         /// <summary>
         /// This is read once when the type initialises and needs an exact ordinal match.

@@ -12,6 +12,9 @@ namespace LayoutAudit
     /// </summary>
     internal static class LayoutChecker
     {
+        /// <summary>The descendant walk of Licensing.LayoutChecker, which the LayoutAudit checks call by this name.</summary>
+        internal static System.Collections.Generic.IEnumerable<Control> GetDescendants(Control root) => global::Licensing.LayoutChecker.GetDescendants(root);
+
         internal static void CheckLayout(global::App.MainForm aa, ref int ab)
         {
             // This runs before the snapshot, and it switches to section 0, so the snapshot sees
@@ -30,7 +33,7 @@ namespace LayoutAudit
                 var Act       = E.Item5;
                 var Can       = E.Item6;
                 var Sep       = E.Item7;
-                var Footer    = E.Rest.Item1;
+                var Footer    = E.Rest.Item1.Item1;
 
                 Report(oTitleBar != null && oTitleBar.Height >= global::Licensing.Theme.ScaleForDpi(36) && oTitleBar.Height <= global::Licensing.Theme.ScaleForDpi(44) && string.IsNullOrEmpty(oTitleBar.PageTitle),
                   L.Gy(),
@@ -103,7 +106,7 @@ namespace LayoutAudit
                   L.gK() + Small.ToString() + L.gk() + Big.ToString(),
                   ref ab);
 
-                var Copy = E.Rest.Item2;
+                var Copy = E.Rest.Item1.Item2;
                 var CtBound = Copy == null ? Rectangle.Empty : BoundsIn(aa, Copy);
                 var BodyBound = Body == null ? Rectangle.Empty : BoundsIn(aa, Body);
                 // The top of the copy element must be within 2 scaled pixels of the body's bottom,

@@ -25,9 +25,9 @@ internal static class LayoutProbe
             form.Size = new Size(1024, 620);
             form.ShowSection(4);
             LogDiagnosticsPanel logsPage = form.LogsPage();
-            ((PageNavigator)logsPage).a(1);
+            ((ISectionSwitcher)logsPage).ShowSection(1);
             Application.DoEvents();
-            DiagnosticsPanel panel = (DiagnosticsPanel)((PageNavigator)logsPage).B(1);
+            DiagnosticsPanel panel = (DiagnosticsPanel)((ISectionSwitcher)logsPage).GetSectionHost(1);
             var state = new
             {
                 page = panel.Controls

@@ -380,7 +380,7 @@ namespace LayoutAudit
 
                     var events = Descendants(form.RunPanel().GetTradesView()).OfType<OrderBlotter>().Single();
 
-                    void ApplyEvents(BlotterFilter filter)
+                    void ApplyEvents(OrderFilter filter)
                     {
                         form.SetWorkbenchTitles(Resources.Messages.BTI(), Resources.Messages.BTi());
                         form.SetStatusText(Resources.Messages.BrA());
@@ -391,14 +391,14 @@ namespace LayoutAudit
                     status = form.StatusText();
                     try
                     {
-                        SaveScreenshot(form, Resources.Messages.HI() + suffix + Resources.Messages.He(), () => ApplyEvents(BlotterFilter.All));
-                        SaveScreenshot(form, Resources.Messages.Hi() + suffix + Resources.Messages.He(), () => ApplyEvents(BlotterFilter.Rejected));
+                        SaveScreenshot(form, Resources.Messages.HI() + suffix + Resources.Messages.He(), () => ApplyEvents(OrderFilter.All));
+                        SaveScreenshot(form, Resources.Messages.Hi() + suffix + Resources.Messages.He(), () => ApplyEvents(OrderFilter.Rejected));
                     }
                     finally
                     {
                         // This resets the filter to All and refreshes, so the sample orders and
                         // the Rejected filter do not outlast the captures.
-                        events.SetFilter(BlotterFilter.All);
+                        events.SetFilter(OrderFilter.All);
                         form.RunPanel().ForceRefresh();
                         form.SetStatusText(status);
                     }

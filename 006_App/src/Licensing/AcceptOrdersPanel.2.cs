@@ -391,7 +391,7 @@ internal sealed partial class AcceptOrdersPanel : UserControl
             {
                 var down = new OrderResult
                 {
-                    Verdict = CheckVerdict.RelayDown,
+                    Verdict = Verdict.RelayDown,
                     DryRun = _ctx.Conn != null && _ctx.Conn.DryRun,
                     Headline = Messages.aRa(),
                     Detail = Messages.aRB() + (_ctx.Conn == null ? 8888 : _ctx.Conn.UpstreamPort).ToString() + Messages.bl()
@@ -417,7 +417,7 @@ internal sealed partial class AcceptOrdersPanel : UserControl
             {
                 var noSymbol = new OrderResult
                 {
-                    Verdict = CheckVerdict.NoSymbol,
+                    Verdict = Verdict.NoSymbol,
                     DryRun = _ctx.Conn != null && _ctx.Conn.DryRun,
                     Headline = Messages.aRC(),
                     Detail = Messages.aRc()
@@ -430,7 +430,7 @@ internal sealed partial class AcceptOrdersPanel : UserControl
             {
                 var failed = new OrderResult
                 {
-                    Verdict = CheckVerdict.Error,
+                    Verdict = Verdict.Error,
                     DryRun = _ctx.Conn != null && _ctx.Conn.DryRun,
                     AtasSymbol = rule.Atas,
                     MtSymbol = rule.Infix,
@@ -488,7 +488,7 @@ internal sealed partial class AcceptOrdersPanel : UserControl
             catch
             {
             }
-            ShowTestResult(new OrderResult { Verdict = CheckVerdict.Error, Headline = Messages.aRN() + ex.Message }, false);
+            ShowTestResult(new OrderResult { Verdict = Verdict.Error, Headline = Messages.aRN() + ex.Message }, false);
         }
     }
 
@@ -555,7 +555,7 @@ internal sealed partial class AcceptOrdersPanel : UserControl
             catch
             {
             }
-            string fingerprint = ConfigFingerprint.Of(BridgeConfig.ResolveConfigPath());
+            string fingerprint = ConfigFingerprint.Of(LayoutAudit.BridgeConfig.ResolveConfigPath());
             AppLogger.LogWarning(Messages.aRq() + _ctx.Conn.Role + Messages.aRR() + _ctx.Conn.UpstreamPort.ToString()
                 + Messages.aRr() + _ctx.Conn.DownstreamPort.ToString() + Messages.aRS() + _ctx.Conn.HttpPort.ToString()
                 + Messages.aRs() + ConfigFingerprint.Display(_ctx.ConfigFingerprint) + Messages.aRT() + ConfigFingerprint.Display(fingerprint));

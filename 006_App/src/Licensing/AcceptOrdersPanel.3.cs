@@ -411,9 +411,9 @@ internal sealed partial class AcceptOrdersPanel : UserControl
             return "Trade grid: LinesPainted=" + OrderBlotter.LastPaintedLinesForDiagnostics +
                    " headers=" + _tradeTable.VisibleRowCount() +
                    " Rows=" + _tradeTable.DisplayCount() +
-                   " FillRows=" + _tradeTable.CountFor(TradeFilter.All) +
-                   " OpenRows=" + _tradeTable.CountFor(TradeFilter.Accepted) +
-                   " RejectedRows=" + _tradeTable.CountFor(TradeFilter.Rejected) +
+                   " FillRows=" + _tradeTable.CountFor(OrderFilter.All) +
+                   " OpenRows=" + _tradeTable.CountFor(OrderFilter.Accepted) +
+                   " RejectedRows=" + _tradeTable.CountFor(OrderFilter.Rejected) +
                    " Opaque=" + _tradeTable.CurrentFilter;
         }
         catch (Exception ex)
@@ -422,7 +422,7 @@ internal sealed partial class AcceptOrdersPanel : UserControl
         }
     }
 
-    public bool MatchesTradeFilter(TradeFilter filter)
+    public bool MatchesTradeFilter(OrderFilter filter)
     {
         // Returns false when the grid is not built or the check throws.
         try { return _tradeTable != null && _tradeTable.ClickFilter(filter); }

@@ -640,18 +640,18 @@ namespace Licensing
                 {
                     switch (result.Verdict)
                     {
-                        case SelftestVerdict.Ok:
+                        case Verdict.Ok:
                             fg = Theme.StatusOk();
                             tag = Messages.TestReceivedTag();
                             break;
                         // Ignored and any unlisted verdict both read as unconfirmed in the warning
                         // colour. Rejected and Error share the rejected tag.
-                        case SelftestVerdict.Ignored:
+                        case Verdict.Ignored:
                             fg = Theme.StatusWarn();
                             tag = Messages.TestUnconfirmedTag();
                             break;
-                        case SelftestVerdict.Rejected:
-                        case SelftestVerdict.Error:
+                        case Verdict.Rejected:
+                        case Verdict.Error:
                             fg = Theme.StatusBad();
                             tag = Messages.TestRejectedTag();
                             break;
@@ -664,8 +664,8 @@ namespace Licensing
                 string reading = tag + Messages.Separator() + (running ? Messages.TestRunningText() : result.Headline);
                 // The dry-run note is added for every verdict except NoAck, NotConnected and
                 // RelayDown.
-                if (!running && result.DryRun && result.Verdict != SelftestVerdict.NoAck
-                    && result.Verdict != SelftestVerdict.NotConnected && result.Verdict != SelftestVerdict.RelayDown)
+                if (!running && result.DryRun && result.Verdict != Verdict.NoAck
+                    && result.Verdict != Verdict.NotConnected && result.Verdict != Verdict.RelayDown)
                     reading += Messages.TestDryRunNote();
                 // The detail goes after the dry-run note. An empty or null detail adds nothing,
                 // not even the separator.

@@ -33,5 +33,5 @@ internal sealed class DeployPlanner
     /// <summary>
     /// Resolved once, when the planner is constructed.
     /// </summary>
-    public string ConfigPath = BridgeConfig.ResolveConfigPath();
+    public string ConfigPath = LayoutAudit.BridgeConfig.ResolveConfigPath();
 }

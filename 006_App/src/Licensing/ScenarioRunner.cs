@@ -21,7 +21,7 @@ namespace Licensing {
         internal static int Run(string size = null) {
             if (Environment.GetEnvironmentVariable(Messages.BNA()) == Messages.Nz()) return AuditRunner.Run();
             if (Environment.GetEnvironmentVariable(Messages.BNA()) == Messages.aG()) return AuditRunner2.Run(Messages.aG());
-            if (Environment.GetEnvironmentVariable(Messages.BNA()) == Messages.ag()) return Program.Main();
+            if (Environment.GetEnvironmentVariable(Messages.BNA()) == Messages.ag()) return LayoutAudit.Program.Main();
             if (Environment.GetEnvironmentVariable(Messages.BNA()) == Messages.af()) return AuditRunner2.Run(Messages.af());
             if (Environment.GetEnvironmentVariable(Messages.BNA()) == Messages.BNa()) return RunToggleLayoutScenario();
             if (Environment.GetEnvironmentVariable(Messages.BNA()) == Messages.aaR()) return RunLogsPageScenario();
