@@ -76,7 +76,7 @@ namespace DeployUi
         /// Two scaled body-font units plus 16 scaled px.
         /// </summary>
         private static int FallbackHeight =>
-            Theme.ScaleForDpi(Theme.BodyFont) * 2 +
+            Theme.ScaleForDpi(Theme.BodyFont()) * 2 +
             Theme.ScaleForDpi(16);
 
         private int _lastSeenWidthForDiagnostics = -1;
@@ -303,7 +303,7 @@ namespace DeployUi
                         state.group.Items.Size = new Size(itemsWidth, state.itemsHeight);
                         state.group.Items.Visible = state.expanded;
                         int headerHeight = state.group.Header.GetPreferredSize(new Size(itemsWidth, 0)).Height;
-                        int minHeight = Theme.ScaleForDpi(Theme.BodyFont) + Theme.ScaleForDpi(16);
+                        int minHeight = Theme.ScaleForDpi(Theme.BodyFont()) + Theme.ScaleForDpi(16);
                         int contentHeight = headerHeight + state.itemsHeight + state.group.Root.Padding.Vertical;
                         int rootHeight = Math.Max(minHeight, contentHeight + state.group.Root.Margin.Vertical);
 
@@ -566,7 +566,7 @@ namespace DeployUi
                 AutoSize = false,
                 FlowDirection = FlowDirection.TopDown,
                 WrapContents = false,
-                BackColor = Theme.Background,
+                BackColor = Theme.Background(),
                 BorderStyle = BorderStyle.None,
                 Padding = new Padding(0),
                 Margin = new Padding(0)

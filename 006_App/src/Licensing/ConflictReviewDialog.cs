@@ -21,8 +21,8 @@ internal sealed class ConflictReviewDialog : Form
 		ShowInTaskbar = false;
 		StartPosition = FormStartPosition.CenterParent;
 		base.ClientSize = new Size(Theme.ScaleForDpi(660), Theme.ScaleForDpi(460));
-		Font = Theme.BodyFont;
-		BackColor = Theme.Background;
+		Font = Theme.BodyFont();
+		BackColor = Theme.Background();
 		BuildLayout(records, showWarning);
 		// Runs after BuildLayout so the recursive theming reaches every control the layout adds.
 		Theme.ApplyThemeRecursive(this);
@@ -80,19 +80,19 @@ internal sealed class ConflictReviewDialog : Form
 		layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
 		layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
 		layout.RowStyles.Add(new RowStyle(SizeType.Absolute, Theme.ScaleForDpi(46)));
-		Label summary = Theme.CreateWrappedProse(Resources.Messages.SummaryPrefix() + targets.Count + Resources.Messages.SummaryMiddle() + existingCount + Resources.Messages.SummarySuffix(), Theme.Text2);
+		Label summary = Theme.CreateWrappedProse(Resources.Messages.SummaryPrefix() + targets.Count + Resources.Messages.SummaryMiddle() + existingCount + Resources.Messages.SummarySuffix(), Theme.Text2());
 		layout.Controls.Add(summary, 0, 0);
 		if (showWarning)
 		{
-			Label warning = Theme.CreateWrappedProse(Resources.Messages.ConflictWarning(), Theme.StatusWarn);
+			Label warning = Theme.CreateWrappedProse(Resources.Messages.ConflictWarning(), Theme.StatusWarn());
 			// When no warning is shown, row 1 stays empty and its AutoSize height collapses.
 			layout.Controls.Add(warning, 0, 1);
 		}
 		RichTextBox listBox = Theme.CreateLogBox();
-		listBox.Font = Theme.MonoFont;
+		listBox.Font = Theme.MonoFont();
 		listBox.Text = listing.ToString().Replace(Resources.Messages.LineBreakSource(), Resources.Messages.LineBreakTarget());
 		layout.Controls.Add(listBox, 0, 2);
-		Label note = Theme.CreateWrappedProse((userOwnedCount > 0) ? (Resources.Messages.UserOwnedNotePrefix() + userOwnedCount + Resources.Messages.UserOwnedNoteSuffix()) : Resources.Messages.NoUserOwnedNote(), Theme.TextMuted2);
+		Label note = Theme.CreateWrappedProse((userOwnedCount > 0) ? (Resources.Messages.UserOwnedNotePrefix() + userOwnedCount + Resources.Messages.UserOwnedNoteSuffix()) : Resources.Messages.NoUserOwnedNote(), Theme.TextMuted2());
 		layout.Controls.Add(note, 0, 3);
 		FlowLayoutPanel buttons = new FlowLayoutPanel
 		{

@@ -57,7 +57,7 @@ namespace Licensing
             _log = log ?? delegate(string _) { };
             Dock = DockStyle.Fill;
             Margin = new Padding(0);
-            BackColor = Theme.Background;
+            BackColor = Theme.Background();
             BuildUi();
             RefreshReadyStatus();
         }
@@ -100,7 +100,7 @@ namespace Licensing
             row.Controls.Add(_btnStart);
             row.Controls.Add(_btnStop);
 
-            _lblPill = Theme.CreatePillLabel(Resources.Messages.aPM(), Theme.StatusIdleSoft, Theme.StatusIdle);
+            _lblPill = Theme.CreatePillLabel(Resources.Messages.aPM(), Theme.StatusIdleSoft(), Theme.StatusIdle());
             _lblPill.Anchor = AnchorStyles.None;
 
             bar.Controls.Add(row, 0, 0);
@@ -139,7 +139,7 @@ namespace Licensing
             inner.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
 
             Label hint = Theme.CreateInlineLabel(Resources.Messages.aPN(), false);
-            hint.ForeColor = Theme.TextFaint2;
+            hint.ForeColor = Theme.TextFaint2();
             hint.TextAlign = ContentAlignment.MiddleRight;
             hint.Dock = DockStyle.Fill;
             _logHint = hint;
@@ -149,15 +149,15 @@ namespace Licensing
                 Dock = DockStyle.Fill,
                 Margin = new Padding(0),
                 ReadOnly = true,
-                Font = Theme.MonoFont,
-                BackColor = Theme.SurfaceAlt2,
-                ForeColor = Theme.Text2,
+                Font = Theme.MonoFont(),
+                BackColor = Theme.SurfaceAlt2(),
+                ForeColor = Theme.Text2(),
                 BorderStyle = BorderStyle.None,
                 HideSelection = false,
                 DetectUrls = false
             };
 
-            _logEmpty = Theme.CreateWrappedProse(Resources.Messages.aPn(), Theme.TextMuted2);
+            _logEmpty = Theme.CreateWrappedProse(Resources.Messages.aPn(), Theme.TextMuted2());
             _logEmpty.TextAlign = ContentAlignment.TopLeft;
             _logEmpty.Dock = DockStyle.Top;
             _logEmpty.Padding = new Padding(0, Theme.ScaleForDpi(6), 0, 0);
@@ -193,7 +193,7 @@ namespace Licensing
             inner.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             inner.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
 
-            _lblAcctSystem = Theme.CreatePillLabel(Resources.Messages.aPo(), Theme.StatusIdleSoft, Theme.StatusIdle);
+            _lblAcctSystem = Theme.CreatePillLabel(Resources.Messages.aPo(), Theme.StatusIdleSoft(), Theme.StatusIdle());
             inner.Controls.Add(_lblAcctSystem, 0, 0);
             inner.Controls.Add(BuildCopyRow(Resources.Messages.aPP(), out _lblAcctId, OnCopyIdClick), 0, 1);
             inner.Controls.Add(BuildCopyRow(Resources.Messages.aPp(), out _lblAcctPwd, OnCopyPasswordClick), 0, 2);
@@ -202,15 +202,15 @@ namespace Licensing
             copyAll.Dock = DockStyle.Fill;
             inner.Controls.Add(copyAll, 0, 3);
 
-            _lblAcctHint = Theme.CreateWrappedProse(Resources.Messages.aPq(), Theme.MutedText);
+            _lblAcctHint = Theme.CreateWrappedProse(Resources.Messages.aPq(), Theme.MutedText());
             _lblAcctHint.Dock = DockStyle.Fill;
             inner.Controls.Add(_lblAcctHint, 0, 4);
 
-            _lblReady = Theme.CreateProseLabel(Resources.Messages.c(), Theme.MutedText);
+            _lblReady = Theme.CreateProseLabel(Resources.Messages.c(), Theme.MutedText());
             _lblReady.Dock = DockStyle.Fill;
             inner.Controls.Add(_lblReady, 0, 5);
 
-            Label note = Theme.CreateWrappedProse(Resources.Messages.aPR(), Theme.MutedText);
+            Label note = Theme.CreateWrappedProse(Resources.Messages.aPR(), Theme.MutedText());
             note.Dock = DockStyle.Fill;
             inner.Controls.Add(note, 0, 6);
 
@@ -238,8 +238,8 @@ namespace Licensing
                 AutoSize = false,
                 AutoEllipsis = true,
                 UseMnemonic = false,
-                Font = Theme.MonoFont,
-                ForeColor = Theme.Text2,
+                Font = Theme.MonoFont(),
+                ForeColor = Theme.Text2(),
                 TextAlign = ContentAlignment.MiddleLeft,
                 Margin = new Padding(0)
             };
@@ -391,11 +391,11 @@ namespace Licensing
             if (status.Ready)
             {
                 _lblReady.Text = Resources.Messages.aPz() + status.GetSummary() + Resources.Messages.xt() + status.Dir;
-                _lblReady.ForeColor = Theme.TextFaint2;
+                _lblReady.ForeColor = Theme.TextFaint2();
                 return;
             }
             _lblReady.Text = Resources.Messages.apA() + status.Problem + Resources.Messages.apa() + NodeRuntime.GetBundledDir() + Resources.Messages.apB();
-            _lblReady.ForeColor = Theme.StatusWarn;
+            _lblReady.ForeColor = Theme.StatusWarn();
         }
 
         protected override void OnVisibleChanged(EventArgs e)
@@ -415,13 +415,13 @@ namespace Licensing
             // Only one run at a time. A second start while _proc is set only changes the pill.
             if (_proc != null)
             {
-                SetPill(Resources.Messages.apb(), Theme.StatusWarnSoft, Theme.StatusWarn);
+                SetPill(Resources.Messages.apb(), Theme.StatusWarnSoft(), Theme.StatusWarn());
                 return;
             }
             NodeRuntime.RuntimeStatus status = NodeRuntime.InspectRuntime(null);
             if (!status.Ready)
             {
-                SetPill(Resources.Messages.ahJ(), Theme.StatusBadSoft, Theme.StatusBad);
+                SetPill(Resources.Messages.ahJ(), Theme.StatusBadSoft(), Theme.StatusBad());
                 AppendMt(Resources.Messages.apC() + status.Problem);
                 RefreshReadyStatus();
                 return;
@@ -453,7 +453,7 @@ namespace Licensing
                 if (!proc.Start())
                 {
                     AppendMt(Resources.Messages.ape());
-                    SetPill(Resources.Messages.Yw(), Theme.StatusBadSoft, Theme.StatusBad);
+                    SetPill(Resources.Messages.Yw(), Theme.StatusBadSoft(), Theme.StatusBad());
                     return;
                 }
                 // The async line readers can only begin after Start. From here on, lines arrive on
@@ -463,7 +463,7 @@ namespace Licensing
                 _proc = proc;
                 _btnStart.Enabled = false;
                 _btnStop.Enabled = true;
-                SetPill(Resources.Messages.sE(), Theme.AccentSoft2, Theme.AccentOnSoft2);
+                SetPill(Resources.Messages.sE(), Theme.AccentSoft2(), Theme.AccentOnSoft2());
                 _log(Resources.Messages.apF() + status.NodePath + Resources.Messages.apf() + _days + Resources.Messages.apG());
             }
             catch (Exception ex)
@@ -473,7 +473,7 @@ namespace Licensing
                 _proc = null;
                 _btnStart.Enabled = true;
                 _btnStop.Enabled = false;
-                SetPill(Resources.Messages.Yw(), Theme.StatusBadSoft, Theme.StatusBad);
+                SetPill(Resources.Messages.Yw(), Theme.StatusBadSoft(), Theme.StatusBad());
                 AppendMt(Resources.Messages.apg() + ex.Message);
                 _log(Resources.Messages.apg() + ex.Message);
             }
@@ -488,7 +488,7 @@ namespace Licensing
             Process proc = _proc;
             if (proc == null)
             {
-                SetPill(Resources.Messages.aPM(), Theme.StatusIdleSoft, Theme.StatusIdle);
+                SetPill(Resources.Messages.aPM(), Theme.StatusIdleSoft(), Theme.StatusIdle());
                 return;
             }
             // Set before Kill so the Exited handler leaves this stop reason on the pill instead of
@@ -505,7 +505,7 @@ namespace Licensing
             {
             }
             AppendMt(Resources.Messages.apH() + reason + Resources.Messages.aph());
-            SetPill(reason, Theme.StatusWarnSoft, Theme.StatusWarn);
+            SetPill(reason, Theme.StatusWarnSoft(), Theme.StatusWarn());
             _log(Resources.Messages.apI() + reason);
         }
 
@@ -547,14 +547,14 @@ namespace Licensing
                     _account.Days = _days;
                 }
                 ShowAccount(_account);
-                SetPill(Resources.Messages.lt(), Theme.StatusOkSoft, Theme.StatusOk);
+                SetPill(Resources.Messages.lt(), Theme.StatusOkSoft(), Theme.StatusOk());
                 // Recorded so the exit handler keeps the success pill instead of reporting a stop.
                 _lastRunOk = true;
                 _log(Resources.Messages.api() + _account.UserId + Resources.Messages.If() + _account.Days + Resources.Messages.apG());
                 return;
             }
 
-            SetPill(Resources.Messages.S(), Theme.StatusBadSoft, Theme.StatusBad);
+            SetPill(Resources.Messages.S(), Theme.StatusBadSoft(), Theme.StatusBad());
             AppendMt(Resources.Messages.apJ() + (result.FailType ?? Resources.Messages.IG()) + Resources.Messages.xB() + result.FailMessage);
             _log(Resources.Messages.apJ() + (result.FailType ?? Resources.Messages.IG()) + Resources.Messages.xB() + result.FailMessage);
             string advice = NodeRuntime.ClassifyProblem(result.FailType, result.FailMessage);
@@ -592,11 +592,11 @@ namespace Licensing
             // pill; a user stop keeps the pill StopIt set.
             if (_lastRunOk)
             {
-                SetPill(Resources.Messages.lt(), Theme.StatusOkSoft, Theme.StatusOk);
+                SetPill(Resources.Messages.lt(), Theme.StatusOkSoft(), Theme.StatusOk());
             }
             else if (!_stopping)
             {
-                SetPill(Resources.Messages.apK(), Theme.StatusWarnSoft, Theme.StatusWarn);
+                SetPill(Resources.Messages.apK(), Theme.StatusWarnSoft(), Theme.StatusWarn());
             }
             // Reset so the next run starts without a stale stop flag.
             _stopping = false;
@@ -620,8 +620,8 @@ namespace Licensing
             if (_lblAcctSystem != null)
             {
                 _lblAcctSystem.Text = account.DisplayName;
-                _lblAcctSystem.BackColor = Theme.StatusOkSoft;
-                _lblAcctSystem.ForeColor = Theme.StatusOk;
+                _lblAcctSystem.BackColor = Theme.StatusOkSoft();
+                _lblAcctSystem.ForeColor = Theme.StatusOk();
             }
             // An empty login or password is shown as the placeholder rather than as a blank cell.
             if (_lblAcctId != null) { _lblAcctId.Text = string.IsNullOrEmpty(account.UserId) ? Resources.Messages.fL() : account.UserId; }
@@ -634,8 +634,8 @@ namespace Licensing
             if (_lblAcctSystem != null)
             {
                 _lblAcctSystem.Text = Resources.Messages.aPo();
-                _lblAcctSystem.BackColor = Theme.StatusIdleSoft;
-                _lblAcctSystem.ForeColor = Theme.StatusIdle;
+                _lblAcctSystem.BackColor = Theme.StatusIdleSoft();
+                _lblAcctSystem.ForeColor = Theme.StatusIdle();
             }
             if (_lblAcctId != null) { _lblAcctId.Text = Resources.Messages.fL(); }
             if (_lblAcctPwd != null) { _lblAcctPwd.Text = Resources.Messages.fL(); }
@@ -648,7 +648,7 @@ namespace Licensing
             // warning pill.
             if (string.IsNullOrEmpty(text))
             {
-                SetPill(Resources.Messages.apl() + what, Theme.StatusWarnSoft, Theme.StatusWarn);
+                SetPill(Resources.Messages.apl() + what, Theme.StatusWarnSoft(), Theme.StatusWarn());
                 return;
             }
             try
@@ -656,11 +656,11 @@ namespace Licensing
                 // SetText can also fail when another application holds the clipboard. That failure
                 // is reported in the pill and the log instead of propagating.
                 Clipboard.SetText(text);
-                SetPill(Resources.Messages.apM() + what, Theme.StatusOkSoft, Theme.StatusOk);
+                SetPill(Resources.Messages.apM() + what, Theme.StatusOkSoft(), Theme.StatusOk());
             }
             catch (Exception ex)
             {
-                SetPill(Resources.Messages.apm(), Theme.StatusBadSoft, Theme.StatusBad);
+                SetPill(Resources.Messages.apm(), Theme.StatusBadSoft(), Theme.StatusBad());
                 AppendMt(Resources.Messages.apN() + ex.Message);
             }
         }
@@ -757,7 +757,7 @@ namespace Licensing
         {
             if (string.IsNullOrEmpty(line))
             {
-                return Theme.Text2;
+                return Theme.Text2();
             }
             // Error markers are tested before success markers, so a line containing both is
             // colored as an error. The prefix check runs last and only applies when neither
@@ -766,18 +766,18 @@ namespace Licensing
                 || line.IndexOf(Resources.Messages.S(), StringComparison.Ordinal) >= 0
                 || line.IndexOf(Resources.Messages.apr(), StringComparison.Ordinal) >= 0)
             {
-                return Theme.StatusBad;
+                return Theme.StatusBad();
             }
             if (line.IndexOf(Resources.Messages.apS(), StringComparison.Ordinal) >= 0
                 || line.IndexOf(Resources.Messages.lt(), StringComparison.Ordinal) >= 0)
             {
-                return Theme.StatusOk;
+                return Theme.StatusOk();
             }
             if (line.StartsWith(Resources.Messages.aps(), StringComparison.Ordinal))
             {
-                return Theme.StatusWarn;
+                return Theme.StatusWarn();
             }
-            return Theme.Text2;
+            return Theme.Text2();
         }
         #endregion
 
@@ -865,7 +865,7 @@ namespace Licensing
             // placeholder values.
             if (_account == null)
             {
-                SetPill(Resources.Messages.apt(), Theme.StatusWarnSoft, Theme.StatusWarn);
+                SetPill(Resources.Messages.apt(), Theme.StatusWarnSoft(), Theme.StatusWarn());
                 return;
             }
             CopyToClipboard(_account.ToClipboardText, Resources.Messages.apU());
