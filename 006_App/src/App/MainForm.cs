@@ -1269,7 +1269,7 @@ namespace App
                 if (string.Equals(_sections[i].NavTitle, navTitle, StringComparison.Ordinal)) return i;
             return -1;
         }
-        public void NavigateToSection(string navTitle, bool openDiag)
+        public void NavigateToSection(string navTitle, bool userInitiated)
         {
             int i = FindSectionByNavTitle(navTitle);
             // Fallback: the first section whose title contains the text, compared ordinally and
@@ -1280,7 +1280,7 @@ namespace App
                     if (!string.IsNullOrEmpty(_sections[j].Title) && _sections[j].Title.IndexOf(navTitle, StringComparison.Ordinal) >= 0) { i = j; break; }
             }
             if (i >= 0) ShowSection(i);
-            if (openDiag) RefreshLogsPage(true);
+            if (userInitiated) RefreshLogsPage(true);
         }
         public void RefreshLogsPage(bool openDetails)
         {
