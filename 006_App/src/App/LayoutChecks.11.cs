@@ -43,7 +43,7 @@ internal static partial class LayoutChecks
 
 		public static Predicate<LayoutAuditor.PageReport> ItemPredicateD;
 
-		public static Func<LayoutAudit.q> ClosePromptFactory;
+		public static Func<StartupChoice> ClosePromptFactory;
 
 		public static Func<StartupDialog, Button> ButtonSelectorA;
 
@@ -138,15 +138,15 @@ internal static partial class LayoutChecks
 
 		internal bool IsActive(LayoutAuditor.PageReport report) => report.HasNoIssues();
 
-		internal LayoutAudit.q CreateClosePrompt()
+		internal StartupChoice CreateClosePrompt()
 		{
 			// Only when the count is exactly 1 does the prompt answer "tray" and remember the
 			// choice. Every other count keeps asking without remembering.
 			if (MainForm.AskCloseCountForDiagnostics == 1)
 			{
-				return new LayoutAudit.q { Action = CloseAction.Tray, Remember = true };
+				return new StartupChoice { Action = CloseAction.Tray, Remember = true };
 			}
-			return new LayoutAudit.q { Action = CloseAction.Ask, Remember = false };
+			return new StartupChoice { Action = CloseAction.Ask, Remember = false };
 		}
 
 		internal Button GetOkButton(StartupDialog dialog) => dialog.TrayButton();

@@ -132,7 +132,7 @@ namespace App
         private bool _inThemeSync;
         public string RestoreBreakdown;
         private bool _persistBounds;
-        internal static Func<LayoutAudit.q> AskCloseForDiagnostics;
+        internal static Func<StartupChoice> AskCloseForDiagnostics;
         internal static int AskCloseCountForDiagnostics;
         private long _switchTotal, _switchPrep, _switchSwap, _switchSync, _switchReload;
         internal static int HostLayoutCountForDiagnostics;
@@ -2194,15 +2194,15 @@ namespace App
             try { running = _run != null && _run.IsRelayRunning(); } catch { }
             string message = running ? Messages.tf() : Messages.tF();
             AskCloseCountForDiagnostics++;
-            LayoutAudit.q choice;
-            Func<LayoutAudit.q> ask = AskCloseForDiagnostics;
+            StartupChoice choice;
+            Func<StartupChoice> ask = AskCloseForDiagnostics;
             if (ask != null)
             {
                 choice = ask();
             }
             else
             {
-                choice = default(LayoutAudit.q);
+                choice = default(StartupChoice);
                 try
                 {
                     using (StartupDialog dlg = StartupDialog.Create(message))
@@ -2230,9 +2230,9 @@ namespace App
         /// Yes hides to the tray, No exits, Cancel returns Ask and the window stays. If even the
         /// message box fails, the result is Exit so closing is not blocked.
         /// </summary>
-        private LayoutAudit.q AskCloseWithMessageBox(string message)
+        private StartupChoice AskCloseWithMessageBox(string message)
         {
-            LayoutAudit.q choice = default(LayoutAudit.q);
+            StartupChoice choice = default(StartupChoice);
             choice.Action = CloseAction.Ask;
             choice.Remember = false;
             try
