@@ -144,9 +144,9 @@ internal static partial class LayoutChecks
 			// choice. Every other count keeps asking without remembering.
 			if (MainForm.AskCloseCountForDiagnostics == 1)
 			{
-				return new StartupChoice { Action = StartupAction.Tray, Remember = true };
+				return new StartupChoice { Action = CloseAction.Tray, Remember = true };
 			}
-			return new StartupChoice { Action = StartupAction.Ask, Remember = false };
+			return new StartupChoice { Action = CloseAction.Ask, Remember = false };
 		}
 
 		internal Button GetOkButton(StartupDialog dialog) => dialog.TrayButton();
@@ -512,7 +512,7 @@ internal static partial class LayoutChecks
 
 	private sealed class ButtonClicker
 	{
-		public Triple<string, StartupAction, Func<StartupDialog, Button>> ButtonSelector;
+		public Triple<string, CloseAction, Func<StartupDialog, Button>> ButtonSelector;
 
 		public StartupDialog dlgCase;
 
@@ -956,7 +956,7 @@ internal static partial class LayoutChecks
 					{
 						// Dialog is null when no dialog round has run. The exception is swallowed
 						// and settingsSwapMin keeps its old value.
-						settingsSwapMin = Dialog.VisibleCount();
+						settingsSwapMin = Dialog.VisibleCount;
 					}
 					catch
 					{

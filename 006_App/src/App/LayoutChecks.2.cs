@@ -15,21 +15,6 @@ namespace App;
 
 internal static partial class LayoutChecks
 {
-	[DllImport("user32.dll")]
-	private static extern IntPtr MonitorFromPoint(NativePoint pt, uint flags);
-
-	[DllImport("shcore.dll")]
-	private static extern int GetDpiForMonitor(IntPtr monitor, int dpiType, out uint dpiX, out uint dpiY);
-
-	[DllImport("shcore.dll")]
-	private static extern int GetProcessDpiAwareness(IntPtr process, out int awareness);
-
-	[DllImport("user32.dll")]
-	private static extern uint GetGuiResources(IntPtr process, uint flags);
-
-	[DllImport("user32.dll", CharSet = CharSet.Auto)]
-	private static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
-
 	private static int RunChecks(bool bothThemes, bool strictText)
 	{
 		LayoutAuditor.StrictTextFit = strictText;
@@ -481,7 +466,7 @@ internal static partial class LayoutChecks
 		JsonObject config = LayoutAudit.BridgeConfig.LoadMergedSettings(false, out var configPath);
 		BridgeConfig.BridgeSettings settings = BridgeConfig.ParseSettings(config);
 		Console.WriteLine(Messages.zj() + configPath);
-		Console.WriteLine(Messages.zK() + settings.DownstreamPort + Messages.zk() + settings.PeerHost + Messages.nU() + settings.Magic + Messages.nu() + settings.DryRun + Messages.nV() + settings.HttpEndpoint());
+		Console.WriteLine(Messages.zK() + settings.DownstreamPort + Messages.zk() + settings.PeerHost + Messages.nU() + settings.Magic + Messages.nu() + settings.DryRun + Messages.nV() + settings.HttpEndpoint);
 		Console.WriteLine();
 		byte[] firstPreset = BridgeConfig.SerializeMt4Preset(config);
 		byte[] secondPreset = BridgeConfig.SerializeMt5Preset(config);

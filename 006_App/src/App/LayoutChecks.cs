@@ -47,6 +47,9 @@ namespace App
         [DllImport("shcore.dll")]
         private static extern int GetProcessDpiAwareness(nint process, out int awareness);
 
+        /// <summary>
+        /// Per the Win32 API, flags selects whether GDI or USER object handles are counted.
+        /// </summary>
         [DllImport("user32.dll")]
         private static extern uint GetGuiResources(nint process, uint flags);
 
@@ -356,7 +359,7 @@ namespace App
                 {
                     RefreshReport refresh = ArtifactSync.RefreshArtifacts(BridgeEnvironment.BuildInstallItems(true));
                     _startupNotice = ArtifactSync.DescribeSummary(refresh);
-                    if (refresh.AnyRefreshed() || refresh.Failures.Count > 0)
+                    if (refresh.AnyRefreshed || refresh.Failures.Count > 0)
                     {
                         AppLogger.LogWarning(Messages.YV() + ArtifactSync.DescribeReport(refresh));
                     }
@@ -1044,7 +1047,7 @@ namespace App
                 // arguments passed to RunLauncher.
                 string outputPath = GetArgumentValue(Environment.GetCommandLineArgs(), Messages.yv());
                 LicenseManager license;
-                using (ActivationForm form = new ActivationForm())
+                using (Licensing.ActivationForm form = new Licensing.ActivationForm())
                 {
                     if (outputPath == null)
                     {

@@ -13,6 +13,7 @@ using AtasMtBridge.Diagnostics;
 using DeployUi;
 using LayoutAudit;
 using Licensing;
+using LicenseManager = Licensing.LicenseManager;
 using Messages = global::Resources.Messages;
 
 namespace App
@@ -131,7 +132,7 @@ namespace App
         private bool _inThemeSync;
         public string RestoreBreakdown;
         private bool _persistBounds;
-        internal static Func<LayoutAudit.q> AskCloseForDiagnostics;
+        internal static Func<StartupChoice> AskCloseForDiagnostics;
         internal static int AskCloseCountForDiagnostics;
         private long _switchTotal, _switchPrep, _switchSwap, _switchSync, _switchReload;
         internal static int HostLayoutCountForDiagnostics;
@@ -1268,7 +1269,7 @@ namespace App
                 if (string.Equals(_sections[i].NavTitle, navTitle, StringComparison.Ordinal)) return i;
             return -1;
         }
-        public void NavigateToSection(string navTitle, bool openDiag)
+        public void NavigateToSection(string navTitle, bool userInitiated)
         {
             int i = FindSectionByNavTitle(navTitle);
             // Fallback: the first section whose title contains the text, compared ordinally and
@@ -1279,7 +1280,7 @@ namespace App
                     if (!string.IsNullOrEmpty(_sections[j].Title) && _sections[j].Title.IndexOf(navTitle, StringComparison.Ordinal) >= 0) { i = j; break; }
             }
             if (i >= 0) ShowSection(i);
-            if (openDiag) RefreshLogsPage(true);
+            if (userInitiated) RefreshLogsPage(true);
         }
         public void RefreshLogsPage(bool openDetails)
         {
@@ -1480,7 +1481,7 @@ namespace App
                 IDeployHost j = s.Body as IDeployHost;
                 if (j != null)
                 {
-                    try { body = j.A(); } catch { body = 0; }
+                    try { body = j.GetPreferredHeight(); } catch { body = 0; }
                 }
 
                 if (body <= 0 && s.Body.Controls.Count > 0)
@@ -1518,7 +1519,7 @@ namespace App
         public void SyncSectionLayout()
         {
             SetupPanel.LogDiagnostic(() => Messages.BtN());
-            if (SetupPanel.IsLayoutDiagnosticsEnabled())
+            if (SetupPanel.IsLayoutDiagnosticsEnabled)
             {
                 SectionSyncCountForDiagnostics++;
                 try
@@ -1551,7 +1552,7 @@ namespace App
                     Theme.IKeyboardAware sb = s.Body as Theme.IKeyboardAware;
                     // A body that reports keyboard activity keeps its row height, so the control
                     // in use is not moved under the user.
-                    if (sb != null && sb.KeyboardActive()) continue;
+                    if (sb != null && sb.KeyboardActive) continue;
                     int before = (int)s.Page.RowStyles[s.Row].Height;
                     SyncPageHeight(s);
                     if ((int)s.Page.RowStyles[s.Row].Height != before) moved = true;
@@ -1725,7 +1726,7 @@ namespace App
         {
             try
             {
-                using (ActivationForm f = new ActivationForm(new H(ActivateLicense)))
+                using (ActivationForm f = new ActivationForm(new ActivationHandler(ActivateLicense)))
                 {
                     f.ShowDialog(this);
                 }
@@ -2172,11 +2173,11 @@ namespace App
                 }
                 if (e.CloseReason == CloseReason.UserClosing)
                 {
-                    LayoutAudit.Q action = ActionStorage.ResolveCloseAction(ActionStorage.LoadAction(null), _tray != null, HeadlessMode);
-                    if (action == LayoutAudit.Q.None) return;
+                    CloseDecision action = ActionStorage.ResolveCloseAction(ActionStorage.LoadAction(null), _tray != null, HeadlessMode);
+                    if (action == CloseDecision.Close) return;
                     e.Cancel = true;
-                    if (action == LayoutAudit.Q.Tray) HideToTray();
-                    else if (action == LayoutAudit.Q.Exit) ExitApplication();
+                    if (action == CloseDecision.Tray) HideToTray();
+                    else if (action == CloseDecision.Exit) ExitApplication();
                     else AskCloseAction();
                 }
             }
@@ -2193,15 +2194,15 @@ namespace App
             try { running = _run != null && _run.IsRelayRunning(); } catch { }
             string message = running ? Messages.tf() : Messages.tF();
             AskCloseCountForDiagnostics++;
-            LayoutAudit.q choice;
-            Func<LayoutAudit.q> ask = AskCloseForDiagnostics;
+            StartupChoice choice;
+            Func<StartupChoice> ask = AskCloseForDiagnostics;
             if (ask != null)
             {
                 choice = ask();
             }
             else
             {
-                choice = default(LayoutAudit.q);
+                choice = default(StartupChoice);
                 try
                 {
                     using (StartupDialog dlg = StartupDialog.Create(message))
@@ -2217,33 +2218,33 @@ namespace App
                     choice = AskCloseWithMessageBox(message);
                 }
             }
-            if (choice.Remember && choice.Action != LayoutAudit.p.Ask) ActionStorage.SaveAction(choice.Action, null);
-            if (choice.Action == LayoutAudit.p.Tray)
+            if (choice.Remember && choice.Action != CloseAction.Ask) ActionStorage.SaveAction(choice.Action, null);
+            if (choice.Action == CloseAction.Tray)
             {
                 HideToTray();
                 return;
             }
-            if (choice.Action == LayoutAudit.p.Exit) ExitApplication();
+            if (choice.Action == CloseAction.Exit) ExitApplication();
         }
         /// <summary>
         /// Yes hides to the tray, No exits, Cancel returns Ask and the window stays. If even the
         /// message box fails, the result is Exit so closing is not blocked.
         /// </summary>
-        private LayoutAudit.q AskCloseWithMessageBox(string message)
+        private StartupChoice AskCloseWithMessageBox(string message)
         {
-            LayoutAudit.q choice = default(LayoutAudit.q);
-            choice.Action = LayoutAudit.p.Ask;
+            StartupChoice choice = default(StartupChoice);
+            choice.Action = CloseAction.Ask;
             choice.Remember = false;
             try
             {
                 DialogResult answer = MessageBox.Show(this, message, Messages.HX(), MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1);
-                if (answer == DialogResult.Yes) choice.Action = LayoutAudit.p.Tray;
-                else if (answer == DialogResult.No) choice.Action = LayoutAudit.p.Exit;
+                if (answer == DialogResult.Yes) choice.Action = CloseAction.Tray;
+                else if (answer == DialogResult.No) choice.Action = CloseAction.Exit;
             }
             catch (Exception e)
             {
                 AppLogger.LogException(Messages.tg(), e);
-                choice.Action = LayoutAudit.p.Exit;
+                choice.Action = CloseAction.Exit;
             }
             return choice;
         }
@@ -2321,7 +2322,7 @@ namespace App
                 }
                 RegistrationPanel rp = _rithmic;
                 string fwSize = rp == null ? Messages.IG() : ((Control)rp).Width.ToString() + Messages.dE() + ((Control)rp).Height.ToString();
-                string fwTab = rp == null ? Messages.IG() : rp.DescribeLogSize();
+                string fwTab = rp == null ? Messages.IG() : rp.DescribeLogSize;
                 int fwPage = 0;
                 for (int i = 0; i < _sections.Count; i++)
                     if (_sections[i].Body == (Control)rp && _sections[i].Page != null) fwPage = _sections[i].Page.Height;
@@ -2965,7 +2966,7 @@ namespace App
                     Stopwatch sw = Stopwatch.StartNew();
                     _deploy.RefreshTargets(false);
                     sw.Stop();
-                    sb.AppendLine(Messages.ud() + i + Messages.uT() + sw.ElapsedMilliseconds + Messages.ut() + (_deploy.get_StatusText() ?? Messages.uU()));
+                    sb.AppendLine(Messages.ud() + i + Messages.uT() + sw.ElapsedMilliseconds + Messages.ut() + (_deploy.StatusText ?? Messages.uU()));
                 }
                 catch (Exception e) { sb.AppendLine(Messages.ud() + i + Messages.uu() + e.GetType().Name + Messages.ad() + e.Message); }
             }
@@ -3908,7 +3909,7 @@ namespace App
                 BackColor = rowBack;
                 try
                 {
-                    if (_lit && AnimationSettings.AnimationsEnabled())
+                    if (_lit && AnimationSettings.AnimationsEnabled)
                     {
                         if (!_breathTimer.Enabled) _breathTimer.Start();
                     }

@@ -263,7 +263,7 @@ namespace DeployUi
         /// </summary>
         public string RunSelfTest()
         {
-            if (IsOwnerReady()) return Messages.BYM();
+            if (IsOwnerReady) return Messages.BYM();
             string host = null, port = null, user = null, sender = null, targetId = null, pass = null;
             bool startEnabled = false; string tempPath = null;
             try
@@ -506,7 +506,7 @@ namespace DeployUi
             finally { if (dialog != null) ((IDisposable)dialog).Dispose(); }
         }
 
-        internal static readonly Func<SetupPanel, bool> CtAutoStartEntryForDiagnostics = g => g.IsAutoStartEntryEnabled();
+        internal static readonly Func<SetupPanel, bool> CtAutoStartEntryForDiagnostics = g => SetupPanel.IsAutoStartEntryEnabled();
 
         /// <summary>
         /// This is read once when the type initialises and needs an exact ordinal match.

@@ -57,7 +57,7 @@ namespace DeployUi
         /// Falls back to a fixed height when the page is missing, reports no positive preferred
         /// height, or measuring throws.
         /// </summary>
-        int IDeployHost.GetPreferredHeightPx()
+        int IDeployHost.GetPreferredHeight()
         {
             try
             {
@@ -76,13 +76,13 @@ namespace DeployUi
         /// Two scaled body-font units plus 16 scaled px.
         /// </summary>
         private static int FallbackHeight =>
-            Theme.ScaleForDpi(Theme.BodyFont) * 2 +
+            Theme.ScaleForDpi(Theme.BodyFont()) * 2 +
             Theme.ScaleForDpi(16);
 
         private int _lastSeenWidthForDiagnostics = -1;
 
         internal string LastResizeForDiagnostics = Resources.Messages.BwE();
-        internal bool IsParametersDialogOpen => _ctParametersDialog != null;
+        internal bool IsParametersDialogOpen() => _ctParametersDialog != null;
 
         internal void SetLayoutHold(bool hold) { }
 
@@ -303,7 +303,7 @@ namespace DeployUi
                         state.group.Items.Size = new Size(itemsWidth, state.itemsHeight);
                         state.group.Items.Visible = state.expanded;
                         int headerHeight = state.group.Header.GetPreferredSize(new Size(itemsWidth, 0)).Height;
-                        int minHeight = Theme.ScaleForDpi(Theme.BodyFont) + Theme.ScaleForDpi(16);
+                        int minHeight = Theme.ScaleForDpi(Theme.BodyFont()) + Theme.ScaleForDpi(16);
                         int contentHeight = headerHeight + state.itemsHeight + state.group.Root.Padding.Vertical;
                         int rootHeight = Math.Max(minHeight, contentHeight + state.group.Root.Margin.Vertical);
 
@@ -417,7 +417,7 @@ namespace DeployUi
             SetBusy(busy, reason);
         }
 
-        internal int GetRelayoutCount => _relayoutCount;
+        internal int GetRelayoutCount() => _relayoutCount;
 
         internal void RequestRelayout()
         {
@@ -429,7 +429,7 @@ namespace DeployUi
             _relayoutCount = 0;
         }
 
-        internal bool IsDetailsExpanded => _detailsToggle != null && _detailsToggle.Checked;
+        internal bool IsDetailsExpanded() => _detailsToggle != null && _detailsToggle.Checked;
 
         /// <summary>
         /// Full relayout. It does nothing while busy-state batching is on or another layout pass is
@@ -566,7 +566,7 @@ namespace DeployUi
                 AutoSize = false,
                 FlowDirection = FlowDirection.TopDown,
                 WrapContents = false,
-                BackColor = Theme.Background,
+                BackColor = Theme.Background(),
                 BorderStyle = BorderStyle.None,
                 Padding = new Padding(0),
                 Margin = new Padding(0)

@@ -351,7 +351,7 @@ internal sealed partial class AcceptOrdersPanel : UserControl
                    " Help=" + FindLabelText(_tradeHelpRow, "Trade grid=") +
                    " Last=" + (_tradeLast == null ? UiText.Unknown : _tradeLast.Text) +
                    " Rows=" + (_tradeTable == null ? -1 : _tradeTable.DisplayCount()) +
-                   " Viewport=" + (_tradeTable == null ? -1 : _tradeTable.TotalCount()) +
+                   " Viewport=" + (_tradeTable == null ? -1 : _tradeTable.TotalCount) +
                    " EmptyText=" + (OrderBlotter.LastEmptyTextForDiagnostics ?? UiText.NoData) +
                    " EmptyBaseline=" + OrderBlotter.EmptyBaselineForDiagnostics +
                    " GridHelpRow=" + (_tradeCardTable != null && _tradeCardTable.RowStyles.Count > 2 ? _tradeCardTable.RowStyles[2].Height.ToString("0", CultureInfo.InvariantCulture) : "?") +
@@ -411,10 +411,10 @@ internal sealed partial class AcceptOrdersPanel : UserControl
             return "Trade grid: LinesPainted=" + OrderBlotter.LastPaintedLinesForDiagnostics +
                    " headers=" + _tradeTable.VisibleRowCount() +
                    " Rows=" + _tradeTable.DisplayCount() +
-                   " FillRows=" + _tradeTable.CountFor(TradeFilter.All) +
-                   " OpenRows=" + _tradeTable.CountFor(TradeFilter.Accepted) +
-                   " RejectedRows=" + _tradeTable.CountFor(TradeFilter.Rejected) +
-                   " Opaque=" + _tradeTable.CurrentFilter();
+                   " FillRows=" + _tradeTable.CountFor(OrderFilter.All) +
+                   " OpenRows=" + _tradeTable.CountFor(OrderFilter.Accepted) +
+                   " RejectedRows=" + _tradeTable.CountFor(OrderFilter.Rejected) +
+                   " Opaque=" + _tradeTable.CurrentFilter;
         }
         catch (Exception ex)
         {
@@ -422,7 +422,7 @@ internal sealed partial class AcceptOrdersPanel : UserControl
         }
     }
 
-    public bool MatchesTradeFilter(TradeFilter filter)
+    public bool MatchesTradeFilter(OrderFilter filter)
     {
         // Returns false when the grid is not built or the check throws.
         try { return _tradeTable != null && _tradeTable.ClickFilter(filter); }
