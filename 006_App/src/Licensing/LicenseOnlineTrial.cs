@@ -12,7 +12,7 @@ namespace Licensing
         public int Attempts;
     }
 
-    internal static class TrialPolicy
+    internal static partial class TrialPolicy
     {
         public const int MinMinutesBetweenTries = 10;
         public const string FinalUsed = "TRIAL_USED";

@@ -38,6 +38,26 @@ internal static class MachineFingerprint
         return _parts;
     }
 
+    /// <summary>
+    /// The machine code: the first 16 hex digits of the SHA-256 of the parts (one per line, a
+    /// missing one as an empty line), in four groups of four, the shape
+    /// DiagnosticBundle.MaskLicenseKey masks. Computed once.
+    /// </summary>
+    public static string B()
+    {
+        if (_display != null)
+        {
+            return _display;
+        }
+        using (SHA256 sha = SHA256.Create())
+        {
+            byte[] hash = sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(string.Join("\n", GetFingerprintParts())));
+            string hex = BitConverter.ToString(hash, 0, 8).Replace("-", string.Empty);
+            _display = hex.Substring(0, 4) + "-" + hex.Substring(4, 4) + "-" + hex.Substring(8, 4) + "-" + hex.Substring(12, 4);
+        }
+        return _display;
+    }
+
     private static string ReadMachineId()
     {
         try

@@ -1,0 +1,12 @@
+namespace Licensing
+{
+    /// <summary>
+    /// Result of IntegrityCheck: no manifest to check against (Absent), or files that differ from
+    /// it (Modified).
+    /// </summary>
+    internal enum IntegrityStatus
+    {
+        Absent,
+        Modified
+    }
+}
