@@ -9,6 +9,7 @@ internal static class Program
         string[] rest = args.Skip(1).ToArray();
         switch (mode)
         {
+            case "license-server": return LicenseServer.Run(rest);
             default:
                 Console.Error.WriteLine("usage: Peers <mode> [options]   modes: fix-server");
                 return 2;
