@@ -331,7 +331,7 @@ namespace Licensing
             }
         }
 
-        private static string GetStatePath()
+        internal static string GetStatePath()
         {
             return Path.Combine(LicenseConfig.GetDataDirectory(), Resources.Messages.LicenseStateFileName());
         }

@@ -6,8 +6,8 @@ namespace Licensing
     {
         /// <summary>
         /// Retired signing public keys, tried after the current one. None is known, so the list
-        /// is empty.
+        /// is empty, and it is read-only.
         /// </summary>
-        public static List<string> LegacyPublicKeys { get; } = new List<string>();
+        public static IReadOnlyList<string> LegacyPublicKeys { get; } = new string[0];
     }
 }
