@@ -12,8 +12,9 @@ internal static class Program
             case "fix-server": return FixServer.Run(rest);
             case "indicator": return Indicator.Run(rest);
             case "ea": return Ea.Run(rest);
+            case "license-server": return LicenseServer.Run(rest);
             default:
-                Console.Error.WriteLine("usage: Peers <mode> [options]   modes: fix-server indicator ea");
+                Console.Error.WriteLine("usage: Peers <mode> [options]   modes: fix-server indicator ea license-server");
                 return 2;
         }
     }
