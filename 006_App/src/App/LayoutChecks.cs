@@ -57,7 +57,7 @@ namespace App
         private static extern nint SendMessage(nint hWnd, int msg, nint wParam, nint lParam);
 
         [STAThread]
-        private static int RunLauncher(string[] args)
+        internal static int RunLauncher(string[] args)
         {
             // Must run before any window is created. If it fails, the process keeps its default
             // DPI behaviour.

@@ -1,0 +1,17 @@
+using System;
+
+namespace App
+{
+    /// <summary>
+    /// The desktop app's entry point: hands the command line to LayoutChecks.RunLauncher, which runs the
+    /// command-line commands or starts the window.
+    /// </summary>
+    internal static class Program
+    {
+        [STAThread]
+        private static int Main(string[] args) => LayoutChecks.RunLauncher(args);
+
+        /// <summary>Records a failure that the caller chose to survive.</summary>
+        internal static void LogBestEffortFailure(string what, Exception ex) => AppLogger.LogException(what, ex);
+    }
+}
