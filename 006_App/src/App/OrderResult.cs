@@ -1,0 +1,14 @@
+namespace App;
+
+/// <summary>Outcome of one order chain; None (0) is an order without any outcome yet.</summary>
+public enum OrderResult
+{
+    None,
+    Pending,
+    Accepted,
+    Protected,
+    Closed,
+    Cancelled,
+    Rejected,
+    Ignored
+}
