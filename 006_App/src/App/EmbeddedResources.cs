@@ -13,11 +13,14 @@ public static class EmbeddedResources
 {
     private static readonly Dictionary<string, byte[]> Cache = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
 
-    /// <summary>The names the app asks for: the artifacts BridgeEnvironment installs and the config template.</summary>
+    /// <summary>
+    /// The names the app asks for: the artifacts BridgeEnvironment installs, the config template
+    /// and the files the status report compares.
+    /// </summary>
     private static string[] ExpectedNames() => new[]
     {
         Messages.qZ(), Messages.iE(), Messages.Ra(), Messages.XT(), Messages.RA(), Messages.XW(), Messages.XX(),
-        LayoutAudit.BridgeConfig.EmbeddedTemplate
+        LayoutAudit.BridgeConfig.EmbeddedTemplate, Messages.BridgeConfigFileName, Messages.Mt5EaFileName, Messages.Mt4EaFileName
     };
 
     /// <summary>
