@@ -1,0 +1,26 @@
+using System;
+using System.Linq;
+using System.Windows.Forms;
+using App;
+using Licensing;
+
+namespace LayoutAudit
+{
+    /// <summary>Help actions of the settings dialog and the tray menu: the help note and the folders it points to.</summary>
+    internal static class j
+    {
+        private static MainForm Main(object owner)
+        {
+            return owner as MainForm ?? Application.OpenForms.OfType<MainForm>().FirstOrDefault();
+        }
+
+        /// <summary>Opens the app's own folder.</summary>
+        public static void A(object owner) { Main(owner)?.OpenFolder(AppContext.BaseDirectory); }
+
+        /// <summary>Opens the app's data folder.</summary>
+        public static void a(SettingsForm form) { Main(form)?.OpenFolder(BridgeEnvironment.GetDataRoot()); }
+
+        /// <summary>The note shown beside the help buttons.</summary>
+        public static string a() { return Resources.Messages.HelpNote(); }
+    }
+}
