@@ -65,7 +65,7 @@ namespace Licensing
             foreach (var pair in source)
             {
                 PositionSyncStatus s = pair.Value;
-                Color ink = s == null || !running ? Theme.TextMuted2() : s.HasSnapshot && !s.IsInSync ? Theme.StatusWarn() : Theme.Text2();
+                Color ink = s == null || !running ? Theme.TextMuted2() : s.HasSnapshot && s.MismatchCount > 0 ? Theme.StatusWarn() : Theme.Text2();
                 rows.Add((pair.Key, s == null ? string.Empty : s.BuildSummary(), ink));
             }
             Show(rows);
