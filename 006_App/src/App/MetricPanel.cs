@@ -41,6 +41,7 @@ namespace App
             int valueH = Theme.MeasureLineHeight(_value.Font);
             Padding = new Padding(Theme.ScaleForDpi(8), Theme.ScaleForDpi(4), Theme.ScaleForDpi(8), Theme.ScaleForDpi(4));
             Height = Padding.Vertical + (_compact ? Math.Max(captionH, valueH) : captionH + valueH);
+            if (Width == 0) Width = Padding.Horizontal + Math.Max(Theme.ScaleForDpi(120), Theme.MeasureTextWidth(_caption.Text, _caption.Font) + _caption.Margin.Horizontal);
             MinimumSize = new Size(0, Height);
         }
 

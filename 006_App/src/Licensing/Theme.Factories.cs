@@ -259,7 +259,6 @@ namespace Licensing
             root.Controls.Add(c, 0, root.RowCount);
             root.RowCount++;
             if (root.ColumnCount > 1) root.SetColumnSpan(c, root.ColumnCount);
-            if (c.Dock == DockStyle.None && !(c is Button)) c.Dock = DockStyle.Top;
         }
 
         /// <summary>Adds c as a new row of fixed height (scaled from the baseline).</summary>
@@ -282,11 +281,7 @@ namespace Licensing
             Label head = CreateLabel(title, true);
             head.Font = SectionTitleFont();
             row.Controls.Add(head, 0, 0);
-            if (content != null)
-            {
-                if (content.Dock == DockStyle.None) content.Dock = DockStyle.Top;
-                row.Controls.Add(content, 0, 1);
-            }
+            if (content != null) row.Controls.Add(content, 0, 1);
             AddRow(parent, row);
             return row;
         }
