@@ -396,50 +396,49 @@ namespace Licensing
         }
 
         // ---- applying the palette ----
-        /// <summary>Sets the palette colours on c and everything inside it.</summary>
-        public static void ApplyThemeRecursive(Control c)
+        private static readonly Func<Color>[] Roles =
         {
-            if (c == null) return;
-            switch (c)
-            {
-                case Form f: f.BackColor = Background(); f.ForeColor = Text2(); break;
-                case FlatButton b: b.ApplyColors(); break;
-                case PillLabel: break;
-                case TextBoxBase t: t.BackColor = Surface2(); t.ForeColor = Text2(); break;
-                case ComboBox cb: cb.BackColor = Surface2(); cb.ForeColor = Text2(); break;
-                case DataGridView g: StyleDataGridView(g); break;
-                case GroupBox gb: gb.BackColor = Surface2(); gb.ForeColor = Text2(); break;
-                case SurfacePanel sp: sp.Invalidate(); break;
-                case Label l: if (l.ForeColor == Color.Empty || IsPaletteText(l.ForeColor)) l.ForeColor = SwapTone(l.ForeColor); break;
-                case UserControl u: u.BackColor = Background(); u.ForeColor = Text2(); break;
-            }
-            if (c is ToolStrip ts) StyleToolStrip(ts);
-            foreach (Control child in c.Controls) ApplyThemeRecursive(child);
-            c.Invalidate();
-        }
+            Background, Surface2, SurfaceAlt2, DefaultPanelColor, Border2, Text2, TextMuted2, TextFaint2,
+            Accent2, AccentSoft2, AccentOnSoft2, OnAccent2, SelectionBack2,
+            StatusOk, StatusOkSoft, StatusWarn, StatusWarnSoft, StatusBad, StatusBadSoft, StatusIdle, StatusIdleSoft
+        };
 
-        private static bool IsPaletteText(Color c)
+        /// <summary>A palette colour of either mode becomes the same role's colour in the current mode; others stay.</summary>
+        private static Color Remap(Color c)
         {
+            if (c.A != 255) return c;
+            int argb = c.ToArgb();
             bool was = _dark;
             try
             {
-                foreach (bool d in new[] { false, true })
+                foreach (bool mode in new[] { was, !was })
                 {
-                    _dark = d;
-                    if (c == Text2() || c == TextMuted2() || c == TextFaint2()) return true;
+                    _dark = mode;
+                    foreach (Func<Color> role in Roles)
+                        if (role().ToArgb() == argb) { _dark = was; return role(); }
                 }
-                return false;
             }
             finally { _dark = was; }
+            return c;
         }
 
-        private static Color SwapTone(Color c)
+        /// <summary>Sets the current palette on c and everything inside it: each palette colour in use becomes its role's colour now.</summary>
+        public static void ApplyThemeRecursive(Control c)
         {
-            bool was = _dark;
-            _dark = !was;
-            bool muted = c == TextMuted2(), faint = c == TextFaint2();
-            _dark = was;
-            return muted ? TextMuted2() : faint ? TextFaint2() : Text2();
+            if (c == null) return;
+            if (c is Form f) { f.BackColor = Background(); f.ForeColor = Text2(); }
+            if (c is FlatButton b) b.ApplyColors();
+            else
+            {
+                Color back = Remap(c.BackColor), fore = Remap(c.ForeColor);
+                if (back != c.BackColor) c.BackColor = back;
+                if (fore != c.ForeColor) c.ForeColor = fore;
+            }
+            if (c is PillLabel pill && !pill.Fill.IsEmpty) pill.Fill = Remap(pill.Fill);
+            if (c is DataGridView g) StyleDataGridView(g);
+            if (c is ToolStrip ts) StyleToolStrip(ts);
+            foreach (Control child in c.Controls) ApplyThemeRecursive(child);
+            c.Invalidate();
         }
 
         public static void StyleToolStrip(ToolStrip strip)
