@@ -211,8 +211,8 @@ namespace Licensing
             }
         }
 
-        /// <summary>The label is not shown by these controls; it is kept as their accessible name.</summary>
-        public static void ReservedHook(Control c, string label) { if (c != null) c.AccessibleName = label; }
+        /// <summary>A hook kept for the controls that pass their label; the label is neither stored nor shown (see SidebarItem).</summary>
+        public static void ReservedHook(Control c, string label) { }
 
         /// <summary>Which keyboard or mouse input came last, for focus outlines.</summary>
         public static class FocusTracker
