@@ -1,7 +1,7 @@
 namespace App;
 
 /// <summary>Outcome of one order chain; None (0) is an order without any outcome yet.</summary>
-public enum OrderResult
+public enum OrderJournalResult
 {
     None,
     Pending,
