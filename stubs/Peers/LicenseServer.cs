@@ -39,19 +39,7 @@ public sealed class LicenseServer
     /// <summary>Listens on 127.0.0.1 and answers on a background thread; returns the base URL (no trailing slash).</summary>
     public string Start()
     {
-        int port = _port;
-        if (port == 0)
-        {
-            // HttpListener cannot bind port 0: take a free port from the system first.
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-        }
-        string baseUrl = "http://127.0.0.1:" + port.ToString(CultureInfo.InvariantCulture);
-        _listener = new HttpListener();
-        _listener.Prefixes.Add(baseUrl + "/");
-        _listener.Start();
+        _listener = Program.ListenHttp(_port, out string baseUrl);
         _thread = new Thread(Serve) { IsBackground = true, Name = "license-server" };
         _thread.Start();
         return baseUrl;

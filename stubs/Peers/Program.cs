@@ -13,8 +13,9 @@ internal static class Program
             case "indicator": return Indicator.Run(rest);
             case "ea": return Ea.Run(rest);
             case "license-server": return LicenseServer.Run(rest);
+            case "webhook": return Webhook.Run(rest);
             default:
-                Console.Error.WriteLine("usage: Peers <mode> [options]   modes: fix-server indicator ea license-server");
+                Console.Error.WriteLine("usage: Peers <mode> [options]   modes: fix-server indicator ea license-server webhook");
                 return 2;
         }
     }
@@ -26,6 +27,24 @@ internal static class Program
             if (a.StartsWith("--" + name + "=", StringComparison.OrdinalIgnoreCase))
                 return a.Substring(name.Length + 3);
         return null;
+    }
+
+    /// <summary>An HttpListener on 127.0.0.1:port (0 = any free port), started; baseUrl has no trailing slash.</summary>
+    internal static System.Net.HttpListener ListenHttp(int port, out string baseUrl)
+    {
+        if (port == 0)
+        {
+            // HttpListener cannot bind port 0: take a free port from the system first.
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+        }
+        baseUrl = "http://127.0.0.1:" + port.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        var listener = new System.Net.HttpListener();
+        listener.Prefixes.Add(baseUrl + "/");
+        listener.Start();
+        return listener;
     }
 
     internal static bool Flag(string[] args, string name) =>
