@@ -469,7 +469,7 @@ namespace App
             try { SyncSectionLayout(); } catch { }
             try { Invalidate(true); } catch { }
         }
-        internal SidebarItem LicenseBlock() { return _licenseBlock; }
+        internal SidebarItem D() { return _licenseBlock; }
         /// <summary>
         /// Setup order matters. The minimum size is set before the client size so the first size is
         /// already clamped. Layout comes before config, and config before the tray. Resize and
@@ -1030,7 +1030,7 @@ namespace App
         }
         /// <summary>
         /// A host joins _host on first use only. The Parent check prevents adding it twice and also
-        /// mounts again a host detached by ApplyDisplayMode.
+        /// mounts again a host detached by G (the display modes).
         /// </summary>
         private void MountSection(Section s)
         {
@@ -2256,7 +2256,7 @@ namespace App
             base.OnFormClosed(e);
             try { DisposeTray(); } catch { }
         }
-        internal Control[] GetVitalsCells()
+        internal Control[] ContrastProbes()
         {
             return new Control[] { _cellRelay, _cellAtas, _cellEa, _cellToday };
         }
@@ -2754,7 +2754,7 @@ namespace App
             else sb.AppendLine(Messages.Uw() + cW + Messages.UX());
             return sb.ToString();
         }
-        public string BuildLabelColorReport()
+        public string aR()
         {
             Dictionary<string, int> allowed = new Dictionary<string, int>();
             List<string> allowedOrder = new List<string>();
@@ -2795,7 +2795,7 @@ namespace App
         /// Rounds of 0 or less become 3 after the header line is written. Each round minimizes
         /// through WM_SYSCOMMAND and then restores through ShowMainWindow.
         /// </summary>
-        public string BuildRestoreReport(int rounds)
+        public string e(int rounds)
         {
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
             sb.AppendLine(Messages.uc() + rounds + Messages.uD());
@@ -2897,7 +2897,7 @@ namespace App
             finally { ResizeTraceOnForDiagnostics = false; }
             return sb.ToString();
         }
-        public string DisplayModeName(int which)
+        public string f(int which)
         {
             switch (which)
             {
@@ -2914,7 +2914,7 @@ namespace App
         /// Then 1 hides the page host, 2 hides the whole root, 3 detaches the inactive hosts and 4
         /// detaches all of them. Detached hosts come back through MountSection or the next call.
         /// </summary>
-        public void ApplyDisplayMode(int mode)
+        public void G(int mode)
         {
             try
             {
@@ -2999,7 +2999,7 @@ namespace App
             catch (Exception e) { sb.AppendLine(Messages.uy() + e.GetType().Name + Messages.ad() + e.Message); }
             return sb.ToString();
         }
-        public string BuildDeployContrastReport()
+        public string an()
         {
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
             sb.AppendLine(Messages.uZ());
@@ -3370,7 +3370,7 @@ namespace App
             catch { }
             return outv;
         }
-        public void RequestStatusRefresh() { RefreshTray(); }
+        public void r() { RefreshTray(); }
         public void RequestExit()
         {
             try { ExitApplication(); } catch { }

@@ -1797,6 +1797,23 @@ namespace Licensing
         }
 
         /// <summary>
+        /// Runs every check in order, the relay's framing self-test among them, then finishes the
+        /// report through write.
+        /// </summary>
+        public static int Run(Action<string> write, out CheckReport report)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            CheckReport checks = report = new CheckReport();
+            CheckConnectionSettings(checks);
+            CheckConfigurationAndUi(checks);
+            CheckFileChannelWake(checks);
+            FramingSelfTest.Run((name, pass, detail) => Check(checks, name, pass, detail));
+            return Finish(checks, write, watch);
+        }
+
+        public static int A(Action<string> sink, out CheckReport report) => Run(sink, out report);
+
+        /// <summary>
         /// Stops the timer and records the total. With no writer only the exit code is produced: 0
         /// when every check passed, otherwise 1.
         /// </summary>

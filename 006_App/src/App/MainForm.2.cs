@@ -1,0 +1,32 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Windows.Forms;
+using Licensing;
+
+namespace App
+{
+    /// <summary>
+    /// The names the pages call on their owner, and the user32 calls of the window frame.
+    /// </summary>
+    internal sealed partial class MainForm
+    {
+        [DllImport("user32.dll")] private static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
+        [DllImport("user32.dll")] private static extern bool IsZoomed(IntPtr hWnd);
+        [DllImport("user32.dll")] private static extern int GetSystemMetricsForDpi(int index, uint dpi);
+
+        internal void a(int index) => ShowSection(index);
+        internal void a(bool openDetails) => RefreshLogsPage(openDetails);
+        internal void b(string text) => SetStatusText(text);
+        internal void Status(string text) => SetStatusText(text);
+        internal void NotifyInfo(string text) => SetStatusText(text);
+        internal void A(string title, string subtitle) => SetWorkbenchTitles(title, subtitle);
+        internal void A(int navIndex, Control[] actions) => SetPageHeaderActions(navIndex, actions);
+        internal void AddFooterButtons(int navIndex, Control[] actions) => SetPageHeaderActions(navIndex, actions);
+        internal void B(string path) => OpenFolder(path);
+        internal void NavigateFromWorkspace(string navTitle) => NavigateTo(navTitle);
+        internal MappingPanel w() => SymbolsPage();
+        internal void Log(string text) => AppLogger.LogRaw(text);
+        internal void P() => RefreshNow();
+        internal bool IsReady() => IsHandleCreated && !IsDisposed;
+    }
+}

@@ -1,0 +1,22 @@
+namespace App
+{
+    /// <summary>
+    /// Three values read back by position.
+    /// </summary>
+    internal sealed class Triple<T1, T2, T3>
+    {
+        private readonly T1 _first;
+        private readonly T2 _second;
+        private readonly T3 _third;
+
+        public Triple(T1 first, T2 second, T3 third)
+        {
+            _first = first;
+            _second = second;
+            _third = third;
+        }
+
+        public T1 First() => _first;
+        public T3 Third() => _third;
+    }
+}
