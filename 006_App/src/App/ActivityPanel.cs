@@ -31,6 +31,9 @@ internal sealed class ActivityPanel : Panel
     internal event Action? ActivityRequested;
     internal event Action? IssueRequested;
     internal event Action? ContentChanged;
+    internal void AddActivityRequested(Action handler) => ActivityRequested += handler;
+    internal void AddIssueRequested(Action handler) => IssueRequested += handler;
+    internal void AddContentChanged(Action handler) => ContentChanged += handler;
     private readonly List<ActivityRow> _rows = [];
 
     internal ActivityPanel()

@@ -41,6 +41,10 @@ internal sealed class ChannelListPanel : UserControl
     internal event Action? MappingRequested;
     internal event Action? ReconRequested;
     internal event Action? RiskRequested;
+    internal void AddAccountRequested(Action<AccountSnapshot> handler) => AccountRequested += handler;
+    internal void AddMappingRequested(Action handler) => MappingRequested += handler;
+    internal void AddReconRequested(Action handler) => ReconRequested += handler;
+    internal void AddRiskRequested(Action handler) => RiskRequested += handler;
 
     internal static Button CreateRow(AccountSnapshot channel, string title, string detail, string stamp, string state) =>
         new ChannelRow { Data = channel, TitleText = title, DetailText = detail, StampText = stamp, StateText = state };

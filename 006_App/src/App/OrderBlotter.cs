@@ -29,6 +29,7 @@ internal sealed class OrderBlotter : Control
     /// the selected line's MsgId.
     /// </summary>
     internal event Action<TradeEvent2, IReadOnlyList<TradeEvent2>> SelectionChanged;
+    internal void AddSelectionChanged(Action<TradeEvent2, IReadOnlyList<TradeEvent2>> handler) => SelectionChanged += handler;
     private int _countAll;
     private int _countAccepted;
     private int _countRejected;
@@ -74,9 +75,9 @@ internal sealed class OrderBlotter : Control
     private List<List<TradeEvent2>> _groups = [];
     private readonly List<TradeEvent2> _display = [];
 
-    internal void SetLines(List<TradeJournal.TradeRecord> lines)
+    internal void UpdateEvents(List<TradeJournal.TradeRecord> lines)
     {
-        // EventCards is read here and in every layout property. Set it before calling SetLines,
+        // EventCards is read here and in every layout property. Set it before calling UpdateEvents,
         // because changing it later does not regroup the lines.
         _groups = EventCards ? OrderChainBuilder.BuildEventChains(lines) : OrderChainBuilder.BuildChainsByOrder(lines);
         _countAll = 0;
@@ -108,7 +109,7 @@ internal sealed class OrderBlotter : Control
         Invalidate();
     }
 
-    internal void SetRunning(bool running)
+    internal void UpdateBody(bool running)
     {
         // Skips the repaint when the state has not changed.
         if (_running == running) return;
@@ -135,6 +136,9 @@ internal sealed class OrderBlotter : Control
         _ => _countAll
     };
 
+    internal void A(List<TradeJournal.TradeRecord> lines) => UpdateEvents(lines);
+    internal void SetOrders(List<TradeJournal.TradeRecord> lines) => UpdateEvents(lines);
+    internal void a(OrderFilter filter) => SetFilter(filter);
     internal void SetFilter(OrderFilter filter)
     {
         if (_filter == filter) return;
