@@ -75,7 +75,7 @@ namespace App.Cards
                 ShowLogs();
             }
         }
-        internal Control GetSegmentBar()
+        internal Control ContentHost()
         {
             return _segBar;
         }
@@ -358,6 +358,8 @@ namespace App.Cards
                 return Messages.SJ();
             }
         }
+        internal bool h() => IsDiagnosticsFront();
+        internal string g() => GetDiagnosticsText();
         internal bool IsDiagnosticsFront()
         {
             return _diagFront;

@@ -1,0 +1,17 @@
+using System.Windows.Forms;
+using App;
+
+namespace DeployUi
+{
+    /// <summary>
+    /// The names the checks call on the deploy page, and the settings section's filler.
+    /// </summary>
+    internal sealed partial class SetupPanel
+    {
+        internal void a(MainForm owner) => ShowParametersDialog(owner);
+
+        private void ApplyPanelStyle(TableLayoutPanel section)
+        {
+        }
+    }
+}
