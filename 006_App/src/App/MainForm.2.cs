@@ -28,5 +28,6 @@ namespace App
         internal void Log(string text) => AppLogger.LogRaw(text);
         internal void P() => RefreshNow();
         internal bool IsReady() => IsHandleCreated && !IsDisposed;
+        internal void QueuePageSwitch(int index) => BeginInvoke(new Action(() => ShowSection(index)));
     }
 }

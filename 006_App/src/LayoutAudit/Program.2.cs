@@ -16,7 +16,9 @@ namespace LayoutAudit
 {
     internal static class ColorChecks
     {
-        internal static void RunOpenSettingsCancel(MainForm form, ref int failures)
+        internal static void A(MainForm form, ref int failures) => RunChecks(form, ref failures);
+
+        internal static void RunChecks(MainForm form, ref int failures)
         {
             // State is captured before anything is touched, so the finally block can always put
             // the form back.
@@ -1381,6 +1383,8 @@ namespace LayoutAudit
                 control.Right <= control.Parent.ClientSize.Width + 2 &&
                 control.Bottom <= control.Parent.ClientSize.Height + 2;
         }
+
+        internal static bool a(Control control) => wrapped(control);
 
         internal static bool wrapped(Control control)
         {

@@ -7,6 +7,9 @@ namespace Licensing;
 internal sealed class DeployPlanner
 {
     public global::App.MainForm Owner;
+    /// <summary>The window that switches pages; PageReceiver is the deploy page, where the receiving terminals are set up.</summary>
+    public global::App.MainForm Workspace => Owner;
+    public const int PageReceiver = 3;
 
     /// <summary>
     /// Returns a new list in DeployTargets order, empty when nothing matches; adding to or removing
