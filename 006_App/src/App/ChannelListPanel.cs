@@ -42,6 +42,7 @@ internal sealed class ChannelListPanel : UserControl
     internal event Action? ReconRequested;
     internal event Action? RiskRequested;
     internal void AddAccountRequested(Action<AccountSnapshot> handler) => AccountRequested += handler;
+    internal void AddAccountRequested(Action handler) => AllConnectionsRequested += handler;
     internal void AddMappingRequested(Action handler) => MappingRequested += handler;
     internal void AddReconRequested(Action handler) => ReconRequested += handler;
     internal void AddRiskRequested(Action handler) => RiskRequested += handler;
@@ -185,7 +186,7 @@ internal sealed class ChannelListPanel : UserControl
                 var line = _lines[index];
                 line.Data = rows[index];
                 var row = line.Data;
-                line.TitleText = $"{row.Account}{Messages.SessionRow}{(row.ChannelId.HasValue ? FormatChannelId(row.ChannelId.Value) : Messages.PENDING)}";
+                line.TitleText = $"{row.Account}{Messages.SessionRow}{(row.F().HasValue ? FormatChannelId(row.F().Value) : Messages.PENDING)}";
                 line.DetailText = string.Join(Messages.VersusCenter, new[] { row.Platform, row.Server, row.LastReason }.Where(static text => !string.IsNullOrWhiteSpace(text)));
                 // The risk authority is appended only to non-empty detail. Empty detail falls
                 // through to the placeholder below.

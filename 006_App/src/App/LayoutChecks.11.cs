@@ -161,7 +161,7 @@ internal static partial class LayoutChecks
 
 		internal bool IsVisibleItem(LogView view) => view.Visible;
 
-		internal Form CreateHelpForm(string name) => new ActivationForm(FormFactoryCache.HostForm ?? (FormFactoryCache.HostForm = new RelaunchHandler(LayoutChecks.RelaunchSibling)));
+		internal Form CreateHelpForm(string name) => new ActivationForm(FormFactoryCache.HostForm ?? (FormFactoryCache.HostForm = (string key, out string message) => { message = null; return new RelaunchHandler(LayoutChecks.RelaunchSibling)(key); }));
 
 		internal Form CreateTrialForm(string name) => new SettingsForm(null);
 

@@ -42,7 +42,7 @@ namespace Licensing
         private void ShowFailure(Exception ex)
         {
             _testOrder.Enabled = true;
-            ShowTestResult(new OrderResult { Verdict = CheckVerdict.Error, Headline = Messages.aRN() + ex.Message }, false);
+            ShowTestResult(new OrderResult { Verdict = Verdict.Error, Headline = Messages.aRN() + ex.Message }, false);
         }
 
         private void TryStartSession() => _ctx.Owner.DeployPage().ConnectAndCheck();
