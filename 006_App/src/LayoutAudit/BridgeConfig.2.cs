@@ -10,10 +10,10 @@ namespace LayoutAudit
     public static partial class BridgeConfig
     {
         /// <summary>
-        /// Writes ab and ac into aa in place. Keys that are not written here are kept. ad gets the
-        /// inertKeys warnings of the result.
+        /// Writes ab and ac into aa in place and returns aa. Keys that are not written here are
+        /// kept. ad gets the inertKeys warnings of the result.
         /// </summary>
-        public static void StoreSettings(JsonObject aa, ProxyConfig ab, List<VolumeRule> ac, out List<string> ad)
+        public static JsonObject ApplySettings(JsonObject aa, ProxyConfig ab, List<VolumeRule> ac, out List<string> ad)
         {
             JsonObject ae = GetOrCreateObject(aa, "field");
             ae["role"] = ab.Role;
@@ -39,14 +39,7 @@ namespace LayoutAudit
             }
             aa["rules"] = ag;
             ad = CollectInertValueWarnings(aa);
-        }
-
-        /// <summary> Like StoreSettings, on a copy of aa, which is returned; aa is left as it was. </summary>
-        public static JsonObject ApplySettings(JsonObject aa, ProxyConfig ab, List<VolumeRule> ac, out List<string> ad)
-        {
-            JsonObject ae = CloneObject(aa);
-            StoreSettings(ae, ab, ac, out ad);
-            return ae;
+            return aa;
         }
 
         /// <summary> Settings derived from the ones read: none are derived; the ports stay as read. </summary>

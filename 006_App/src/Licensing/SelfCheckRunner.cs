@@ -18,6 +18,7 @@ using App;
 using AtasBridgeRelay;
 using DeployUi;
 using LayoutAudit;
+using BridgeConfig = LayoutAudit.BridgeConfig;
 using ConfigFingerprint = AtasMtBridge.Diagnostics.ConfigFingerprint;
 using Msg = Resources.Messages;
 
@@ -227,7 +228,7 @@ namespace Licensing
                 volumeRules.Add(new VolumeRule { Atas = Msg.BEY(), Infix = Msg.BEy(), Ratio = 0.5m, Enabled = false });
 
                 List<string> saveNotes;
-                BridgeConfig.StoreSettings(original, proxy, volumeRules, out saveNotes);
+                BridgeConfig.ApplySettings(original, proxy, volumeRules, out saveNotes);
                 string serialized = BridgeConfig.SerializeSettings(original);
                 string parseError;
                 bool isObject = BridgeConfig.IsJsonObject(serialized, out parseError);
