@@ -843,7 +843,7 @@ internal sealed partial class AcceptOrdersPanel : UserControl
     {
         _mirror = new ChannelListPanel();
         _mirror.AddAccountRequested(OnAccountSelected);
-        _mirror.AllConnectionsRequested += ApplyAccountSnapshots;
+        _mirror.AddAccountRequested(ApplyAccountSnapshots);
         _mirror.AddMappingRequested(ShowModeThree);
         _mirror.AddReconRequested(ShowModeOne);
         _mirror.AddRiskRequested(ShowModeTwo);
