@@ -1,6 +1,7 @@
+extern alias host;
 using System.Diagnostics;
 using System.Text;
-using AtasCtBridge.Core;
+using host::AtasCtBridge.Core;
 using Peers;
 
 namespace Bridge.Tests;

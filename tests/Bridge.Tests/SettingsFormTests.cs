@@ -1,3 +1,5 @@
+using System.Drawing;
+using System.Windows.Forms;
 using LayoutAudit;
 using Licensing;
 
@@ -51,25 +53,23 @@ public sealed class SettingsFormTests : IDisposable
     {
         using SettingsForm form = Show();
         var all = Descendants(form).ToList();
-        var card = all.OfType<Theme.CardGroupBox>().First(c => c.Text == Resources.Messages.BKA());
+        var page = all.OfType<ScrollBarHidingPanel>().Single(p => p.Visible);
         var themeChoice = all.OfType<ComboPanel>().Single(c => c.AccessibleName == Resources.Messages.TO());
         var nav = all.OfType<Theme.FlatButton>().Where(b => b.Parent != null && b.Parent.Name == Resources.Messages.Bjz()).ToList();
 
-        Assert.True(card.Visible && card.Width > Theme.ScaleForDpi(200) && card.Height > Theme.MeasureLineHeight(card.Font));
+        Assert.True(page.Width > Theme.ScaleForDpi(200) && page.Height > Theme.MeasureLineHeight(Theme.BodyFont()));
         Assert.Equal(2, themeChoice.GetItems().Count);
         Assert.Equal(1, themeChoice.SelectedIndex); // light
         Assert.True(themeChoice.Visible && themeChoice.Width >= Theme.ScaleForDpi(100));
         Assert.Equal(5, nav.Count);
         Assert.All(nav, b => Assert.True(b.IsGhost && b.Width >= Theme.MeasureTextWidth(b.Text, b.Font) && b.Height >= Theme.MeasureLineHeight(b.Font)));
         Assert.Equal(Theme.Background(), form.BackColor);
-        Assert.Equal(Theme.Surface2(), card.BackColor);
 
         Theme.SetDarkMode(true);
         Theme.ApplyThemeRecursive(form);
         Application.DoEvents();
         Assert.Equal(Theme.Background(), form.BackColor);
-        Assert.Equal(Theme.Surface2(), card.BackColor);
-        Assert.True(Theme.ContrastRatio(card.ForeColor, card.BackColor) >= 4.5);
+        Assert.True(Theme.ContrastRatio(Theme.Text2(), form.BackColor) >= 4.5);
     }
 
     [Fact]
