@@ -138,7 +138,7 @@ internal static class UpdateManager
         try
         {
             string root = (baseUrl == Messages.ve() ? LicenseConfig.GetServerBase() : baseUrl ?? "").TrimEnd('/');
-            string url = root + Messages.UpdateManifestPath() + GetChannelSuffix(GetConfiguredRoot());
+            string url = root + "/" + Messages.UpdateManifestPath() + GetChannelSuffix(GetConfiguredRoot());
             using (HttpResponseMessage response = Http.GetAsync(url).GetAwaiter().GetResult())
             {
                 if (!response.IsSuccessStatusCode) { error = Messages.UpdateFetchFailed() + ((int)response.StatusCode).ToString(CultureInfo.InvariantCulture); return null; }

@@ -4994,7 +4994,7 @@ public static class Messages
     public static string gQ() => "gQ";
     public static string gR() => "gR";
     public static string gS() => "gS";
-    public static string gT() => "gT";
+    public static string gT() => "N";
     public static string gU() => "gU";
     public static string gV() => "gV";
     public static string gW() => "gW";
