@@ -234,7 +234,6 @@ namespace AtasCtBridge.Host
                                     fixEverLoggedOn = true;
                                     fixRetries = 0;
                                     logonTime = DateTime.UtcNow;
-                                    dropFired = false;
                                     // The mapping table is reread on every successful logon, so
                                     // edits take effect at the next reconnect. If loading throws,
                                     // bridgeCfg becomes null.
@@ -295,8 +294,8 @@ namespace AtasCtBridge.Host
 
                         foreach (var m in msgs)
                         {
-                            // 8 = ExecutionReport，转给中继；AP = 持仓报告。
-                            if (m.Type == "8")
+                            // 8 = ExecutionReport、9 = OrderCancelReject，转给中继；AP = 持仓报告。
+                            if (m.Type == "8" || m.Type == "9")
                             {
                                 if (relayAck != null)
                                 {
@@ -397,8 +396,20 @@ namespace AtasCtBridge.Host
                         if (stateSec > 0 && DateTime.UtcNow >= nextState)
                         {
                             // 状态签名：ATAS 侧据此判断主机还活着。
-                            relayAck.Send(down.BuildStateLine(map.Snapshot(),
-                                ++relaySeq, DateTime.UtcNow, null));
+                            try
+                            {
+                                relayAck.Send(down.BuildStateLine(map.Snapshot(),
+                                    ++relaySeq, DateTime.UtcNow, null));
+                            }
+                            catch (Exception e)
+                            {
+                                // 中继断了：同回 ACK 失败一样，下一轮重连。
+                                log("[bridge] 发 STATE 失败（中继断了）：" + e.GetType().Name);
+                                try { relayAck.Dispose(); } catch { }
+                                relayAck = null;
+                                relayOk = false;
+                                continue;
+                            }
                             nextState = DateTime.UtcNow.AddSeconds(stateSec);
                         }
                         if (DateTime.UtcNow >= nextStatus)
@@ -532,6 +543,9 @@ namespace AtasCtBridge.Host
             // Clears the status rows first, so the rows after reconnect hold only positions
             // reported from now on.
             if (holder != null) holder.ClearRows();
+            // Lot tracking is cleared before the fresh quantities are noted, so sizes left over
+            // from the last session cannot outlive this snapshot.
+            map.ClearLotTracking();
             s.Send("AN", BridgeToFix.RequestAllPositions("host-an-1").Body, DateTime.UtcNow);
 
             var positions = new List<KeyValuePair<string, string>>();
@@ -545,6 +559,8 @@ namespace AtasCtBridge.Host
                 {
                     if (m.Type != "AP") continue;             // Position report
                     gotReport = true;
+                    // The status rows, lots and open sides are filled from the same reports.
+                    if (holder != null) holder.NotePositionReport(m.Fields);
                     string ctPosId;
                     if (m.Fields.TryGetValue(721 /*PosMaintRptID*/, out ctPosId) && !string.IsNullOrEmpty(ctPosId))
                     {
@@ -566,9 +582,6 @@ namespace AtasCtBridge.Host
                 // waits the full 8 seconds.
                 if (gotReport) break;
             }
-            // Lot tracking is cleared before the fresh quantities are noted, so sizes left over
-            // from the last session cannot outlive this snapshot.
-            map.ClearLotTracking();
             foreach (var pair in ctIdsWithLots)
                 map.NotePositionLotsByPositionId(pair.Key, pair.Value);
             // The position list is handed over last, after the lot sizes are in place.

@@ -401,6 +401,8 @@ namespace AtasCtBridge.Bridge
                     // decides whether that is enough.
                     var cxl = BridgeToFix.Cancel(co, ct, _newClOrdId());
                     if (!cxl.Ok) return Ack(msgId, orderId, "REJECTED", cxl.ErrorCode, cxl.ErrorText, ev);
+                    // The cancel's own ClOrdID is registered too, so its reports resolve back to the order_id.
+                    _map.OnOrderSent(cxl.Body.Get(11), orderId);
                     if (!TrySend("F", cxl.Body, out var cerr)) return Ack(msgId, orderId, "REJECTED", "FIX_SEND_FAILED", cerr, ev);
                     return null;
 
@@ -531,9 +533,9 @@ namespace AtasCtBridge.Bridge
 
             var ack = new JsonObject();
             ack["order_id"] = orderId ?? "";
-            // A non-reject ACK gets the detail "filled" for ExecType F, "canceled" for H, and
+            // A non-reject ACK gets the detail "filled" for ExecType F, "canceled" for 4, and
             // "replaced" for any other final type.
-            string detail = status == "REJECTED" ? FixToAck.ShortReason(text) : execType == "F" ? "filled" : execType == "H" ? "canceled" : "replaced";
+            string detail = status == "REJECTED" ? FixToAck.ShortReason(text) : execType == "F" ? "filled" : execType == "4" ? "canceled" : "replaced";
             ack["status"] = status;
             ack["detail"] = detail;
             if (!string.IsNullOrEmpty(ticket)) ack["ticket"] = ticket;

@@ -211,7 +211,7 @@ public sealed class FixServer
         if (o == null)
         {
             Send(s, "9", new FixBody().Add(FixTag.OrderID, orderId ?? "NONE").Add(FixTag.ClOrdID, cl).Add(FixTag.OrigClOrdID, orig)
-                .Add(FixTag.Text58, "Unknown order"));
+                .Add(FixTag.OrdStatus, "8").Add(FixTag.Text58, "Unknown order"));
             return;
         }
         _resting.Remove(o.OrderId);

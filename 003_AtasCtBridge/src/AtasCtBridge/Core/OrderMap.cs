@@ -15,7 +15,7 @@ namespace AtasCtBridge.Core
     {
         /// <summary>
         /// Keyed by ATAS order id; a value is written only by OnExecutionReport or OnReconcile, and
-        /// OnReconcile drops any key the server did not report.
+        /// OnReconcile drops any key whose position the server did not report.
         /// </summary>
         private readonly Dictionary<string, string> _orderToPosition = new Dictionary<string, string>(StringComparer.Ordinal);  // atasOrderId → cTrader PosMaintRptID
         private readonly Dictionary<string, string> _orderToTicket = new Dictionary<string, string>(StringComparer.Ordinal);    // atasOrderId → cTrader orderId
@@ -227,8 +227,9 @@ namespace AtasCtBridge.Core
                 string pendingSide;
                 if (_posSidePending.TryGetValue(posMaintRptId, out pendingSide)) { _orderToSide[atasOrderId] = pendingSide; _posSidePending.Remove(posMaintRptId); }
             }
-            // A side given explicitly is applied after the pending one and so overrides it.
-            if (!string.IsNullOrEmpty(side))
+            // A side given explicitly counts only while the order has none: later reports for the
+            // same order are its close and protective legs, whose side is the opposite.
+            if (!string.IsNullOrEmpty(side) && !_orderToSide.ContainsKey(atasOrderId))
                 _orderToSide[atasOrderId] = side;
         }
 
@@ -349,8 +350,9 @@ namespace AtasCtBridge.Core
             var toDrop = new List<string>();
             // Collected first because a Dictionary cannot be modified while it is being
             // enumerated.
+            // An order whose position the server still reports keeps its link.
             foreach (var kv in _orderToPosition)
-                if (!seen.ContainsKey(kv.Key)) toDrop.Add(kv.Key);
+                if (!seen.ContainsKey(kv.Key) && !seen.ContainsValue(kv.Value)) toDrop.Add(kv.Key);
 
             foreach (var key in toDrop)
             {
