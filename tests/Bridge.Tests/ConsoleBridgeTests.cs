@@ -120,6 +120,20 @@ public sealed class ConsoleBridgeTests : IDisposable
         Assert.All(results, r => { Assert.False(r.Ok); Assert.Null(r.Body); Assert.Equal("SYMBOL_NOT_MAPPED", r.ErrorCode); });
     }
 
+    [Fact]
+    public void Reconcile_KeepsTheOrderOfAPositionTheServerStillHolds()
+    {
+        var map = new OrderMap();
+        map.OnOrderSent("ctb-2", "A1");
+        map.OnExecutionReport("ctb-2", "1002", "1003", "1");
+
+        // The console bridge hands over the server's position ids as (id, id) pairs.
+        map.OnReconcile([new KeyValuePair<string, string>("1003", "1003")]);
+
+        Assert.True(map.TryGetPosition("A1", out var pos));
+        Assert.Equal("1003", pos);
+    }
+
     static string Frame(string type, FixBody body) =>
         Encoding.ASCII.GetString(FixFraming.Build(type, 1, "cServer", "C", null, DateTime.UtcNow, body));
 
