@@ -11,8 +11,10 @@ internal static class Program
         {
             case "fix-server":
                 return FixServer.Run(rest);
+            case "indicator": return Indicator.Run(rest);
+            case "ea": return Ea.Run(rest);
             default:
-                Console.Error.WriteLine("usage: Peers <mode> [options]   modes: fix-server");
+                Console.Error.WriteLine("usage: Peers <mode> [options]   modes: fix-server indicator ea");
                 return 2;
         }
     }

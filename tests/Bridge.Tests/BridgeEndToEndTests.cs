@@ -1,7 +1,4 @@
-using System.Collections.Concurrent;
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -13,7 +10,7 @@ namespace Bridge.Tests;
 
 /// <summary>
 /// The console bridge as a process between the real relay (started here, gate set here) and fix-server;
-/// the test plays the indicator on the relay's upstream port. The relay's log is static, so the class
+/// the indicator stand-in speaks on the relay's upstream port. The relay's log is static, so the class
 /// shares the relay tests' collection.
 /// </summary>
 [Collection("relay")]
@@ -25,7 +22,7 @@ public sealed class BridgeEndToEndTests : IDisposable
     readonly List<Action> _cleanup = new();
     readonly ITestOutputHelper _out;
     readonly Lines _fix = new(), _bridge = new(), _relayLog = new();
-    readonly int _up = FreePort(), _down = FreePort();
+    readonly int _up = RelayTests.FreePort(), _down = RelayTests.FreePort();
     readonly Action<string> _sink;
 
     public BridgeEndToEndTests(ITestOutputHelper output)
@@ -55,8 +52,7 @@ public sealed class BridgeEndToEndTests : IDisposable
         StartFixServer("41 BUY 1.50");
         StartBridge("--state-sec=1");
         _bridge.Next(l => l.StartsWith("CTB_STATUS\t") && l.Contains("\"logged_on\"") && l.Contains("\"relayOk\":true"));
-        var ind = new Indicator(_up, _cleanup);
-        ind.Send("HELLO");
+        var ind = new Upstream(_up, _cleanup);
         ind.Next(l => Ev(l) == "HELLO_ACK" && Str(l, "broker") == "cTrader");
 
         var buy = ind.Send("NEW_ORDER", Order("A1", "GC", "BUY", "MARKET", 2));
@@ -113,8 +109,7 @@ public sealed class BridgeEndToEndTests : IDisposable
         StartFixServer("41 BUY 1.50");
         var bridge = StartBridge("--state-sec=1", "--drop-after-sec=2");
         _bridge.Next(l => l.Contains("已连上中继"));
-        var ind = new Indicator(_up, _cleanup);
-        ind.Send("HELLO");
+        var ind = new Upstream(_up, _cleanup);
         _bridge.Next(l => l.Contains("--drop-after-sec=2"));
         _bridge.Next(l => l.Contains("对账完成"));
         ind.SkipSeen();
@@ -131,8 +126,7 @@ public sealed class BridgeEndToEndTests : IDisposable
         StartRelay();
         _bridge.Next(l => l.Contains("已连上中继"));
         Assert.False(bridge.HasExited, "the console bridge ended when the relay went away");
-        ind = new Indicator(_up, _cleanup);
-        ind.Send("HELLO");
+        ind = new Upstream(_up, _cleanup);
         var close2 = ind.Send("CLOSE", Order("A1", "GC", "SELL", null, 2));
         Assert.Equal("OK", Str(ind.Next(l => Str(l, "ack_id") == close2), "status"));
         _fix.Next(l => l.Contains("|58=Closed position " + pos + "|"));
@@ -191,15 +185,6 @@ public sealed class BridgeEndToEndTests : IDisposable
         return p;
     }
 
-    static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     static string? Ev(string line) => Str(line, "event");
 
     static string? Str(string line, string key)
@@ -215,7 +200,7 @@ public sealed class BridgeEndToEndTests : IDisposable
 
         public void Add(string line) { lock (_all) { _all.Add(line); Monitor.PulseAll(_all); } }
 
-        public string Next(Func<string, bool> match, bool required = true)
+        public string Next(Func<string, bool> match)
         {
             var deadline = DateTime.UtcNow.AddMilliseconds(WaitMs);
             lock (_all)
@@ -226,10 +211,7 @@ public sealed class BridgeEndToEndTests : IDisposable
                         if (match(_all[i])) { _from = i + 1; return _all[i]; }
                     var left = deadline - DateTime.UtcNow;
                     if (left <= TimeSpan.Zero || !Monitor.Wait(_all, left))
-                    {
-                        if (required) Assert.Fail("no matching line within " + WaitMs + " ms");
-                        return null!;
-                    }
+                        throw new Xunit.Sdk.XunitException("no matching line within " + WaitMs + " ms");
                 }
             }
         }
@@ -239,34 +221,25 @@ public sealed class BridgeEndToEndTests : IDisposable
         public override string ToString() { lock (_all) return string.Join("\n", _all) + "\n"; }
     }
 
-    /// <summary>The indicator's side of the relay's upstream port: NDJSON lines with a source, every received line kept.</summary>
-    sealed class Indicator
+    /// <summary>The indicator stand-in on the relay's upstream port (it sends HELLO first); every received line kept.</summary>
+    sealed class Upstream
     {
-        readonly TcpClient _tcp = new();
-        readonly StreamWriter _w;
+        readonly Indicator _ind = new() { Out = TextWriter.Null };
         readonly Lines _in = new();
-        int _seq;
 
-        public Indicator(int port, List<Action> cleanup)
+        public Upstream(int port, List<Action> cleanup)
         {
-            _tcp.Connect(IPAddress.Loopback, port);
-            cleanup.Add(_tcp.Close);
-            _w = new StreamWriter(_tcp.GetStream(), new UTF8Encoding(false)) { AutoFlush = true };
-            var r = new StreamReader(_tcp.GetStream(), Encoding.UTF8);
-            new Thread(() => { try { string? l; while ((l = r.ReadLine()) != null) _in.Add(l); } catch { } }) { IsBackground = true }.Start();
+            _ind.Received += _in.Add;
+            _ind.Start("127.0.0.1", port);
+            cleanup.Add(_ind.Stop);
         }
-
-        public void SkipSeen() => _in.SkipSeen();
 
         /// <summary>Sends one event with the given extra JSON members; returns its msg_id.</summary>
-        public string Send(string ev, string members = "")
-        {
-            string id = Guid.NewGuid().ToString("D");
-            _w.Write("{\"v\":1,\"msg_id\":\"" + id + "\",\"seq\":" + ++_seq + ",\"ts\":" + DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
-                + ",\"source\":\"IND-1\",\"event\":\"" + ev + "\"" + (members.Length > 0 ? "," + members : "") + "}\n");
-            return id;
-        }
+        public string Send(string ev, string members = "") =>
+            _ind.Send("{\"event\":\"" + ev + "\"" + (members.Length > 0 ? "," + members : "") + "}");
 
-        public string Next(Func<string, bool> match, bool required = true) => _in.Next(match, required);
+        public string Next(Func<string, bool> match) => _in.Next(match);
+
+        public void SkipSeen() => _in.SkipSeen();
     }
 }
