@@ -13,6 +13,7 @@ namespace Bridge.Tests;
 /// The real relay on free loopback ports with the stand-in indicator and EA. The relay's log, accept
 /// switches and sink are static, so these tests share one class and run one after another.
 /// </summary>
+[Collection("relay")]
 public sealed class RelayTests : IDisposable
 {
     private const int WaitMs = 5000;
@@ -38,7 +39,7 @@ public sealed class RelayTests : IDisposable
         try { Directory.Delete(_dir, true); } catch { }
     }
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         var l = new TcpListener(IPAddress.Loopback, 0);
         l.Start();
