@@ -2180,9 +2180,9 @@ public static class Messages
     public static string Eu() => "Eu";
     public static string Ev() => "Ev";
     public static string EventCancel() => "EventCancel";
-    public static string EventClose() => "EventClose";
+    public static string EventClose() => "CLOSE";
     public static string EventModify() => "EventModify";
-    public static string EventNewOrder() => "EventNewOrder";
+    public static string EventNewOrder() => "NEW_ORDER";
     public static string EvidenceParticipationNotYetSeen => "EvidenceParticipationNotYetSeen";
     public static string Ew() => "Ew";
     public static string Ex() => "Ex";
