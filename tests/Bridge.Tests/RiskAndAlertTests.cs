@@ -161,7 +161,7 @@ public sealed class RiskAndAlertTests : IDisposable
     }
 
     [Fact]
-    public void AlertReachesTheWebhookAsGenericJsonAndAsServerChanForm()
+    public void AlertReachesTheWebhookAsGenericJsonAndAsServerChanFormOncePerCoolDown()
     {
         var hook = new Webhook(0, null);
         string url = hook.Start() + "/hook";
@@ -170,6 +170,8 @@ public sealed class RiskAndAlertTests : IDisposable
         AlertDispatcher.SaveSettings(new NotifierSettings { Webhook = true, Url = url });
         AlertDispatcher.RaiseAlert(AlertKind.RelayRestartGaveUp);
         Until(() => hook.Received.Count == 1);
+        // The same kind again within its cool-down is not delivered.
+        AlertDispatcher.RaiseAlert(AlertKind.RelayRestartGaveUp);
         AlertDispatcher.SaveSettings(new NotifierSettings { Webhook = true, Url = url, Shape = NotifyShape.ServerChan });
         AlertDispatcher.DispatchAlert(AlertKind.RelayDied, "title-2", "body 2");
         Until(() => hook.Received.Count == 2);
