@@ -12,17 +12,10 @@ using System.Text.Json;
 
 namespace Peers;
 
-public sealed class LicenseServer
+public sealed class LicenseServer : HttpStandIn
 {
-    readonly int _port;
-    readonly Action<string> _out;
-    readonly List<string> _requests = new();
-    HttpListener _listener;
-    Thread _thread;
-
-    public LicenseServer(int port, Action<string> output)
+    public LicenseServer(int port, Action<string> output) : base("license-server", port, output)
     {
-        _port = port; _out = output ?? (_ => { });
     }
 
     public static int Run(string[] args)
@@ -34,52 +27,19 @@ public sealed class LicenseServer
     }
 
     /// <summary>Request lines seen so far ("POST /path"), oldest first.</summary>
-    public List<string> Requests { get { lock (_requests) return new List<string>(_requests); } }
+    public List<string> Requests => Seen;
 
-    /// <summary>Listens on 127.0.0.1 and answers on a background thread; returns the base URL (no trailing slash).</summary>
-    public string Start()
+    protected override string Describe(HttpListenerRequest request, string body)
     {
-        _listener = Program.ListenHttp(_port, out string baseUrl);
-        _thread = new Thread(Serve) { IsBackground = true, Name = "license-server" };
-        _thread.Start();
-        return baseUrl;
+        string line = request.HttpMethod + " " + request.Url.AbsolutePath;
+        Out(line + (body.Length > 0 ? " " + body : ""));
+        return line;
     }
 
-    public void Stop()
-    {
-        try { _listener?.Stop(); } catch { }
-        try { _listener?.Close(); } catch { }
-        _thread?.Join(2000);
-    }
-
-    void Serve()
-    {
-        while (true)
-        {
-            HttpListenerContext ctx;
-            try { ctx = _listener.GetContext(); }
-            catch { return; }
-            try { Refuse(ctx); } catch (Exception e) { _out("license-server: " + e.Message); }
-        }
-    }
-
-    void Refuse(HttpListenerContext ctx)
-    {
-        string body;
-        using (var reader = new StreamReader(ctx.Request.InputStream, Encoding.UTF8))
-            body = reader.ReadToEnd();
-        string line = ctx.Request.HttpMethod + " " + ctx.Request.Url.AbsolutePath;
-        lock (_requests) _requests.Add(line);
-        _out(line + (body.Length > 0 ? " " + body : ""));
-        byte[] answer = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new Dictionary<string, string>
+    protected override (int Status, string Json) Answer(string line) =>
+        (403, JsonSerializer.Serialize(new Dictionary<string, string>
         {
             ["error"] = "refused by the licence server stand-in: " + line,
             ["code"] = "REFUSED",
         }));
-        ctx.Response.StatusCode = 403;
-        ctx.Response.ContentType = "application/json; charset=utf-8";
-        ctx.Response.ContentLength64 = answer.Length;
-        ctx.Response.OutputStream.Write(answer, 0, answer.Length);
-        ctx.Response.Close();
-    }
 }

@@ -1,22 +1,12 @@
 namespace App
 {
     /// <summary>
-    /// Three values read back by position.
+    /// Three values read back by position, as Licensing.TripleRecord.
     /// </summary>
-    internal sealed class Triple<T1, T2, T3>
+    internal sealed class Triple<T1, T2, T3> : Licensing.TripleRecord<T1, T2, T3>
     {
-        private readonly T1 _first;
-        private readonly T2 _second;
-        private readonly T3 _third;
-
-        public Triple(T1 first, T2 second, T3 third)
+        public Triple(T1 first, T2 second, T3 third) : base(first, second, third)
         {
-            _first = first;
-            _second = second;
-            _third = third;
         }
-
-        public T1 First() => _first;
-        public T3 Third() => _third;
     }
 }

@@ -27,20 +27,12 @@ namespace Licensing
     }
 
     /// <summary>
-    /// Two values kept together, for tables of test cases.
+    /// Two values kept together, for tables of test cases, as App.PairValue.
     /// </summary>
-    internal sealed class PairRecord<T1, T2>
+    internal sealed class PairRecord<T1, T2> : App.PairValue<T1, T2>
     {
-        private readonly T1 _first;
-        private readonly T2 _second;
-
-        public PairRecord(T1 first, T2 second)
+        public PairRecord(T1 first, T2 second) : base(first, second)
         {
-            _first = first;
-            _second = second;
         }
-
-        public T1 First() { return _first; }
-        public T2 Second() { return _second; }
     }
 }

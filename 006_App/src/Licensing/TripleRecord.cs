@@ -3,7 +3,7 @@ namespace Licensing
     /// <summary>
     /// Three values kept together, for tables of test cases.
     /// </summary>
-    internal sealed class TripleRecord<T1, T2, T3>
+    internal class TripleRecord<T1, T2, T3>
     {
         private readonly T1 _first;
         private readonly T2 _second;
