@@ -52,6 +52,36 @@ internal static class Compat
         public static void SetColorMode(SystemColorMode systemColorMode) { }
     }
 
+    // Mono's WinForms has no Control.DeviceDpi, LogicalToDeviceUnits or DpiChangedAfterParent, and Mono's JIT
+    // refuses a whole method that names one. The calls on the app's start and pages go through these three,
+    // which name them in methods of their own; under Mono a control stays at 96 DPI (its WinForms scales nothing).
+    internal static int DeviceDpi(Control control)
+    {
+        try { return ReadDeviceDpi(control); }
+        catch (MissingMethodException) { return 96; }
+    }
+
+    internal static int LogicalToDeviceUnits(Control control, int value)
+    {
+        try { return ToDeviceUnits(control, value); }
+        catch (MissingMethodException) { return value; }
+    }
+
+    internal static void AddDpiChangedAfterParent(Control control, EventHandler handler)
+    {
+        try { AddDpiHandler(control, handler); }
+        catch (MissingMethodException) { }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static int ReadDeviceDpi(Control control) => control.DeviceDpi;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static int ToDeviceUnits(Control control, int value) => control.LogicalToDeviceUnits(value);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static void AddDpiHandler(Control control, EventHandler handler) => control.DpiChangedAfterParent += handler;
+
     private static readonly ConditionalWeakTable<TextBox, string> Placeholders = new ConditionalWeakTable<TextBox, string>();
 
     extension(TextBox box)

@@ -12,6 +12,16 @@ void *GetFocus(void) { return 0; }
 /* 96 DPI: 100 % scaling. */
 uint32_t GetDpiForWindow(void *hwnd) { return 96; }
 
+/* Frame metrics of a plain desktop at 96 DPI (scaled with dpi): size frame 4, padded border 4; others 0. */
+int32_t GetSystemMetricsForDpi(int32_t index, uint32_t dpi)
+{
+    int32_t at96 = (index == 32 || index == 33 || index == 92) ? 4 : 0; /* SM_CXSIZEFRAME, SM_CYSIZEFRAME, SM_CXPADDEDBORDER */
+    return at96 * (int32_t)dpi / 96;
+}
+
+/* Mono's windows are not user32 windows: none is maximized as user32 sees it. */
+int32_t IsZoomed(void *hwnd) { return 0; }
+
 /* GDI/USER object counts are not kept here; 0 is the documented "unavailable" answer. */
 uint32_t GetGuiResources(void *process, uint32_t flags) { return 0; }
 

@@ -546,7 +546,7 @@ internal sealed class ChannelListPanel : UserControl
             Draw(account, Font, new Rectangle(left, y, Math.Max(1, accountWidth + Theme.ScaleForDpi(4)), titleHeight), Theme.Text2(),
                 TextFormatFlags.SingleLine);
             if (!string.IsNullOrEmpty(suffix))
-                Draw(suffix, Theme.GetFontAtDpi(9f, DeviceDpi, FontStyle.Regular), new Rectangle(
+                Draw(suffix, Theme.GetFontAtDpi(9f, Compat.DeviceDpi(this), FontStyle.Regular), new Rectangle(
                         left + accountWidth + Theme.ScaleForDpi(8),
                         y,
                         Math.Max(1, DataWidth - accountWidth - Theme.ScaleForDpi(8)),

@@ -63,7 +63,7 @@ internal static class FieldChecker
         int num2 = 96;
         try
         {
-            num2 = tx.DeviceDpi;
+            num2 = Compat.DeviceDpi(tx);
         }
         catch
         {

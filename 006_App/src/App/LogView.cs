@@ -16,6 +16,8 @@ namespace App
     /// </summary>
     internal sealed class LogView : Control
     {
+        // Mono's WinForms has no LogicalToDeviceUnits (see Compat); the view's calls bind to this one.
+        private new int LogicalToDeviceUnits(int value) => Compat.LogicalToDeviceUnits(this, value);
         private readonly List < LogRow > _rows = new List<LogRow>();
         private int _top;
         /// <summary>
@@ -63,7 +65,7 @@ namespace App
         }
         private Font RowFont()
         {
-            return Theme.GetFontAtDpi(9f, base.DeviceDpi, FontStyle.Regular);
+            return Theme.GetFontAtDpi(9f, Compat.DeviceDpi(this), FontStyle.Regular);
         }
         private int LineHeight()
         {
@@ -274,12 +276,12 @@ namespace App
         private void EnsureLayout()
         {
             // Text and Reset force a rebuild by setting _layoutWidth to -1.
-            if (_layoutWidth == ClientSize.Width && _layoutDpi == base.DeviceDpi)
+            if (_layoutWidth == ClientSize.Width && _layoutDpi == Compat.DeviceDpi(this))
             {
                 return;
             }
             _layoutWidth = ClientSize.Width;
-            _layoutDpi = base.DeviceDpi;
+            _layoutDpi = Compat.DeviceDpi(this);
             _offsets.Clear();
             _contentHeight = 0;
             // 176 logical units = 12 + 75 + 69 for the columns before the body, a 12 right margin,

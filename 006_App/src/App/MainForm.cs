@@ -254,7 +254,7 @@ namespace App
                 {
                     // The border is 8 logical pixels at the form's current DPI, for example 12
                     // device pixels at 144 DPI.
-                    int num = base.LogicalToDeviceUnits(8);
+                    int num = Compat.LogicalToDeviceUnits(this, 8);
                     bool flag = point.X < num;
                     bool flag2 = point.X >= base.ClientSize.Width - num;
                     bool flag3 = point.Y >= base.ClientSize.Height - num;
@@ -305,6 +305,7 @@ namespace App
             else if (ba == CaptionButton.Close) _band.RequestClose();
         }
         internal TitleBar CaptionBand() { return _band; }
+#if !MONO // Mono's WinForms has no DpiChangedEventArgs nor OnDpiChanged, and the override would keep MainForm from loading
         /// <summary>
         /// Theme.CurrentDpi is updated first, because the metric refresh, the section sync and the
         /// caption height below all read it through the theme scaling.
@@ -333,6 +334,7 @@ namespace App
             }
             catch { }
         }
+#endif
         private void SyncActivePageForDpi()
         {
             // Reentrancy guard: the layout performed below can lead back into this method.
@@ -385,7 +387,7 @@ namespace App
             base.OnHandleCreated(e);
             try
             {
-                Theme.CurrentDpi = base.DeviceDpi;
+                Theme.CurrentDpi = Compat.DeviceDpi(this);
                 Theme.CurrentDpiWrites++;
             }
             catch { }

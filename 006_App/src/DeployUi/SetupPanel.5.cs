@@ -369,7 +369,7 @@ internal sealed partial class SetupPanel : UserControl, Theme.IKeyboardAware, ID
         sizer.label.FontChanged += sizer.OnFontChanged;
         sizer.label.HandleCreated += sizer.OnPaddingChanged;
         sizer.label.Layout += sizer.OnLayoutChanged;
-        sizer.label.DpiChangedAfterParent += sizer.OnVisibleChanged2;
+        Compat.AddDpiChangedAfterParent(sizer.label, sizer.OnVisibleChanged2);
         sizer.UpdateMinimumHeight();
         return sizer.label;
     }

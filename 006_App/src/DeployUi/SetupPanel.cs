@@ -573,7 +573,7 @@ namespace DeployUi
             };
             Theme.MarkMustFit(_rows);
             _rows.HandleCreated += OnLayoutChanged;
-            _rows.DpiChangedAfterParent += OnSizeChanged;
+            Compat.AddDpiChangedAfterParent(_rows, OnSizeChanged);
             _rows.Name = Resources.Messages.amN();
             Theme.AddRow(_page, _rows);
 

@@ -103,7 +103,10 @@ namespace Licensing
             label.Invalidate();
         }
 
-        /// <summary>A bold title over a wrapped body text; FindHelpBox finds it from any control inside.</summary>
+        /// <summary>
+        /// A header (bold title and a details button) over a wrapped body text that the button shows and hides;
+        /// callers move the header's one Button into their action rows. FindHelpBox finds it from any control inside.
+        /// </summary>
         public static Control CreateHelpBlock(string title, string body)
         {
             TableLayoutPanel box = CreateGrid(1, 2);
@@ -111,9 +114,12 @@ namespace Licensing
             box.BackColor = SurfaceAlt2();
             box.Padding = new Padding(ScaleForDpi(10), ScaleForDpi(8), ScaleForDpi(10), ScaleForDpi(8));
             box.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
-            Label head = CreateLabel(title, true);
-            box.Controls.Add(head, 0, 0);
             Label text = CreateWrappedProse(body, TextMuted2());
+            text.Visible = false;
+            TableLayoutPanel head = CreateGrid(2, 1);
+            head.Controls.Add(CreateLabel(title, true), 0, 0);
+            head.Controls.Add(CreateGhostButton(Resources.Messages.DetailsButtonText(), (_, _) => text.Visible = !text.Visible), 1, 0);
+            box.Controls.Add(head, 0, 0);
             box.Controls.Add(text, 0, 1);
             MarkExplainBox(text);
             return Remember(_helpBoxes, box);

@@ -1979,7 +1979,7 @@ public static class Messages
     public static string DetailsButtonText() => "DetailsButtonText";
     public static string DetailsLabel() => "DetailsLabel";
     public static string DetailsPanelLabel() => "DetailsPanelLabel";
-    public static string DetectedPanelName() => "DetectedPanelName";
+    public static string DetectedPanelName() => BQD();
     public static string Df() => "Df";
     public static string Di() => "Di";
     public static string DiagCardHeight() => "DiagCardHeight";
@@ -2199,7 +2199,7 @@ public static class Messages
     public static string FP() => "FP";
     public static string FalseText() => "FalseText";
     public static string FieldSeparator() => "FieldSeparator";
-    public static string FieldsPanelName() => "FieldsPanelName";
+    public static string FieldsPanelName() => amp();
     public static string FilterAllLabel() => "FilterAllLabel";
     public static string Flat => "Flat";
     public static string FolderMissingPrefix() => "FolderMissingPrefix";
@@ -2710,7 +2710,7 @@ public static class Messages
     public static string PresetPlaceholder() => "PresetPlaceholder";
     public static string PresetSectionTitle() => "PresetSectionTitle";
     public static string PresetTableName() => "PresetTableName";
-    public static string PresetsPanelName() => "PresetsPanelName";
+    public static string PresetsPanelName() => amq();
     public static string PretradeProjection => "PretradeProjection";
     public static string PreviewButton() => "PreviewButton";
     public static string PreviewFailedPrefix() => "PreviewFailedPrefix";
