@@ -66,6 +66,7 @@ internal sealed class OrderDetailPanel : ScrollableControl
     }
     protected override void OnLayout(LayoutEventArgs e)
     {
+        if (HorizontalScroll.Minimum < 0) HorizontalScroll.Minimum = 0; // see WndProc
         base.OnLayout(e);
         EnforceCleanHost();
     }
@@ -76,6 +77,9 @@ internal sealed class OrderDetailPanel : ScrollableControl
     }
     protected override void WndProc(ref Message m)
     {
+        // Mono's scroll recalculation leaves the unused horizontal bar at -1..-1 once the client is narrower
+        // than a scrollbar (the hidden page's 1x1), and then throws on every later layout; Windows never does.
+        if (HorizontalScroll.Minimum < 0) HorizontalScroll.Minimum = 0;
         base.WndProc(ref m);
         // After each of these messages the bars are hidden again, since handling them can re-show
         // them.
