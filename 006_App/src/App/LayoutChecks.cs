@@ -272,6 +272,7 @@ namespace App
                     // not per session. The constructor reports in isFirst whether this process
                     // created the mutex.
                     _mutex = new Mutex(true, MutexName, out isFirst);
+                    isFirst = isFirst && InstanceLock.Claim(MutexName); // Mono: named mutexes stay in their process
                 }
                 catch
                 {
@@ -286,6 +287,7 @@ namespace App
                     AppLogger.LogWarning(Messages.Yr());
                     try
                     {
+                        InstanceLock.Signal(MutexName); // Mono: the named event below is never found
                         EventWaitHandle existing;
                         if (EventWaitHandle.TryOpenExisting(SignalName, out existing))
                         {
@@ -306,6 +308,7 @@ namespace App
                     // Auto-reset event: each Set() wakes one waiter, used to bring
                     // the window forward when a second instance is launched.
                     activationSignal = new EventWaitHandle(false, EventResetMode.AutoReset, SignalName, out bool signalFirst);
+                    InstanceLock.Forward(activationSignal); // Mono: a second copy's signal arrives by loopback
                 }
                 catch { }
             }
