@@ -17,36 +17,11 @@ namespace App.Tests;
 [Collection("Process environment")]
 public sealed class LicensingTests : IDisposable
 {
-    readonly string _root = Path.Combine(Path.GetTempPath(), "licensing-tests-" + Guid.NewGuid().ToString("N"));
-    readonly Dictionary<string, string> _savedEnv = new();
-    readonly string _savedSubKey = LicenseStateStore.RegistrySubKey;
-    readonly LicenseServer _server = new LicenseServer(0, null);
+    readonly AppEnvironment _env = new AppEnvironment("licensing-tests");
+    string _root => _env.Root;
+    LicenseServer _server => _env.Server;
 
-    public LicensingTests()
-    {
-        Directory.CreateDirectory(Path.Combine(_root, "data"));
-        Directory.CreateDirectory(Path.Combine(_root, "config"));
-        SetEnv(Resources.Messages.ww(), Path.Combine(_root, "data"));
-        SetEnv("XDG_CONFIG_HOME", Path.Combine(_root, "config"));
-        SetEnv(Resources.Messages.Bpl(), _server.Start());
-        LicenseStateStore.RegistrySubKey = "Software\\LicensingTests\\" + Guid.NewGuid().ToString("N");
-    }
-
-    public void Dispose()
-    {
-        _server.Stop();
-        foreach (var pair in _savedEnv)
-            Environment.SetEnvironmentVariable(pair.Key, pair.Value);
-        try { Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(LicenseStateStore.RegistrySubKey, false); } catch { }
-        LicenseStateStore.RegistrySubKey = _savedSubKey;
-        try { Directory.Delete(_root, true); } catch { }
-    }
-
-    void SetEnv(string name, string value)
-    {
-        _savedEnv[name] = Environment.GetEnvironmentVariable(name);
-        Environment.SetEnvironmentVariable(name, value);
-    }
+    public void Dispose() => _env.Dispose();
 
     [Fact]
     public void ActivationIsRefusedByTheServerAndTheStatusStaysUnlicensed()
