@@ -142,13 +142,13 @@ public sealed class MainWindowFixture : IDisposable
     }
 }
 
-/// <summary>Each page of the main window, opened by the window's own navigation.</summary>
+/// <summary>Each page of the main window, opened by the window's own navigation, and its close question.</summary>
 [Collection("Process environment")]
-public sealed class MainWindowPageTests : IClassFixture<MainWindowFixture>
+public sealed class MainWindowTests : IClassFixture<MainWindowFixture>
 {
     readonly MainWindowFixture _window;
 
-    public MainWindowPageTests(MainWindowFixture window) => _window = window;
+    public MainWindowTests(MainWindowFixture window) => _window = window;
 
     [Theory]
     [InlineData(0, typeof(AcceptOrdersPanel))]
@@ -180,6 +180,32 @@ public sealed class MainWindowPageTests : IClassFixture<MainWindowFixture>
         Assert.True(shown.Size.Width > 300 && shown.Size.Height > 100, "page size " + shown.Size);
         Assert.True(shown.TextControls > 0);
         lock (_window.Errors) Assert.Empty(_window.Errors);
+    }
+
+    [Fact]
+    public void ClosingAsksTheCloseQuestionAndItsCancelKeepsTheWindow()
+    {
+        MainForm form = _window.Form;
+        List<string> asked = _window.OnUi(() =>
+        {
+            var texts = new List<string>();
+            using var timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += (_, _) =>
+            {
+                StartupDialog dialog = Application.OpenForms.OfType<StartupDialog>().FirstOrDefault();
+                if (dialog == null) return;
+                timer.Stop();
+                texts.AddRange(Descendants(dialog).Where(c => c.Visible).Select(c => c.Text));
+                dialog.AskButton().PerformClick();
+            };
+            timer.Start();
+            form.Close();
+            return texts;
+        });
+
+        Assert.Contains(Resources.Messages.tF(), asked);
+        Assert.Contains(Resources.Messages.RememberCloseChoice(), asked);
+        Assert.True(_window.OnUi(() => !form.IsDisposed && form.Visible));
     }
 
     static IEnumerable<Control> Descendants(Control root)
