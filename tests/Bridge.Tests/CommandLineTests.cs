@@ -1,6 +1,8 @@
 using System.Diagnostics;
+using System.Runtime.ExceptionServices;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using AtasBridgeRelay;
 using Peers;
 using Msg = Resources.Messages;
@@ -73,5 +75,65 @@ public sealed class CommandLineTests : IDisposable
         Assert.Equal(failures == 0 ? 0 : 1, exit);
         Assert.Equal(failures == 0 ? Msg.GP() : Msg.Go(), root.GetProperty(Msg.ek()).GetString());
         Assert.Contains(checks, c => c.GetProperty(Msg.BjY()).GetString() == framing && c.GetProperty(Msg.Bjy()).GetString() == Msg.GP());
+    }
+}
+
+/// <summary>
+/// The scenario command's target (switch Yk: Licensing.ScenarioRunner.Run) with the environment
+/// variable that selects the layout audit, LayoutAudit.Program.Main: it opens the main window under
+/// Xvfb, walks its steps and prints a pass/fail line per check and a last verdict line. The switch
+/// itself is matched case-insensitively and never reaches Yk past YK, so the target is called here.
+/// </summary>
+[Collection("Process environment")]
+public sealed class ScenarioCommandTests : IDisposable
+{
+    readonly string _root = Path.Combine(Path.GetTempPath(), "scenario-tests-" + Guid.NewGuid().ToString("N"));
+    readonly Dictionary<string, string> _savedEnv = new();
+
+    public ScenarioCommandTests()
+    {
+        Directory.CreateDirectory(_root);
+        SetEnv(Msg.ww(), _root);
+        SetEnv(Msg.BNA(), Msg.ag());
+    }
+
+    public void Dispose()
+    {
+        foreach (var pair in _savedEnv)
+            Environment.SetEnvironmentVariable(pair.Key, pair.Value);
+        try { Directory.Delete(_root, true); } catch { }
+    }
+
+    void SetEnv(string name, string value)
+    {
+        _savedEnv[name] = Environment.GetEnvironmentVariable(name);
+        Environment.SetEnvironmentVariable(name, value);
+    }
+
+    [Fact]
+    public void LayoutAuditScenarioPrintsItsChecksAndAVerdictThatMatchesTheExitCode()
+    {
+        var output = new StringWriter();
+        TextWriter savedOut = Console.Out;
+        int exit = -1;
+        Exception error = null;
+        var thread = new Thread(() => { try { exit = Licensing.ScenarioRunner.Run(null); } catch (Exception ex) { error = ex; } }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        Console.SetOut(output);
+        try
+        {
+            thread.Start();
+            Assert.True(thread.Join(120000), "the layout audit did not finish within 120 s");
+        }
+        finally { Console.SetOut(savedOut); }
+        if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+
+        var lines = output.ToString().Split('\n').Select(l => l.TrimEnd('\r')).ToList();
+        var checks = lines.Select(l => Regex.Match(l, "^" + Msg.BQu() + "\\w+?" + Msg.ad() + "(" + Msg.ae() + "|" + Msg.aE() + ")"))
+            .Where(m => m.Success).ToList();
+        Assert.NotEmpty(checks);
+        bool passed = checks.All(m => m.Groups[1].Value == Msg.ae());
+        Assert.Equal(passed ? 0 : 1, exit);
+        Assert.Contains(Msg.GR() + (passed ? Msg.GP() : Msg.Go()), lines);
     }
 }
