@@ -8,8 +8,9 @@ namespace Licensing
     /// <summary>
     /// ECDSA P-256 checks for the licence blob, the integrity manifest and update manifests. A
     /// public key is the Base64 of its SubjectPublicKeyInfo; a signature is the Base64 of r||s over
-    /// the SHA-256 of the UTF-8 text. Anything malformed throws, and every caller counts a throw as
-    /// a failed check.
+    /// the SHA-256 of the UTF-8 text. A key text that is no P-256 public key (the hidden key text is
+    /// none) gives no key, which verifies nothing; other malformed input throws, and the callers
+    /// count a throw as a failed check.
     /// </summary>
     internal static class Triple
     {
@@ -25,9 +26,10 @@ namespace Licensing
 
         public static ECDsa LoadPublicKey(string publicKey)
         {
-            byte[] der = Convert.FromBase64String(publicKey);
+            byte[] der;
+            try { der = Convert.FromBase64String(publicKey); } catch (FormatException) { return null; }
             if (der.Length != P256Header.Length + 64 || !der.Take(P256Header.Length).SequenceEqual(P256Header))
-                throw new CryptographicException();
+                return null;
             ECParameters parameters = new ECParameters
             {
                 Curve = ECCurve.NamedCurves.nistP256,
