@@ -9,7 +9,13 @@ namespace App
     internal static class Program
     {
         [STAThread]
-        private static int Main(string[] args) => LayoutChecks.RunLauncher(args);
+        private static int Main(string[] args)
+        {
+            // The app's relays keep their log out of the console (AcceptOrdersPanel.2.cs sets the same before the
+            // page's relay starts); the self-check's probe relay would otherwise write into the JSON report's output.
+            AtasBridgeRelay.Log.EchoToConsole = false;
+            return LayoutChecks.RunLauncher(args);
+        }
 
         /// <summary>Records a failure that the caller chose to survive.</summary>
         internal static void LogBestEffortFailure(string what, Exception ex) => AppLogger.LogException(what, ex);

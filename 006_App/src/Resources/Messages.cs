@@ -1325,7 +1325,7 @@ public static class Messages
     public static string BjG() => "BjG";
     public static string BjH() => "BjH";
     public static string BjI() => "BjI";
-    public static string BjJ() => "BjJ";
+    public static string BjJ() => "BjJ\n";
     public static string BjK() => "BjK";
     public static string BjL() => "BjL";
     public static string BjM() => "BjM";
@@ -2353,7 +2353,7 @@ public static class Messages
     public static string Iw() => "Iw";
     public static string Iy() => "Iy";
     public static string J() => "J";
-    public static string JE() => "JE";
+    public static string JE() => "127.0.0.1";
     public static string JK() => "JK";
     public static string JM() => "JM";
     public static string Jd() => "Jd";
@@ -4994,7 +4994,7 @@ public static class Messages
     public static string gQ() => "gQ";
     public static string gR() => "gR";
     public static string gS() => "gS";
-    public static string gT() => "gT";
+    public static string gT() => "N";
     public static string gU() => "gU";
     public static string gV() => "gV";
     public static string gW() => "gW";
@@ -5241,7 +5241,7 @@ public static class Messages
     public static string @or() => "or";
     public static string os() => "os";
     public static string ou() => "ou";
-    public static string ov() => "ov";
+    public static string ov() => "up.ndjson";
     public static string pA() => "pA";
     public static string pH() => "pH";
     public static string pI() => "pI";
