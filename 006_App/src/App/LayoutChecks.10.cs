@@ -603,7 +603,7 @@ internal static partial class LayoutChecks
                 Console.WriteLine(Resources.Messages.anU() + titleLeft
                     + Resources.Messages.Ci() + card.Padding
                     + Resources.Messages.aIV() + contentLeft
-                    + Resources.Messages.Bo() + card.DeviceDpi
+                    + Resources.Messages.Bo() + Compat.DeviceDpi(card)
                     + Resources.Messages.fV() + card.Bounds
                     + Resources.Messages.anu()
                     + string.Join(Resources.Messages.BE(), card.Controls.Cast<Control>()

@@ -137,7 +137,7 @@ internal static partial class LayoutChecks
             // Scales the reported size back to a 96 DPI baseline and expects 9 within 0.1. At 144
             // DPI a reported 13.5 gives 13.5 * 96 / 144 = 9.0. A failed parse leaves 0, which
             // always fails.
-            bool sizeOk = Math.Abs(fontSize * 96.0 / (double)view.DeviceDpi - 9.0) <= 0.1;
+            bool sizeOk = Math.Abs(fontSize * 96.0 / (double)Compat.DeviceDpi(view) - 9.0) <= 0.1;
             bool passed = noRawMarkers && noClipping && fontReported && sizeOk;
             if (!passed)
             {

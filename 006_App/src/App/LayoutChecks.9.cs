@@ -172,16 +172,16 @@ internal static partial class LayoutChecks
         {
             breaches.Add(Messages.aMy());
         }
-        if (Theme.CurrentDpi != form.DeviceDpi)
+        if (Theme.CurrentDpi != Compat.DeviceDpi(form))
         {
-            breaches.Add(string.Concat(Messages.aMZ(), Theme.CurrentDpi.ToString(), Messages.aMz(), form.DeviceDpi.ToString(), Messages.amA()));
+            breaches.Add(string.Concat(Messages.aMZ(), Theme.CurrentDpi.ToString(), Messages.aMz(), Compat.DeviceDpi(form).ToString(), Messages.amA()));
         }
         // The 40 px base title scales linearly: 120 DPI gives 50 and 144 DPI gives 60. At 96 DPI
         // it must stay exactly 40.
-        int expectedTitleHeight = form.DeviceDpi == 96 ? 40 : (int)Math.Round(40 * form.DeviceDpi / 96d);
+        int expectedTitleHeight = Compat.DeviceDpi(form) == 96 ? 40 : (int)Math.Round(40 * Compat.DeviceDpi(form) / 96d);
         if (Theme.ScaleForDpi(40) != expectedTitleHeight)
         {
-            breaches.Add(string.Concat(Messages.ama(), form.DeviceDpi.ToString(), Messages.amB()));
+            breaches.Add(string.Concat(Messages.ama(), Compat.DeviceDpi(form).ToString(), Messages.amB()));
         }
 
         string screenName = Messages.IG();
@@ -194,7 +194,7 @@ internal static partial class LayoutChecks
         catch
         {
         }
-        Console.WriteLine(string.Concat(Messages.amb(), Theme.CurrentDpi.ToString(), Messages.Cb(), form.DeviceDpi.ToString(), Messages.amC(), Theme.CurrentDpiWrites.ToString(), Messages.Hv(), screenName, Messages.amc(), form.Location.X.ToString(), Messages.BE(), form.Location.Y.ToString()));
+        Console.WriteLine(string.Concat(Messages.amb(), Theme.CurrentDpi.ToString(), Messages.Cb(), Compat.DeviceDpi(form).ToString(), Messages.amC(), Theme.CurrentDpiWrites.ToString(), Messages.Hv(), screenName, Messages.amc(), form.Location.X.ToString(), Messages.BE(), form.Location.Y.ToString()));
 
         int middleY = form.ClientSize.Height / 2;
         int middleX = form.ClientSize.Width / 2;

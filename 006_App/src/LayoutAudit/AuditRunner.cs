@@ -205,7 +205,7 @@ namespace LayoutAudit
                         Context.State.LogCheck(Context.form.ThemeApplyCount() == themeApplies && Theme.IsDarkMode() == Context.State.dark, Messages.Bsb(), Messages.BsC());
                         LayoutVerifier2.CheckFormHasNoScrollers(Context.State.dialog, ref Context.State.failures, Messages.Nz());
                         Context.State.LogCheck(Context.State.dialog.BackColor == Theme.Background(), Messages.Bsc(), Messages.BsD() + Context.State.dialog.BackColor.ToArgb().ToString(Messages.BoW()) + Messages.Bsd() + Theme.Background().ToArgb().ToString(Messages.BoW()) + Messages.BsE() + Theme.IsDarkMode().ToString());
-                        Console.WriteLine(Messages.Bse() + Context.State.dialog.DeviceDpi.ToString() + Messages.BqQ() + (Context.State.dark ? Messages.Hd() : Messages.Gq()));
+                        Console.WriteLine(Messages.Bse() + Compat.DeviceDpi(Context.State.dialog).ToString() + Messages.BqQ() + (Context.State.dark ? Messages.Hd() : Messages.Gq()));
                     }
                     else if (Context.State.step <= 10)
                     {

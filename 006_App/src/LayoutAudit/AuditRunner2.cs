@@ -191,7 +191,7 @@ internal static class AuditRunner2
                             // tick.
                             form.ShowSection(state.focus == Messages.aG() ? 3 : state.focus == Messages.ag() ? 2 : 1);
                             form.ScrollToFraction(0);
-                            Console.WriteLine(Messages.Brh() + state.focus + Messages.Bo() + form.DeviceDpi + Messages.BqQ() + (state.dark ? Messages.Hd() : Messages.Gq()));
+                            Console.WriteLine(Messages.Brh() + state.focus + Messages.Bo() + Compat.DeviceDpi(form) + Messages.BqQ() + (state.dark ? Messages.Hd() : Messages.Gq()));
                         }
                         else if (state.focus == Messages.af())
                         {

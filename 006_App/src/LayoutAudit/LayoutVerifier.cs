@@ -27,7 +27,7 @@ namespace LayoutAudit
         /// </summary>
         internal static void RunSizeSweep(MainForm form, ref int failures)
         {
-            Console.WriteLine("有效 DPI=" + Theme.ScaleForDpi(96).ToString() + " UI=" + form.DeviceDpi.ToString());
+            Console.WriteLine("有效 DPI=" + Theme.ScaleForDpi(96).ToString() + " UI=" + Compat.DeviceDpi(form).ToString());
             Rectangle bounds = form.Bounds;
             // This lookup runs before the try block, so a missing or duplicated EntryGrid throws
             // out of the method instead of being counted as a failure.

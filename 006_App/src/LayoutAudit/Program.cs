@@ -501,7 +501,7 @@ static class Program
                 {
                     runner.form.ApplyTheme(runner.Context.dark);
                     runner.form.ClientSize = new Size(Theme.ScaleForDpi(1200), Theme.ScaleForDpi(788));
-                    Console.WriteLine(Resources.Messages.Bqp() + runner.form.DeviceDpi.ToString() + Resources.Messages.BqQ() + (runner.Context.dark ? Resources.Messages.Hd() : Resources.Messages.Gq()));
+                    Console.WriteLine(Resources.Messages.Bqp() + Compat.DeviceDpi(runner.form).ToString() + Resources.Messages.BqQ() + (runner.Context.dark ? Resources.Messages.Hd() : Resources.Messages.Gq()));
                     runner.Context.step++;
                     timer.Start();
                     return;
@@ -617,7 +617,7 @@ static class Program
             runner.Context.ReportCheck(runner.Context.entriesBefore.Count > 0 && runner.form.SymbolsPage().HasVisibleGridRows(), Resources.Messages.BRc(), Resources.Messages.aU() + runner.Context.entriesBefore.Count.ToString() + Resources.Messages.CK() + runner.form.SymbolsPage().GetLayoutDiagnostics());
             runner.Context.ReportCheck(!list.AdvancedMode && !list.AutoScroll, Resources.Messages.BRD(), Resources.Messages.BRd() + list.AdvancedMode.ToString() + Resources.Messages.BRE() + list.AutoScroll.ToString());
             runner.Context.ReportCheck(relayoutCalls == 0 && handlerLayouts <= 100, Resources.Messages.BRe(), Resources.Messages.Bqo() + handlerLayouts.ToString() + Resources.Messages.BqP() + relayoutCalls.ToString());
-            Console.WriteLine(Resources.Messages.BRF() + handlerMs.ToString(Resources.Messages.BRf()) + Resources.Messages.BRG() + totalMs.ToString(Resources.Messages.BRf()) + Resources.Messages.BRg() + handlerLayouts.ToString() + Resources.Messages.Bo() + runner.form.DeviceDpi.ToString());
+            Console.WriteLine(Resources.Messages.BRF() + handlerMs.ToString(Resources.Messages.BRf()) + Resources.Messages.BRG() + totalMs.ToString(Resources.Messages.BRf()) + Resources.Messages.BRg() + handlerLayouts.ToString() + Resources.Messages.Bo() + Compat.DeviceDpi(runner.form).ToString());
 
             // Switching away and flushing messages and paints first means the following
             // measurement covers only the re-show of section 2.
@@ -730,7 +730,7 @@ static class Program
                 Console.WriteLine(Resources.Messages.BRm() + entry.Key + Resources.Messages.axR() + entry.Value.ToString() + Resources.Messages.amc() + path);
             }
 
-            Console.WriteLine(Resources.Messages.BRN() + handlerMs.ToString(Resources.Messages.BRf()) + Resources.Messages.BRG() + totalMs.ToString(Resources.Messages.BRf()) + Resources.Messages.BRg() + handlerLayouts.ToString() + Resources.Messages.BqP() + relayoutCalls.ToString() + Resources.Messages.Bo() + runner.form.DeviceDpi.ToString());
+            Console.WriteLine(Resources.Messages.BRN() + handlerMs.ToString(Resources.Messages.BRf()) + Resources.Messages.BRG() + totalMs.ToString(Resources.Messages.BRf()) + Resources.Messages.BRg() + handlerLayouts.ToString() + Resources.Messages.BqP() + relayoutCalls.ToString() + Resources.Messages.Bo() + Compat.DeviceDpi(runner.form).ToString());
 
             var relayouts = Theme.CallsForDiagnostics - relayoutCallsBefore;
             Console.WriteLine(Resources.Messages.BRn() + relayouts.ToString() + Resources.Messages.BRO());

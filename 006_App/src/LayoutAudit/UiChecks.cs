@@ -226,8 +226,8 @@ namespace LayoutAudit
 				int measured = MeasureInkHeight(label);
 				// 25 px at 96 DPI, scaled and rounded half to even: 120 DPI gives 31 and 144 DPI
 				// gives 38. A tolerance of 2 px applies.
-				int expected = (int)Math.Round(25.0 * label.DeviceDpi / 96.0);
-				Report(Math.Abs(measured - expected) <= 2, Resources.Messages.ao(), Resources.Messages.aP() + label.DeviceDpi + Resources.Messages.ap() + measured + Resources.Messages.aQ() + expected, ref failures);
+				int expected = (int)Math.Round(25.0 * Compat.DeviceDpi(label) / 96.0);
+				Report(Math.Abs(measured - expected) <= 2, Resources.Messages.ao(), Resources.Messages.aP() + Compat.DeviceDpi(label) + Resources.Messages.ap() + measured + Resources.Messages.aQ() + expected, ref failures);
 				// Setting the same value again must leave the ink height unchanged.
 				metric.SetValue(Resources.Messages.aO(), Theme.Text2());
 				Report(MeasureInkHeight(label) == measured, Resources.Messages.aq(), Resources.Messages.aR() + MeasureInkHeight(label), ref failures);
@@ -428,7 +428,7 @@ namespace LayoutAudit
 				string environmentVariable = Environment.GetEnvironmentVariable(Resources.Messages.Be());
 				if (!string.IsNullOrEmpty(environmentVariable))
 				{
-					bitmap.Save(Path.Combine(environmentVariable, Resources.Messages.BF() + main.DeviceDpi + Resources.Messages.Bf()));
+					bitmap.Save(Path.Combine(environmentVariable, Resources.Messages.BF() + Compat.DeviceDpi(main) + Resources.Messages.Bf()));
 				}
 			}
 			TextBox textBox = Descendants(main.SymbolsPage()).OfType<TextBox>().First(t => t.Visible);
@@ -454,7 +454,7 @@ namespace LayoutAudit
 				}
 				// Expects exactly round(2 × DPI / 96) accent pixels: 2 at 96 DPI, 3 at 144, and 2
 				// at 120, because 2.5 rounds to even.
-				Report(accentPixels == (int)Math.Round(2.0 * textBox.DeviceDpi / 96.0), Resources.Messages.BG(), Resources.Messages.Bg() + accentPixels, ref failures);
+				Report(accentPixels == (int)Math.Round(2.0 * Compat.DeviceDpi(textBox) / 96.0), Resources.Messages.BG(), Resources.Messages.Bg() + accentPixels, ref failures);
 			}
 		}
 
@@ -590,8 +590,8 @@ namespace LayoutAudit
 				int measured = MeasureInkHeight(textBox);
 				// 11 px at 96 DPI scaled and rounded half to even: 144 DPI gives 16 (from 16.5). A
 				// tolerance of 1 px applies.
-				int expected = (int)Math.Round(11.0 * textBox.DeviceDpi / 96.0);
-				Report(Math.Abs(measured - expected) <= 1, Resources.Messages.BO(), Resources.Messages.aR() + measured + Resources.Messages.aQ() + expected + Resources.Messages.Bo() + textBox.DeviceDpi, ref failures);
+				int expected = (int)Math.Round(11.0 * Compat.DeviceDpi(textBox) / 96.0);
+				Report(Math.Abs(measured - expected) <= 1, Resources.Messages.BO(), Resources.Messages.aR() + measured + Resources.Messages.aQ() + expected + Resources.Messages.Bo() + Compat.DeviceDpi(textBox), ref failures);
 				parent.Close();
 			}
 		}
@@ -948,7 +948,7 @@ namespace LayoutAudit
 					{
 						button.DrawToBitmap(bitmap, button.ClientRectangle);
 						graphics.Clear(Theme.Surface2());
-						TextRenderer.DrawText(graphics, Resources.Messages.bM(), Theme.GetFontAtDpi(9f, button.DeviceDpi, FontStyle.Regular), new Rectangle(Point.Empty, bitmap2.Size), Theme.TextMuted2(), TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl | TextFormatFlags.NoPadding);
+						TextRenderer.DrawText(graphics, Resources.Messages.bM(), Theme.GetFontAtDpi(9f, Compat.DeviceDpi(button), FontStyle.Regular), new Rectangle(Point.Empty, bitmap2.Size), Theme.TextMuted2(), TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl | TextFormatFlags.NoPadding);
 					}
 					// Only a horizontal strip of the row is searched, and the bottom 2 px are
 					// excluded.
@@ -956,7 +956,7 @@ namespace LayoutAudit
 					Rectangle rectangle2 = FindInkBounds(bitmap2, new Rectangle(Point.Empty, bitmap2.Size));
 					// The ink boxes must match exactly, so the row draws with the same font, flags
 					// and scaling as the reference.
-					Report(rectangle.Size == rectangle2.Size && rectangle.Height > 0, Resources.Messages.bm(), Resources.Messages.bN() + rectangle.Size + Resources.Messages.aQ() + rectangle2.Size + Resources.Messages.Bo() + button.DeviceDpi, ref failures);
+					Report(rectangle.Size == rectangle2.Size && rectangle.Height > 0, Resources.Messages.bm(), Resources.Messages.bN() + rectangle.Size + Resources.Messages.aQ() + rectangle2.Size + Resources.Messages.Bo() + Compat.DeviceDpi(button), ref failures);
 				}
 				parent.Close();
 			}

@@ -50,7 +50,7 @@ namespace LayoutAudit
         {
             void LogStage(string label)
             {
-                Console.WriteLine(Resources.Messages.Ht() + label + Resources.Messages.Cb() + form.DeviceDpi + Resources.Messages.HU() + Theme.CurrentDpi + Resources.Messages.fV() + form.Bounds + Resources.Messages.Hu() + form.MinimumSize + Resources.Messages.HV() + form.Font.SizeInPoints + Resources.Messages.Hv() + Screen.FromControl(form).DeviceName);
+                Console.WriteLine(Resources.Messages.Ht() + label + Resources.Messages.Cb() + Compat.DeviceDpi(form) + Resources.Messages.HU() + Theme.CurrentDpi + Resources.Messages.fV() + form.Bounds + Resources.Messages.Hu() + form.MinimumSize + Resources.Messages.HV() + form.Font.SizeInPoints + Resources.Messages.Hv() + Screen.FromControl(form).DeviceName);
             }
 
             LogStage(Resources.Messages.gV());

@@ -22,7 +22,7 @@ internal static class LayoutVerifier
 	{
 		try
 		{
-			return control.DeviceDpi;
+			return Compat.DeviceDpi(control);
 		}
 		catch
 		{

@@ -155,7 +155,7 @@ namespace Licensing {
                 // The timer starts only after Shown, so the first step runs against a window that
                 // is visible and already laid out.
                 form.Shown += (_, __) => {
-                    Console.WriteLine(Messages.BVH() + form.Width + Messages.dE() + form.Height + Messages.Bo() + form.DeviceDpi);
+                    Console.WriteLine(Messages.BVH() + form.Width + Messages.dE() + form.Height + Messages.Bo() + Compat.DeviceDpi(form));
                     timer.Start();
                 };
                 // Application.Run blocks until a step closes the form. The form and timer are
@@ -206,7 +206,7 @@ namespace Licensing {
                         hook(form);
                         form.ShowSection(3);
                         Application.DoEvents();
-                        Console.WriteLine(Messages.Bvj() + form.DeviceDpi + Messages.BGL() + form.Width + Messages.dE() + form.Height);
+                        Console.WriteLine(Messages.Bvj() + Compat.DeviceDpi(form) + Messages.BGL() + form.Width + Messages.dE() + form.Height);
                         CheckBox toggle = LayoutChecker.GetDescendants(form.DeployPage()).OfType<CheckBox>().FirstOrDefault(box => box.Name == Messages.BQA());
                         // Returning inside try still runs the finally block, so the verdict is
                         // printed and the form closed even when the checkbox is missing.
@@ -277,7 +277,7 @@ namespace Licensing {
                     try {
                         hook(form);
                         var page = form.LogsPage();
-                        Console.WriteLine(Messages.Bvq() + form.DeviceDpi + Messages.BGL() + form.Width + Messages.dE() + form.Height);
+                        Console.WriteLine(Messages.Bvq() + Compat.DeviceDpi(form) + Messages.BGL() + form.Width + Messages.dE() + form.Height);
                         // The page is checked before switching sections. A missing page counts as
                         // a failure, and the finally block still exits.
                         if (page == null) { Console.WriteLine(Messages.BvR()); failures++; return; }
@@ -358,7 +358,7 @@ namespace Licensing {
                     timer.Stop();
                     try {
                         hook(form);
-                        Console.WriteLine(Messages.BvX() + form.DeviceDpi + Messages.BGL() + form.Width + Messages.dE() + form.Height);
+                        Console.WriteLine(Messages.BvX() + Compat.DeviceDpi(form) + Messages.BGL() + form.Width + Messages.dE() + form.Height);
                         form.ShowSection(4);
                         Application.DoEvents();
                         form.LogsPage().ShowDiagnostics();
@@ -710,7 +710,7 @@ namespace Licensing {
                         // About 400 ms of pumping (40 × 10 ms) lets layout work queued by the
                         // resize and section sync finish, so pass 1 starts from a settled page.
                         for (int warm = 0; warm < 40; warm++) { Application.DoEvents(); Thread.Sleep(10); }
-                        Console.WriteLine(Messages.BVp() + form.DeviceDpi + Messages.BGL() + form.Width + Messages.dE() + form.Height + Messages.fP() + form.ClientSize + Messages.BVQ() + form.DeployPage().ClientSize + Messages.BVq() + (FindScrollPanel(form.GetSectionHost(3)) == null ? Messages.IG() : FindScrollPanel(form.GetSectionHost(3)).ClientSize.ToString()));
+                        Console.WriteLine(Messages.BVp() + Compat.DeviceDpi(form) + Messages.BGL() + form.Width + Messages.dE() + form.Height + Messages.fP() + form.ClientSize + Messages.BVQ() + form.DeployPage().ClientSize + Messages.BVq() + (FindScrollPanel(form.GetSectionHost(3)) == null ? Messages.IG() : FindScrollPanel(form.GetSectionHost(3)).ClientSize.ToString()));
                         // The panel is looked up in the section host first, then the deploy page,
                         // then the whole form. It stays null when none is found, and then the
                         // range and style counts are reported as -1.

@@ -3035,7 +3035,7 @@ public static class Messages
     public static string TA() => "TA";
     public static string TB() => "TB";
     public static string TC() => "TC";
-    public static string TD() => "TD";
+    public static string TD() => Bqq();
     public static string TE() => "TE";
     public static string TF() => "TF";
     public static string TG() => "TG";
@@ -3062,7 +3062,7 @@ public static class Messages
     public static string TargetSuffix() => "TargetSuffix";
     public static string Tb() => "Tb";
     public static string Tc() => "Tc";
-    public static string Td() => "Td";
+    public static string Td() => uo();
     public static string Te() => "Te";
     public static string TestCardTitle() => "TestCardTitle";
     public static string TestDryRunNote() => "TestDryRunNote";
