@@ -131,7 +131,8 @@ internal static partial class LayoutChecks
     }
 
     /// <summary>
-    /// Runs prepare, then draws target into a PNG at path. False when anything fails.
+    /// Runs prepare, then copies target's window from the screen into a PNG at path, as the layout
+    /// audit's screenshots do. False when anything fails.
     /// </summary>
     internal static bool CaptureFormWindow(Form target, string path, Action prepare)
     {
@@ -139,9 +140,11 @@ internal static partial class LayoutChecks
         {
             prepare?.Invoke();
             Application.DoEvents();
+            target.Update();
             using (var bitmap = new Bitmap(target.Width, target.Height))
             {
-                target.DrawToBitmap(bitmap, new Rectangle(0, 0, target.Width, target.Height));
+                using (var graphics = Graphics.FromImage(bitmap))
+                    graphics.CopyFromScreen(target.Location, Point.Empty, target.Size);
                 bitmap.Save(path, ImageFormat.Png);
             }
             return true;
