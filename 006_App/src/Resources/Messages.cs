@@ -4865,7 +4865,7 @@ public static class Messages
     public static string bx() => "bx";
     public static string @by() => "by";
     public static string bz() => "bz";
-    public static string c() => "c";
+    public static string c() => "";
     public static string cA() => "cA";
     public static string cI() => "cI";
     public static string cJ() => "cJ";

@@ -1,0 +1,230 @@
+using System.Drawing;
+using System.IO.Compression;
+using System.Reflection;
+using System.Windows.Forms;
+using AtasBridgeRelay;
+using DeployUi;
+using LayoutAudit;
+using Licensing;
+using Peers;
+
+namespace App.Tests;
+
+/// <summary>
+/// The Deploy, Logs &amp; diagnostics, Registration and Settings pages and the licence dialog, each
+/// through MainForm as the app builds it: the page is reached with MainForm's own navigation and
+/// driven through its own handlers (a button's click, a field's Validated). The data root, the
+/// config folder (Mono's ApplicationData), the registry key and the licence server base are fresh
+/// per test; the licence server, webhook and FIX server are the stand-ins, in-process. Modal dialogs
+/// (message boxes, the conflict review, the save dialog, the settings and licence dialogs) are driven
+/// from a timer while they are open.
+/// </summary>
+[Collection("Process environment")]
+public sealed class ToolPagesTests : IDisposable
+{
+    const string User = "1234567", Pass = "s3cret";
+    const int WaitMs = 60000;
+    readonly string _root = Path.Combine(Path.GetTempPath(), "pages-tests-" + Guid.NewGuid().ToString("N"));
+    readonly Dictionary<string, string> _savedEnv = new();
+    readonly string _savedLogDir = BridgeEnvironment.LogDirOverride;
+    readonly string _savedSubKey = LicenseStateStore.RegistrySubKey;
+    readonly LicenseServer _license = new LicenseServer(0, null);
+    readonly MainForm _form;
+
+    public ToolPagesTests()
+    {
+        Directory.CreateDirectory(Path.Combine(_root, "data"));
+        Directory.CreateDirectory(Path.Combine(_root, "config"));
+        SetEnv(Resources.Messages.ww(), Path.Combine(_root, "data"));
+        SetEnv("XDG_CONFIG_HOME", Path.Combine(_root, "config"));
+        SetEnv(Resources.Messages.Bpl(), _license.Start());
+        BridgeEnvironment.LogDirOverride = Path.Combine(_root, "logs");
+        LicenseStateStore.RegistrySubKey = "Software\\ToolPagesTests\\" + Guid.NewGuid().ToString("N");
+        AppLogger.Initialize();
+        _form = new MainForm { StartPosition = FormStartPosition.Manual, Location = new Point(0, 0) };
+        _form.Show();
+        Pump(300);
+    }
+
+    public void Dispose()
+    {
+        try { if (ProcessSupervisor.IsRunning()) ProcessSupervisor.Stop(); } catch { }
+        try { _form.Dispose(); } catch { }
+        _license.Stop();
+        foreach (var pair in _savedEnv)
+            Environment.SetEnvironmentVariable(pair.Key, pair.Value);
+        BridgeEnvironment.LogDirOverride = _savedLogDir;
+        try { Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(LicenseStateStore.RegistrySubKey, false); } catch { }
+        LicenseStateStore.RegistrySubKey = _savedSubKey;
+        try { Directory.Delete(_root, true); } catch { }
+    }
+
+    void SetEnv(string name, string value)
+    {
+        if (!_savedEnv.ContainsKey(name)) _savedEnv[name] = Environment.GetEnvironmentVariable(name);
+        Environment.SetEnvironmentVariable(name, value);
+    }
+
+    // ---- driving the window ----
+
+    static void Pump(int ms)
+    {
+        var until = DateTime.UtcNow.AddMilliseconds(ms);
+        do { Application.DoEvents(); Thread.Sleep(10); } while (DateTime.UtcNow < until);
+    }
+
+    static bool WaitFor(Func<bool> done, int ms = WaitMs)
+    {
+        var until = DateTime.UtcNow.AddMilliseconds(ms);
+        while (!done())
+        {
+            if (DateTime.UtcNow > until) return false;
+            Application.DoEvents();
+            Thread.Sleep(20);
+        }
+        return true;
+    }
+
+    static T Field<T>(object owner, string name)
+    {
+        for (Type t = owner.GetType(); t != null; t = t.BaseType)
+        {
+            var f = t.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+            if (f != null) return (T)f.GetValue(owner);
+        }
+        throw new MissingFieldException(owner.GetType().Name, name);
+    }
+
+    /// <summary>Raises a control's own event handler (Click, Validated) as a user's action would.</summary>
+    static void Raise(Control control, string onEvent = "OnClick")
+    {
+        typeof(Control).GetMethod(onEvent, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(control, new object[] { EventArgs.Empty });
+        Application.DoEvents();
+    }
+
+    static IEnumerable<Control> Descendants(Control root)
+    {
+        foreach (Control c in root.Controls)
+        {
+            yield return c;
+            foreach (Control d in Descendants(c)) yield return d;
+        }
+    }
+
+    static T ByText<T>(Control root, string text) where T : Control =>
+        Descendants(root).OfType<T>().First(c => c.Text == text);
+
+    /// <summary>
+    /// Runs <paramref name="open"/>, which shows a modal dialog; while it is open, a timer hands the
+    /// newest open form that matches to <paramref name="drive"/> and then closes it (unless drive did).
+    /// </summary>
+    static void WhileModal(Func<Form, bool> match, Action open, Action<Form> drive)
+    {
+        Exception failure = null;
+        bool seen = false;
+        using var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            var dialog = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && match(f));
+            if (dialog == null) return;
+            timer.Stop();
+            seen = true;
+            try { drive(dialog); } catch (Exception ex) { failure = ex; }
+            finally { if (!dialog.IsDisposed && dialog.Visible) dialog.Close(); }
+        };
+        timer.Start();
+        open();
+        timer.Stop();
+        if (failure != null) throw new Xunit.Sdk.XunitException("in the dialog: " + failure);
+        Assert.True(seen, "the dialog did not open");
+    }
+
+    static bool IsMessageBox(Form f) => f.GetType().FullName.Contains("MessageBox");
+
+    static string MessageBoxText(Form box) =>
+        string.Join(" ", new[] { box.Text }.Concat(Descendants(box).Select(c => c.Text))
+            .Concat(box.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Where(f => f.FieldType == typeof(string)).Select(f => (string)f.GetValue(box))));
+
+    // ---- the stand-in folder tree ----
+
+    string Terminal(string name, string mqlDir)
+    {
+        string dir = BridgeEnvironment.CombinePaths(BridgeEnvironment.GetLogRoot(), name);
+        Directory.CreateDirectory(Path.Combine(dir, mqlDir));
+        return dir;
+    }
+
+    [Fact]
+    public void Deploy_FindsTheTargets_InstallsAndUninstalls_TestsStartsAndStopsTheConsoleBridge()
+    {
+        Directory.CreateDirectory(BridgeEnvironment.GetAppDataDir());
+        string mt5 = Terminal("A1B2C3", Resources.Messages.ie());
+        string mt4 = Terminal("D4E5F6", Resources.Messages.@if());
+        _form.NavigateToIndex(3);
+        SetupPanel deploy = _form.DeployPage();
+        Assert.True(deploy.Visible);
+
+        // Refresh finds the platform and both terminals.
+        Raise(Field<Button>(deploy, "_refreshBtn"));
+        var targets = _form.GetAppContext().DeployTargets;
+        Assert.Equal(new[] { mt5, mt4 }, targets.Where(t => t.Kind == TargetKind.MT4 || t.Kind == TargetKind.MT5).Select(t => t.Root).OrderBy(r => r).ToArray());
+
+        // The terminals' rows are ticked as a user would; Install all writes every artifact;
+        // Uninstall all, after the conflict review, removes them.
+        foreach (object row in Field<System.Collections.IList>(deploy, "_widgets"))
+            Field<CheckBox>(row, "Select").Checked = true;
+        Raise(Field<Button>(deploy, "_installAllBtn"));
+        var artifacts = targets.Where(t => t.Available).SelectMany(t => t.Artifacts).ToList();
+        Assert.NotEmpty(artifacts);
+        Assert.All(artifacts, a => Assert.True(File.Exists(a.Destination), a.Destination));
+        WhileModal(f => f is ConflictReviewDialog, () => Raise(Field<Button>(deploy, "_uninstallAllBtn")),
+            dialog => dialog.DialogResult = DialogResult.OK);
+        Pump(100);
+        Assert.All(artifacts, a => Assert.False(File.Exists(a.Destination), a.Destination));
+
+        var server = new FixServer(0, ["1 EURUSD 1.0850", "41 XAUUSD 2350.25"], ["41 BUY 1.50"], User, Pass, null);
+        int port = server.Start();
+        // The FIX stand-in has no TLS: its conf says so, as the README's run.conf does.
+        Directory.CreateDirectory(Path.GetDirectoryName(SettingsStore.SettingsFilePath()));
+        File.WriteAllText(SettingsStore.SettingsFilePath(), "ssl=0\n");
+        try
+        {
+            var state = () => deploy.CapturePanelState();
+            TextBox host = Field<TextBox>(deploy, "_ctHost"), pass = Field<TextBox>(deploy, "_ctPass");
+            Field<TextBox>(deploy, "_ctPort").Text = port.ToString();
+            Field<TextBox>(deploy, "_ctUser").Text = User;
+            Field<TextBox>(deploy, "_ctSender").Text = "demo." + User;
+            Button test = Field<Button>(deploy, "_ctTest");
+
+            // An empty host is refused before anything runs.
+            host.Text = "";
+            pass.Text = Pass;
+            Raise(test);
+            Assert.StartsWith(Resources.Messages.Le() + Resources.Messages.BxX(), state().StatusText);
+            Assert.Equal("ssl=0\n", File.ReadAllText(SettingsStore.SettingsFilePath()));
+
+            host.Text = "127.0.0.1";
+            pass.Text = "not-the-password";
+            Raise(test);
+            // The outcome is posted to the page from the console bridge's thread.
+            Assert.True(WaitFor(() => state().StatusText.StartsWith(Resources.Messages.BYF())), state().StatusText);
+            Assert.Equal(Resources.Messages.xF(), state().PillText);
+
+            pass.Text = Pass;
+            Raise(test);
+            Assert.True(WaitFor(() => state().PillText == Resources.Messages.sE()), state().StatusText);
+            Assert.Contains(User, state().StatusText);
+
+            string confAfterTest = File.ReadAllText(SettingsStore.SettingsFilePath());
+            Raise(Field<Button>(deploy, "_ctStart"));
+            Assert.Equal(confAfterTest, File.ReadAllText(SettingsStore.SettingsFilePath()));
+            Assert.True(ProcessSupervisor.IsRunning(), state().StatusText);
+            Assert.True(WaitFor(() => ProcessSupervisor.GetLastStatus()?.Session == ProtocolMessages.SessionLoggedOn), "no logged_on: " + state().StatusText + File.ReadAllText(SettingsStore.SettingsFilePath()));
+            Pump(200);
+            Assert.StartsWith(ProtocolMessages.LocalizeSessionState(ProtocolMessages.SessionLoggedOn), state().StatusText);
+            Raise(Field<Button>(deploy, "_ctStop"));
+            Assert.False(ProcessSupervisor.IsRunning());
+        }
+        finally { server.Stop(); }
+    }
+}
