@@ -2,6 +2,7 @@ using System.Drawing;
 using System.IO.Compression;
 using System.Reflection;
 using System.Windows.Forms;
+using App.Cards;
 using AtasBridgeRelay;
 using DeployUi;
 using LayoutAudit;
@@ -115,28 +116,40 @@ public sealed class ToolPagesTests : IDisposable
         Descendants(root).OfType<T>().First(c => c.Text == text);
 
     /// <summary>
-    /// Runs <paramref name="open"/>, which shows a modal dialog; while it is open, a timer hands the
-    /// newest open form that matches to <paramref name="drive"/> and then closes it (unless drive did).
+    /// Runs <paramref name="open"/>, which shows modal dialogs one after another; while each is
+    /// open, a timer hands it to the next step's drive and then closes it (unless drive did).
     /// </summary>
-    static void WhileModal(Func<Form, bool> match, Action open, Action<Form> drive)
+    static void WhileModal(Action open, params (Func<Form, bool> match, Action<Form> drive)[] steps)
     {
         Exception failure = null;
-        bool seen = false;
+        int step = 0;
+        bool busy = false;
         using var timer = new System.Windows.Forms.Timer { Interval = 50 };
         timer.Tick += (_, _) =>
         {
-            var dialog = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && match(f));
+            if (busy || step >= steps.Length) return;
+            var dialog = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f.Modal && steps[step].match(f));
             if (dialog == null) return;
-            timer.Stop();
-            seen = true;
-            try { drive(dialog); } catch (Exception ex) { failure = ex; }
-            finally { if (!dialog.IsDisposed && dialog.Visible) dialog.Close(); }
+            busy = true;
+            try { steps[step++].drive(dialog); } catch (Exception ex) { failure ??= ex; }
+            finally { busy = false; if (!dialog.IsDisposed && dialog.Visible && dialog.DialogResult == DialogResult.None) dialog.Close(); }
         };
         timer.Start();
         open();
         timer.Stop();
-        if (failure != null) throw new Xunit.Sdk.XunitException("in the dialog: " + failure);
-        Assert.True(seen, "the dialog did not open");
+        if (failure != null) throw new Xunit.Sdk.XunitException("in a dialog: " + failure);
+        Assert.True(step == steps.Length, "dialogs seen: " + step + " of " + steps.Length);
+    }
+
+    static void WhileModal(Func<Form, bool> match, Action open, Action<Form> drive) => WhileModal(open, (match, drive));
+
+    static bool IsFileDialog(Form f) => f.GetType().FullName.Contains("DialogForm");
+
+    /// <summary>Types a file name into Mono's save dialog and presses its Save button.</summary>
+    static void SaveAs(Form dialog, string path)
+    {
+        Descendants(dialog).OfType<ComboBox>().Single(c => c.DropDownStyle == ComboBoxStyle.DropDown && c.GetType() == typeof(ComboBox)).Text = path;
+        Descendants(dialog).OfType<Button>().Single(b => b.Text.Replace("&", "") == "Save").PerformClick();
     }
 
     static bool IsMessageBox(Form f) => f.GetType().FullName.Contains("MessageBox");
@@ -144,6 +157,26 @@ public sealed class ToolPagesTests : IDisposable
     static string MessageBoxText(Form box) =>
         string.Join(" ", new[] { box.Text }.Concat(Descendants(box).Select(c => c.Text))
             .Concat(box.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Where(f => f.FieldType == typeof(string)).Select(f => (string)f.GetValue(box))));
+
+    static int FreePort()
+    {
+        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
+    /// <summary>The Run page's Start, on free ports, as the header's Start button runs it.</summary>
+    void StartRelay()
+    {
+        var conn = _form.GetAppContext().Conn;
+        conn.UpstreamPort = FreePort();
+        conn.DownstreamPort = FreePort();
+        conn.HttpPort = FreePort();
+        typeof(MainForm).GetMethod("OnStartClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(_form, new object[] { null, EventArgs.Empty });
+        Assert.True(WaitFor(() => _form.GetRelayStatus()?.Running == true, 10000), "the relay did not start");
+    }
 
     // ---- the stand-in folder tree ----
 
@@ -226,5 +259,50 @@ public sealed class ToolPagesTests : IDisposable
             Assert.False(ProcessSupervisor.IsRunning());
         }
         finally { server.Stop(); }
+    }
+
+    [Fact]
+    public void Logs_ShowTheAppAndRelayLines_RunLiveStatusAndSelfTest_ExportABundle()
+    {
+        StartRelay();
+        try
+        {
+            _form.NavigateToIndex(4);
+            LogDiagnosticsPanel page = _form.LogsPage();
+            object viewer = Field<object>(page, "_logs");
+            Raise(Field<Button>(viewer, "_refresh"));
+            ComboPanel source = Field<ComboPanel>(viewer, "_source");
+            string Shown(int index)
+            {
+                source.SelectedIndex = index;
+                Pump(100);
+                return Field<Control>(viewer, "_out").Text;
+            }
+            // Problems only is ticked at first; unticked, every line of the source is shown.
+            Field<CheckBox>(viewer, "_problems").Checked = false;
+            Assert.Contains(Resources.Messages.aRq(), Shown(0));
+            Assert.Contains("AtasBridgeRelay", Shown(1));
+
+            Raise(Field<Button>(page, "_segDiag"));
+            DiagnosticsPanel diag = Field<DiagnosticsPanel>(page, "_diag");
+            Raise(Field<Button>(diag, "_live"));
+            Assert.Contains(Resources.Messages.SelfCheckTitle1, diag.GetOutputText());
+            Raise(Field<Button>(diag, "_run"));
+            Assert.Contains(Resources.Messages.DiagSelfTestSummary(), diag.GetOutputText());
+
+            // Cancelled save: nothing is written; then a name is given and the prompt is declined.
+            string zip = Path.Combine(_root, "bundle.zip");
+            WhileModal(IsFileDialog, () => Raise(Field<Button>(page, "_segBundle")), dialog => dialog.DialogResult = DialogResult.Cancel);
+            Assert.False(File.Exists(zip));
+            WhileModal(() => Raise(Field<Button>(page, "_segBundle")),
+                (IsFileDialog, dialog => SaveAs(dialog, zip)),
+                (IsMessageBox, dialog => dialog.DialogResult = DialogResult.No));
+            using var archive = ZipFile.OpenRead(zip);
+            var names = archive.Entries.Select(e => e.FullName).ToList();
+            Assert.Contains(Resources.Messages.MK(), names);
+            string all = string.Join("\n", archive.Entries.Select(e => new StreamReader(e.Open()).ReadToEnd()));
+            Assert.Contains("AtasBridgeRelay", all);
+        }
+        finally { typeof(MainForm).GetMethod("OnStopClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(_form, new object[] { null, EventArgs.Empty }); }
     }
 }

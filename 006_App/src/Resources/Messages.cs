@@ -2499,7 +2499,7 @@ public static class Messages
     public static string MT() => "MT";
     public static string MU() => "MU";
     public static string MV() => "MV";
-    public static string MW() => "MW";
+    public static string MW() => "MW|*.*";
     public static string MX() => "MX";
     public static string MY() => "MY";
     public static string MZ() => "MZ";
@@ -2535,7 +2535,7 @@ public static class Messages
     public static string MissingSuffix() => "MissingSuffix";
     public static string MissingText() => "MissingText";
     public static string Mj() => "Mj";
-    public static string Mk() => "Mk";
+    public static string Mk() => "relay.log";
     public static string Ml() => "Ml";
     public static string MlBridgeLogPattern => "MlBridgeLogPattern";
     public static string MlLogFileName => "MlLogFileName";
@@ -3679,7 +3679,7 @@ public static class Messages
     public static string aIo() => "aIo";
     public static string aIp() => "aIp";
     public static string aIy() => "aIy";
-    public static string aJ() => "aJ";
+    public static string aJ() => "\n";
     public static string aJN() => "aJN";
     public static string aJO() => "aJO";
     public static string aJn() => "aJn";
@@ -4852,7 +4852,7 @@ public static class Messages
     public static string bk() => "bk";
     public static string bl() => "bl";
     public static string bm() => "bm";
-    public static string bn() => "bn";
+    public static string bn() => "\r\n";
     public static string bo() => "bo";
     public static string bp() => "bp";
     public static string bq() => "bq";
