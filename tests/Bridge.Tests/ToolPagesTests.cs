@@ -305,4 +305,89 @@ public sealed class ToolPagesTests : IDisposable
         }
         finally { typeof(MainForm).GetMethod("OnStopClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(_form, new object[] { null, EventArgs.Empty }); }
     }
+
+    [Fact]
+    public void Registration_RunsTheScriptUnderNode_ShowsTheLogin_AndSaysWhenNodeIsMissing()
+    {
+        _form.NavigateToIndex(5);
+        RegistrationPanel page = Field<RegistrationPanel>(_form, "_rithmic");
+        Label pill = Field<Label>(page, "_lblPill"), login = Field<Label>(page, "_lblAcctId");
+        Control log = Field<Control>(page, "_logBox");
+
+        // Copy all before any account exists is refused.
+        Raise(ByText<Button>(page, Resources.Messages.aPQ()));
+        Assert.Equal(Resources.Messages.apt(), pill.Text);
+
+        Raise(Field<Button>(page, "_btnStart"));
+        Assert.True(WaitFor(() => System.Text.RegularExpressions.Regex.IsMatch(login.Text, "^[0-9]{8}$")), log.Text);
+        Assert.Contains(login.Text, log.Text);
+        Assert.True(WaitFor(() => Field<Button>(page, "_btnStart").Enabled), "the script's exit was not seen");
+        Assert.Equal(Resources.Messages.lt(), pill.Text);
+
+        string noNode = Path.Combine(_root, "empty-path");
+        Directory.CreateDirectory(noNode);
+        SetEnv("PATH", noNode);
+        Raise(Field<Button>(page, "_btnStart"));
+        Assert.Equal(Resources.Messages.ahJ(), pill.Text);
+        Assert.Contains(Resources.Messages.apC() + Resources.Messages.NodeNotFound(), log.Text);
+    }
+
+    /// <summary>The text box of a settings row captioned <paramref name="caption"/>.</summary>
+    static TextBox FieldOfRow(Control root, string caption) =>
+        Descendants(root).OfType<TableLayoutPanel>().First(r => r.Controls.OfType<Label>().Any(l => l.Text == caption)).Controls.OfType<TextBox>().Single();
+
+    [Fact]
+    public void Settings_WebhookTestArrives_RiskLimitsSavedAndUsed_UpdateCheckRefused()
+    {
+        var webhook = new Webhook(0, null);
+        string url = webhook.Start();
+        try
+        {
+            WhileModal(f => f is SettingsForm, () => typeof(MainForm).GetMethod("OnSettingsNav", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(_form, new object[] { -1 }), form =>
+            {
+                var settings = (SettingsForm)form;
+                settings.GoToPage(1);
+                TextBox urlBox = Field<TextBox>(settings, "_notifyUrlBox");
+                Label testState = Field<Label>(settings, "_notifyTestState");
+                Button send = Field<Button>(settings, "_notifyTestBtn");
+                urlBox.Text = "";
+                Raise(send);
+                Assert.StartsWith(Resources.Messages.BVa(), testState.Text);
+                Assert.Empty(webhook.Received);
+                urlBox.Text = url + "/hook";
+                Raise(send);
+                Assert.Equal(Resources.Messages.BVB(), testState.Text);
+                Assert.Contains("/hook", Assert.Single(webhook.Received));
+
+                settings.GoToPage(2);
+                TextBox maxLot = FieldOfRow(settings, Resources.Messages.BKu());
+                maxLot.Text = "abc";
+                Raise(maxLot, "OnValidated");
+                Assert.Contains(Descendants(settings).OfType<Label>(), l => l.Text == Resources.Messages.aeC() + Resources.Messages.BKP() + Resources.Messages.BVb());
+                maxLot.Text = "2";
+                Raise(maxLot, "OnValidated");
+                ByText<CheckBox>(settings, Resources.Messages.BKt()).Checked = true;
+
+                settings.GoToPage(3);
+                Label state = null;
+                Raise(ByText<Button>(settings, Resources.Messages.BKZ()));
+                Assert.True(WaitFor(() => (state = Descendants(settings).OfType<Label>().FirstOrDefault(l => l.Text.StartsWith(Resources.Messages.va()))) != null, 20000), "no update result");
+                Assert.Contains("403", state.Text);
+            });
+            Assert.True(_license.Requests.Any(r => r.StartsWith("GET /")));
+
+            var saved = System.Text.Json.JsonSerializer.Deserialize<OrderThrottleSettings>(File.ReadAllText(RiskGuard.SettingsFilePath()));
+            Assert.Equal((2.0, true), (saved.MaxLot, saved.Enforce));
+            var gate = RiskGuard.WrapGate(Relay.AllowAllGate);
+            Assert.False(gate("o-1", "{\"event\":\"NEW_ORDER\",\"order_id\":\"o-1\",\"volume\":3}").Allow);
+            Assert.True(gate("o-2", "{\"event\":\"NEW_ORDER\",\"order_id\":\"o-2\",\"volume\":1}").Allow);
+        }
+        finally
+        {
+            webhook.Stop();
+            RiskGuard.ApplySettings(new OrderThrottleSettings());
+            RiskGuard.ResetState();
+            AlertDispatcher.SaveSettings(new NotifierSettings());
+        }
+    }
 }

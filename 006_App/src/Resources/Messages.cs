@@ -3913,7 +3913,7 @@ public static class Messages
     public static string aOh() => "aOh";
     public static string aP() => "aP";
     public static string aPC() => "aPC";
-    public static string aPF() => "aPF";
+    public static string aPF() => "0.####";
     public static string aPK() => "aPK";
     public static string aPL() => "aPL";
     public static string aPM() => "aPM";
