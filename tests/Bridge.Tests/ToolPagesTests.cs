@@ -390,4 +390,33 @@ public sealed class ToolPagesTests : IDisposable
             AlertDispatcher.SaveSettings(new NotifierSettings());
         }
     }
+
+    [Fact]
+    public void LicenceDialog_KeyRefusedByTheServer_MachineCodeShownAndCopied()
+    {
+        string machineCode = LicenseManager.Instance().GetHostIdentity();
+        WhileModal(f => f is ActivationForm, _form.ShowLicenseDialog, dialog =>
+        {
+            Label hint = Field<Label>(dialog, "_hint");
+            TextBox key = Field<TextBox>(dialog, "_input");
+            Button activate = Field<Button>(dialog, "_activateBtn");
+            Assert.Equal(machineCode, Field<Label>(dialog, "_detail").Text);
+
+            key.Text = "  ";
+            Raise(activate);
+            Assert.Equal(Resources.Messages.qE(), hint.Text);
+
+            key.Text = "ABCD-EFGH-JKLM-NPQR";
+            Raise(activate);
+            Assert.True(WaitFor(() => activate.Enabled, 20000), "no answer from the licence server");
+            Assert.Contains("403", hint.Text);
+            Assert.Equal(Theme.StatusBad(), hint.ForeColor);
+
+            Raise(ByText<Button>(dialog, Resources.Messages.Qz()));
+            Assert.Equal(Resources.Messages.BoG() + machineCode + Resources.Messages.BtH(), hint.Text);
+            Assert.Equal(machineCode, Clipboard.GetText());
+        });
+        Assert.Contains("POST /" + Resources.Messages.LicenseActivatePath(), _license.Requests);
+        Assert.Equal(TripleRecord.Unlicensed, LicenseManager.Instance().GetStatus());
+    }
 }
