@@ -25,22 +25,17 @@ public sealed class ToolPagesTests : IDisposable
 {
     const string User = "1234567", Pass = "s3cret";
     const int WaitMs = 60000;
-    readonly string _root = Path.Combine(Path.GetTempPath(), "pages-tests-" + Guid.NewGuid().ToString("N"));
-    readonly Dictionary<string, string> _savedEnv = new();
+    readonly AppEnvironment _env = new AppEnvironment("pages-tests");
+    readonly string _root;
+    readonly LicenseServer _license;
     readonly string _savedLogDir = BridgeEnvironment.LogDirOverride;
-    readonly string _savedSubKey = LicenseStateStore.RegistrySubKey;
-    readonly LicenseServer _license = new LicenseServer(0, null);
     readonly MainForm _form;
 
     public ToolPagesTests()
     {
-        Directory.CreateDirectory(Path.Combine(_root, "data"));
-        Directory.CreateDirectory(Path.Combine(_root, "config"));
-        SetEnv(Resources.Messages.ww(), Path.Combine(_root, "data"));
-        SetEnv("XDG_CONFIG_HOME", Path.Combine(_root, "config"));
-        SetEnv(Resources.Messages.Bpl(), _license.Start());
+        _root = _env.Root;
+        _license = _env.Server;
         BridgeEnvironment.LogDirOverride = Path.Combine(_root, "logs");
-        LicenseStateStore.RegistrySubKey = "Software\\ToolPagesTests\\" + Guid.NewGuid().ToString("N");
         AppLogger.Initialize();
         _form = new MainForm { StartPosition = FormStartPosition.Manual, Location = new Point(0, 0) };
         _form.Show();
@@ -51,19 +46,8 @@ public sealed class ToolPagesTests : IDisposable
     {
         try { if (ProcessSupervisor.IsRunning()) ProcessSupervisor.Stop(); } catch { }
         try { _form.Dispose(); } catch { }
-        _license.Stop();
-        foreach (var pair in _savedEnv)
-            Environment.SetEnvironmentVariable(pair.Key, pair.Value);
         BridgeEnvironment.LogDirOverride = _savedLogDir;
-        try { Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(LicenseStateStore.RegistrySubKey, false); } catch { }
-        LicenseStateStore.RegistrySubKey = _savedSubKey;
-        try { Directory.Delete(_root, true); } catch { }
-    }
-
-    void SetEnv(string name, string value)
-    {
-        if (!_savedEnv.ContainsKey(name)) _savedEnv[name] = Environment.GetEnvironmentVariable(name);
-        Environment.SetEnvironmentVariable(name, value);
+        _env.Dispose();
     }
 
     // ---- driving the window ----
@@ -167,14 +151,22 @@ public sealed class ToolPagesTests : IDisposable
         return port;
     }
 
-    /// <summary>The Run page's Start, on free ports, as the header's Start button runs it.</summary>
-    void StartRelay()
+    /// <summary>The relay's ports (Run page) are free ones picked now.</summary>
+    void UseFreePorts()
     {
         var conn = _form.GetAppContext().Conn;
         conn.UpstreamPort = FreePort();
         conn.DownstreamPort = FreePort();
         conn.HttpPort = FreePort();
-        typeof(MainForm).GetMethod("OnStartClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(_form, new object[] { null, EventArgs.Empty });
+    }
+
+    /// <summary>The Run page's Start and Stop, as the header's buttons run them.</summary>
+    void RunPage(string handler) =>
+        typeof(MainForm).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(_form, new object[] { null, EventArgs.Empty });
+
+    void StartRelay()
+    {
+        RunPage("OnStartClick");
         Assert.True(WaitFor(() => _form.GetRelayStatus()?.Running == true, 10000), "the relay did not start");
     }
 
@@ -248,22 +240,26 @@ public sealed class ToolPagesTests : IDisposable
             Assert.True(WaitFor(() => state().PillText == Resources.Messages.sE()), state().StatusText);
             Assert.Contains(User, state().StatusText);
 
-            string confAfterTest = File.ReadAllText(SettingsStore.SettingsFilePath());
+            // With the relay up (Run page), Start runs the console bridge against fix-server and
+            // the relay's downstream port.
+            UseFreePorts();
+            StartRelay();
+            Pump(200);
             Raise(Field<Button>(deploy, "_ctStart"));
-            Assert.Equal(confAfterTest, File.ReadAllText(SettingsStore.SettingsFilePath()));
             Assert.True(ProcessSupervisor.IsRunning(), state().StatusText);
-            Assert.True(WaitFor(() => ProcessSupervisor.GetLastStatus()?.Session == ProtocolMessages.SessionLoggedOn), "no logged_on: " + state().StatusText + File.ReadAllText(SettingsStore.SettingsFilePath()));
+            Assert.True(WaitFor(() => ProcessSupervisor.GetLastStatus() is { Session: ProtocolMessages.SessionLoggedOn, RelayOk: true }), "no logged_on: " + state().StatusText);
             Pump(200);
             Assert.StartsWith(ProtocolMessages.LocalizeSessionState(ProtocolMessages.SessionLoggedOn), state().StatusText);
             Raise(Field<Button>(deploy, "_ctStop"));
             Assert.False(ProcessSupervisor.IsRunning());
         }
-        finally { server.Stop(); }
+        finally { RunPage("OnStopClick"); server.Stop(); }
     }
 
     [Fact]
     public void Logs_ShowTheAppAndRelayLines_RunLiveStatusAndSelfTest_ExportABundle()
     {
+        UseFreePorts();
         StartRelay();
         try
         {
@@ -303,7 +299,7 @@ public sealed class ToolPagesTests : IDisposable
             string all = string.Join("\n", archive.Entries.Select(e => new StreamReader(e.Open()).ReadToEnd()));
             Assert.Contains("AtasBridgeRelay", all);
         }
-        finally { typeof(MainForm).GetMethod("OnStopClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(_form, new object[] { null, EventArgs.Empty }); }
+        finally { RunPage("OnStopClick"); }
     }
 
     [Fact]
@@ -324,10 +320,11 @@ public sealed class ToolPagesTests : IDisposable
         Assert.True(WaitFor(() => Field<Button>(page, "_btnStart").Enabled), "the script's exit was not seen");
         Assert.Equal(Resources.Messages.lt(), pill.Text);
 
-        string noNode = Path.Combine(_root, "empty-path");
+        string path = Environment.GetEnvironmentVariable("PATH"), noNode = Path.Combine(_root, "empty-path");
         Directory.CreateDirectory(noNode);
-        SetEnv("PATH", noNode);
-        Raise(Field<Button>(page, "_btnStart"));
+        Environment.SetEnvironmentVariable("PATH", noNode);
+        try { Raise(Field<Button>(page, "_btnStart")); }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
         Assert.Equal(Resources.Messages.ahJ(), pill.Text);
         Assert.Contains(Resources.Messages.apC() + Resources.Messages.NodeNotFound(), log.Text);
     }
@@ -374,7 +371,7 @@ public sealed class ToolPagesTests : IDisposable
                 Assert.True(WaitFor(() => (state = Descendants(settings).OfType<Label>().FirstOrDefault(l => l.Text.StartsWith(Resources.Messages.va()))) != null, 20000), "no update result");
                 Assert.Contains("403", state.Text);
             });
-            Assert.True(_license.Requests.Any(r => r.StartsWith("GET /")));
+            Assert.Contains(_license.Requests, r => r.StartsWith("GET /"));
 
             var saved = System.Text.Json.JsonSerializer.Deserialize<OrderThrottleSettings>(File.ReadAllText(RiskGuard.SettingsFilePath()));
             Assert.Equal((2.0, true), (saved.MaxLot, saved.Enforce));
