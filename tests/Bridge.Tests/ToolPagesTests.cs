@@ -206,6 +206,14 @@ public sealed class ToolPagesTests : IDisposable
             dialog => dialog.DialogResult = DialogResult.OK);
         Pump(100);
         Assert.All(artifacts, a => Assert.False(File.Exists(a.Destination), a.Destination));
+        // A platform group's Install installs the ticked rows (an uninstall review would be cancelled).
+        using (var guard = new System.Windows.Forms.Timer { Interval = 200 })
+        {
+            guard.Tick += (_, _) => { foreach (var f in Application.OpenForms.OfType<ConflictReviewDialog>().ToList()) f.DialogResult = DialogResult.Cancel; };
+            guard.Start();
+            Raise(Field<Button>(Field<System.Collections.IList>(deploy, "_platformGroups")[0], "Install"));
+        }
+        Assert.All(artifacts, a => Assert.True(File.Exists(a.Destination), a.Destination));
 
         var server = new FixServer(0, ["1 EURUSD 1.0850", "41 XAUUSD 2350.25"], ["41 BUY 1.50"], User, Pass, null);
         int port = server.Start();

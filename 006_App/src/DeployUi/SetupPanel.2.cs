@@ -143,7 +143,7 @@ internal sealed partial class SetupPanel : UserControl, Theme.IKeyboardAware, ID
 
         // No group is passed, so this installs whatever CollectSelected returns, not only this
         // platform's rows.
-        group.Install = Theme.CreateButton(Messages.BwM(), (sender, e) => RunSelected(false, CollectSelected()));
+        group.Install = Theme.CreateButton(Messages.BwM(), (sender, e) => RunSelected(true, CollectSelected()));
         group.Install.Name = Messages.BQj() + key;
         group.Install.Anchor = AnchorStyles.Right;
         group.Install.Margin = new Padding(0);
