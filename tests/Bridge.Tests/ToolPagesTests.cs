@@ -267,6 +267,9 @@ public sealed class ToolPagesTests : IDisposable
     [Fact]
     public void Logs_ShowTheAppAndRelayLines_RunLiveStatusAndSelfTest_ExportABundle()
     {
+        string terminalLogs = Path.Combine(Terminal("A1B2C3", Resources.Messages.ie()), Resources.Messages.ie(), Resources.Messages.LogsSubFolder());
+        Directory.CreateDirectory(terminalLogs);
+        File.WriteAllText(Path.Combine(terminalLogs, "20261214.log"), "terminal line\n", System.Text.Encoding.Unicode); // as the terminal writes it
         UseFreePorts();
         StartRelay();
         try
@@ -286,6 +289,8 @@ public sealed class ToolPagesTests : IDisposable
             Field<CheckBox>(viewer, "_problems").Checked = false;
             Assert.Contains(Resources.Messages.aRq(), Shown(0));
             Assert.Contains("AtasBridgeRelay", Shown(1));
+            Assert.StartsWith(Resources.Messages.Mt5LogTitle(), source.GetItems()[3].ToString());
+            Assert.Contains("terminal line", Shown(3));
 
             Raise(Field<Button>(page, "_segDiag"));
             DiagnosticsPanel diag = Field<DiagnosticsPanel>(page, "_diag");

@@ -2462,7 +2462,7 @@ public static class Messages
     public static string LoadFailedPrefix() => "LoadFailedPrefix";
     public static string LogBoxHeightLabel() => "LogBoxHeightLabel";
     public static string LogCopied() => "LogCopied";
-    public static string LogFileFilter() => "LogFileFilter";
+    public static string LogFileFilter() => "*";
     public static string LogLineHeightLabel() => "LogLineHeightLabel";
     public static string LogLinesLabel() => "LogLinesLabel";
     public static string LogMarginLabel() => "LogMarginLabel";
@@ -2547,9 +2547,9 @@ public static class Messages
     public static string MonitoringAwait => "MonitoringAwait";
     public static string Mp() => "Mp";
     public static string Mq() => "Mq";
-    public static string Mql4Folder() => "Mql4Folder";
-    public static string Mql5Folder() => "Mql5Folder";
-    public static string Mql5Key() => "Mql5Key";
+    public static string Mql4Folder() => @if();
+    public static string Mql5Folder() => ie();
+    public static string Mql5Key() => By();
     public static string Mr() => "Mr";
     public static string Ms() => "Ms";
     public static string Mt() => "Mt";
