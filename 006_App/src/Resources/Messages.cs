@@ -2462,7 +2462,7 @@ public static class Messages
     public static string LoadFailedPrefix() => "LoadFailedPrefix";
     public static string LogBoxHeightLabel() => "LogBoxHeightLabel";
     public static string LogCopied() => "LogCopied";
-    public static string LogFileFilter() => "LogFileFilter";
+    public static string LogFileFilter() => "*";
     public static string LogLineHeightLabel() => "LogLineHeightLabel";
     public static string LogLinesLabel() => "LogLinesLabel";
     public static string LogMarginLabel() => "LogMarginLabel";
@@ -2499,7 +2499,7 @@ public static class Messages
     public static string MT() => "MT";
     public static string MU() => "MU";
     public static string MV() => "MV";
-    public static string MW() => "MW";
+    public static string MW() => "MW|*.*";
     public static string MX() => "MX";
     public static string MY() => "MY";
     public static string MZ() => "MZ";
@@ -2535,7 +2535,7 @@ public static class Messages
     public static string MissingSuffix() => "MissingSuffix";
     public static string MissingText() => "MissingText";
     public static string Mj() => "Mj";
-    public static string Mk() => "Mk";
+    public static string Mk() => "relay.log";
     public static string Ml() => "Ml";
     public static string MlBridgeLogPattern => "MlBridgeLogPattern";
     public static string MlLogFileName => "MlLogFileName";
@@ -2547,9 +2547,9 @@ public static class Messages
     public static string MonitoringAwait => "MonitoringAwait";
     public static string Mp() => "Mp";
     public static string Mq() => "Mq";
-    public static string Mql4Folder() => "Mql4Folder";
-    public static string Mql5Folder() => "Mql5Folder";
-    public static string Mql5Key() => "Mql5Key";
+    public static string Mql4Folder() => @if();
+    public static string Mql5Folder() => ie();
+    public static string Mql5Key() => By();
     public static string Mr() => "Mr";
     public static string Ms() => "Ms";
     public static string Mt() => "Mt";
@@ -3679,7 +3679,7 @@ public static class Messages
     public static string aIo() => "aIo";
     public static string aIp() => "aIp";
     public static string aIy() => "aIy";
-    public static string aJ() => "aJ";
+    public static string aJ() => "\n";
     public static string aJN() => "aJN";
     public static string aJO() => "aJO";
     public static string aJn() => "aJn";
@@ -3913,7 +3913,7 @@ public static class Messages
     public static string aOh() => "aOh";
     public static string aP() => "aP";
     public static string aPC() => "aPC";
-    public static string aPF() => "aPF";
+    public static string aPF() => "0.####";
     public static string aPK() => "aPK";
     public static string aPL() => "aPL";
     public static string aPM() => "aPM";
@@ -4852,7 +4852,7 @@ public static class Messages
     public static string bk() => "bk";
     public static string bl() => "bl";
     public static string bm() => "bm";
-    public static string bn() => "bn";
+    public static string bn() => "\r\n";
     public static string bo() => "bo";
     public static string bp() => "bp";
     public static string bq() => "bq";
@@ -4865,7 +4865,7 @@ public static class Messages
     public static string bx() => "bx";
     public static string @by() => "by";
     public static string bz() => "bz";
-    public static string c() => "c";
+    public static string c() => "";
     public static string cA() => "cA";
     public static string cI() => "cI";
     public static string cJ() => "cJ";
