@@ -2,7 +2,7 @@
 // into the relay's downstream TCP port (or, with --file-dir, works the file channel: tails down.ndjson and
 // appends to up.ndjson), sends HELLO_ACK with its broker, answers each order with an ACK, keeps the
 // positions and pending orders it opened so SYNC_REQUEST gets a STATE of them, and sends a PING every
-// --ping-sec seconds so the relay keeps the link.
+// --ping-sec seconds so the relay keeps the link. --positions gives the positions the terminal already holds.
 using System.Globalization;
 using System.IO;
 using System.Net.Sockets;
@@ -36,6 +36,12 @@ public sealed class Ea
     private StreamWriter _writer;
     private string _upPath;
     private Thread _reader, _pinger;
+
+    /// <summary>A position the terminal already holds when it starts (a line of --positions: id symbol BUY|SELL lots price).</summary>
+    public void Hold(string orderId, string symbol, string action, decimal volume, decimal price)
+    {
+        lock (_gate) _positions[orderId] = new Row { OrderId = orderId, Symbol = symbol, Action = action, Volume = volume, Price = price, Ticket = ++_nextTicket };
+    }
 
     /// <summary>Dials the relay's downstream port and starts answering.</summary>
     public void StartTcp(string host, int port)
@@ -241,12 +247,16 @@ public sealed class Ea
     private static decimal? Dec(JsonNode n, string k) =>
         n?[k] is JsonValue v && decimal.TryParse(v.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : null;
 
-    /// <summary>ea [--host=127.0.0.1] [--port=8890 | --file-dir=DIR] [--broker=NAME] [--ping-sec=10]</summary>
+    /// <summary>ea [--host=127.0.0.1] [--port=8890 | --file-dir=DIR] [--broker=NAME] [--ping-sec=10] [--positions=FILE]</summary>
     internal static int Run(string[] args)
     {
         var ea = new Ea();
         ea.Broker = Program.Opt(args, "broker") ?? ea.Broker;
         ea.PingSec = int.Parse(Program.Opt(args, "ping-sec") ?? "10", CultureInfo.InvariantCulture);
+        string held = Program.Opt(args, "positions");
+        if (held != null)
+            foreach (var f in File.ReadAllLines(held).Select(l => l.Split((char[])null, StringSplitOptions.RemoveEmptyEntries)).Where(f => f.Length == 5))
+                ea.Hold(f[0], f[1], f[2], decimal.Parse(f[3], CultureInfo.InvariantCulture), decimal.Parse(f[4], CultureInfo.InvariantCulture));
         string dir = Program.Opt(args, "file-dir");
         if (dir != null) ea.StartFile(dir);
         else ea.StartTcp(Program.Opt(args, "host") ?? "127.0.0.1", int.Parse(Program.Opt(args, "port") ?? "8890", CultureInfo.InvariantCulture));

@@ -2120,7 +2120,7 @@ public static class Messages
     public static string EA() => "EA";
     public static string EB() => "EB";
     public static string EC() => "EC";
-    public static string ED() => "ED";
+    public static string ED() => "mt-only";
     public static string EE() => "EE";
     public static string EF() => "EF";
     public static string EG() => "EG";
@@ -2192,7 +2192,7 @@ public static class Messages
     public static string ExpertFileName() => "ExpertFileName";
     public static string ExplorerExe() => "ExplorerExe";
     public static string Ey() => "Ey";
-    public static string Ez() => "Ez";
+    public static string Ez() => "BLOCKED";
     public static string FA() => "FA";
     public static string FB() => "FB";
     public static string FH() => "FH";
@@ -2205,7 +2205,7 @@ public static class Messages
     public static string FolderMissingPrefix() => "FolderMissingPrefix";
     public static string FooterHint() => "FooterHint";
     public static string FooterName() => "FooterName";
-    public static string Fq() => "Fq";
+    public static string Fq() => "CLOSE";
     public static string Fr() => "Fr";
     public static string G() => "G";
     public static string GA() => "GA";
@@ -2636,7 +2636,7 @@ public static class Messages
     public static string OT() => "OT";
     public static string OU() => "OU";
     public static string OV() => "OV";
-    public static string OZ() => "OZ";
+    public static string OZ() => "IGNORED";
     public static string Oa() => "Oa";
     public static string Ob() => "Ob";
     public static string Oc() => "Oc";
@@ -4914,11 +4914,11 @@ public static class Messages
     public static string @do() => "do";
     public static string du() => "du";
     public static string dy() => "dy";
-    public static string dz() => "dz";
+    public static string dz() => "ctrader-only";
     public static string eA() => "eA";
     public static string eB() => "eB";
     public static string eC() => "eC";
-    public static string eD() => "eD";
+    public static string eD() => "OK";
     public static string eE() => "eE";
     public static string eF() => "eF";
     public static string eG() => "eG";
