@@ -1,0 +1,204 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json.Nodes;
+using System.Windows.Forms;
+using AtasBridgeRelay;
+using LayoutAudit;
+using Licensing;
+using Peers;
+
+namespace App.Tests;
+
+/// <summary>
+/// The Run, Follow and Symbols pages' jobs through MainForm as the app builds it: its own navigation,
+/// buttons and handlers, with a temp data root (override `ww`), config folder (Mono's ApplicationData),
+/// licence state key and the refusing licence-server stand-in (override `Bpl`); the relay's ports come
+/// from bridge-config.json under the data root, free ones picked here; the indicator and ea stand-ins
+/// run in-process.
+/// </summary>
+[Collection("Process environment")]
+public sealed class PagesTests : IDisposable
+{
+    const int WaitMs = 20000;
+    readonly string _root = Path.Combine(Path.GetTempPath(), "pages-tests-" + Guid.NewGuid().ToString("N"));
+    readonly Dictionary<string, string> _savedEnv = new();
+    readonly string _savedSubKey = LicenseStateStore.RegistrySubKey, _savedLogDir = BridgeEnvironment.LogDirOverride;
+    readonly bool _savedPersist = Relay.PersistAcceptOrders;
+    readonly LicenseServer _server = new LicenseServer(0, null);
+    readonly List<Action> _cleanup = new();
+    readonly int _up = FreePort(), _down = FreePort(), _http = FreePort();
+    MainForm _form;
+
+    public PagesTests()
+    {
+        Directory.CreateDirectory(Path.Combine(_root, "data"));
+        Directory.CreateDirectory(Path.Combine(_root, "config"));
+        SetEnv(Resources.Messages.ww(), Path.Combine(_root, "data"));
+        SetEnv("XDG_CONFIG_HOME", Path.Combine(_root, "config"));
+        SetEnv(Resources.Messages.Bpl(), _server.Start());
+        LicenseStateStore.RegistrySubKey = "Software\\PagesTests\\" + Guid.NewGuid().ToString("N");
+        BridgeEnvironment.LogDirOverride = Path.Combine(_root, "logs");
+        Relay.PersistAcceptOrders = true;
+    }
+
+    public void Dispose()
+    {
+        for (int i = _cleanup.Count - 1; i >= 0; i--) { try { _cleanup[i](); } catch { } }
+        try { _form?.RunPanel().StopRelay(true); } catch { }
+        try { _form?.ExitApplication(); _form?.Dispose(); } catch { }
+        _server.Stop();
+        foreach (var pair in _savedEnv)
+            Environment.SetEnvironmentVariable(pair.Key, pair.Value);
+        try { Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(LicenseStateStore.RegistrySubKey, false); } catch { }
+        LicenseStateStore.RegistrySubKey = _savedSubKey;
+        BridgeEnvironment.LogDirOverride = _savedLogDir;
+        Relay.PersistAcceptOrders = _savedPersist;
+        try { Directory.Delete(_root, true); } catch { }
+    }
+
+    void SetEnv(string name, string value)
+    {
+        _savedEnv[name] = Environment.GetEnvironmentVariable(name);
+        Environment.SetEnvironmentVariable(name, value);
+    }
+
+    static int FreePort()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
+    /// <summary>The bridge config the app reads at its start: the relay's ports, a dry run, one rule.</summary>
+    void WriteConfig()
+    {
+        string path = LayoutAudit.BridgeConfig.ResolveConfigPath();
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        File.WriteAllText(path, "{ \"field\": { \"upstreamPort\": " + _up + " }, \"inertKeys\": { \"running\": true },"
+            + " \"" + Resources.Messages.g() + "\": { \"" + Resources.Messages.Je() + "\": { \"" + Resources.Messages.iX() + "\": " + _down + " },"
+            + " \"" + Resources.Messages.hZ() + "\": { \"" + Resources.Messages.iX() + "\": " + _http + " } },"
+            + " \"rules\": [ { \"atas\": \"GC\", \"mt\": \"XAUUSD\", \"ratio\": 1, \"volumeMin\": 0.01 } ] }");
+    }
+
+    MainForm Open()
+    {
+        _form = new MainForm();
+        _form.Show();
+        Pump(() => _form.IsHandleCreated);
+        return _form;
+    }
+
+    /// <summary>Runs the UI loop until the condition holds (bounded).</summary>
+    static void Pump(Func<bool> done, string what = "condition")
+    {
+        var deadline = DateTime.UtcNow.AddMilliseconds(WaitMs);
+        while (true)
+        {
+            Application.DoEvents();
+            if (done()) return;
+            if (DateTime.UtcNow > deadline) throw new Xunit.Sdk.XunitException(what + " not reached within " + WaitMs + " ms");
+            Thread.Sleep(20);
+        }
+    }
+
+    static IEnumerable<Control> All(Control root)
+    {
+        foreach (Control c in root.Controls)
+        {
+            yield return c;
+            foreach (var d in All(c)) yield return d;
+        }
+    }
+
+    static T Find<T>(Control root, string text) where T : Control => All(root).OfType<T>().First(c => c.Text == text);
+
+    static bool Listening(int port)
+    {
+        try { using var c = new TcpClient(); c.Connect(IPAddress.Loopback, port); return true; }
+        catch { return false; }
+    }
+
+    sealed class Seen
+    {
+        readonly List<string> _lines = new();
+        public void Add(string l) { lock (_lines) _lines.Add(l); }
+        public string First(Func<string, bool> match) { lock (_lines) return _lines.FirstOrDefault(match); }
+    }
+
+    static string Str(string line, string key)
+    {
+        try { return JsonNode.Parse(line)?[key]?.ToString(); } catch { return null; }
+    }
+
+    [Fact]
+    public void RunPage_StartRelaysTheStandIns_GateBlocksNewOrders_CloseIsAcked_ModesSwitch_StopFreesThePorts()
+    {
+        WriteConfig();
+        var form = Open();
+        form.NavigateToIndex(0);
+        var run = form.RunPanel();
+
+        // The runtime dialog's test card: a test order with the relay stopped is refused with the page's own text.
+        var details = (Control)typeof(AcceptOrdersPanel).GetField("_runtimeDetails", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(run);
+        run.RunTestOrder();
+        Assert.Contains(All(details), c => c.Text == Resources.Messages.TestUnconfirmedTag() + Resources.Messages.Separator() + Resources.Messages.aRa()
+            + Resources.Messages.DetailSeparator() + Resources.Messages.aRB() + _up + Resources.Messages.bl());
+
+        Find<Button>(form, Resources.Messages.Tm()).PerformClick();
+        Pump(() => run.IsRelayRunning() && Listening(_up) && Listening(_down), "relay listening");
+
+        var ea = new Ea { Out = TextWriter.Null, Broker = "Demo-Broker", Login = 5001 };
+        ea.Hold("P1", "XAUUSD", "BUY", 1.5m, 2350.25m);
+        var eaSeen = new Seen();
+        ea.Out = new LineWriter(eaSeen.Add);
+        ea.StartTcp("127.0.0.1", _down);
+        _cleanup.Add(ea.Stop);
+        var ind = new Indicator { Out = TextWriter.Null };
+        var indSeen = new Seen();
+        ind.Received += indSeen.Add;
+        ind.Start("127.0.0.1", _up);
+        _cleanup.Add(ind.Stop);
+
+        // The account mirror shows the ea's STATE (its server: a row's server comes only from a STATE).
+        Pump(() => run.GetMirror().GetLineDetails().Any(d => d.Contains("Demo-Broker")), "mirror row of the ea");
+
+        // The test order and an indicator NEW_ORDER are blocked by the licence gate.
+        run.RunTestOrder();
+        Pump(() => All(details).Any(c => c.Text.StartsWith(Resources.Messages.TestRejectedTag() + Resources.Messages.Separator()
+            + Resources.Messages.BmI() + "LICENSE" + Resources.Messages.acf())), "test order's LICENSE result");
+        string buy = ind.Send("{\"event\":\"NEW_ORDER\",\"order_id\":\"N1\",\"symbol\":\"GC\",\"action\":\"BUY\",\"order_type\":\"MARKET\",\"volume\":1}");
+        Pump(() => indSeen.First(l => Str(l, "ack_id") == buy) != null, "LICENSE ACK");
+        Assert.Equal("LICENSE", Str(indSeen.First(l => Str(l, "ack_id") == buy), "status"));
+        Assert.Null(eaSeen.First(l => l.Contains("\"N1\"")));
+        var activity = All(run).OfType<ActivityPanel>().Single();
+        Pump(() => All(activity).Any(c => (c.AccessibleDescription ?? "").Contains(Resources.Messages.BUX())), "BLOCKED row");
+
+        // A CLOSE is not gated: it reaches the ea and its ACK comes back.
+        string close = ind.Send("{\"event\":\"CLOSE\",\"order_id\":\"P1\",\"symbol\":\"GC\",\"action\":\"SELL\",\"volume\":1.5}");
+        Pump(() => indSeen.First(l => Str(l, "ack_id") == close) != null, "CLOSE ACK");
+        Assert.Equal("OK", Str(indSeen.First(l => Str(l, "ack_id") == close), "status"));
+        Assert.NotNull(eaSeen.First(l => l.StartsWith("<- ") && l.Contains("\"CLOSE\"")));
+
+        Find<Button>(form, Resources.Messages.TM()).PerformClick();
+        Pump(() => !run.IsRelayRunning() && !Listening(_up) && !Listening(_down) && !Listening(_http), "ports freed");
+
+        // The accept-orders mode buttons (enabled while the relay is stopped) switch the targets in the switch file.
+        string switchFile = Relay.AcceptOrdersPath;
+        Pump(() => Find<RadioButton>(run, "无头只审计").Enabled, "mode buttons enabled");
+        Find<RadioButton>(run, "无头只审计").PerformClick();
+        Assert.Contains(Relay.TargetTcpMt + "=1\n", File.ReadAllText(switchFile));
+        Assert.Contains(Relay.TargetTcpCt + "=0\n", File.ReadAllText(switchFile));
+        Find<RadioButton>(run, "本机手动").PerformClick();
+        Assert.Contains(Relay.TargetTcpMt + "=0\n", File.ReadAllText(switchFile));
+        Assert.Contains(Relay.TargetTcpCt + "=1\n", File.ReadAllText(switchFile));
+    }
+
+    /// <summary>A TextWriter that hands each written line on.</summary>
+    sealed class LineWriter(Action<string> sink) : TextWriter
+    {
+        public override System.Text.Encoding Encoding => System.Text.Encoding.UTF8;
+        public override void WriteLine(string value) => sink(value);
+    }
+}
