@@ -181,7 +181,9 @@ public sealed class PagesTests : IDisposable
         Assert.Equal("OK", Str(indSeen.First(l => Str(l, "ack_id") == close), "status"));
         Assert.NotNull(eaSeen.First(l => l.StartsWith("<- ") && l.Contains("\"CLOSE\"")));
 
-        Find<Button>(form, Resources.Messages.TM()).PerformClick();
+        var stop = Find<Button>(form, Resources.Messages.TM());
+        Pump(() => stop.Visible && stop.Enabled, "Stop shown");
+        stop.PerformClick();
         Pump(() => !run.IsRelayRunning() && !Listening(_up) && !Listening(_down) && !Listening(_http), "ports freed");
 
         // The accept-orders mode buttons (enabled while the relay is stopped) switch the targets in the switch file.
