@@ -197,6 +197,103 @@ public sealed class PagesTests : IDisposable
         Assert.Contains(Relay.TargetTcpCt + "=1\n", File.ReadAllText(switchFile));
     }
 
+    /// <summary>Starts the relay with the Run page's Start, and the ea (holding the given positions) and indicator stand-ins on its ports.</summary>
+    (Ea ea, Indicator ind, Seen indSeen) StartWithPeers(MainForm form, params string[] held)
+    {
+        form.NavigateToIndex(0);
+        Find<Button>(form, Resources.Messages.Tm()).PerformClick();
+        Pump(() => form.RunPanel().IsRelayRunning() && Listening(_up) && Listening(_down), "relay listening");
+        var ea = new Ea { Out = TextWriter.Null, Broker = "Demo-Broker" };
+        foreach (var id in held) ea.Hold(id, "XAUUSD", "BUY", 1.5m, 2350.25m);
+        ea.StartTcp("127.0.0.1", _down);
+        _cleanup.Add(ea.Stop);
+        var ind = new Indicator { Out = TextWriter.Null };
+        var indSeen = new Seen();
+        ind.Received += indSeen.Add;
+        ind.Start("127.0.0.1", _up);
+        _cleanup.Add(ind.Stop);
+        return (ea, ind, indSeen);
+    }
+
+    /// <summary>
+    /// Answers the modal dialogs the app opens while the test pumps: a file dialog gets the next path
+    /// and is confirmed; a message box is closed, its text kept.
+    /// </summary>
+    System.Windows.Forms.Timer AnswerDialogs(Queue<string> paths, List<string> closed)
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 100 };
+        timer.Tick += (_, _) =>
+        {
+            foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f != _form && f.Modal && f.Visible).ToList())
+            {
+                var name = All(f).OfType<ComboBox>().FirstOrDefault(c => c.Text.EndsWith(".csv"));
+                if (name != null && paths.Count > 0)
+                {
+                    name.Text = paths.Dequeue();
+                    All(f).OfType<Button>().First(b => b.DialogResult != DialogResult.Cancel && b.Text.Replace("&", "") != "Cancel").PerformClick();
+                }
+                else if (name == null)
+                {
+                    // Mono's message box keeps its text in a field of its form.
+                    closed.Add(f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(f) as string ?? f.Text);
+                    f.Close();
+                }
+            }
+        };
+        timer.Start();
+        _cleanup.Add(timer.Dispose);
+        return timer;
+    }
+
+    [Fact]
+    public void FollowPage_ListsFiltersAndExportsTheRelaysTrades_ReconciliationShowsTheEasPositions()
+    {
+        WriteConfig();
+        var form = Open();
+        var (_, ind, indSeen) = StartWithPeers(form, "F1", "F2");
+        string buy = ind.Send("{\"event\":\"NEW_ORDER\",\"order_id\":\"FN\",\"symbol\":\"GC\",\"action\":\"BUY\",\"order_type\":\"MARKET\",\"volume\":1}");
+        string close = ind.Send("{\"event\":\"CLOSE\",\"order_id\":\"F1\",\"symbol\":\"GC\",\"action\":\"SELL\",\"volume\":1.5}");
+        Pump(() => indSeen.First(l => Str(l, "ack_id") == buy) != null && indSeen.First(l => Str(l, "ack_id") == close) != null, "both ACKs");
+
+        form.NavigateToIndex(1);
+        var follow = form.FollowSegment();
+        Assert.True(follow.ClickSegment(0));
+        var run = form.RunPanel();
+        var blotter = All(follow.GetBody(0)).OfType<OrderBlotter>().Single();
+        Find<Button>(follow.GetBody(0), "Refresh").PerformClick();
+        Pump(() => blotter.CountFor(OrderFilter.Closes) > 0 && blotter.CountFor(OrderFilter.Rejected) > 0, "blotter rows");
+        int all = blotter.DisplayCount();
+
+        // The filter pills, clicked where they are painted.
+        Assert.True(run.MatchesTradeFilter(OrderFilter.Closes));
+        Assert.Equal(OrderFilter.Closes, blotter.CurrentFilter);
+        Assert.Equal(blotter.CountFor(OrderFilter.Closes), blotter.DisplayCount());
+        Assert.True(blotter.DisplayCount() < all);
+        Assert.True(run.MatchesTradeFilter(OrderFilter.Rejected));
+        Assert.Equal(blotter.CountFor(OrderFilter.Rejected), blotter.DisplayCount());
+        Assert.Contains("FN", blotter.VisibleText());
+        Assert.DoesNotContain("F1", blotter.VisibleText());
+
+        // Export through the page's save dialog; a folder that does not exist is refused with the page's own message.
+        string csv = Path.Combine(_root, "trades.csv");
+        var closed = new List<string>();
+        AnswerDialogs(new Queue<string>([Path.Combine(_root, "no-such-folder", "x.csv"), csv]), closed);
+        Find<Button>(follow.GetBody(0), "Export").PerformClick();
+        Assert.False(File.Exists(Path.Combine(_root, "no-such-folder", "x.csv")));
+        Assert.StartsWith("Export failed: DirectoryNotFoundException", Assert.Single(closed));
+        Find<Button>(follow.GetBody(0), "Export").PerformClick();
+        Assert.Equal("Trade event table exported to:\n" + csv + ".", closed[1]);
+        string text = File.ReadAllText(csv);
+        Assert.Contains("FN", text);
+        Assert.Contains("F1", text);
+        Assert.Contains("BLOCKED", text);
+
+        // Reconciliation counts the two positions the ea reported in its STATE.
+        Assert.True(follow.ClickSegment(1));
+        Find<Button>(follow.GetBody(1), "Refresh").PerformClick();
+        Pump(() => run.ReconSummary().Contains(Resources.Messages.aOB() + "2" + Resources.Messages.aOb()), "reconciliation of the ea's positions");
+    }
+
     /// <summary>A TextWriter that hands each written line on.</summary>
     sealed class LineWriter(Action<string> sink) : TextWriter
     {
