@@ -20,55 +20,26 @@ namespace App.Tests;
 public sealed class PagesTests : IDisposable
 {
     const int WaitMs = 20000;
-    readonly string _root = Path.Combine(Path.GetTempPath(), "pages-tests-" + Guid.NewGuid().ToString("N"));
-    readonly Dictionary<string, string> _savedEnv = new();
-    readonly string _savedSubKey = LicenseStateStore.RegistrySubKey, _savedLogDir = BridgeEnvironment.LogDirOverride;
+    readonly AppEnvironment _env = new AppEnvironment("pages-tests");
+    readonly string _savedLogDir = BridgeEnvironment.LogDirOverride;
     readonly bool _savedPersist = Relay.PersistAcceptOrders;
-    readonly LicenseServer _server = new LicenseServer(0, null);
     readonly List<Action> _cleanup = new();
-    readonly int _up = FreePort(), _down = FreePort(), _http = FreePort();
+    readonly int _up = Bridge.Tests.RelayTests.FreePort(), _down = Bridge.Tests.RelayTests.FreePort(), _http = Bridge.Tests.RelayTests.FreePort();
     MainForm _form;
 
     public PagesTests()
     {
-        Directory.CreateDirectory(Path.Combine(_root, "data"));
-        Directory.CreateDirectory(Path.Combine(_root, "config"));
-        SetEnv(Resources.Messages.ww(), Path.Combine(_root, "data"));
-        SetEnv("XDG_CONFIG_HOME", Path.Combine(_root, "config"));
-        SetEnv(Resources.Messages.Bpl(), _server.Start());
-        LicenseStateStore.RegistrySubKey = "Software\\PagesTests\\" + Guid.NewGuid().ToString("N");
-        BridgeEnvironment.LogDirOverride = Path.Combine(_root, "logs");
+        BridgeEnvironment.LogDirOverride = Path.Combine(_env.Root, "logs");
         Relay.PersistAcceptOrders = true;
     }
 
     public void Dispose()
     {
         for (int i = _cleanup.Count - 1; i >= 0; i--) { try { _cleanup[i](); } catch { } }
-        try { _form?.RunPanel().StopRelay(true); } catch { }
         try { _form?.ExitApplication(); _form?.Dispose(); } catch { }
-        _server.Stop();
-        foreach (var pair in _savedEnv)
-            Environment.SetEnvironmentVariable(pair.Key, pair.Value);
-        try { Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(LicenseStateStore.RegistrySubKey, false); } catch { }
-        LicenseStateStore.RegistrySubKey = _savedSubKey;
         BridgeEnvironment.LogDirOverride = _savedLogDir;
         Relay.PersistAcceptOrders = _savedPersist;
-        try { Directory.Delete(_root, true); } catch { }
-    }
-
-    void SetEnv(string name, string value)
-    {
-        _savedEnv[name] = Environment.GetEnvironmentVariable(name);
-        Environment.SetEnvironmentVariable(name, value);
-    }
-
-    static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
+        _env.Dispose();
     }
 
     /// <summary>The bridge config the app reads at its start: the relay's ports, a dry run, one rule.</summary>
@@ -275,11 +246,11 @@ public sealed class PagesTests : IDisposable
         Assert.DoesNotContain("F1", blotter.VisibleText());
 
         // Export through the page's save dialog; a folder that does not exist is refused with the page's own message.
-        string csv = Path.Combine(_root, "trades.csv");
+        string csv = Path.Combine(_env.Root, "trades.csv");
         var closed = new List<string>();
-        AnswerDialogs(new Queue<string>([Path.Combine(_root, "no-such-folder", "x.csv"), csv]), closed);
+        AnswerDialogs(new Queue<string>([Path.Combine(_env.Root, "no-such-folder", "x.csv"), csv]), closed);
         Find<Button>(follow.GetBody(0), "Export").PerformClick();
-        Assert.False(File.Exists(Path.Combine(_root, "no-such-folder", "x.csv")));
+        Assert.False(File.Exists(Path.Combine(_env.Root, "no-such-folder", "x.csv")));
         Assert.StartsWith("Export failed: DirectoryNotFoundException", Assert.Single(closed));
         Find<Button>(follow.GetBody(0), "Export").PerformClick();
         Assert.Equal("Trade event table exported to:\n" + csv + ".", closed[1]);
@@ -292,6 +263,77 @@ public sealed class PagesTests : IDisposable
         Assert.True(follow.ClickSegment(1));
         Find<Button>(follow.GetBody(1), "Refresh").PerformClick();
         Pump(() => run.ReconSummary().Contains(Resources.Messages.aOB() + "2" + Resources.Messages.aOb()), "reconciliation of the ea's positions");
+    }
+
+    [Fact]
+    public void SymbolsPage_TwoRulesApplied_WrittenWithBackupsToTheConfigAndTheTerminal_ReloadShowsThem()
+    {
+        WriteConfig();
+        string config = LayoutAudit.BridgeConfig.ResolveConfigPath();
+        string oldConfig = File.ReadAllText(config);
+        // A terminal data folder under the data root's terminal root, holding an older copy of the config.
+        string terminal = BridgeEnvironment.CombinePaths(BridgeEnvironment.GetLogRoot(), "A1B2C3");
+        Directory.CreateDirectory(Path.Combine(terminal, Resources.Messages.ie()));
+        string terminalCopy = Path.Combine(terminal, "MQL5", "Include", "bridge-config.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(terminalCopy));
+        File.WriteAllText(terminalCopy, "{}");
+
+        var form = Open();
+        form.NavigateToIndex(2);
+        var symbols = form.SymbolsPage();
+        var grid = All(symbols).OfType<EntryGrid>().Single();
+        Assert.Equal(1, grid.LineCount());
+        Find<Button>(symbols, Resources.Messages.AddLineButton()).PerformClick();
+        Find<Button>(symbols, Resources.Messages.AddLineButton()).PerformClick();
+        Assert.Equal(3, grid.LineCount());
+        var boxes = All(grid).OfType<TextBox>().ToList(); // five a line: ATAS, MT, ratio, suffix, minimum volume
+        boxes[5].Text = "NQ"; boxes[6].Text = "NAS100";
+        boxes[10].Text = "ES"; boxes[11].Text = "US500";
+        All(form).OfType<Button>().First(b => b.Text == Resources.Messages.ApplyButton() && b.Visible).PerformClick();
+
+        foreach (string path in new[] { config, terminalCopy })
+        {
+            var rules = JsonNode.Parse(File.ReadAllText(path))!["rules"]!.AsArray().Select(r => r!["atas"] + ">" + r["mt"]).ToArray();
+            Assert.Equal(new[] { "GC>XAUUSD", "NQ>NAS100", "ES>US500" }, rules);
+        }
+        Assert.Equal(oldConfig, File.ReadAllText(Assert.Single(Directory.GetFiles(Path.GetDirectoryName(config), "bridge-config.json.bak-*"))));
+        Assert.Equal("{}", File.ReadAllText(Assert.Single(Directory.GetFiles(Path.GetDirectoryName(terminalCopy), "bridge-config.json.bak-*"))));
+
+        // Edits not applied are dropped by Reload, which shows the rules of the file again.
+        boxes[5].Text = "YM";
+        Find<Button>(symbols, Resources.Messages.ReloadButton()).PerformClick();
+        Assert.Equal(new[] { "GC>XAUUSD", "NQ>NAS100", "ES>US500" }, grid.GetEntries().Select(r => r.Atas + ">" + r.Infix).ToArray());
+
+        // A port that is no number is refused in the connection dialog: its text is reported and nothing is written.
+        string written = File.ReadAllText(config);
+        var asked = new List<string>();
+        var timer = new System.Windows.Forms.Timer { Interval = 100 };
+        bool typed = false;
+        timer.Tick += (_, _) =>
+        {
+            var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Name == Resources.Messages.ConnectionDialogName());
+            var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != dialog && f != _form && f.Modal);
+            if (box != null)
+            {
+                asked.Add(box.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(box) as string);
+                box.Close();
+            }
+            else if (dialog != null && !typed)
+            {
+                typed = true;
+                All(dialog).OfType<TextBox>().First(t => t.Text == _up.ToString()).Text = "80x8";
+                // Clicked after this tick returns, so the timer ticks on inside the message box it opens.
+                dialog.BeginInvoke(new Action(All(dialog).OfType<Button>().First(b => b.Text == Resources.Messages.ApplyButton()).PerformClick));
+            }
+            else if (dialog != null) dialog.Close();
+        };
+        timer.Start();
+        _cleanup.Add(timer.Dispose);
+        symbols.ShowConnectionDialog(form);
+        timer.Stop();
+        Assert.Equal(new[] { Resources.Messages.WarningsConfirmPrefix() + "1" + Resources.Messages.WarningsConfirmSuffix() }, asked);
+        Assert.Contains(Resources.Messages.ErrorPrefix() + "80x8", symbols.GetResultText());
+        Assert.Equal(written, File.ReadAllText(config));
     }
 
     /// <summary>A TextWriter that hands each written line on.</summary>
