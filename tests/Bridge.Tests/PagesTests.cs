@@ -234,6 +234,8 @@ public sealed class PagesTests : IDisposable
         Find<Button>(follow.GetBody(0), "Refresh").PerformClick();
         Pump(() => blotter.CountFor(OrderFilter.Closes) > 0 && blotter.CountFor(OrderFilter.Rejected) > 0, "blotter rows");
         int all = blotter.DisplayCount();
+        // The page gets the height it asks for, so the grid is not cut off.
+        Pump(() => follow.Height >= follow.GetPreferredHeight() && blotter.Height > 100, "the page's height");
 
         // The filter pills, clicked where they are painted.
         Assert.True(run.MatchesTradeFilter(OrderFilter.Closes));

@@ -5,7 +5,7 @@ using Licensing;
 namespace DeployUi
 {
     /// <summary>A page with a segment bar over a body showing one of its pages at a time.</summary>
-    internal sealed class TabbedPanel : UserControl
+    internal sealed class TabbedPanel : UserControl, App.IDeployHost
     {
         private readonly string[] _labels;
         private readonly UserControl[] _bodies;

@@ -1734,7 +1734,7 @@ public static class Messages
     public static string BuL() => "BuL";
     public static string BuM() => "BuM";
     public static string BuN() => "BuN";
-    public static string BuO() => "BuO";
+    public static string BuO() => "symbol";
     public static string BuP() => "BuP";
     public static string BuT() => "BuT";
     public static string BuU() => "BuU";
@@ -5141,7 +5141,7 @@ public static class Messages
     public static string lm() => "lm";
     public static string ln() => "ln";
     public static string lo() => "lo";
-    public static string lp() => "lp";
+    public static string lp() => "yyyy-MM-dd HH:mm:ss.fff";
     public static string lq() => "lq";
     public static string lr() => "lr";
     public static string ls() => "ls";
@@ -5224,7 +5224,7 @@ public static class Messages
     public static string oF() => "oF";
     public static string oJ() => "oJ";
     public static string oP() => "event";
-    public static string oQ() => "oQ";
+    public static string oQ() => "order_id";
     public static string oR() => "oR";
     public static string oS() => "N";
     public static string oT() => "oT";
