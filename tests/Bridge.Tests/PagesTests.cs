@@ -126,11 +126,7 @@ public sealed class PagesTests : IDisposable
         ea.Out = new LineWriter(eaSeen.Add);
         ea.StartTcp("127.0.0.1", _down);
         _cleanup.Add(ea.Stop);
-        var ind = new Indicator { Out = TextWriter.Null };
-        var indSeen = new Seen();
-        ind.Received += indSeen.Add;
-        ind.Start("127.0.0.1", _up);
-        _cleanup.Add(ind.Stop);
+        var (ind, indSeen) = StartIndicator();
 
         // The account mirror shows the ea's STATE (its server: a row's server comes only from a STATE).
         Pump(() => run.GetMirror().GetLineDetails().Any(d => d.Contains("Demo-Broker")), "mirror row of the ea");
@@ -168,6 +164,17 @@ public sealed class PagesTests : IDisposable
         Assert.Contains(Relay.TargetTcpCt + "=1\n", File.ReadAllText(switchFile));
     }
 
+    /// <summary>The indicator stand-in on the relay's upstream port, with what it receives.</summary>
+    (Indicator ind, Seen indSeen) StartIndicator()
+    {
+        var ind = new Indicator { Out = TextWriter.Null };
+        var indSeen = new Seen();
+        ind.Received += indSeen.Add;
+        ind.Start("127.0.0.1", _up);
+        _cleanup.Add(ind.Stop);
+        return (ind, indSeen);
+    }
+
     /// <summary>Starts the relay with the Run page's Start, and the ea (holding the given positions) and indicator stand-ins on its ports.</summary>
     (Ea ea, Indicator ind, Seen indSeen) StartWithPeers(MainForm form, params string[] held)
     {
@@ -178,11 +185,7 @@ public sealed class PagesTests : IDisposable
         foreach (var id in held) ea.Hold(id, "XAUUSD", "BUY", 1.5m, 2350.25m);
         ea.StartTcp("127.0.0.1", _down);
         _cleanup.Add(ea.Stop);
-        var ind = new Indicator { Out = TextWriter.Null };
-        var indSeen = new Seen();
-        ind.Received += indSeen.Add;
-        ind.Start("127.0.0.1", _up);
-        _cleanup.Add(ind.Stop);
+        var (ind, indSeen) = StartIndicator();
         return (ea, ind, indSeen);
     }
 
