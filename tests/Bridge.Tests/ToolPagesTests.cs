@@ -248,17 +248,15 @@ public sealed class ToolPagesTests : IDisposable
             Assert.True(WaitFor(() => state().PillText == Resources.Messages.sE()), state().StatusText);
             Assert.Contains(User, state().StatusText);
 
-            // With the relay up (Run page), Start runs the console bridge against fix-server and
-            // the relay's downstream port.
+            // The Run page's Start (the Deploy page's own Start/Stop are hidden) also starts the
+            // console bridge with the saved settings, against fix-server and the relay's downstream port.
             UseFreePorts();
             StartRelay();
-            Pump(200);
-            Raise(Field<Button>(deploy, "_ctStart"));
-            Assert.True(ProcessSupervisor.IsRunning(), state().StatusText);
+            Assert.True(WaitFor(ProcessSupervisor.IsRunning), state().StatusText);
             Assert.True(WaitFor(() => ProcessSupervisor.GetLastStatus() is { Session: ProtocolMessages.SessionLoggedOn, RelayOk: true }), "no logged_on: " + state().StatusText);
             Pump(200);
             Assert.StartsWith(ProtocolMessages.LocalizeSessionState(ProtocolMessages.SessionLoggedOn), state().StatusText);
-            Raise(Field<Button>(deploy, "_ctStop"));
+            RunPage("OnStopClick");
             Assert.False(ProcessSupervisor.IsRunning());
         }
         finally { RunPage("OnStopClick"); server.Stop(); }

@@ -669,14 +669,14 @@ internal sealed partial class AcceptOrdersPanel : UserControl
             {
                 bool supervised = ProcessSupervisor.IsRunning();
                 LogDebug(supervised ? Messages.arb() : Messages.arB());
-                _ctx.Owner.BeginInvoke(new Action(TryStartSession));
+                _ctx.Owner.BeginInvoke(new Action(StopEngine));
             }
             else
             {
                 try
                 {
                     CtAutoStartRequestsForDiagnostics++;
-                    _ctx.Owner.BeginInvoke(new Action(StopEngine));
+                    _ctx.Owner.BeginInvoke(new Action(TryStartSession));
                 }
                 catch
                 {
