@@ -34,7 +34,9 @@ public sealed class CommandLineTests : IDisposable
         try { Directory.Delete(_root, true); } catch { }
     }
 
-    (int exit, string stdout, string stderr) RunApp(params string[] args)
+    (int exit, string stdout, string stderr) RunApp(params string[] args) => RunApp(90000, args);
+
+    (int exit, string stdout, string stderr) RunApp(int timeoutMs, params string[] args)
     {
         var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(Bin, "App.exe") + "\" " + string.Join(" ", args))
         {
@@ -51,7 +53,7 @@ public sealed class CommandLineTests : IDisposable
         var stderr = p.StandardError.ReadToEndAsync();
         try
         {
-            Assert.True(p.WaitForExit(90000), "App.exe did not exit within 90 s");
+            Assert.True(p.WaitForExit(timeoutMs), "App.exe did not exit within " + timeoutMs / 1000 + " s");
             p.WaitForExit();
             return (p.ExitCode, stdout.Result, stderr.Result);
         }
@@ -75,6 +77,18 @@ public sealed class CommandLineTests : IDisposable
         Assert.Equal(failures == 0 ? 0 : 1, exit);
         Assert.Equal(failures == 0 ? Msg.GP() : Msg.Go(), root.GetProperty(Msg.ek()).GetString());
         Assert.Contains(checks, c => c.GetProperty(Msg.BjY()).GetString() == framing && c.GetProperty(Msg.Bjy()).GetString() == Msg.GP());
+    }
+
+    [Fact]
+    public void LayoutCheckSwitchAuditsTheRunPagesDialogsAndTheOnesAfterThemAndEnds()
+    {
+        var (exit, stdout, _) = RunApp(300000, Msg.YE());
+        // The runtime dialog is audited (under Mono it may not be the active form: a failure line),
+        // then closed, so the Symbols connection dialog's probe after it runs too.
+        Assert.Contains(Msg.PT() + Msg.HA() + Msg.QN(), stdout);
+        Assert.Contains(Msg.PT() + Msg.nb() + Msg.QN(), stdout);
+        Assert.Contains("Summary: ", stdout);
+        Assert.InRange(exit, 0, 1);
     }
 }
 

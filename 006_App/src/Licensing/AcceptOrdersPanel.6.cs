@@ -332,7 +332,7 @@ namespace Licensing
         internal void InspectSessions(System.Action<System.Windows.Forms.Form> ax)
         { RunOnUiThread(new System.Action(this.ApplyAccountSnapshots), ax); }
 
-        internal void A(System.Collections.Generic.List<AccountSnapshot> ax, System.Action<System.Windows.Forms.Form> ay)
+        internal void InspectRows(System.Collections.Generic.List<AccountSnapshot> ax, System.Action<System.Windows.Forms.Form> ay)
         { RunOnUiThread(() => DescribeSessions(ax), ay); }
 
         internal void InspectSession(string ax, System.Action<System.Windows.Forms.Form> ay)

@@ -14,9 +14,31 @@ namespace Licensing
     {
         private bool _fittingRiskRow;
 
-        internal void A(Action<Form> inspect) => InspectRuntimeDetails(inspect);
-        internal void a(Action<Form> inspect) => InspectSessions(inspect);
-        internal void A(string session, Action<Form> inspect) => InspectSession(session, inspect);
+        // The checks' form of the Inspect methods: the dialog the call opened is closed once the callback has seen it.
+        internal void A(Action<Form> inspect) => InspectThenClose(then => InspectRuntimeDetails(then), inspect);
+        internal void a(Action<Form> inspect) => InspectThenClose(then => InspectSessions(then), inspect);
+        internal void A(string session, Action<Form> inspect) => InspectThenClose(then => InspectSession(session, then), inspect);
+        internal void A(List<AccountSnapshot> rows, Action<Form> inspect) => InspectThenClose(then => InspectRows(rows, then), inspect);
+
+        /// <summary>
+        /// A callback that runs after the Inspect call has returned (no dialog was shown) closes nothing.
+        /// </summary>
+        private static void InspectThenClose(Action<Action<Form>> open, Action<Form> inspect)
+        {
+            bool showing = true;
+            open(form =>
+            {
+                try { inspect(form); }
+                finally
+                {
+                    if (showing)
+                        foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+                            dialog.Close();
+                }
+            });
+            showing = false;
+        }
+
         internal Control e() => GetTradesView();
 
         /// <summary>
