@@ -15,8 +15,8 @@ namespace Licensing
         private bool _fittingRiskRow;
 
         // The checks' form of the Inspect methods: the dialog the call opened is closed once the callback has seen it.
-        internal void A(Action<Form> inspect) => InspectThenClose(then => InspectRuntimeDetails(then), inspect);
-        internal void a(Action<Form> inspect) => InspectThenClose(then => InspectSessions(then), inspect);
+        internal void A(Action<Form> inspect) => InspectThenClose(InspectRuntimeDetails, inspect);
+        internal void a(Action<Form> inspect) => InspectThenClose(InspectSessions, inspect);
         internal void A(string session, Action<Form> inspect) => InspectThenClose(then => InspectSession(session, then), inspect);
         internal void A(List<AccountSnapshot> rows, Action<Form> inspect) => InspectThenClose(then => InspectRows(rows, then), inspect);
 
