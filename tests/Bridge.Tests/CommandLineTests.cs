@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Runtime.ExceptionServices;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -11,7 +10,7 @@ namespace App.Tests;
 
 /// <summary>
 /// The desktop app's command-line commands as a user starts them: App.exe under Mono with a switch (a
-/// Messages getter's name), its own data root, home and licence server base (the refusing stand-in).
+/// Messages getter's switch text), its own data root, home and licence server base (the refusing stand-in).
 /// Checks that need Windows may fail here; the report and the exit code must still come back.
 /// </summary>
 public sealed class CommandLineTests : IDisposable
@@ -20,6 +19,7 @@ public sealed class CommandLineTests : IDisposable
     readonly string _root = Path.Combine(Path.GetTempPath(), "cli-tests-" + Guid.NewGuid().ToString("N"));
     readonly LicenseServer _server = new LicenseServer(0, null);
     readonly string _serverBase;
+    readonly Dictionary<string, string> _env = new();
 
     public CommandLineTests()
     {
@@ -48,6 +48,7 @@ public sealed class CommandLineTests : IDisposable
         psi.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(_root, "home", ".config");
         psi.EnvironmentVariables[Msg.ww()] = Path.Combine(_root, "data");
         psi.EnvironmentVariables[Msg.Bpl()] = _serverBase;
+        foreach (var pair in _env) psi.EnvironmentVariables[pair.Key] = pair.Value;
         using var p = Process.Start(psi)!;
         var stdout = p.StandardOutput.ReadToEndAsync();
         var stderr = p.StandardError.ReadToEndAsync();
@@ -90,64 +91,24 @@ public sealed class CommandLineTests : IDisposable
         Assert.Contains("Summary: ", stdout);
         Assert.InRange(exit, 0, 1);
     }
-}
-
-/// <summary>
-/// The scenario command's target (switch Yk: Licensing.ScenarioRunner.Run) with the environment
-/// variable that selects the layout audit, LayoutAudit.Program.Main: it opens the main window under
-/// Xvfb, walks its steps and prints a pass/fail line per check and a last verdict line. The switch
-/// itself is matched case-insensitively and never reaches Yk past YK, so the target is called here.
-/// </summary>
-[Collection("Process environment")]
-public sealed class ScenarioCommandTests : IDisposable
-{
-    readonly string _root = Path.Combine(Path.GetTempPath(), "scenario-tests-" + Guid.NewGuid().ToString("N"));
-    readonly Dictionary<string, string> _savedEnv = new();
-
-    public ScenarioCommandTests()
-    {
-        Directory.CreateDirectory(_root);
-        SetEnv(Msg.ww(), _root);
-        SetEnv(Msg.BNA(), Msg.ag());
-    }
-
-    public void Dispose()
-    {
-        foreach (var pair in _savedEnv)
-            Environment.SetEnvironmentVariable(pair.Key, pair.Value);
-        try { Directory.Delete(_root, true); } catch { }
-    }
-
-    void SetEnv(string name, string value)
-    {
-        _savedEnv[name] = Environment.GetEnvironmentVariable(name);
-        Environment.SetEnvironmentVariable(name, value);
-    }
 
     [Fact]
-    public void LayoutAuditScenarioPrintsItsChecksAndAVerdictThatMatchesTheExitCode()
+    public void ScenarioSwitchRunsTheLayoutAuditOnTheSymbolsPageOfTheSavedRules()
     {
-        var output = new StringWriter();
-        TextWriter savedOut = Console.Out;
-        int exit = -1;
-        Exception error = null;
-        var thread = new Thread(() => { try { exit = Licensing.ScenarioRunner.Run(null); } catch (Exception ex) { error = ex; } }) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        Console.SetOut(output);
-        try
-        {
-            thread.Start();
-            Assert.True(thread.Join(120000), "the layout audit did not finish within 120 s");
-        }
-        finally { Console.SetOut(savedOut); }
-        if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+        // The layout audit (LayoutAudit.Program.Main, chosen by BNA) reads the Symbols page the saved config fills.
+        string config = Path.Combine(_root, "data", Msg.Js(), Msg.wz(), "bridge-config.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(config));
+        File.WriteAllText(config, "{ \"rules\": [ { \"atas\": \"GC\", \"mt\": \"XAUUSD\" }, { \"atas\": \"NQ\", \"mt\": \"NAS100\" } ] }");
+        _env[Msg.BNA()] = Msg.ag();
 
-        var lines = output.ToString().Split('\n').Select(l => l.TrimEnd('\r')).ToList();
-        var checks = lines.Select(l => Regex.Match(l, "^" + Msg.BQu() + "\\w+?" + Msg.ad() + "(" + Msg.ae() + "|" + Msg.aE() + ")"))
-            .Where(m => m.Success).ToList();
-        Assert.NotEmpty(checks);
-        bool passed = checks.All(m => m.Groups[1].Value == Msg.ae());
-        Assert.Equal(passed ? 0 : 1, exit);
-        Assert.Contains(Msg.GR() + (passed ? Msg.GP() : Msg.Go()), lines);
+        var (exit, stdout, _) = RunApp(300000, Msg.Yk());
+
+        var lines = stdout.Split('\n').Select(l => l.TrimEnd('\r')).ToList();
+        var checks = lines.Select(l => Regex.Match(l, "^" + Msg.BQu() + "(\\w+?)" + Msg.ad() + "(" + Msg.ae() + "|" + Msg.aE() + ")(.*)"))
+            .Where(m => m.Success).ToDictionary(m => m.Groups[1].Value);
+        // The rows check passes on the two saved rules and reports their count.
+        Assert.Equal(Msg.ae(), checks[Msg.BRc()].Groups[2].Value);
+        Assert.StartsWith(Msg.aU() + "2" + Msg.CK(), checks[Msg.BRc()].Groups[3].Value);
+        Assert.Contains(Msg.GR() + (exit == 0 ? Msg.GP() : Msg.Go()), lines);
     }
 }

@@ -243,10 +243,20 @@ public sealed class ToolPagesTests : IDisposable
             Assert.True(WaitFor(() => state().StatusText.StartsWith(Resources.Messages.BYF())), state().StatusText);
             Assert.Equal(Resources.Messages.xF(), state().PillText);
 
+            // Two rules made on the Symbols page and applied: the bridge reads them from the app's config
+            // and finds GC's XAUUSD on the server; NAS100, which it lacks, stays listed in the status line.
+            _form.NavigateToIndex(2);
+            var grid = Descendants(_form.SymbolsPage()).OfType<EntryGrid>().Single();
+            while (grid.LineCount() < 2) ByText<Button>(_form.SymbolsPage(), Resources.Messages.AddLineButton()).PerformClick();
+            var boxes = Descendants(grid).OfType<TextBox>().ToList(); // five a line: ATAS, MT, ratio, suffix, minimum volume
+            boxes[0].Text = "GC"; boxes[1].Text = "XAUUSD"; boxes[5].Text = "NQ"; boxes[6].Text = "NAS100";
+            Descendants(_form).OfType<Button>().First(b => b.Text == Resources.Messages.ApplyButton() && b.Visible).PerformClick();
+            _form.NavigateToIndex(3);
             pass.Text = Pass;
             Raise(test);
-            Assert.True(WaitFor(() => state().PillText == Resources.Messages.sE()), state().StatusText);
-            Assert.Contains(User, state().StatusText);
+            Assert.True(WaitFor(() => state().StatusText.StartsWith(Resources.Messages.BEg() + User)), state().StatusText);
+            Assert.Equal(Resources.Messages.xF(), state().PillText);
+            Assert.Contains(Resources.Messages.BYH() + "1" + Resources.Messages.BYh() + "NQ", state().StatusText);
 
             // The Run page's Start (the Deploy page's own Start/Stop are hidden) also starts the
             // console bridge with the saved settings, against fix-server and the relay's downstream port.

@@ -220,7 +220,8 @@ public sealed class BridgeConfig
             // Passing Defaults as both target and base layers the file's defaults over the
             // built-in ones.
             if (root.TryGetProperty("defaults", out var de)) ApplySymbol(de, cfg.Defaults, cfg.Defaults);
-            if (root.TryGetProperty("symbols", out var se) && se.ValueKind == JsonValueKind.Array)
+            // The desktop app writes the same rules under "rules".
+            if ((root.TryGetProperty("symbols", out var se) || root.TryGetProperty("rules", out se)) && se.ValueKind == JsonValueKind.Array)
             {
                 foreach (var s in se.EnumerateArray())
                 {

@@ -56,7 +56,7 @@ internal static partial class LayoutChecks
             form.Show();
             Application.DoEvents();
             int failures = UiScenarios.RunScreenshots(form, screenshotDir, produced);
-            form.Close();
+            form.ExitApplication();
             return failures == 0 ? 0 : 1;
         }
     }
@@ -76,11 +76,19 @@ internal static partial class LayoutChecks
         return up && down ? 0 : 1;
     }
 
-    /// <summary>Writes the diagnostics bundle to path and prints where it went.</summary>
+    /// <summary>Writes the diagnostics bundle to path and prints where it went; 1 with the error when it cannot.</summary>
     private static int ExportReport(string path)
     {
-        Console.WriteLine(DiagnosticBundle.WriteBundleZip(path, null));
-        return 0;
+        try
+        {
+            Console.WriteLine(DiagnosticBundle.WriteBundleZip(path, null));
+            return 0;
+        }
+        catch (Exception ex)
+        {
+            Console.Error.WriteLine(ex.GetType().Name + Messages.ad() + ex.Message);
+            return 1;
+        }
     }
 
     /// <summary>One line per artifact of every install target: target, artifact, destination, present.</summary>
@@ -111,16 +119,24 @@ internal static partial class LayoutChecks
 
     /// <summary>
     /// Verifies the update manifest at manifestPath with the public key given, or the program's own
-    /// key; 0 when the signature holds.
+    /// key; 0 when the signature holds, 1 with the error when the manifest cannot be read.
     /// </summary>
     private static int VerifyManifest(string manifestPath, string publicKey)
     {
-        UpdateManifest manifest = UpdateManifest.Parse(File.ReadAllText(manifestPath));
-        using (ECDsa key = Licensing.Triple.LoadPublicKey(string.IsNullOrEmpty(publicKey) ? Messages.vK() : publicKey))
+        try
         {
-            bool verified = manifest != null && manifest.VerifySignature(key);
-            Console.WriteLine(verified);
-            return verified ? 0 : 1;
+            UpdateManifest manifest = UpdateManifest.Parse(File.ReadAllText(manifestPath));
+            using (ECDsa key = Licensing.Triple.LoadPublicKey(string.IsNullOrEmpty(publicKey) ? Messages.vK() : publicKey))
+            {
+                bool verified = manifest != null && manifest.VerifySignature(key);
+                Console.WriteLine(verified);
+                return verified ? 0 : 1;
+            }
+        }
+        catch (Exception ex)
+        {
+            Console.Error.WriteLine(ex.GetType().Name + Messages.ad() + ex.Message);
+            return 1;
         }
     }
 

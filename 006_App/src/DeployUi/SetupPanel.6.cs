@@ -43,7 +43,7 @@ namespace DeployUi
                     {
                         string missing = string.Join(Messages.IL(), result.Missing.ToArray());
                         AppendLog(Messages.BYg() + missing);
-                        SetConnStatus(summary + Messages.BYH() + result.Missing.Count.ToString() + Messages.BYh() + missing, Theme.StatusWarn());
+                        StickStatus(summary + Messages.BYH() + result.Missing.Count.ToString() + Messages.BYh() + missing, Theme.StatusWarn(), null);
                     }
                     AppLogger.LogWarning(Messages.Bxm() + summary);
                     return;

@@ -308,9 +308,9 @@ namespace LayoutAudit
                         form.SetStatusText(status);
                     }
 
-                    form.RunPanel().InspectRuntimeDetails(f => SaveScreenshot(f, Resources.Messages.BTf() + suffix + Resources.Messages.He()));
-                    form.RunPanel().InspectSessions(f => SaveScreenshot(f, Resources.Messages.BTG() + suffix + Resources.Messages.He()));
-                    form.RunPanel().InspectRow(BuildConnectedSnapshot(), f => SaveScreenshot(f, Resources.Messages.BTg() + suffix + Resources.Messages.He()));
+                    form.RunPanel().A(f => SaveScreenshot(f, Resources.Messages.BTf() + suffix + Resources.Messages.He()));
+                    form.RunPanel().a(f => SaveScreenshot(f, Resources.Messages.BTG() + suffix + Resources.Messages.He()));
+                    form.RunPanel().A(BuildConnectedSnapshot(), f => SaveScreenshot(f, Resources.Messages.BTg() + suffix + Resources.Messages.He()));
                     var wide = new AccountSnapshot();
                     wide.A(Resources.Messages.Hf());
                     wide.a(Resources.Messages.By());
@@ -326,7 +326,7 @@ namespace LayoutAudit
                     wide.A(12345.67);
                     wide.a(12340.25);
                     wide.B(10000d);
-                    form.RunPanel().InspectRow(wide, f => SaveScreenshot(f, Resources.Messages.BTH() + suffix + Resources.Messages.He()));
+                    form.RunPanel().A(wide, f => SaveScreenshot(f, Resources.Messages.BTH() + suffix + Resources.Messages.He()));
 
                     form.ShowSection(3);
                     // The capture is posted before the call below rather than run directly, so it
