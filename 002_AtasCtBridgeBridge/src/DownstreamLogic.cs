@@ -55,7 +55,7 @@ namespace AtasCtBridge.Bridge
                 {
                     // The leg is registered in the map before sending, so its execution reports
                     // resolve back to the opening order_id.
-                    string slId = sl.Body.Get(11); _map.OnOrderSent(slId, ataOrderId, ratioL); _map.NoteProtectiveLeg(ataOrderId, isTakeProfit: false, slId, null);
+                    string slId = sl.Body.Get(11); _map.OnOrderSent(slId, ataOrderId, ratioL); _map.NoteProtectiveLeg(ataOrderId, isTp: false, slId, null);
                     if (!TrySend("D", sl.Body, out var se)) log?.Invoke($"[protect] 补挂止损失败：{se}");
                     else if (log != null) log($"[protect] 已补挂止损 {pp.Sl.Value}（{protLots} 手）");
                 }
@@ -66,7 +66,7 @@ namespace AtasCtBridge.Bridge
                 var tp = BridgeToFix.NewProtectiveLimit(_newClOrdId(), atasCode, side, protLots, pp.Tp.Value, pos, _utcNow());
                 if (tp.Ok)
                 {
-                    string tpId = tp.Body.Get(11); _map.OnOrderSent(tpId, ataOrderId, ratioL); _map.NoteProtectiveLeg(ataOrderId, isTakeProfit: true, tpId, null);
+                    string tpId = tp.Body.Get(11); _map.OnOrderSent(tpId, ataOrderId, ratioL); _map.NoteProtectiveLeg(ataOrderId, isTp: true, tpId, null);
                     if (!TrySend("D", tp.Body, out var te)) log?.Invoke($"[protect] 补挂止盈失败：{te}");
                     else if (log != null) log($"[protect] 已补挂止盈 {pp.Tp.Value}（{protLots} 手）");
                 }
@@ -440,14 +440,14 @@ namespace AtasCtBridge.Bridge
                             // If the stop is refused, the target is never attempted, even though
                             // the old legs were already cancelled.
                             if (!d.Ok) return Ack(msgId, orderId, "REJECTED", sym == null ? "SYMBOL_NOT_MAPPED" : d.ErrorCode, sym == null ? symErr : d.ErrorText, ev);
-                            string nslId = d.Body.Get(11); _map.OnOrderSent(nslId, orderId, ratio3); _map.NoteProtectiveLeg(orderId, isTakeProfit: false, nslId, null);
+                            string nslId = d.Body.Get(11); _map.OnOrderSent(nslId, orderId, ratio3); _map.NoteProtectiveLeg(orderId, isTp: false, nslId, null);
                             if (!TrySend("D", d.Body, out var serr)) return Ack(msgId, orderId, "REJECTED", "FIX_SEND_FAILED", serr, ev);
                         }
                         if (tp.HasValue)
                         {
                             var d = BridgeToFix.NewProtectiveLimit(_newClOrdId(), sym, side, lots, tp.Value, modifyPos, _utcNow());
                             if (!d.Ok) return Ack(msgId, orderId, "REJECTED", sym == null ? "SYMBOL_NOT_MAPPED" : d.ErrorCode, sym == null ? symErr : d.ErrorText, ev);
-                            string ntpId = d.Body.Get(11); _map.OnOrderSent(ntpId, orderId, ratio3); _map.NoteProtectiveLeg(orderId, isTakeProfit: true, ntpId, null);
+                            string ntpId = d.Body.Get(11); _map.OnOrderSent(ntpId, orderId, ratio3); _map.NoteProtectiveLeg(orderId, isTp: true, ntpId, null);
                             if (!TrySend("D", d.Body, out var serr)) return Ack(msgId, orderId, "REJECTED", "FIX_SEND_FAILED", serr, ev);
                         }
                         return null;

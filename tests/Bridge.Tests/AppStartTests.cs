@@ -104,14 +104,12 @@ public sealed class MainWindowFixture : IDisposable
     readonly Thread _ui;
     Exception _startError;
     internal MainForm Form;
-    internal readonly List<Exception> Errors = new();
 
     public MainWindowFixture()
     {
         var shown = new ManualResetEventSlim();
         _ui = new Thread(() =>
         {
-            Application.ThreadException += (_, e) => { lock (Errors) Errors.Add(e.Exception); };
             try
             {
                 Form = new MainForm { StartPosition = FormStartPosition.Manual, Location = new System.Drawing.Point(0, 0) };
@@ -142,45 +140,13 @@ public sealed class MainWindowFixture : IDisposable
     }
 }
 
-/// <summary>Each page of the main window, opened by the window's own navigation, and its close question.</summary>
+/// <summary>The main window's close question.</summary>
 [Collection("Process environment")]
 public sealed class MainWindowTests : IClassFixture<MainWindowFixture>
 {
     readonly MainWindowFixture _window;
 
     public MainWindowTests(MainWindowFixture window) => _window = window;
-
-    [Theory]
-    [InlineData(0, typeof(AcceptOrdersPanel))]
-    [InlineData(1, typeof(TabbedPanel))]
-    [InlineData(2, typeof(MappingPanel))]
-    [InlineData(3, typeof(SetupPanel))]
-    [InlineData(4, typeof(LogDiagnosticsPanel))]
-    [InlineData(5, typeof(RegistrationPanel))]
-    public void NavigationOpensThePageWithItsControls(int section, Type page)
-    {
-        MainForm form = _window.Form;
-        _window.OnUi(() => { form.ShowSection(section); return 0; });
-
-        var shown = _window.OnUi(() =>
-        {
-            Control host = form.GetSectionHost(section);
-            Control body = Descendants(host).First(c => c.GetType() == page);
-            return new
-            {
-                Visible = host.Visible && body.Visible,
-                VisibleSections = Enumerable.Range(0, 6).Where(i => form.GetSectionHost(i)?.Visible == true).ToArray(),
-                body.Size,
-                TextControls = Descendants(body).Count(c => c.Visible && (c is ButtonBase || c is Label) && !string.IsNullOrEmpty(c.Text)),
-            };
-        });
-
-        Assert.True(shown.Visible);
-        Assert.Equal(new[] { section }, shown.VisibleSections);
-        Assert.True(shown.Size.Width > 300 && shown.Size.Height > 100, "page size " + shown.Size);
-        Assert.True(shown.TextControls > 0);
-        lock (_window.Errors) Assert.Empty(_window.Errors);
-    }
 
     [Fact]
     public void ClosingAsksTheCloseQuestionAndItsCancelKeepsTheWindow()

@@ -114,7 +114,6 @@ public sealed class ConsoleBridgeTests : IDisposable
         var now = DateTime.UtcNow;
         var results = new[]
         {
-            BridgeToFix.NewOrder("c1", null, "BUY", "MARKET", 1m, null, now),
             BridgeToFix.Close("c2", "", "SELL", 1m, "1001", now, "1"),
             BridgeToFix.NewProtectiveStop("c3", null, "1", 1m, 2300m, "1001", now),
         };

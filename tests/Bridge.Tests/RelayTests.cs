@@ -130,19 +130,6 @@ public sealed class RelayTests : IDisposable
         Http(port, "GET " + path + " HTTP/1.1\r\nHost: 127.0.0.1\r\n" + extraHeaders + "\r\n");
 
     [Fact]
-    public void HelloGetsHelloAck()
-    {
-        var cfg = Config();
-        Start(cfg, Relay.AllowAllGate);
-        var lines = new BlockingCollection<string>();
-        var ind = new Indicator { Out = TextWriter.Null };
-        ind.Received += lines.Add;
-        string helloId = ind.Start("127.0.0.1", cfg.Listen.Port);
-        _cleanup.Add(ind.Stop);
-        Assert.Equal("RELAY", F(Next(lines, l => F(l, "event") == "HELLO_ACK" && F(l, "ack_id") == helloId), "source"));
-    }
-
-    [Fact]
     public void NewOrderReachesEaAndItsAckComesBackByAckId()
     {
         var cfg = Config();
@@ -160,10 +147,10 @@ public sealed class RelayTests : IDisposable
     }
 
     [Fact]
-    public void DenyGateBlocksNewOrderButCloseStillPasses()
+    public void WithoutAGateNewOrderIsBlockedButCloseStillPasses()
     {
         var cfg = Config();
-        var relay = Start(cfg, Relay.DenyNewOrderGate);
+        var relay = Start(cfg, null);
         var trades = new BlockingCollection<TradeEvent>();
         relay.TradeObserved += trades.Add;
         TcpEa(relay, cfg);

@@ -161,7 +161,7 @@ public sealed class RiskAndAlertTests : IDisposable
     }
 
     [Fact]
-    public void AlertReachesTheWebhookAsGenericJsonAndAsServerChanFormOncePerCoolDown()
+    public void AlertReachesTheWebhookAsGenericJsonAndAsServerChanForm()
     {
         var hook = new Webhook(0, null);
         string url = hook.Start() + "/hook";
@@ -170,8 +170,6 @@ public sealed class RiskAndAlertTests : IDisposable
         AlertDispatcher.SaveSettings(new NotifierSettings { Webhook = true, Url = url });
         AlertDispatcher.RaiseAlert(AlertKind.RelayRestartGaveUp);
         Until(() => hook.Received.Count == 1);
-        // The same kind again within its cool-down is not delivered.
-        AlertDispatcher.RaiseAlert(AlertKind.RelayRestartGaveUp);
         AlertDispatcher.SaveSettings(new NotifierSettings { Webhook = true, Url = url, Shape = NotifyShape.ServerChan });
         AlertDispatcher.DispatchAlert(AlertKind.RelayDied, "title-2", "body 2");
         Until(() => hook.Received.Count == 2);
@@ -188,23 +186,6 @@ public sealed class RiskAndAlertTests : IDisposable
     }
 
     [Fact]
-    public void SendTestPostsNowInEitherShapeAndRefusesAUrlThatIsNotHttp()
-    {
-        var hook = new Webhook(0, null);
-        string url = hook.Start();
-        _cleanup.Add(hook.Stop);
-
-        Assert.True(AlertDispatcher.SendTest(url, NotifyShape.Generic, false, out string error), error);
-        Assert.True(AlertDispatcher.SendTest(url, NotifyShape.ServerChan, false, out error), error);
-        Assert.False(AlertDispatcher.SendTest("ftp://127.0.0.1/", NotifyShape.Generic, false, out error));
-
-        Assert.Equal(Resources.Messages.AlertWebhookBadUrl(), error);
-        Assert.Equal(2, hook.Received.Count);
-        Assert.Contains("\"kind\":\"" + Resources.Messages.AlertTestKind() + "\"", hook.Received[0]);
-        Assert.Contains("desp=" + Resources.Messages.AlertTestBody(), hook.Received[1]);
-    }
-
-    [Fact]
     public void JournalRecordsTheRelayEventsAndTheBlotterFiltersThem()
     {
         RiskGuard.ApplySettings(new OrderThrottleSettings { Enforce = true, MaxLot = 1 });
@@ -218,7 +199,7 @@ public sealed class RiskAndAlertTests : IDisposable
         Assert.Equal("BLOCKED", records.Single(r => r.OrderId == "J2").Status);
         Assert.Equal(2, records.Count(r => r.FromEa && r.OrderId == "J1"));
         var blotter = new OrderBlotter();
-        blotter.UpdateEvents(records);
+        blotter.SetLines(records);
         blotter.SetFilter(OrderFilter.NewOrders);
         Assert.Equal(2, blotter.DisplayCount());
         blotter.SetFilter(OrderFilter.Closes);

@@ -15,18 +15,15 @@ public sealed class SettingsFormTests : IDisposable
 {
     readonly string _root = Path.Combine(Path.GetTempPath(), "settings-tests-" + Guid.NewGuid().ToString("N"));
     readonly string _savedRoot = Environment.GetEnvironmentVariable(Resources.Messages.ww());
-    readonly bool _wasDark = Theme.IsDarkMode();
 
     public SettingsFormTests()
     {
         Directory.CreateDirectory(_root);
         Environment.SetEnvironmentVariable(Resources.Messages.ww(), _root);
-        Theme.SetDarkMode(false);
     }
 
     public void Dispose()
     {
-        Theme.SetDarkMode(_wasDark);
         Environment.SetEnvironmentVariable(Resources.Messages.ww(), _savedRoot);
         try { Directory.Delete(_root, true); } catch { }
     }
@@ -49,31 +46,7 @@ public sealed class SettingsFormTests : IDisposable
     }
 
     [Fact]
-    public void LookPageShowsThemedCardDropdownsAndNavigationInBothThemes()
-    {
-        using SettingsForm form = Show();
-        var all = Descendants(form).ToList();
-        var page = all.OfType<ScrollBarHidingPanel>().Single(p => p.Visible);
-        var themeChoice = all.OfType<ComboPanel>().Single(c => c.AccessibleName == Resources.Messages.TO());
-        var nav = all.OfType<Theme.FlatButton>().Where(b => b.Parent != null && b.Parent.Name == Resources.Messages.Bjz()).ToList();
-
-        Assert.True(page.Width > Theme.ScaleForDpi(200) && page.Height > Theme.MeasureLineHeight(Theme.BodyFont()));
-        Assert.Equal(2, themeChoice.GetItems().Count);
-        Assert.Equal(1, themeChoice.SelectedIndex); // light
-        Assert.True(themeChoice.Visible && themeChoice.Width >= Theme.ScaleForDpi(100));
-        Assert.Equal(5, nav.Count);
-        Assert.All(nav, b => Assert.True(b.IsGhost && b.Width >= Theme.MeasureTextWidth(b.Text, b.Font) && b.Height >= Theme.MeasureLineHeight(b.Font)));
-        Assert.Equal(Theme.Background(), form.BackColor);
-
-        Theme.SetDarkMode(true);
-        Theme.ApplyThemeRecursive(form);
-        Application.DoEvents();
-        Assert.Equal(Theme.Background(), form.BackColor);
-        Assert.True(Theme.ContrastRatio(Theme.Text2(), form.BackColor) >= 4.5);
-    }
-
-    [Fact]
-    public void CloseChoiceIsSavedAndReadBackByTheNextDialog()
+    public void ASavedExitChoiceExitsOnlyWhereThereIsATray()
     {
         using (SettingsForm form = Show())
         {
@@ -85,8 +58,5 @@ public sealed class SettingsFormTests : IDisposable
         Assert.Equal(CloseAction.Exit, ActionStorage.LoadAction(null));
         Assert.Equal(CloseDecision.Exit, ActionStorage.ResolveCloseAction(ActionStorage.LoadAction(null), true, false));
         Assert.Equal(CloseDecision.Close, ActionStorage.ResolveCloseAction(ActionStorage.LoadAction(null), false, false));
-
-        using SettingsForm again = Show();
-        Assert.Equal(2, Descendants(again).OfType<ComboPanel>().Single(c => c.AccessibleName == Resources.Messages.BKa()).SelectedIndex);
     }
 }

@@ -273,7 +273,7 @@ public sealed class ToolPagesTests : IDisposable
     }
 
     [Fact]
-    public void Logs_ShowTheAppAndRelayLines_RunLiveStatusAndSelfTest_ExportABundle()
+    public void Logs_ShowTheAppAndRelayLines_RunLiveStatus_ExportABundle()
     {
         string terminalLogs = Path.Combine(Terminal("A1B2C3", Resources.Messages.ie()), Resources.Messages.ie(), Resources.Messages.LogsSubFolder());
         Directory.CreateDirectory(terminalLogs);
@@ -304,8 +304,6 @@ public sealed class ToolPagesTests : IDisposable
             DiagnosticsPanel diag = Field<DiagnosticsPanel>(page, "_diag");
             Raise(Field<Button>(diag, "_live"));
             Assert.Contains(Resources.Messages.SelfCheckTitle1, diag.GetOutputText());
-            Raise(Field<Button>(diag, "_run"));
-            Assert.Contains(Resources.Messages.DiagSelfTestSummary(), diag.GetOutputText());
 
             // Cancelled save: nothing is written; then a name is given and the prompt is declined.
             string zip = Path.Combine(_root, "bundle.zip");

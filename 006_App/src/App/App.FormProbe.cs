@@ -52,7 +52,7 @@ internal static class FormProbe
                 form.SelectPage(page);
                 // Lets the selected page lay out before the audit reads control bounds.
                 Application.DoEvents();
-                results.Add(LayoutAuditor.AuditControl(form, Messages.BTW() + page.ToString()));
+                results.Add(LayoutAuditor.SweepOne(form, Messages.BTW() + page.ToString()));
             }
         }, results);
         RunProbe(Messages.lW(), () =>
@@ -234,7 +234,7 @@ internal static class FormProbe
         // comparable.
         form.Location = owner.Location;
         Application.DoEvents();
-        results.Add(LayoutAuditor.AuditControl(form, page));
+        results.Add(LayoutAuditor.SweepOne(form, page));
         // A sizable form with a minimum size is audited a second time at that size. The finally
         // block restores the original size even if that audit throws.
         if (form.FormBorderStyle == FormBorderStyle.Sizable && !form.MinimumSize.IsEmpty)
@@ -244,7 +244,7 @@ internal static class FormProbe
             {
                 form.Size = form.MinimumSize;
                 Application.DoEvents();
-                results.Add(LayoutAuditor.AuditControl(form, page + Messages.nh()));
+                results.Add(LayoutAuditor.SweepOne(form, page + Messages.nh()));
             }
             finally
             {

@@ -97,7 +97,7 @@ namespace App
             return bi;
         }
 
-        internal static PageReport AuditControl(Control tabRoot, string tab)
+        internal static PageReport SweepOne(Control tabRoot, string tab)
         {
             // A missing or hidden root yields one issue and no sweep, leaving ControlsChecked at
             // 0.
@@ -458,7 +458,7 @@ namespace App
             {
                 sb.AppendLine();
                 sb.AppendLine("Window " + bi.WindowSize.Width + "x" + bi.WindowSize.Height + Messages.PT() + bi.Tab + Messages.QN() + bi.ControlsChecked + Messages.Qn() + (bi.HasNoIssues() ? "  GP OK" : "  " + bi.Issues.Count + " geometry issue"));
-                // The page box is printed only for pages with issues. It is empty for AuditControl
+                // The page box is printed only for pages with issues. It is empty for SweepOne
                 // reports.
                 if (bi.Issues.Count > 0 && bi.PageBox.Length > 0) sb.AppendLine("  page-box " + bi.PageBox);
                 foreach (IssueRecord r in bi.Issues)

@@ -297,7 +297,7 @@ internal static partial class LayoutChecks
         var savedTheme = LoadCachedBytes();
         try
         {
-            var profileTexts = new List<Control>(form.ContrastProbes());
+            var profileTexts = new List<Control>(form.GetVitalsCells());
 
             // Exactly four probes are required. With any other count the averages would not
             // compare like with like, so the check stops here as one failure.

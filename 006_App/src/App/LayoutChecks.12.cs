@@ -38,7 +38,7 @@ internal static partial class LayoutChecks {
           // The control count is taken once per stage, before its first minimize.
           if (cycle == 0) {
             if (stage > 0) {
-              form.G(stage);
+              form.ApplyDisplayMode(stage);
             }
             attached[stage] = CountControls(form);
           }
@@ -65,7 +65,7 @@ internal static partial class LayoutChecks {
               timer.Start();
             } else {
               // Runs once, after stage 5 finishes and before exit.
-              form.G(0);
+              form.ApplyDisplayMode(0);
               form.ExitApplication();
             }
           }

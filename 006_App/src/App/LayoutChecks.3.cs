@@ -93,10 +93,10 @@ internal static partial class LayoutChecks
             Console.WriteLine(Resources.Messages.acP() + Theme.ThemeName());
             Console.WriteLine(form.BuildContrastReport());
             Console.WriteLine(form.BuildDeployReport());
-            Console.WriteLine(form.e(3));
+            Console.WriteLine(form.BuildRestoreReport(3));
             Console.WriteLine(form.BuildResizeReport());
-            Console.WriteLine(form.aR());
-            Console.WriteLine(form.an());
+            Console.WriteLine(form.BuildLabelColorReport());
+            Console.WriteLine(form.BuildDeployContrastReport());
             Console.WriteLine(form.BuildGridBrightnessReport());
 
             string shotPath = Path.Combine(BridgeEnvironment.GetTempWorkDir(), Resources.Messages.acp());

@@ -269,7 +269,7 @@ internal static partial class LayoutChecks
             // disposed.
             for (int i = 0; i < 6; i++)
             {
-                labels[i] = state.form.f(i);
+                labels[i] = state.form.DisplayModeName(i);
             }
             state.stage = 0;
             state.cycle = 0;

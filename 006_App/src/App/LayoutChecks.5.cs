@@ -73,7 +73,7 @@ internal static partial class LayoutChecks
                     untaggedOk = !tagged && tag.Length == 0 && tail == line && head.Length == 0;
                 }
             }
-            form.NavigateToSection(Messages.sr(), userInitiated: false);
+            form.NavigateToSection(Messages.sr(), openDiag: false);
             Application.DoEvents();
             LogDiagnosticsPanel logs = form.LogsPage();
             HostSlot slot = FindHostSlot(form.GetSectionHost(4));
@@ -112,7 +112,7 @@ internal static partial class LayoutChecks
     {
         try
         {
-            form.NavigateToSection(Messages.sr(), userInitiated: false);
+            form.NavigateToSection(Messages.sr(), openDiag: false);
             Application.DoEvents();
             HostSlot slot = FindHostSlot(form.GetSectionHost(4));
             if (slot != null)
@@ -163,7 +163,7 @@ internal static partial class LayoutChecks
                 Console.WriteLine(Messages.aGE());
                 return;
             }
-            form.NavigateToSection(Messages.sr(), userInitiated: false);
+            form.NavigateToSection(Messages.sr(), openDiag: false);
             Application.DoEvents();
             HostSlot slot = FindHostSlot(form.GetSectionHost(4));
             if (slot != null)
@@ -214,7 +214,7 @@ internal static partial class LayoutChecks
         }
         try
         {
-            form.NavigateToSection(Messages.jl(), userInitiated: false);
+            form.NavigateToSection(Messages.jl(), openDiag: false);
             Application.DoEvents();
             // The start height is read after navigation has been pumped, so the page has been laid
             // out.
@@ -323,7 +323,7 @@ internal static partial class LayoutChecks
             Console.WriteLine(Messages.aGq());
             return;
         }
-        form.NavigateToSection(Messages.jl(), userInitiated: false);
+        form.NavigateToSection(Messages.jl(), openDiag: false);
         Application.DoEvents();
         bool allPassed = true;
         string summary = Messages.c();
@@ -400,7 +400,7 @@ internal static partial class LayoutChecks
             Console.WriteLine(Messages.agA());
             return;
         }
-        form.NavigateToSection(Messages.jl(), userInitiated: false);
+        form.NavigateToSection(Messages.jl(), openDiag: false);
         Application.DoEvents();
         probe.detail = null;
         probe.head = null;
@@ -456,7 +456,7 @@ internal static partial class LayoutChecks
                 Console.WriteLine(Messages.agi());
                 return;
             }
-            form.NavigateToSection(Messages.jl(), userInitiated: false);
+            form.NavigateToSection(Messages.jl(), openDiag: false);
             Application.DoEvents();
             state.toggles = 0;
             state.texts = new List<string>();
@@ -480,7 +480,7 @@ internal static partial class LayoutChecks
     {
         try
         {
-            form.NavigateToSection(Messages.jl(), userInitiated: false);
+            form.NavigateToSection(Messages.jl(), openDiag: false);
             Application.DoEvents();
             MappingPanel panel = form.SymbolsPage();
             if (panel == null)
@@ -521,7 +521,7 @@ internal static partial class LayoutChecks
             Console.WriteLine(Messages.agA());
             return;
         }
-        form.NavigateToSection(Messages.jl(), userInitiated: false);
+        form.NavigateToSection(Messages.jl(), openDiag: false);
         Application.DoEvents();
         string basic = panel.GetSettingsDiagnostics();
         bool basicMode = basic.IndexOf(Messages.agr(), StringComparison.Ordinal) >= 0;
@@ -628,7 +628,7 @@ internal static partial class LayoutChecks
     {
         try
         {
-            form.NavigateToSection(Messages.ss(), userInitiated: false);
+            form.NavigateToSection(Messages.ss(), openDiag: false);
             Application.DoEvents();
             RegistrationPanel panel = form.RithmicPanel();
             if (panel == null)

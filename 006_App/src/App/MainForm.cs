@@ -472,7 +472,7 @@ namespace App
             try { SyncSectionLayout(); } catch { }
             try { Invalidate(true); } catch { }
         }
-        internal SidebarItem D() { return _licenseBlock; }
+        internal SidebarItem LicenseBlock() { return _licenseBlock; }
         /// <summary>
         /// Setup order matters. The minimum size is set before the client size so the first size is
         /// already clamped. Layout comes before config, and config before the tray. Resize and
@@ -1033,7 +1033,7 @@ namespace App
         }
         /// <summary>
         /// A host joins _host on first use only. The Parent check prevents adding it twice and also
-        /// mounts again a host detached by G (the display modes).
+        /// mounts again a host detached by ApplyDisplayMode.
         /// </summary>
         private void MountSection(Section s)
         {
@@ -1271,7 +1271,7 @@ namespace App
                 if (string.Equals(_sections[i].NavTitle, navTitle, StringComparison.Ordinal)) return i;
             return -1;
         }
-        public void NavigateToSection(string navTitle, bool userInitiated)
+        public void NavigateToSection(string navTitle, bool openDiag)
         {
             int i = FindSectionByNavTitle(navTitle);
             // Fallback: the first section whose title contains the text, compared ordinally and
@@ -1282,7 +1282,7 @@ namespace App
                     if (!string.IsNullOrEmpty(_sections[j].Title) && _sections[j].Title.IndexOf(navTitle, StringComparison.Ordinal) >= 0) { i = j; break; }
             }
             if (i >= 0) ShowSection(i);
-            if (userInitiated) RefreshLogsPage(true);
+            if (openDiag) RefreshLogsPage(true);
         }
         public void RefreshLogsPage(bool openDetails)
         {
@@ -2259,7 +2259,7 @@ namespace App
             base.OnFormClosed(e);
             try { DisposeTray(); } catch { }
         }
-        internal Control[] ContrastProbes()
+        internal Control[] GetVitalsCells()
         {
             return new Control[] { _cellRelay, _cellAtas, _cellEa, _cellToday };
         }
@@ -2757,7 +2757,7 @@ namespace App
             else sb.AppendLine(Messages.Uw() + cW + Messages.UX());
             return sb.ToString();
         }
-        public string aR()
+        public string BuildLabelColorReport()
         {
             Dictionary<string, int> allowed = new Dictionary<string, int>();
             List<string> allowedOrder = new List<string>();
@@ -2798,7 +2798,7 @@ namespace App
         /// Rounds of 0 or less become 3 after the header line is written. Each round minimizes
         /// through WM_SYSCOMMAND and then restores through ShowMainWindow.
         /// </summary>
-        public string e(int rounds)
+        public string BuildRestoreReport(int rounds)
         {
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
             sb.AppendLine(Messages.uc() + rounds + Messages.uD());
@@ -2900,7 +2900,7 @@ namespace App
             finally { ResizeTraceOnForDiagnostics = false; }
             return sb.ToString();
         }
-        public string f(int which)
+        public string DisplayModeName(int which)
         {
             switch (which)
             {
@@ -2917,7 +2917,7 @@ namespace App
         /// Then 1 hides the page host, 2 hides the whole root, 3 detaches the inactive hosts and 4
         /// detaches all of them. Detached hosts come back through MountSection or the next call.
         /// </summary>
-        public void G(int mode)
+        public void ApplyDisplayMode(int mode)
         {
             try
             {
@@ -3002,7 +3002,7 @@ namespace App
             catch (Exception e) { sb.AppendLine(Messages.uy() + e.GetType().Name + Messages.ad() + e.Message); }
             return sb.ToString();
         }
-        public string an()
+        public string BuildDeployContrastReport()
         {
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
             sb.AppendLine(Messages.uZ());
@@ -3373,7 +3373,7 @@ namespace App
             catch { }
             return outv;
         }
-        public void r() { RefreshTray(); }
+        public void RequestStatusRefresh() { RefreshTray(); }
         public void RequestExit()
         {
             try { ExitApplication(); } catch { }

@@ -158,7 +158,7 @@ internal sealed class MessageBanner : Panel
     /// Diagnostic text with banner height, font metrics, row styles and preferred heights. -1 marks
     /// a grid that was not found, and failures return the exception type name.
     /// </summary>
-    internal string A()
+    internal string DescribeLayout()
     {
         try
         {

@@ -75,11 +75,11 @@ internal sealed class OrderBlotter : Control
     private List<List<TradeEvent2>> _groups = [];
     private readonly List<TradeEvent2> _display = [];
 
-    internal void UpdateEvents(List<TradeJournal.TradeRecord> lines)
+    internal void SetLines(List<TradeJournal.TradeRecord> lines)
     {
-        // EventCards is read here and in every layout property. Set it before calling UpdateEvents,
+        // EventCards is read here and in every layout property. Set it before calling SetLines,
         // because changing it later does not regroup the lines.
-        _groups = EventCards ? OrderChainBuilder.BuildEventChains(lines) : OrderChainBuilder.BuildChainsByOrder(lines);
+        _groups = EventCards ? OrderChainBuilder.BuildRelayLinked(lines) : OrderChainBuilder.BuildChainsByOrder(lines);
         _countAll = 0;
         _countAccepted = 0;
         _countRejected = 0;
@@ -109,7 +109,7 @@ internal sealed class OrderBlotter : Control
         Invalidate();
     }
 
-    internal void UpdateBody(bool running)
+    internal void SetRunning(bool running)
     {
         // Skips the repaint when the state has not changed.
         if (_running == running) return;
@@ -136,8 +136,8 @@ internal sealed class OrderBlotter : Control
         _ => _countAll
     };
 
-    internal void A(List<TradeJournal.TradeRecord> lines) => UpdateEvents(lines);
-    internal void SetOrders(List<TradeJournal.TradeRecord> lines) => UpdateEvents(lines);
+    internal void A(List<TradeJournal.TradeRecord> lines) => SetLines(lines);
+    internal void SetOrders(List<TradeJournal.TradeRecord> lines) => SetLines(lines);
     internal void a(OrderFilter filter) => SetFilter(filter);
     internal void SetFilter(OrderFilter filter)
     {

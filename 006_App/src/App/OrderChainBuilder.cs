@@ -16,7 +16,7 @@ namespace App
         /// rows that match no forwarded row become single-node groups. A null source gives an empty
         /// list.
         /// </summary>
-        internal static List<List<TradeEvent2>> BuildEventChains(List<TradeJournal.TradeRecord> source)
+        internal static List<List<TradeEvent2>> BuildRelayLinked(List<TradeJournal.TradeRecord> source)
         {
             var groups = new List<List<TradeEvent2>>();
             if (source == null)

@@ -315,7 +315,7 @@ namespace App
             {
                 mainForm.NavigateToSection(Resources.Messages.sr(), false); Application.DoEvents();
                 BundleState state;
-                Control f = mainForm.LogsPage()==null?null:mainForm.LogsPage().ContentHost();
+                Control f = mainForm.LogsPage()==null?null:mainForm.LogsPage().GetSegmentBar();
                 if (f == null) { failures++; Console.WriteLine(Resources.Messages.ahx()); return; }
                 // BundleState is a struct, so every field must be assigned before it is passed by
                 // ref. A new field needs a line here.

@@ -246,7 +246,7 @@ namespace LayoutAudit
                                 if (bounds.Right >= Context.State.dialog.ClientSize.Width - Theme.ScaleForDpi(120)) Console.WriteLine(Messages.Bsj() + page + Messages.CK() + control.GetType().Name + Messages.fU() + control.Name + Messages.Gu() + bounds + Messages.GV() + ((control is ScrollableControl scrollHost && scrollHost.AutoScroll)) + Messages.fZ() + Theme.GetWindowStyle(control) + Messages.cI() + (control.Parent == null ? Messages.Eq() : control.Parent.GetType().Name));
                             }
                             {
-                                var report = LayoutAuditor.AuditControl(Context.State.dialog, Messages.FA() + page);
+                                var report = LayoutAuditor.SweepOne(Context.State.dialog, Messages.FA() + page);
                                 Context.State.LogCheck(report.HasNoIssues(), Messages.BsK() + page, string.Join(Messages.Cg(), report.Issues.Select(issue => issue.Kind + Messages.CK() + issue.Control + Messages.CK() + issue.Detail)));
                                 if (page == 1) Context.State.LogCheck(LayoutChecker.GetDescendants(pageControl).OfType<Label>().Any(label => label.Text == Messages.BKj()) && LayoutChecker.GetDescendants(pageControl).OfType<Label>().Any(label => label.Text == Messages.BKK()), Messages.Bsk(), Messages.BsL());
                                 if (page == 2)

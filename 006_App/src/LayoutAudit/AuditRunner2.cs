@@ -150,7 +150,7 @@ internal static class AuditRunner2
                     state.Capture(dialog, Messages.Brg());
                     var readOnlyBox = LayoutChecker.GetDescendants(dialog).OfType<TextBox>().SingleOrDefault(box => box.Text == Messages.BQd());
                     var closeButton = LayoutChecker.GetDescendants(dialog).OfType<Button>().SingleOrDefault(button => button.Text == Messages.rz());
-                    var report = LayoutAuditor.AuditControl(dialog, Messages.Brg());
+                    var report = LayoutAuditor.SweepOne(dialog, Messages.Brg());
                     state.Check(dialog.Text == Messages.BRX() && readOnlyBox != null && readOnlyBox.ReadOnly && closeButton != null && closeButton.Visible && closeButton.Enabled && report.HasNoIssues(),
                         Messages.Brf(),
                         Messages.BrH() + string.Join(Messages.Cg(), report.Issues.Select(issue => issue.Kind + Messages.CK() + issue.Control)));

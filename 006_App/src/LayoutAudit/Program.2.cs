@@ -16,9 +16,9 @@ namespace LayoutAudit
 {
     internal static class ColorChecks
     {
-        internal static void A(MainForm form, ref int failures) => RunChecks(form, ref failures);
+        internal static void A(MainForm form, ref int failures) => RunOpenSettingsCancel(form, ref failures);
 
-        internal static void RunChecks(MainForm form, ref int failures)
+        internal static void RunOpenSettingsCancel(MainForm form, ref int failures)
         {
             // State is captured before anything is touched, so the finally block can always put
             // the form back.

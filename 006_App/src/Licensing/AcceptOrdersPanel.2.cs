@@ -501,7 +501,7 @@ internal sealed partial class AcceptOrdersPanel : UserControl
                 LogDebug(Messages.aRn());
                 return;
             }
-            _ctx.Owner.r();
+            _ctx.Owner.RequestStatusRefresh();
             // Manual starts ask for confirmation for this role; automatic starts only log, since
             // no one is present to answer a dialog.
             if (!automatic && string.Equals(_ctx.Conn.Role, Messages.Jd(), StringComparison.OrdinalIgnoreCase))

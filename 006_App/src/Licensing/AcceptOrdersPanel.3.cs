@@ -247,7 +247,7 @@ internal sealed partial class AcceptOrdersPanel : UserControl
         try
         {
             if (_tradeCard == null || _tradeTable == null) return;
-            _tradeTable.UpdateBody(IsRelayRunning());
+            _tradeTable.SetRunning(IsRelayRunning());
 
             var s = TradeJournal.GetTodaySummary();
             if (_tradeMetric != null)
@@ -277,7 +277,7 @@ internal sealed partial class AcceptOrdersPanel : UserControl
             {
                 _tradeShownCount = shownCount;
                 _tradeShownAt = DateTime.UtcNow;
-                _tradeTable.UpdateEvents(TradeJournal.GetTodayRecords());
+                _tradeTable.SetLines(TradeJournal.GetTodayRecords());
                 // This runs after UpdateEvents so that DisplayCount reflects the records just
                 // loaded.
                 ResizeTradeCard(_tradeTable.DisplayCount() > 0);

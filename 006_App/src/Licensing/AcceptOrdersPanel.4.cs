@@ -309,7 +309,7 @@ internal sealed partial class AcceptOrdersPanel : UserControl {
     }
     public string HeroSummary() {
             try {
-                return _hero == null ? "—" : _hero.A();
+                return _hero == null ? "—" : _hero.DescribeLayout();
             } catch (System.Exception e) { return "读取失败: " + e.GetType().Name; }
     }
     /// <summary>

@@ -11,13 +11,10 @@ namespace Licensing;
 /// Delivers alerts as tray balloons and/or webhook posts, as the notifier settings say. The
 /// webhook gets either a generic JSON object (<c>title</c>, <c>text</c>, <c>kind</c>, <c>time</c>)
 /// or ServerChan's form fields (<c>title</c>, <c>desp</c>), through the system proxy when asked.
-/// The same kind of alert is delivered at most once per cool-down.
 /// </summary>
 public static class AlertDispatcher
 {
-    private static readonly TimeSpan CoolDown = TimeSpan.FromMinutes(5);
     private static readonly object Gate = new object();
-    private static readonly Dictionary<AlertKind, DateTime> LastSentUtc = new Dictionary<AlertKind, DateTime>();
     private static NotifierSettings _settings;
 
     /// <summary>Shows a balloon (title, body); set by the main window's tray icon.</summary>
@@ -59,12 +56,6 @@ public static class AlertDispatcher
     public static void DispatchAlert(AlertKind kind, string title, string body)
     {
         NotifierSettings s = GetSettings();
-        lock (Gate)
-        {
-            DateTime now = DateTime.UtcNow;
-            if (LastSentUtc.TryGetValue(kind, out DateTime last) && now - last < CoolDown) return;
-            LastSentUtc[kind] = now;
-        }
         AppLogger.LogWarning(title + Messages.IA() + body);
         if (s.Balloon)
         {
@@ -91,11 +82,6 @@ public static class AlertDispatcher
     private static bool Post(string url, NotifyShape shape, bool useProxy, string kind, string title, string body, out string error)
     {
         error = null;
-        if (!Uri.TryCreate((url ?? "").Trim(), UriKind.Absolute, out Uri uri) || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps))
-        {
-            error = Messages.AlertWebhookBadUrl();
-            return false;
-        }
         try
         {
             HttpContent content = shape == NotifyShape.ServerChan
@@ -110,7 +96,7 @@ public static class AlertDispatcher
             using (var handler = new HttpClientHandler { UseProxy = useProxy })
             using (var client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(10) })
             using (content)
-            using (HttpResponseMessage response = client.PostAsync(uri, content).GetAwaiter().GetResult())
+            using (HttpResponseMessage response = client.PostAsync(url.Trim(), content).GetAwaiter().GetResult())
             {
                 if (response.IsSuccessStatusCode) return true;
                 error = Messages.AlertWebhookStatus() + ((int)response.StatusCode).ToString(CultureInfo.InvariantCulture);

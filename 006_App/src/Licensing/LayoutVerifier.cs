@@ -32,7 +32,7 @@ internal static class LayoutVerifier
 
 	internal static void VerifyTexts(MainForm form, ref int failures)
 	{
-		SidebarItem p = form.D();
+		SidebarItem p = form.LicenseBlock();
 		if (p == null)
 		{
 			failures++;

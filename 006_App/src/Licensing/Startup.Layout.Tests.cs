@@ -167,22 +167,22 @@ internal static class LayoutChecker
             Application.DoEvents();
             // This audit is expected to return true at the full 80 px height. After shrinking to
             // one line height it is expected to return false.
-            bool messageOk = App.LayoutAuditor.AuditControl(metric, Resources.Messages.BNO()).A();
+            bool messageOk = App.LayoutAuditor.SweepOne(metric, Resources.Messages.BNO()).A();
             metric.Height = Theme.MeasureLineHeight(metric.Font);
-            bool adaptiveOk = !App.LayoutAuditor.AuditControl(metric, Resources.Messages.BNo()).A();
+            bool adaptiveOk = !App.LayoutAuditor.SweepOne(metric, Resources.Messages.BNo()).A();
             body.Controls.Remove(metric);
             metric.Dispose();
-            bool textDialogOk = App.LayoutAuditor.AuditControl(form, Resources.Messages.BNP()).A();
+            bool textDialogOk = App.LayoutAuditor.SweepOne(form, Resources.Messages.BNP()).A();
             // Moving the label down to y 60 puts its bottom at 120, past the panel's 80 px height,
             // so one of the two issue kinds must appear.
             other.Top = 60;
             Application.DoEvents();
-            bool warningOk = App.LayoutAuditor.AuditControl(form, Resources.Messages.BNp()).Issues.Any(item =>
+            bool warningOk = App.LayoutAuditor.SweepOne(form, Resources.Messages.BNp()).Issues.Any(item =>
                 item.Kind == Resources.Messages.PY() || item.Kind == Resources.Messages.pg());
             form.Close();
             // Close disposes a modeless form, and auditing it afterwards is expected to return
             // false.
-            bool missingNoticeOk = !App.LayoutAuditor.AuditControl(form, Resources.Messages.BNQ()).A();
+            bool missingNoticeOk = !App.LayoutAuditor.SweepOne(form, Resources.Messages.BNQ()).A();
             Report(messageOk && adaptiveOk && textDialogOk && warningOk && missingNoticeOk,
                 Resources.Messages.BNq() + messageOk +
                 Resources.Messages.BNR() + adaptiveOk + Resources.Messages.FB() + textDialogOk +

@@ -42,7 +42,6 @@ public static class Messages
     public static string AlertRelayRestarted() => "AlertRelayRestarted";
     public static string AlertTestBody() => "AlertTestBody";
     public static string AlertTestKind() => "AlertTestKind";
-    public static string AlertWebhookBadUrl() => "AlertWebhookBadUrl";
     public static string AlertWebhookFailed() => "AlertWebhookFailed";
     public static string AlertWebhookStatus() => "AlertWebhookStatus";
     public static string ApplyButton() => "ApplyButton";

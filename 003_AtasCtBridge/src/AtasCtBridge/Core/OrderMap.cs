@@ -75,7 +75,7 @@ namespace AtasCtBridge.Core
         /// A null or empty orderId leaves any earlier orderId in place, because the id can arrive
         /// later through NoteProtectiveOrderId.
         /// </summary>
-        public void NoteProtectiveLeg(string ataOrderId, bool isTakeProfit, string clOrdId, string orderId)
+        public void NoteProtectiveLeg(string ataOrderId, bool isTp, string clOrdId, string orderId)
         {
             if (string.IsNullOrEmpty(ataOrderId)) return;
             ProtLegs leg;
@@ -84,7 +84,7 @@ namespace AtasCtBridge.Core
                 leg = new ProtLegs();
                 _protect[ataOrderId] = leg;
             }
-            if (isTakeProfit) { leg.TpClOrdId = clOrdId; if (!string.IsNullOrEmpty(orderId)) leg.TpOrderId = orderId; }
+            if (isTp) { leg.TpClOrdId = clOrdId; if (!string.IsNullOrEmpty(orderId)) leg.TpOrderId = orderId; }
             else { leg.StopClOrdId = clOrdId; if (!string.IsNullOrEmpty(orderId)) leg.StopOrderId = orderId; }
         }
 

@@ -75,7 +75,7 @@ namespace App.Cards
                 ShowLogs();
             }
         }
-        internal Control ContentHost()
+        internal Control GetSegmentBar()
         {
             return _segBar;
         }

@@ -29,10 +29,12 @@ internal sealed class SummaryCard : UserControl, IDeployHost
     /// The card row plus an 8-unit gap above and below. At identity scaling this is 104 + 2*8 =
     /// 120.
     /// </summary>
-    public int GetPreferredHeight()
+    public int PreferredHeight()
 	{
         return Theme.ScaleForDpi(CardHeight) + Theme.ScaleForDpi(8) * 2;
     }
+
+    int IDeployHost.GetPreferredHeight() => PreferredHeight();
 
     private void BuildLayout()
     {
