@@ -42,14 +42,9 @@ namespace Licensing
             return ECDsa.Create(parameters);
         }
 
-        /// <summary>
-        /// A text that is no Base64 (the hidden key text, here) gives no key: every check made
-        /// with none fails, and the update check still asks the server.
-        /// </summary>
         public static ECDsa a(string publicKey)
         {
-            try { return LoadPublicKey(publicKey); }
-            catch (FormatException) { return null; }
+            return LoadPublicKey(publicKey);
         }
 
         public static ECDsa ImportPublicKey(string publicKey)
