@@ -161,22 +161,22 @@ public sealed class BridgeConfig
     public SymbolRule? Resolve(string code, string instrument)
     {
         var cacheKey = code + "|" + instrument;
-        // The lock is released during the scan, so two threads may both compute the same key. They
-        // store the same answer, so this is harmless.
+        // The lock is held during the scan, so a reload cannot change the rules or clear the cache
+        // while a result is being computed and stored.
         lock (_cache)
         {
             if (_cache.TryGetValue(cacheKey, out var cached)) return cached;
+            SymbolRule? best = null;
+            foreach (var r in Symbols)
+            {
+                if (!r.Enabled) continue;
+                if (!r.Matches(code, instrument)) continue;
+                if (best == null || r.Atas.Length > best.Atas.Length) best = r;
+            }
+            if (best != null && !best.Enabled) best = null;
+            _cache[cacheKey] = best;
+            return best;
         }
-        SymbolRule? best = null;
-        foreach (var r in Symbols)
-        {
-            if (!r.Enabled) continue;
-            if (!r.Matches(code, instrument)) continue;
-            if (best == null || r.Atas.Length > best.Atas.Length) best = r;
-        }
-        if (best != null && !best.Enabled) best = null;
-        lock (_cache) { _cache[cacheKey] = best; }
-        return best;
     }
 
     public static string DefaultPath =>
@@ -431,12 +431,15 @@ public sealed class BridgeConfig
     public int ReplaceRuntimeData(BridgeConfig? fresh)
     {
         if (fresh == null) return Symbols.Count;
-        Symbols.Clear(); Symbols.AddRange(fresh.Symbols);
-        Defaults = fresh.Defaults;
-        Filters = fresh.Filters;
-        Behavior = fresh.Behavior;
-        lock (_cache) _cache.Clear();
-        return Symbols.Count;
+        lock (_cache)
+        {
+            Symbols.Clear(); Symbols.AddRange(fresh.Symbols);
+            Defaults = fresh.Defaults;
+            Filters = fresh.Filters;
+            Behavior = fresh.Behavior;
+            _cache.Clear();
+            return Symbols.Count;
+        }
     }
 
     internal static string UnknownEnumWarning(string key, string? value, string allowedCsv, string fellBackTo)
