@@ -123,7 +123,7 @@ namespace AtasCtBridge.Fix
                 var chunk = ReadOnce();
                 if (chunk == null)
                 {
-                    // ReadOnce 返回 null = 对端正常关闭连接。
+                    // ReadOnce 返回 null = 对端关闭连接或连接出错。
                     LastError = "服务器关闭了连接";
                     _closed = true;
                     LoggedOn = false;
@@ -164,8 +164,11 @@ namespace AtasCtBridge.Fix
                 Array.Copy(buf, trimmed, n);
                 return trimmed;
             }
-            catch (IOException)
+            catch (IOException ex)
             {
+                var se = ex.InnerException as SocketException;
+                if (se != null && se.SocketErrorCode != SocketError.TimedOut && se.SocketErrorCode != SocketError.WouldBlock)
+                    return null;
                 // 接收超时 = 1 秒内没有数据，**不是**事件；这是本方法**唯一**允许返回空体的路径。
                 return new byte[0];
             }
