@@ -190,10 +190,11 @@ internal sealed class ActivityPanel : Panel
             var leg = ea[0];
             var actionIndex = ea.FindLastIndex(static r => !r.Row.FromEa);
             var action = actionIndex < 0 ? leg : ea[actionIndex];
-            // Keeps records from the action onward. Records from the EA stay only when their AckId
-            // is blank or equals the action's MsgId, or when the action has no MsgId.
+            // Keeps records from the action onward; the action itself always stays. Other records
+            // from the EA stay only when their AckId is blank or equals the action's MsgId, or when
+            // the action has no MsgId.
             var docs = ea.Skip(Math.Max(0, actionIndex))
-                .Where(r => !r.Row.FromEa || string.IsNullOrEmpty(action.Row.MsgId) ||
+                .Where((r, i) => i == 0 || !r.Row.FromEa || string.IsNullOrEmpty(action.Row.MsgId) ||
                             string.IsNullOrEmpty(r.Row.AckId) || r.Row.AckId == action.Row.MsgId)
                 .ToList();
             var eam = OrderChainBuilder.BuildChainsByOrder(docs.Select(static r => r.Row).ToList())[0][0];
