@@ -69,9 +69,9 @@ internal static class FieldChecker
         {
         }
         int num3 = height - num;
-        // A box passes when its client height exceeds the text line by 4 or less. A 24 px box with
+        // A box passes when its client height exceeds the text line by 0 to 4. A 24 px box with
         // 21 px text (slack 3) passes, while 30 vs 21 (slack 9) is counted.
-        bool flag = num3 <= 4;
+        bool flag = num3 >= 0 && num3 <= 4;
         if (!flag)
         {
             nh++;
