@@ -217,7 +217,7 @@ internal static partial class LayoutChecks
             var frozenEver = tp.MeasureLayoutMilliseconds();
             // The count is compared against the stamp taken before the first mode selection, so
             // every relayout since then is included.
-            var loadDidNotRelayout = tp.AcceptSyncRelayoutCount() >= firstStamp + 5;
+            var loadDidNotRelayout = tp.AcceptSyncRelayoutCount() == firstStamp;
 
             // Every flag must hold for a single failure to be counted. The console line below
             // prints each one so the failing flag can be found.
