@@ -547,8 +547,11 @@ internal static partial class LayoutChecks
         form.PumpLayoutPasses();
         Application.DoEvents();
         string restored = panel.GetSettingsDiagnostics();
-        bool restoredOk = restored.IndexOf(Messages.agU(), StringComparison.Ordinal) >= 0 && !(restored.IndexOf(Messages.agS(), StringComparison.Ordinal) < 0);
-        panel.ToggleAdvanced();
+        bool restoredOk = restored.IndexOf(Messages.agr(), StringComparison.Ordinal) >= 0 && !(restored.IndexOf(Messages.agS(), StringComparison.Ordinal) < 0);
+        if (restored.IndexOf(Messages.agr(), StringComparison.Ordinal) < 0)
+        {
+            panel.ToggleAdvanced();
+        }
         Application.DoEvents();
         bool passed = basicMode && basicColumns && basicAligned && basicFirst && basicSecond && fontOk && toggled && advancedMode && advancedAligned && advancedColumns && fontKept && restoredOk;
         if (!passed)
