@@ -499,18 +499,18 @@ internal static partial class LayoutChecks
         int num15 = ExtractNumberAfter(from, "录制_ctl_");
         int num16 = ExtractNumberAfter(from, "录制_w_X");
         int num17 = from.IndexOf("配对_act:", StringComparison.Ordinal);
-        int startIndex1 = num17 < 0 ? -1 : from.IndexOf("||", num17 + 6, StringComparison.Ordinal);
+        int startIndex1 = num17 < 0 ? -1 : from.IndexOf("||", num17 + 7, StringComparison.Ordinal);
         // The value runs up to the next "||". Without a marker or end, it is empty and the check
         // fails.
-        string str = num17 >= 0 && startIndex1 > num17 ? from.Substring(num17 + 6, startIndex1 - num17 - 6) : "";
+        string str = num17 >= 0 && startIndex1 > num17 ? from.Substring(num17 + 7, startIndex1 - num17 - 7) : "";
         // The "录制_liveAff:" entry must also come after the "配对_act:" entry.
         bool num18 = str.Length > 0 && str != "<none>" && from.IndexOf("录制_liveAff:", StringComparison.Ordinal) > num17;
         if (!num18)
           ++aj;
         Console.WriteLine((num18 ? "[ComPairsNativeText][PASS] " : "[ComPairsNativeText][FAIL] ") + "保存键 录制_act=" + str + "(非<none>,落盘键名不变)");
         int num20 = from.IndexOf("录制_liveAff:", StringComparison.Ordinal);
-        int startIndex2 = num20 < 0 ? -1 : from.IndexOf("||", num20 + 6, StringComparison.Ordinal);
-        string str4 = num20 >= 0 && startIndex2 > num20 ? from.Substring(num20 + 6, startIndex2 - num20 - 6) : "";
+        int startIndex2 = num20 < 0 ? -1 : from.IndexOf("||", num20 + 11, StringComparison.Ordinal);
+        string str4 = num20 >= 0 && startIndex2 > num20 ? from.Substring(num20 + 11, startIndex2 - num20 - 11) : "";
         bool num23 = str4.Length > 0 && str4.IndexOf("<barAffinity-excluded", StringComparison.Ordinal) < 0 && str4.IndexOf("<control-affinity-unavailable", StringComparison.Ordinal) < 0 && str4.IndexOf("<control-window-unavailable", StringComparison.Ordinal) < 0;
         bool num24 = str4.IndexOf("replayWindowMatchesCollector=True", StringComparison.Ordinal) >= 0;
         bool num25 = num23 & num24;
