@@ -643,8 +643,10 @@ internal static partial class LayoutChecks
             return;
         }
 
+        bool wasTrackerPersist = PositionTracker.PersistEnabled;
         try
         {
+            PositionTracker.PersistEnabled = false;
             PositionTracker.Reset();
             RiskGuard.ResetState();
             form.NavigateToIndex(1, false);
@@ -712,6 +714,7 @@ internal static partial class LayoutChecks
             // navigation back.
             try { PositionTracker.Reset(); } catch { }
             try { RiskGuard.ResetState(); } catch { }
+            PositionTracker.PersistEnabled = wasTrackerPersist;
             try
             {
                 form.NavigateToIndex(0, false);
