@@ -632,8 +632,10 @@ internal static partial class LayoutChecks
                 continue;
             }
 
-            // Panels are collected by their visibility before the page is switched. Pages with no
+            // Panels are collected by their visibility after the page is shown. Pages with no
             // visible panels are skipped entirely.
+            form.ShowSection(page);
+            Application.DoEvents();
             List<ScrollBarHidingPanel> panels = new List<ScrollBarHidingPanel>();
             foreach (Control control in LayoutChecker.GetDescendants(host))
             {
