@@ -473,9 +473,13 @@ namespace App
             }
             // One notch is 120, and positive deltas scroll up. At 3 lines per notch, one notch
             // moves 3 * LineHeight pixels.
-            int rows = -e.Delta / 120 * linesPerTick;
+            int pixels = (int) ((long) -e.Delta * linesPerTick * LineHeight() / 120);
+            if (pixels == 0)
+            {
+                return;
+            }
             _tail = false;
-            _scrollY += rows * LineHeight();
+            _scrollY += pixels;
             Invalidate();
         }
         protected override void OnMouseDown(MouseEventArgs e)
