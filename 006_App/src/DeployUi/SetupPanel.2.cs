@@ -311,6 +311,7 @@ internal sealed partial class SetupPanel : UserControl, Theme.IKeyboardAware, ID
         if (group == null)
             return;
         group.Expanded = expanded;
+        UpdateStateLabel(group);
         LogDiagnostic(() => group.StateBaseText);
         group.Root.SuspendLayout();
         group.Header.SuspendLayout();
