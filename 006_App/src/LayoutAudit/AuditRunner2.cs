@@ -111,7 +111,7 @@ internal static class AuditRunner2
                     Console.WriteLine(Messages.BrD() + ex.Message);
                 }
                 // Index -16 is GWL_STYLE. The main window's own style must not carry WS_VSCROLL.
-                var style = GetWindowLongPtr(form.Handle, -16).ToInt64();
+                var style = IntPtr.Size == 8 ? GetWindowLongPtr(form.Handle, -16).ToInt64() : GetWindowLong(form.Handle, -16);
                 state.Check((style & WindowStyleVScroll) == 0L, Messages.Brd(), Messages.BrE() + style + Messages.Bre() + ((style & WindowStyleVScroll) != 0L));
                 try
                 {
