@@ -406,7 +406,16 @@ static class Program
                     Console.WriteLine(Resources.Messages.BRl() + caption + Resources.Messages.CK() + entry.Key.GetType().Name + Resources.Messages.fU() + entry.Key.Name + Resources.Messages.BRM() + entry.Value.ToString());
                 }
 
-                completed(handlerMs, watch.Elapsed.TotalMilliseconds, handlerLayouts, measures, relayoutCalls);
+                try
+                {
+                    completed(handlerMs, watch.Elapsed.TotalMilliseconds, handlerLayouts, measures, relayoutCalls);
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine(Resources.Messages.BRb() + ex.GetType().Name + Resources.Messages.CK() + ex.Message);
+                    Context.failures++;
+                    RunAllChecks();
+                }
             }));
         }
 
