@@ -193,6 +193,10 @@ namespace Licensing
                 lock (Gate)
                 {
                     RollDayIfNeeded();
+                    if (!_loaded)
+                    {
+                        LoadTodayFromDisk();
+                    }
                     Today.Add(record);
                     if (Today.Count > 2000)
                     {
@@ -280,7 +284,7 @@ namespace Licensing
                 {
                     return;
                 }
-                string[] array = File.ReadAllLines(text, new System.Text.UTF8Encoding(false));
+                string[] array = JoinCsvRecords(File.ReadAllLines(text, new System.Text.UTF8Encoding(false)));
                 // Starts at 1 to skip the header line.
                 for (int i = 1; i < array.Length; i++)
                 {
@@ -565,7 +569,7 @@ namespace Licensing
                 {
                     return list;
                 }
-                string[] array = File.ReadAllLines(z, new System.Text.UTF8Encoding(false));
+                string[] array = JoinCsvRecords(File.ReadAllLines(z, new System.Text.UTF8Encoding(false)));
                 for (int i = 1; i < array.Length; i++)
                 {
                     TradeRecord item = ParseCsvLine(array[i]);
@@ -597,7 +601,7 @@ namespace Licensing
                 {
                     return null;
                 }
-                string[] array = z.Split(',');
+                string[] array = SplitCsvFields(z);
                 if (array.Length < 5)
                 {
                     return null;
@@ -614,6 +618,10 @@ namespace Licensing
                 record.Event = array[2];
                 record.Status = array[3];
                 record.Code = array[4];
+                if (array.Length > 5)
+                {
+                    record.Detail = array[5];
+                }
                 if (array.Length > 6)
                 {
                     record.OrderId = array[6];
@@ -638,6 +646,18 @@ namespace Licensing
                 {
                     record.MtVolume = array[11];
                 }
+                if (array.Length > 12)
+                {
+                    record.Price = array[12];
+                }
+                if (array.Length > 13)
+                {
+                    record.MtPrice = array[13];
+                }
+                if (array.Length > 14)
+                {
+                    record.LatencyMs = array[14];
+                }
                 if (array.Length > 15)
                 {
                     record.Target = array[15];
@@ -646,12 +666,93 @@ namespace Licensing
                 {
                     record.Source = array[16];
                 }
+                if (array.Length > 17)
+                {
+                    record.ErrorMsg = array[17];
+                }
                 return record;
             }
             catch
             {
                 return null;
             }
+        }
+
+        private static string[] SplitCsvFields(string z)
+        {
+            List<string> list = new List<string>();
+            System.Text.StringBuilder stringBuilder = new StringBuilder();
+            bool inQuotes = false;
+            for (int i = 0; i < z.Length; i++)
+            {
+                char c = z[i];
+                if (inQuotes)
+                {
+                    if (c == '"')
+                    {
+                        if (i + 1 < z.Length && z[i + 1] == '"')
+                        {
+                            stringBuilder.Append('"');
+                            i++;
+                        }
+                        else
+                        {
+                            inQuotes = false;
+                        }
+                    }
+                    else
+                    {
+                        stringBuilder.Append(c);
+                    }
+                }
+                else if (c == '"')
+                {
+                    inQuotes = true;
+                }
+                else if (c == ',')
+                {
+                    list.Add(stringBuilder.ToString());
+                    stringBuilder.Clear();
+                }
+                else
+                {
+                    stringBuilder.Append(c);
+                }
+            }
+            list.Add(stringBuilder.ToString());
+            return list.ToArray();
+        }
+
+        private static string[] JoinCsvRecords(string[] z)
+        {
+            List<string> list = new List<string>();
+            System.Text.StringBuilder stringBuilder = new StringBuilder();
+            bool open = false;
+            foreach (string line in z)
+            {
+                if (open)
+                {
+                    stringBuilder.Append('\n');
+                }
+                stringBuilder.Append(line);
+                foreach (char c in line)
+                {
+                    if (c == '"')
+                    {
+                        open = !open;
+                    }
+                }
+                if (!open)
+                {
+                    list.Add(stringBuilder.ToString());
+                    stringBuilder.Clear();
+                }
+            }
+            if (stringBuilder.Length > 0)
+            {
+                list.Add(stringBuilder.ToString());
+            }
+            return list.ToArray();
         }
 
         /// <summary>
