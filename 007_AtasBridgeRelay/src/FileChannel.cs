@@ -297,7 +297,8 @@ namespace AtasBridgeRelay
 
         /// <summary>
         /// Runs on the poll thread; _gate is shared with AppendDown and covers the down-file state.
-        /// The offset is set to the new end, so the lines kept are not read again.
+        /// The offset is moved to where the consumed bytes end in the new file, so the lines kept
+        /// are not read again and unread lines are still read.
         /// </summary>
         private void MaybeTrimUp()
         {
@@ -308,17 +309,21 @@ namespace AtasBridgeRelay
                     var fi = new FileInfo(UpPath);
                     if (!fi.Exists || fi.Length <= _cfg.MaxBytes) return;
                     // 保留末尾 ReplayLines 行。
-                    var lines = File.ReadAllLines(UpPath);
+                    var data = File.ReadAllBytes(UpPath);
                     var keep = Math.Max(16, _cfg.ReplayLines);
-                    var from = Math.Max(0, lines.Length - keep);
-                    var sb = new StringBuilder();
-                    for (var i = from; i < lines.Length; i++) sb.Append(lines[i]).Append('\n');
+                    var consumed = (int)Math.Min(_upOffset, data.Length);
+                    int from = consumed, n = 0;
+                    while (from > 0)
+                    {
+                        if (data[from - 1] == '\n' && from < consumed && ++n >= keep) break;
+                        from--;
+                    }
                     var tmp = UpPath + ".tmp";
-                    File.WriteAllText(tmp, sb.ToString(), new UTF8Encoding(false));
+                    using (var fs = new FileStream(tmp, FileMode.Create, FileAccess.Write))
+                    { fs.Write(data, from, data.Length - from); }
                     File.Move(tmp, UpPath, true);
-                    _upOffset = new FileInfo(UpPath).Length;
-                    _upPartial.Clear();
-                    Log.Info($"[file] up file trimmed to last {lines.Length - from} lines.");
+                    _upOffset = consumed - from;
+                    Log.Info($"[file] up file trimmed to {data.Length - from} bytes ({data.Length - consumed} unread).");
                 }
                 catch (Exception ex) { Log.Warn("[file] trim up failed: " + ex.Message); }
             }
