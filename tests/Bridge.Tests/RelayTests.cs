@@ -313,6 +313,20 @@ public sealed class RelayTests : IDisposable
         Assert.Equal("ping-1", F(pong, "ack_id"));
     }
 
+    /// <summary>More than one poll's read (4 MiB) arrives at once: the up file is trimmed with its last line still unread.</summary>
+    [Fact]
+    public void FileChannelTrimKeepsTheUpLinesNotYetRead()
+    {
+        var cfg = Config();
+        Start(cfg, Relay.AllowAllGate);
+        string up = Path.Combine(cfg.FileChannel.Dir, "up.ndjson");
+        File.WriteAllText(up + ".new", string.Concat(Enumerable.Repeat(new string(' ', 99) + "\n", 46000))
+            + "{\"v\":1,\"msg_id\":\"ping-2\",\"source\":\"EA\",\"event\":\"PING\"}\n");
+        File.Move(up + ".new", up);
+        string down = Path.Combine(cfg.FileChannel.Dir, "down.ndjson");
+        Until(() => File.ReadAllText(down).Contains("\"ack_id\":\"ping-2\""));
+    }
+
     [Fact]
     public void HttpRefusalSaysForbidden()
     {
