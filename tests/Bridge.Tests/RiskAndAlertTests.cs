@@ -189,6 +189,9 @@ public sealed class RiskAndAlertTests : IDisposable
     public void JournalRecordsTheRelayEventsAndTheBlotterFiltersThem()
     {
         RiskGuard.ApplySettings(new OrderThrottleSettings { Enforce = true, MaxLot = 1 });
+        // As after the app's start: nothing has read the day's file yet when the first event is recorded.
+        var loaded = typeof(TradeJournal).GetField("_loaded", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+        loaded.SetValue(null, false);
         var (ind, lines) = StartRelay();
         Next(lines, AckOf(ind.Send(Order("NEW_ORDER", "J1"))));
         Next(lines, AckOf(ind.Send(Order("NEW_ORDER", "J2", 3))));
@@ -206,8 +209,12 @@ public sealed class RiskAndAlertTests : IDisposable
         Assert.Equal(1, blotter.DisplayCount());
         blotter.SetFilter(OrderFilter.All);
         Assert.Equal(5, blotter.DisplayCount());
-        // The day's CSV holds the same lines, header first.
+        // The day's CSV holds the same lines, header first, and reads back with every field.
         Assert.Equal(6, File.ReadAllLines(TradeJournal.GetTodayLogFilePath()).Length);
+        TradeJournal.ClearToday();
+        loaded.SetValue(null, false);
+        string Fields(TradeJournal.TradeRecord r) => string.Join("|", r.Event, r.Status, r.OrderId, r.Detail, r.Price, r.MtPrice, r.LatencyMs, r.Target, r.ErrorMsg);
+        Assert.Equal(records.Select(Fields), TradeJournal.GetTodayRecords().Select(Fields));
     }
 
     static int FreePort()
