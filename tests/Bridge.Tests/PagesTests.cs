@@ -141,6 +141,9 @@ public sealed class PagesTests : IDisposable
         Assert.Null(eaSeen.First(l => l.Contains("\"N1\"")));
         var activity = All(run).OfType<ActivityPanel>().Single();
         Pump(() => All(activity).Any(c => (c.AccessibleDescription ?? "").Contains(Resources.Messages.BUX())), "BLOCKED row");
+        // An order known only from the EA's reports, whose ack_id is not its own msg_id, still makes a row.
+        activity.UpdateRows([new TradeJournal.TradeRecord { FromEa = true, OrderId = "E1", MsgId = "m2", AckId = "m1" }], true);
+        Assert.Single(activity.GetRowLayouts());
 
         // A CLOSE is not gated: it reaches the ea and its ACK comes back.
         string close = ind.Send("{\"event\":\"CLOSE\",\"order_id\":\"P1\",\"symbol\":\"GC\",\"action\":\"SELL\",\"volume\":1.5}");
