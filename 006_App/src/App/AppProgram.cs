@@ -11,7 +11,7 @@ namespace App
         [STAThread]
         private static int Main(string[] args)
         {
-            // The app's relays keep their log out of the console (AcceptOrdersPanel.2.cs sets the same before the
+            // The app's relays keep their log out of the console (AcceptOrdersPanel.RelayRuntime.cs sets the same before the
             // page's relay starts); the self-check's probe relay would otherwise write into the JSON report's output.
             AtasBridgeRelay.Log.EchoToConsole = false;
             return LayoutChecks.RunLauncher(args);
