@@ -14,19 +14,11 @@ namespace App
         [DllImport("user32.dll")] private static extern bool IsZoomed(IntPtr hWnd);
         [DllImport("user32.dll")] private static extern int GetSystemMetricsForDpi(int index, uint dpi);
 
-        internal void a(int index) => ShowSection(index);
-        internal void a(bool openDetails) => RefreshLogsPage(openDetails);
-        internal void b(string text) => SetStatusText(text);
         internal void Status(string text) => SetStatusText(text);
         internal void NotifyInfo(string text) => SetStatusText(text);
-        internal void A(string title, string subtitle) => SetWorkbenchTitles(title, subtitle);
-        internal void A(int navIndex, Control[] actions) => SetPageHeaderActions(navIndex, actions);
         internal void AddFooterButtons(int navIndex, Control[] actions) => SetPageHeaderActions(navIndex, actions);
-        internal void B(string path) => OpenFolder(path);
         internal void NavigateFromWorkspace(string navTitle) => NavigateTo(navTitle);
-        internal MappingPanel w() => SymbolsPage();
         internal void Log(string text) => AppLogger.LogRaw(text);
-        internal void P() => RefreshNow();
         internal bool IsReady() => IsHandleCreated && !IsDisposed;
         internal void QueuePageSwitch(int index) => BeginInvoke(new Action(() => ShowSection(index)));
     }

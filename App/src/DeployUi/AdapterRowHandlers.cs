@@ -26,7 +26,7 @@ internal sealed partial class SetupPanel
         /// <summary>Installs or updates this one target.</summary>
         public void ToggleTarget(object sender, EventArgs e) => Panel.UpdateTarget(target);
 
-        public void OpenTargetDir(object sender, EventArgs e) => Panel._ctx.Owner.B(target.TargetDir);
+        public void OpenTargetDir(object sender, EventArgs e) => Panel._ctx.Owner.OpenFolder(target.TargetDir);
 
         /// <summary>A hairline under the row, as under the group header.</summary>
         public void PaintSeparator(object sender, PaintEventArgs e)

@@ -537,11 +537,11 @@ namespace DeployUi
             QueueNameColumnWidth();
         }
 
-        private void OnOpenSettings(object s, EventArgs e) => _ctx.Owner.w().A(_ctx.Owner);
+        private void OnOpenSettings(object s, EventArgs e) => _ctx.Owner.SymbolsPage().A(_ctx.Owner);
         private void OnDetailsToggled(object sender, EventArgs e) => ApplyBusyState(_detailsToggle.Checked);
         private void OnDetailsInverted(object s, EventArgs e) => OnDetailsVisibilityChanged(!_detailsToggle.Checked);
         private void OnRefreshRequested(object s, EventArgs e) => ShowPlatformDialog();
-        private void OnOpenAppFolder(object s, EventArgs e) => _ctx.Owner.B(AppContext.BaseDirectory);
+        private void OnOpenAppFolder(object s, EventArgs e) => _ctx.Owner.OpenFolder(AppContext.BaseDirectory);
         private void OnShowParametersRequested(object sender, EventArgs e) => ShowParametersDialog(_ctx.Owner);
         private void PaintDivider(object sender, System.Windows.Forms.PaintEventArgs e)
         {

@@ -587,7 +587,7 @@ namespace DeployUi
 
             _connectionSettingsBtn = Theme.CreateGhostButton(Resources.Messages.BLQ(), OnOpenSettings);
             _connectionSettingsBtn.Name = Resources.Messages.Bwg();
-            _ctx.Owner?.A(3, new Control[] { _connectionSettingsBtn, _installAllBtn });
+            _ctx.Owner?.SetPageHeaderActions(3, new Control[] { _connectionSettingsBtn, _installAllBtn });
 
             Control content = BuildContent();
             if (content != null) content.Name = Resources.Messages.BwH();

@@ -78,7 +78,7 @@ internal sealed partial class AcceptOrdersPanel : UserControl
             if (!Relay.WriteAcceptOrdersFile(Relay.AcceptOrdersPath, file.ToString()))
             {
                 // A failed write is reported to the owner. An exception is only logged.
-                _ctx.Owner.b(Resources.Messages.asr());
+                _ctx.Owner.SetStatusText(Resources.Messages.asr());
             }
         }
         catch (Exception ex)
@@ -853,7 +853,7 @@ internal sealed partial class AcceptOrdersPanel : UserControl
 
     private void ShowTab(int range)
     {
-        _ctx.Owner.a(1);
+        _ctx.Owner.ShowSection(1);
         Control p = _tradesView is not null ? _tradesView.Parent : null;
         // The nearest TabbedPanel above the trades view is found. If there is none, no segment is
         // clicked.
@@ -990,7 +990,7 @@ internal sealed partial class AcceptOrdersPanel : UserControl
         int workbenchCount = outbox.Count(x => string.Equals(x.Channel, Resources.Messages.bg(), StringComparison.OrdinalIgnoreCase));
         List<AccountSnapshot> others = outbox.Where(x => !string.Equals(x.Channel, Resources.Messages.bg(), StringComparison.OrdinalIgnoreCase)).ToList();
         string scopeMirror = others.Count == 0 ? Resources.Messages.c() : Resources.Messages.aTq() + (others.Any(x => x.Outside) ? Resources.Messages.If() + others[0].B() + Resources.Messages.bl() : Resources.Messages.c()) + Resources.Messages.aTR();
-        _ctx.Owner.A(isRead ? Resources.Messages.aTT() : !isRun ? Resources.Messages.SY() : GetPendingTradeCount() == 0 ? Resources.Messages.aTs() : workbenchCount == 0 && others.Count == 0 ? Resources.Messages.aTS() : Resources.Messages.aTr(), Resources.Messages.aTt() + presetLabel + (isRead ? Resources.Messages.aTV() : !isRun ? Resources.Messages.aTu() : workbenchCount > 0 ? Resources.Messages.IA() + workbenchCount.ToString() + Resources.Messages.We() + (others.Count > 0 ? Resources.Messages.aTU() : Resources.Messages.c()) : scopeMirror));
+        _ctx.Owner.SetWorkbenchTitles(isRead ? Resources.Messages.aTT() : !isRun ? Resources.Messages.SY() : GetPendingTradeCount() == 0 ? Resources.Messages.aTs() : workbenchCount == 0 && others.Count == 0 ? Resources.Messages.aTS() : Resources.Messages.aTr(), Resources.Messages.aTt() + presetLabel + (isRead ? Resources.Messages.aTV() : !isRun ? Resources.Messages.aTu() : workbenchCount > 0 ? Resources.Messages.IA() + workbenchCount.ToString() + Resources.Messages.We() + (others.Count > 0 ? Resources.Messages.aTU() : Resources.Messages.c()) : scopeMirror));
         _recentWorkbench?.UpdateRows(TradeJournal.GetTodayRecords(), isRun);
     }
 

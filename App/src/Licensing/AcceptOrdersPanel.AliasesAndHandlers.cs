@@ -109,7 +109,7 @@ namespace Licensing
         private void OpenPage(string page)
         {
             if (page == "risk") _ctx.Owner.ShowSetupDialog();
-            else _ctx.Owner.a(4);
+            else _ctx.Owner.ShowSection(4);
         }
 
         private void RefreshNow() => RefreshStatus();
@@ -129,7 +129,7 @@ namespace Licensing
         private void ResetMode() => ShowTab(0);
         private void ShowModeOne() => ShowTab(1);
         private void ShowModeTwo() => ShowTab(2);
-        private void ShowModeThree() => _ctx.Owner.a(2);
+        private void ShowModeThree() => _ctx.Owner.ShowSection(2);
         private void ShowModeFour() => ShowTab(0);
         private void OnRecentWorkbenchHeaderClicked(object sender, EventArgs e) => ShowTab(0);
         private void ReleaseAndNotifyOwner() => RelayoutPage();

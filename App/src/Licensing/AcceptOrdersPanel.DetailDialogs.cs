@@ -154,7 +154,7 @@ namespace Licensing
             // Looks the id up in freshly loaded snapshots, so the dialog shows current values. An
             // unknown id is reported to the owner and no dialog opens.
             var row = LoadAccountSnapshots().FirstOrDefault(item => string.Equals(item.A(), ax, System.StringComparison.Ordinal));
-            if (row == null) { _ctx.Owner.b(Messages.atf()); return; }
+            if (row == null) { _ctx.Owner.SetStatusText(Messages.atf()); return; }
             ShowRowDetails(row, false);
         }
 
@@ -397,7 +397,7 @@ namespace Licensing
             // open.
             var openLogsRequested = _runtimeDiagnosticsRequested;
             _runtimeDiagnosticsRequested = false;
-            if (openLogsRequested) _ctx.Owner.a(true);
+            if (openLogsRequested) _ctx.Owner.RefreshLogsPage(true);
         }
 
         /// <summary>
@@ -411,7 +411,7 @@ namespace Licensing
                 _runtimeDiagnosticsRequested = true;
                 _runtimeDialog.Close();
             }
-            else _ctx.Owner.a(true);
+            else _ctx.Owner.RefreshLogsPage(true);
         }
 
         /// <summary>
@@ -491,7 +491,7 @@ namespace Licensing
         { RefreshStatus(); }
 
         private void OnPublishRequested(object ax, System.EventArgs ay) {
-            try { _ctx.Owner.P(); } catch { }
+            try { _ctx.Owner.RefreshNow(); } catch { }
         }
 
         private void OnRestartRequested(object ax, System.EventArgs ay) {
@@ -499,11 +499,11 @@ namespace Licensing
         }
 
         private void OnSuspendRequested(object ax, System.EventArgs ay) {
-            try { _ctx.Owner.a(3); } catch { }
+            try { _ctx.Owner.ShowSection(3); } catch { }
         }
 
         private void OnResumeRequested(object ax, System.EventArgs ay) {
-            try { _ctx.Owner.a(4); } catch { }
+            try { _ctx.Owner.ShowSection(4); } catch { }
         }
 
         /// <summary>
@@ -567,7 +567,7 @@ namespace Licensing
         }
 
         private void OnExportRequested(object s, System.EventArgs ax) {
-            _ctx.Owner.B(AppLogger.GetLogDirectory());
+            _ctx.Owner.OpenFolder(AppLogger.GetLogDirectory());
         }
 
         private void OnFlushRequested(object s, System.EventArgs ax) { RunTestOrder(); }

@@ -446,7 +446,7 @@ internal sealed partial class AcceptOrdersPanel : UserControl {
                 }
                 PersistAcceptOrders();
                 RefreshAcceptCard();
-                _ctx.Owner.b("接单模式：" + ModeLabel(mode) + "\uFF08\u5DF2\u540C\u6B65\u672C\u673A\uFF09");
+                _ctx.Owner.SetStatusText("接单模式：" + ModeLabel(mode) + "\uFF08\u5DF2\u540C\u6B65\u672C\u673A\uFF09");
             } catch (System.Exception e) { global::App.AppLogger.LogTagged("ApplyAcceptMode: " + e.Message); }
     }
 }

@@ -348,7 +348,7 @@ internal sealed partial class AcceptOrdersPanel : UserControl
                 _lastEaBlocked = eaBlocked;
                 if (eaBlocked)
                 {
-                    _ctx.Owner.b(Messages.aqX() + blockedReason + Messages.aqx());
+                    _ctx.Owner.SetStatusText(Messages.aqX() + blockedReason + Messages.aqx());
                 }
             }
             _eaLight.SetStatus(
@@ -641,7 +641,7 @@ internal sealed partial class AcceptOrdersPanel : UserControl
                 LogDebug(Messages.aRW() + ex.GetType().Name + Messages.ad() + ex.Message);
                 try
                 {
-                    _ctx.Owner.b(Messages.aRw());
+                    _ctx.Owner.SetStatusText(Messages.aRw());
                     MessageBox.Show(
                         _ctx.Owner,
                         Messages.aRX() + ex.GetType().Name + Messages.ad() + ex.Message + Messages.aRx(),
@@ -664,7 +664,7 @@ internal sealed partial class AcceptOrdersPanel : UserControl
                 + Messages.aaa() + config.Downstream.Host + Messages.cJ() + config.Downstream.Port.ToString()
                 + Messages.aRz() + config.Http.Host + Messages.cJ() + config.Http.Port.ToString() + Messages.an());
             LogDebug(Messages.arA());
-            _ctx.Owner.b(Messages.ara());
+            _ctx.Owner.SetStatusText(Messages.ara());
             if (!ShouldAccept())
             {
                 bool supervised = ProcessSupervisor.IsRunning();
@@ -859,7 +859,7 @@ internal sealed partial class AcceptOrdersPanel : UserControl
             LogDebug(Messages.arN());
             if (!quiet)
             {
-                _ctx.Owner.b(Messages.Vq());
+                _ctx.Owner.SetStatusText(Messages.Vq());
             }
         }
         catch (Exception ex)
