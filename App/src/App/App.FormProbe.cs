@@ -94,15 +94,15 @@ internal static class FormProbe
         }, results);
         RunProbe(Messages.HA(), () =>
         {
-            owner.RunPanel().A(form => AuditForm(form, owner, Messages.HA(), results));
+            owner.RunPanel().InspectRuntimeDetailsAndClose(form => AuditForm(form, owner, Messages.HA(), results));
         }, results);
         RunProbe(Messages.Ha(), () =>
         {
-            owner.RunPanel().a(form => AuditForm(form, owner, Messages.Ha(), results));
+            owner.RunPanel().InspectSessionsAndClose(form => AuditForm(form, owner, Messages.Ha(), results));
         }, results);
         RunProbe(Messages.K(), () =>
         {
-            owner.RunPanel().A(Messages.Hb(), form => AuditForm(form, owner, Messages.K(), results));
+            owner.RunPanel().InspectSessionAndClose(Messages.Hb(), form => AuditForm(form, owner, Messages.K(), results));
         }, results);
         RunProbe(Messages.nb(), () =>
         {
@@ -111,7 +111,7 @@ internal static class FormProbe
             // visible by then, or the probe fails.
             owner.BeginInvoke(() =>
             {
-                var dialog = owner.SymbolsPage().p().FindForm();
+                var dialog = owner.SymbolsPage().RoleControl().FindForm();
                 try
                 {
                     if (dialog == null || dialog == owner || !dialog.Visible)
@@ -134,7 +134,7 @@ internal static class FormProbe
                     }
                 }
             });
-            owner.SymbolsPage().A(owner);
+            owner.SymbolsPage().ShowConnectionDialog(owner);
             // The error is caught inside the posted delegate and rethrown here, so RunProbe
             // records it under this page.
             if (error != null)
@@ -166,7 +166,7 @@ internal static class FormProbe
                     dialog?.Close();
                 }
             });
-            owner.DeployPage().a(owner);
+            owner.DeployPage().ShowParametersDialog(owner);
             if (error != null)
             {
                 throw error;

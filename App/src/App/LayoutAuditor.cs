@@ -504,8 +504,6 @@ namespace App
             public int SkippedTextFit;
             public int SkippedCollapse;
 
-            public bool A() => HasNoIssues();
-
             public bool HasNoIssues()
             {
                 return Issues.Count == 0;

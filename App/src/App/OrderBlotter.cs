@@ -136,9 +136,7 @@ internal sealed class OrderBlotter : Control
         _ => _countAll
     };
 
-    internal void A(List<TradeJournal.TradeRecord> lines) => SetLines(lines);
     internal void SetOrders(List<TradeJournal.TradeRecord> lines) => SetLines(lines);
-    internal void a(OrderFilter filter) => SetFilter(filter);
     internal void SetFilter(OrderFilter filter)
     {
         if (_filter == filter) return;

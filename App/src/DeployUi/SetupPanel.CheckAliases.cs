@@ -8,8 +8,6 @@ namespace DeployUi
     /// </summary>
     internal sealed partial class SetupPanel
     {
-        internal void a(MainForm owner) => ShowParametersDialog(owner);
-
         private void ApplyPanelStyle(TableLayoutPanel section)
         {
         }

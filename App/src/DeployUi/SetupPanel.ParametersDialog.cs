@@ -537,7 +537,7 @@ namespace DeployUi
             QueueNameColumnWidth();
         }
 
-        private void OnOpenSettings(object s, EventArgs e) => _ctx.Owner.SymbolsPage().A(_ctx.Owner);
+        private void OnOpenSettings(object s, EventArgs e) => _ctx.Owner.SymbolsPage().ShowConnectionDialog(_ctx.Owner);
         private void OnDetailsToggled(object sender, EventArgs e) => ApplyBusyState(_detailsToggle.Checked);
         private void OnDetailsInverted(object s, EventArgs e) => OnDetailsVisibilityChanged(!_detailsToggle.Checked);
         private void OnRefreshRequested(object s, EventArgs e) => ShowPlatformDialog();

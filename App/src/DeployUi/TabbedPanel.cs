@@ -33,7 +33,6 @@ namespace DeployUi
         /// <summary>Shows segment i; false when there is no such segment.</summary>
         public bool ClickSegment(int i) { return _bar.TrySelectTab(i); }
         public void SelectTab(int i) { _bar.TrySelectTab(i); }
-        public void a(int segment) { _bar.TrySelectTab(segment); }
 
         /// <summary>Bar height plus what the shown page needs.</summary>
         public int GetPreferredHeight()

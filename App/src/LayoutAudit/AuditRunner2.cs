@@ -65,7 +65,7 @@ internal static class AuditRunner2
             void ResetForm()
             {
                 form.SetStatusText(Messages.BrA());
-                GetMetric().A(LayoutVerifier2.BuildSampleOrders());
+                GetMetric().SetLines(LayoutVerifier2.BuildSampleOrders());
                 typeof(AcceptOrdersPanel).GetField(Messages.Bra(), BindingFlags.Instance | BindingFlags.NonPublic)!
                     .SetValue(form.RunPanel(), TradeJournal.GetTodayCount());
                 typeof(AcceptOrdersPanel).GetField(Messages.BrB(), BindingFlags.Instance | BindingFlags.NonPublic)!
@@ -275,8 +275,8 @@ internal static class AuditRunner2
                                 state.Capture(form, Messages.Bru());
                                 GetMetric().ClickFilter(OrderFilter.Closes);
                                 state.Check(GetFooter().AutoScrollPosition == Point.Empty, Messages.BrV(), Messages.Brv());
-                                GetMetric().a(OrderFilter.All);
-                                GetMetric().A(TradeJournal.GetTodayRecords());
+                                GetMetric().SetFilter(OrderFilter.All);
+                                GetMetric().SetLines(TradeJournal.GetTodayRecords());
                                 // Leaves segment 1 selected for step 5.
                                 form.FollowSegment().ClickSegment(1);
                                 break;
@@ -495,7 +495,7 @@ internal static class AuditRunner2
                                 // runs its own message loop. Step 6 then finds the opened form
                                 // with FindActiveForm and closes it.
                                 timer.Start();
-                                form.DeployPage().a(form);
+                                form.DeployPage().ShowParametersDialog(form);
                                 return;
                             }
                             case 6:

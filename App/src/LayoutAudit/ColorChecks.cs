@@ -16,8 +16,6 @@ namespace LayoutAudit
 {
     internal static class ColorChecks
     {
-        internal static void A(MainForm form, ref int failures) => RunOpenSettingsCancel(form, ref failures);
-
         internal static void RunOpenSettingsCancel(MainForm form, ref int failures)
         {
             // State is captured before anything is touched, so the finally block can always put
@@ -1383,8 +1381,6 @@ namespace LayoutAudit
                 control.Right <= control.Parent.ClientSize.Width + 2 &&
                 control.Bottom <= control.Parent.ClientSize.Height + 2;
         }
-
-        internal static bool a(Control control) => wrapped(control);
 
         internal static bool wrapped(Control control)
         {

@@ -51,7 +51,7 @@ namespace LayoutAudit
                     // mode. The finally block uses the same comparison against the saved value.
                     if (grid.AdvancedMode)
                     {
-                        form.SymbolsPage().N();
+                        form.SymbolsPage().ToggleAdvanced();
                     }
                     // Layout is synced and messages are pumped before any bounds are read, so
                     // positions reflect the new size and section.
@@ -85,7 +85,7 @@ namespace LayoutAudit
                 form.ShowSection(2);
                 if (grid.AdvancedMode != wasAdvanced)
                 {
-                    form.SymbolsPage().N();
+                    form.SymbolsPage().ToggleAdvanced();
                 }
                 form.Bounds = bounds;
                 form.SyncSectionLayout();
@@ -150,7 +150,7 @@ namespace LayoutAudit
             // Requires exactly one visible entry button per row.
             bool success = rows.Length != 0 && buttons.Length == rows.Length && problems.Count == 0;
             Report(success, "A.3.2 行布局与入口 " + FormatSize(size), "逐行拆仓按钮数=" + buttons.Length + "/" + rows.Length + " " + string.Join(" | ", problems), ref failures);
-            form.SymbolsPage().N();
+            form.SymbolsPage().ToggleAdvanced();
             form.SyncSectionLayout();
             Application.DoEvents();
             problems.Clear();
@@ -187,7 +187,7 @@ namespace LayoutAudit
             // This is the second N() call in this method. A.3.4 then requires DescribeEntries to
             // match the baseline taken before the first call, so this pair of calls must leave the
             // entry data unchanged.
-            form.SymbolsPage().N();
+            form.SymbolsPage().ToggleAdvanced();
             form.SyncSectionLayout();
             Application.DoEvents();
             Report(DescribeEntries(grid) == baseline, "A.3.4 拆仓折叠 " + FormatSize(size), string.Empty, ref failures);

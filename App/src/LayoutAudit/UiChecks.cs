@@ -173,7 +173,7 @@ namespace LayoutAudit
 		private static void CheckOrderDetail(MainForm main, ref int failures)
 		{
 			main.ShowSection(1);
-			main.FollowSegment().a(0);
+			main.FollowSegment().SelectTab(0);
 			// MeasureInkHeight below counts only light pixels as ink, which fits the dark theme
 			// applied here.
 			main.ApplyTheme(true);
@@ -181,15 +181,15 @@ namespace LayoutAudit
 			Application.DoEvents();
 			// Single throws unless exactly one blotter and one detail panel exist; RunSuite then
 			// reports that as a failure.
-			OrderBlotter dialog = Descendants(main.RunPanel().e()).OfType<OrderBlotter>().Single();
-			OrderDetailPanel detailPanel = Descendants(main.RunPanel().e()).OfType<OrderDetailPanel>().Single();
+			OrderBlotter dialog = Descendants(main.RunPanel().GetTradesView()).OfType<OrderBlotter>().Single();
+			OrderDetailPanel detailPanel = Descendants(main.RunPanel().GetTradesView()).OfType<OrderDetailPanel>().Single();
 			try
 			{
 				List<TradeJournal.TradeRecord> list = LayoutVerifier2.BuildSampleOrders();
 				// Gives one sample record a 32-part error text so the detail panel overflows and
 				// has to scroll.
 				list.Single(record => record.Code == Resources.Messages.Fr()).ErrorMsg = string.Join(Resources.Messages.aJ(), Enumerable.Range(1, 32).Select(i => Resources.Messages.Bpp() + i + Resources.Messages.BpQ()));
-				dialog.A(list);
+				dialog.SetLines(list);
 				dialog.ClickFilter(OrderFilter.Rejected);
 				// Starts from the top. AutoScrollPosition reads back negative offsets, so Y below
 				// zero means the panel moved down.
@@ -219,7 +219,7 @@ namespace LayoutAudit
 					}
 					Report(borderRows >= bitmap.Height - 2, Resources.Messages.am(), Resources.Messages.aN() + borderRows + Resources.Messages.an() + bitmap.Height, ref failures);
 				}
-				MetricPanel metric = Descendants(main.RunPanel().e()).OfType<MetricPanel>().Single();
+				MetricPanel metric = Descendants(main.RunPanel().GetTradesView()).OfType<MetricPanel>().Single();
 				string originalValue = metric.GetValue();
 				metric.SetValue(Resources.Messages.aO(), Theme.Text2());
 				Label label = Descendants(metric).OfType<Label>().Single(l => l.Text == Resources.Messages.aO());
@@ -237,8 +237,8 @@ namespace LayoutAudit
 			{
 				// Puts back the All filter and today's records so later checks and the live view
 				// do not keep the sample data.
-				dialog.a(OrderFilter.All);
-				dialog.A(TradeJournal.GetTodayRecords());
+				dialog.SetFilter(OrderFilter.All);
+				dialog.SetLines(TradeJournal.GetTodayRecords());
 			}
 		}
 
@@ -765,7 +765,7 @@ namespace LayoutAudit
 					IsFunding = false
 				}
 			};
-			main.RunPanel().A(fixtureRows, (Action<Form>)(form =>
+			main.RunPanel().InspectRowsAndClose(fixtureRows, (Action<Form>)(form =>
 			{
 				Size originalSize = form.ClientSize;
 				// Fixed size so the width rules and the reachability check do not depend on the
@@ -872,7 +872,7 @@ namespace LayoutAudit
 			int clickableChannel = 0;
 			int clickableAccount = 0;
 			StringBuilder detail = new StringBuilder();
-			main.RunPanel().A(obj, (Action<Form>)(form =>
+			main.RunPanel().InspectRowsAndClose(obj, (Action<Form>)(form =>
 			{
 				form.ClientSize = new Size(Theme.ScaleForDpi(720), Theme.ScaleForDpi(560));
 				Application.DoEvents();

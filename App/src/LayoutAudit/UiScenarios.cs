@@ -83,7 +83,7 @@ namespace LayoutAudit
             LogStage(Resources.Messages.gX());
             RunDialogProbes(form, ref failures);
             LogStage(Resources.Messages.gx());
-            ColorChecks.A(form, ref failures);
+            ColorChecks.RunOpenSettingsCancel(form, ref failures);
             LogStage(Resources.Messages.gY());
             LayoutProbe.RunLayoutProbe(form, ref failures);
             LogStage(Resources.Messages.gy());
@@ -92,7 +92,7 @@ namespace LayoutAudit
         /// <summary>
         /// Clicks the close button inside the runtime details dialog. It passes only when the
         /// dialog closed with a result and was disposed, section 4 became visible with
-        /// LogsPage().h() true, and LogsPage().g() is not blank.
+        /// LogsPage().IsDiagnosticsFront() true, and LogsPage().GetDiagnosticsText() is not blank.
         /// </summary>
         internal static void RunCloseCheck(MainForm form, ref int failures)
         {
@@ -111,8 +111,8 @@ namespace LayoutAudit
             // DialogResult.
             closed &= inspected != null && inspected.IsDisposed;
             Application.DoEvents();
-            var persisted = form.GetSectionHost(4).Visible && form.LogsPage().h();
-            var startedRunning = !string.IsNullOrWhiteSpace(form.LogsPage().g());
+            var persisted = form.GetSectionHost(4).Visible && form.LogsPage().IsDiagnosticsFront();
+            var startedRunning = !string.IsNullOrWhiteSpace(form.LogsPage().GetDiagnosticsText());
 
             var closeVerified = closed && persisted && startedRunning;
             if (!closeVerified) failures++;
@@ -150,7 +150,7 @@ namespace LayoutAudit
                                 f.ClientSize = new Size(Theme.ScaleForDpi(exportSize.Width), Theme.ScaleForDpi(exportSize.Height));
                                 Application.DoEvents();
                                 var visibleControls = Descendants(f).Where(control => control.Visible).ToArray();
-                                var clipped = visibleControls.Where(control => !FitsParent(control) || !ColorChecks.a(control)).ToArray();
+                                var clipped = visibleControls.Where(control => !FitsParent(control) || !ColorChecks.wrapped(control)).ToArray();
                                 var richText = visibleControls.OfType<RichTextBox>().ToArray();
                                 // All is true on an empty sequence, so a dialog without any
                                 // RichTextBox meets this contract.
@@ -308,9 +308,9 @@ namespace LayoutAudit
                         form.SetStatusText(status);
                     }
 
-                    form.RunPanel().A(f => SaveScreenshot(f, Resources.Messages.BTf() + suffix + Resources.Messages.He()));
-                    form.RunPanel().a(f => SaveScreenshot(f, Resources.Messages.BTG() + suffix + Resources.Messages.He()));
-                    form.RunPanel().A(BuildConnectedSnapshot(), f => SaveScreenshot(f, Resources.Messages.BTg() + suffix + Resources.Messages.He()));
+                    form.RunPanel().InspectRuntimeDetailsAndClose(f => SaveScreenshot(f, Resources.Messages.BTf() + suffix + Resources.Messages.He()));
+                    form.RunPanel().InspectSessionsAndClose(f => SaveScreenshot(f, Resources.Messages.BTG() + suffix + Resources.Messages.He()));
+                    form.RunPanel().InspectRowAndClose(BuildConnectedSnapshot(), f => SaveScreenshot(f, Resources.Messages.BTg() + suffix + Resources.Messages.He()));
                     var wide = new AccountSnapshot();
                     wide.A(Resources.Messages.Hf());
                     wide.a(Resources.Messages.By());
@@ -326,7 +326,7 @@ namespace LayoutAudit
                     wide.A(12345.67);
                     wide.a(12340.25);
                     wide.B(10000d);
-                    form.RunPanel().A(wide, f => SaveScreenshot(f, Resources.Messages.BTH() + suffix + Resources.Messages.He()));
+                    form.RunPanel().InspectRowAndClose(wide, f => SaveScreenshot(f, Resources.Messages.BTH() + suffix + Resources.Messages.He()));
 
                     form.ShowSection(3);
                     // The capture is posted before the call below rather than run directly, so it
@@ -334,7 +334,7 @@ namespace LayoutAudit
                     // and never closes the main form itself.
                     form.BeginInvoke(new Action(() =>
                     {
-                        var dialog = form.SymbolsPage().p().FindForm();
+                        var dialog = form.SymbolsPage().RoleControl().FindForm();
                         try
                         {
                             SaveScreenshot(dialog, Resources.Messages.BTh() + suffix + Resources.Messages.He());
@@ -344,7 +344,7 @@ namespace LayoutAudit
                             if (dialog != null && dialog != form) dialog.Close();
                         }
                     }));
-                    form.SymbolsPage().A(form);
+                    form.SymbolsPage().ShowConnectionDialog(form);
 
                     form.ShowSection(2);
                     var grid = Descendants(form.SymbolsPage()).OfType<EntryGrid>().Single();
@@ -354,29 +354,29 @@ namespace LayoutAudit
                         // N() acts as a toggle here. The first shot is taken with AdvancedMode off
                         // and the second after one more toggle. The finally toggles back only when
                         // the mode differs from the one saved.
-                        if (grid.AdvancedMode) form.SymbolsPage().N();
+                        if (grid.AdvancedMode) form.SymbolsPage().ToggleAdvanced();
                         form.SyncSectionLayout();
                         form.ScrollToFraction(0d);
                         SaveScreenshot(form, Resources.Messages.HG() + suffix + Resources.Messages.He());
-                        form.SymbolsPage().N();
+                        form.SymbolsPage().ToggleAdvanced();
                         form.SyncSectionLayout();
                         SaveScreenshot(form, Resources.Messages.Hg() + suffix + Resources.Messages.He());
                     }
                     finally
                     {
-                        if (grid.AdvancedMode != advanced) form.SymbolsPage().N();
+                        if (grid.AdvancedMode != advanced) form.SymbolsPage().ToggleAdvanced();
                     }
 
                     form.ShowSection(1);
                     foreach (var segment in new[] { 0, 1, 2 })
                     {
-                        form.FollowSegment().a(segment);
+                        form.FollowSegment().SelectTab(segment);
                         form.SyncSectionLayout();
                         form.ScrollToFraction(0d);
                         SaveScreenshot(form, Resources.Messages.HH() + segment + Resources.Messages.Hh() + suffix + Resources.Messages.He());
                     }
                     // Segment 0 is restored after the three captures.
-                    form.FollowSegment().a(0);
+                    form.FollowSegment().SelectTab(0);
 
                     var events = Descendants(form.RunPanel().GetTradesView()).OfType<OrderBlotter>().Single();
 
@@ -454,7 +454,7 @@ namespace LayoutAudit
                         try { SaveScreenshot(cancelDialog, Resources.Messages.BTJ() + suffix + Resources.Messages.He()); }
                         finally { cancelDialog?.Close(); }
                     }));
-                    form.DeployPage().a(form);
+                    form.DeployPage().ShowParametersDialog(form);
                 }
             }
             finally

@@ -15,11 +15,11 @@ namespace Licensing
         private bool _fittingRiskRow;
 
         // The checks' and screenshots' form of the Inspect methods: the dialog the call opened is closed once the callback has seen it.
-        internal void A(Action<Form> inspect) => InspectThenClose(InspectRuntimeDetails, inspect);
-        internal void a(Action<Form> inspect) => InspectThenClose(InspectSessions, inspect);
-        internal void A(string session, Action<Form> inspect) => InspectThenClose(then => InspectSession(session, then), inspect);
-        internal void A(List<AccountSnapshot> rows, Action<Form> inspect) => InspectThenClose(then => InspectRows(rows, then), inspect);
-        internal void A(AccountSnapshot row, Action<Form> inspect) => InspectThenClose(then => InspectRow(row, then), inspect);
+        internal void InspectRuntimeDetailsAndClose(Action<Form> inspect) => InspectThenClose(InspectRuntimeDetails, inspect);
+        internal void InspectSessionsAndClose(Action<Form> inspect) => InspectThenClose(InspectSessions, inspect);
+        internal void InspectSessionAndClose(string session, Action<Form> inspect) => InspectThenClose(then => InspectSession(session, then), inspect);
+        internal void InspectRowsAndClose(List<AccountSnapshot> rows, Action<Form> inspect) => InspectThenClose(then => InspectRows(rows, then), inspect);
+        internal void InspectRowAndClose(AccountSnapshot row, Action<Form> inspect) => InspectThenClose(then => InspectRow(row, then), inspect);
 
         /// <summary>
         /// A callback that runs after the Inspect call has returned (no dialog was shown) closes nothing.
@@ -39,8 +39,6 @@ namespace Licensing
             });
             showing = false;
         }
-
-        internal Control e() => GetTradesView();
 
         /// <summary>
         /// Runs on the test-order thread; the result is shown on the UI thread.

@@ -11,9 +11,7 @@ namespace Licensing
     /// </summary>
     internal sealed partial class MappingPanel
     {
-        internal void A(App.MainForm owner) => ShowConnectionDialog(owner);
-        internal void N() => ToggleAdvanced();
-        internal Control p() => _role;
+        internal Control RoleControl() => _role;
 
         /// <summary>
         /// A forced dry run leaves the box checked and disabled.

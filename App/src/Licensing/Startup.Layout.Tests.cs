@@ -167,12 +167,12 @@ internal static class LayoutChecker
             Application.DoEvents();
             // This audit is expected to return true at the full 80 px height. After shrinking to
             // one line height it is expected to return false.
-            bool messageOk = App.LayoutAuditor.SweepOne(metric, Resources.Messages.BNO()).A();
+            bool messageOk = App.LayoutAuditor.SweepOne(metric, Resources.Messages.BNO()).HasNoIssues();
             metric.Height = Theme.MeasureLineHeight(metric.Font);
-            bool adaptiveOk = !App.LayoutAuditor.SweepOne(metric, Resources.Messages.BNo()).A();
+            bool adaptiveOk = !App.LayoutAuditor.SweepOne(metric, Resources.Messages.BNo()).HasNoIssues();
             body.Controls.Remove(metric);
             metric.Dispose();
-            bool textDialogOk = App.LayoutAuditor.SweepOne(form, Resources.Messages.BNP()).A();
+            bool textDialogOk = App.LayoutAuditor.SweepOne(form, Resources.Messages.BNP()).HasNoIssues();
             // Moving the label down to y 60 puts its bottom at 120, past the panel's 80 px height,
             // so one of the two issue kinds must appear.
             other.Top = 60;
@@ -182,7 +182,7 @@ internal static class LayoutChecker
             form.Close();
             // Close disposes a modeless form, and auditing it afterwards is expected to return
             // false.
-            bool missingNoticeOk = !App.LayoutAuditor.SweepOne(form, Resources.Messages.BNQ()).A();
+            bool missingNoticeOk = !App.LayoutAuditor.SweepOne(form, Resources.Messages.BNQ()).HasNoIssues();
             Report(messageOk && adaptiveOk && textDialogOk && warningOk && missingNoticeOk,
                 Resources.Messages.BNq() + messageOk +
                 Resources.Messages.BNR() + adaptiveOk + Resources.Messages.FB() + textDialogOk +

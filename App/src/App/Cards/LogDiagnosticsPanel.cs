@@ -358,8 +358,6 @@ namespace App.Cards
                 return Messages.SJ();
             }
         }
-        internal bool h() => IsDiagnosticsFront();
-        internal string g() => GetDiagnosticsText();
         internal bool IsDiagnosticsFront()
         {
             return _diagFront;
