@@ -3796,7 +3796,7 @@ namespace App
         private void OnTrayStart(object s, EventArgs ea) { try { _run.RefreshRelayState(); ShowMainWindow(); } catch { } }
         private void OnTrayStop(object s, EventArgs ea) { try { _run.Stop(); } catch { } }
         private void OnTrayTheme(object s, EventArgs ea) { try { ToggleTheme(); } catch { } }
-        private void OnTrayOpenFolder(object s, EventArgs ea) { try { LayoutAudit.j.A(this); } catch { } }
+        private void OnTrayOpenFolder(object s, EventArgs ea) { try { LayoutAudit.HelpActions.OpenAppFolder(this); } catch { } }
         private void OnTrayExit(object s, EventArgs ea) { ExitApplication(); }
         private void OnTrayDoubleClick(object s, EventArgs ea) { ShowMainWindow(); }
         private void OnTrayTimerTick(object s, EventArgs ea) { RefreshTray(); }

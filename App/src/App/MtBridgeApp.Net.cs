@@ -391,7 +391,7 @@ namespace App
                     {
                         global::LayoutAudit.LayoutVerifier.RunSizeSweep(mainForm, ref failures);
                         global::LayoutAudit.LayoutVerifier2.RunLayoutChecks(mainForm, ref failures);
-                        global::LayoutAudit.ColorChecks.RunOpenSettingsCancel(mainForm, ref failures);
+                        global::LayoutAudit.SettingsDialogChecks.RunOpenSettingsCancel(mainForm, ref failures);
                         Console.WriteLine(failures == 0 ? "HEADLESS_FILTERED_SUITE_OK" : "HEADLESS_FILTERED_SUITE_FAILED");
                         Console.WriteLine("HEADLESS_WINFORMS_TEST_END");
                         return failures == 0 ? 0 : 1;

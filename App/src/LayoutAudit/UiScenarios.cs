@@ -83,7 +83,7 @@ namespace LayoutAudit
             LogStage(Resources.Messages.gX());
             RunDialogProbes(form, ref failures);
             LogStage(Resources.Messages.gx());
-            ColorChecks.RunOpenSettingsCancel(form, ref failures);
+            SettingsDialogChecks.RunOpenSettingsCancel(form, ref failures);
             LogStage(Resources.Messages.gY());
             LayoutProbe.RunLayoutProbe(form, ref failures);
             LogStage(Resources.Messages.gy());
@@ -150,7 +150,7 @@ namespace LayoutAudit
                                 f.ClientSize = new Size(Theme.ScaleForDpi(exportSize.Width), Theme.ScaleForDpi(exportSize.Height));
                                 Application.DoEvents();
                                 var visibleControls = Descendants(f).Where(control => control.Visible).ToArray();
-                                var clipped = visibleControls.Where(control => !FitsParent(control) || !ColorChecks.wrapped(control)).ToArray();
+                                var clipped = visibleControls.Where(control => !FitsParent(control) || !SettingsDialogChecks.wrapped(control)).ToArray();
                                 var richText = visibleControls.OfType<RichTextBox>().ToArray();
                                 // All is true on an empty sequence, so a dialog without any
                                 // RichTextBox meets this contract.

@@ -1006,7 +1006,7 @@ internal sealed class SettingsForm : Form
         grid.RowStyles.Add(new RowStyle(SizeType.AutoSize));
         Label helpNote = new Label
         {
-            Text = j.a(),
+            Text = HelpActions.HelpNote(),
             Dock = DockStyle.Fill,
             AutoSize = false,
             AutoEllipsis = true,
@@ -1227,7 +1227,7 @@ internal sealed class SettingsForm : Form
 
     private void OnHelpPrimaryClick(object? sender, EventArgs e)
     {
-        j.A(this);
+        HelpActions.OpenAppFolder(this);
     }
 
     private void OnOpenInstallFolderClick(object? sender, EventArgs e)
@@ -1247,7 +1247,7 @@ internal sealed class SettingsForm : Form
 
     private void OnHelpSecondaryClick(object? sender, EventArgs e)
     {
-        j.a(this);
+        HelpActions.OpenDataFolder(this);
     }
 
     private void OnContactClick(object? sender, EventArgs e)

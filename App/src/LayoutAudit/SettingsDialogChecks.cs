@@ -14,7 +14,7 @@ using Resources;
 
 namespace LayoutAudit
 {
-    internal static class ColorChecks
+    internal static class SettingsDialogChecks
     {
         internal static void RunOpenSettingsCancel(MainForm form, ref int failures)
         {

@@ -7,7 +7,7 @@ using Licensing;
 namespace LayoutAudit
 {
     /// <summary>Help actions of the settings dialog and the tray menu: the help note and the folders it points to.</summary>
-    internal static class j
+    internal static class HelpActions
     {
         private static MainForm Main(object owner)
         {
@@ -15,12 +15,12 @@ namespace LayoutAudit
         }
 
         /// <summary>Opens the app's own folder.</summary>
-        public static void A(object owner) { Main(owner)?.OpenFolder(AppContext.BaseDirectory); }
+        public static void OpenAppFolder(object owner) { Main(owner)?.OpenFolder(AppContext.BaseDirectory); }
 
         /// <summary>Opens the app's data folder.</summary>
-        public static void a(SettingsForm form) { Main(form)?.OpenFolder(BridgeEnvironment.GetDataRoot()); }
+        public static void OpenDataFolder(SettingsForm form) { Main(form)?.OpenFolder(BridgeEnvironment.GetDataRoot()); }
 
         /// <summary>The note shown beside the help buttons.</summary>
-        public static string a() { return Resources.Messages.HelpNote(); }
+        public static string HelpNote() { return Resources.Messages.HelpNote(); }
     }
 }
