@@ -104,15 +104,15 @@ namespace Licensing
             public readonly Dictionary<string, int> AcksByTarget = new Dictionary<string, int>(StringComparer.Ordinal);
         }
 
-        internal static string FormatAckSummary(JournalSummary z)
+        internal static string FormatAckSummary(JournalSummary summary)
         {
             // With zero or one target, a breakdown adds nothing to the total ack count, so the
             // result is empty.
-            if (z == null || z.AcksByTarget == null || z.AcksByTarget.Count <= 1)
+            if (summary == null || summary.AcksByTarget == null || summary.AcksByTarget.Count <= 1)
             {
                 return Resources.Messages.c();
             }
-            List<string> list = new List<string>(z.AcksByTarget.Keys);
+            List<string> list = new List<string>(summary.AcksByTarget.Keys);
             // The XOR is true only when exactly one side equals the MO() key, and that side sorts
             // first. Any other pair sorts ordinally, so keys {B, MO, A} come out as MO, A, B.
             list.Sort((string x, string y) => (x == Resources.Messages.MO() ^ (y == Resources.Messages.MO())) ? ((x == Resources.Messages.MO()) ? (-1) : 1) : string.CompareOrdinal(x, y));
@@ -123,7 +123,7 @@ namespace Licensing
                 {
                     stringBuilder.Append(Resources.Messages.IA());
                 }
-                stringBuilder.Append(item).Append(' ').Append(z.AcksByTarget[item]);
+                stringBuilder.Append(item).Append(' ').Append(summary.AcksByTarget[item]);
             }
             return stringBuilder.ToString();
         }
@@ -134,14 +134,14 @@ namespace Licensing
         /// then any non-empty Target as-is. A null record gets the same fallback as an empty
         /// Target.
         /// </summary>
-        internal static string DescribeRecordOrigin(TradeRecord z)
+        internal static string DescribeRecordOrigin(TradeRecord record)
         {
-            if (z == null)
+            if (record == null)
             {
                 return Resources.Messages.BmN();
             }
-            string text = z.Target ?? Resources.Messages.c();
-            string text2 = z.Source ?? Resources.Messages.c();
+            string text = record.Target ?? Resources.Messages.c();
+            string text2 = record.Source ?? Resources.Messages.c();
             if (text.IndexOf(Resources.Messages.hy(), StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 return Resources.Messages.bc();
@@ -167,9 +167,9 @@ namespace Licensing
             return BridgeEnvironment.ResolveLogDir();
         }
 
-        public static string GetLogFilePath(DateTime z)
+        public static string GetLogFilePath(DateTime day)
         {
-            return Path.Combine(GetLogDirectory(), Resources.Messages.Mm() + z.ToString(Resources.Messages.Ml(), System.Globalization.CultureInfo.InvariantCulture) + Resources.Messages.MM());
+            return Path.Combine(GetLogDirectory(), Resources.Messages.Mm() + day.ToString(Resources.Messages.Ml(), System.Globalization.CultureInfo.InvariantCulture) + Resources.Messages.MM());
         }
 
         public static string GetTodayLogFilePath()
@@ -181,15 +181,15 @@ namespace Licensing
         /// A null event is ignored, and any exception is logged rather than thrown, so a journal
         /// failure never reaches the caller.
         /// </summary>
-        public static void Record(AtasBridgeRelay.TradeEvent z)
+        public static void Record(AtasBridgeRelay.TradeEvent tradeEvent)
         {
-            if ((object)z == null)
+            if (tradeEvent == null)
             {
                 return;
             }
             try
             {
-                TradeRecord record = CreateRecord(z);
+                TradeRecord record = CreateRecord(tradeEvent);
                 lock (Gate)
                 {
                     RollDayIfNeeded();
@@ -215,34 +215,34 @@ namespace Licensing
             }
         }
 
-        internal static TradeRecord CreateRecord(AtasBridgeRelay.TradeEvent z)
+        internal static TradeRecord CreateRecord(AtasBridgeRelay.TradeEvent tradeEvent)
         {
             TradeRecord record = new TradeRecord();
             // A default AtUtc means no time was set, so the record is stamped with the current
             // time. ToLocalTime treats an Unspecified kind as UTC.
-            record.AtLocal = ((z.AtUtc == default(DateTime)) ? DateTime.Now : z.AtUtc.ToLocalTime());
-            record.FromEa = z.FromEa;
+            record.AtLocal = ((tradeEvent.AtUtc == default(DateTime)) ? DateTime.Now : tradeEvent.AtUtc.ToLocalTime());
+            record.FromEa = tradeEvent.FromEa;
             // Every string field is coalesced to non-null because FormatDisplayLine reads .Length
             // without null checks.
-            record.Event = (z.Event ?? Resources.Messages.c());
-            record.Status = (z.Status ?? Resources.Messages.c());
-            record.Code = (z.Code ?? Resources.Messages.c());
-            record.Detail = (z.Detail ?? Resources.Messages.c());
-            record.OrderId = z.OrderId ?? Resources.Messages.c();
-            record.Ticket = z.Ticket ?? Resources.Messages.c();
-            record.AtasSymbol = (z.Symbol ?? Resources.Messages.c());
-            record.MtSymbol = (z.MtSymbol ?? Resources.Messages.c());
-            record.Volume = (z.Volume ?? Resources.Messages.c());
-            record.MtVolume = (z.MtVolume ?? Resources.Messages.c());
-            record.Price = (z.Price ?? Resources.Messages.c());
-            record.MtPrice = (z.MtPrice ?? Resources.Messages.c());
-            record.LatencyMs = (z.LatencyMs ?? Resources.Messages.c());
-            record.Target = (z.Target ?? Resources.Messages.c());
-            record.Source = (z.Source ?? Resources.Messages.c());
-            record.ErrorMsg = (z.ErrorMsg ?? Resources.Messages.c());
-            record.Action = (z.Action ?? Resources.Messages.c());
-            record.MsgId = (z.MsgId ?? Resources.Messages.c());
-            record.AckId = (z.AckId ?? Resources.Messages.c());
+            record.Event = (tradeEvent.Event ?? Resources.Messages.c());
+            record.Status = (tradeEvent.Status ?? Resources.Messages.c());
+            record.Code = (tradeEvent.Code ?? Resources.Messages.c());
+            record.Detail = (tradeEvent.Detail ?? Resources.Messages.c());
+            record.OrderId = tradeEvent.OrderId ?? Resources.Messages.c();
+            record.Ticket = tradeEvent.Ticket ?? Resources.Messages.c();
+            record.AtasSymbol = (tradeEvent.Symbol ?? Resources.Messages.c());
+            record.MtSymbol = (tradeEvent.MtSymbol ?? Resources.Messages.c());
+            record.Volume = (tradeEvent.Volume ?? Resources.Messages.c());
+            record.MtVolume = (tradeEvent.MtVolume ?? Resources.Messages.c());
+            record.Price = (tradeEvent.Price ?? Resources.Messages.c());
+            record.MtPrice = (tradeEvent.MtPrice ?? Resources.Messages.c());
+            record.LatencyMs = (tradeEvent.LatencyMs ?? Resources.Messages.c());
+            record.Target = (tradeEvent.Target ?? Resources.Messages.c());
+            record.Source = (tradeEvent.Source ?? Resources.Messages.c());
+            record.ErrorMsg = (tradeEvent.ErrorMsg ?? Resources.Messages.c());
+            record.Action = (tradeEvent.Action ?? Resources.Messages.c());
+            record.MsgId = (tradeEvent.MsgId ?? Resources.Messages.c());
+            record.AckId = (tradeEvent.AckId ?? Resources.Messages.c());
             return record;
         }
 
@@ -314,14 +314,14 @@ namespace Licensing
         /// whose status is neither eD() nor OZ(), including an empty status, counts as Rejected. A
         /// null list yields all zeros.
         /// </summary>
-        internal static JournalSummary Summarize(List<TradeRecord> z)
+        internal static JournalSummary Summarize(List<TradeRecord> records)
         {
             JournalSummary summary = new JournalSummary();
-            if (z == null)
+            if (records == null)
             {
                 return summary;
             }
-            foreach (TradeRecord item in z)
+            foreach (TradeRecord item in records)
             {
                 if (!item.FromEa)
                 {
@@ -388,28 +388,28 @@ namespace Licensing
         /// records show the status and then any non-empty MT-side fields. Empty fields are left out
         /// entirely.
         /// </summary>
-        internal static string FormatDisplayLine(TradeRecord z)
+        internal static string FormatDisplayLine(TradeRecord record)
         {
-            if (z == null)
+            if (record == null)
             {
                 return Resources.Messages.c();
             }
-            string text = z.AtLocal.ToString(Resources.Messages.LG(), System.Globalization.CultureInfo.InvariantCulture);
-            if (!z.FromEa)
+            string text = record.AtLocal.ToString(Resources.Messages.LG(), System.Globalization.CultureInfo.InvariantCulture);
+            if (!record.FromEa)
             {
-                string text2 = text + Resources.Messages.he() + ((z.Event.Length == 0) ? Resources.Messages.cu() : z.Event);
-                if (z.AtasSymbol.Length > 0)
+                string text2 = text + Resources.Messages.he() + ((record.Event.Length == 0) ? Resources.Messages.cu() : record.Event);
+                if (record.AtasSymbol.Length > 0)
                 {
-                    text2 = text2 + Resources.Messages.CK() + z.AtasSymbol;
+                    text2 = text2 + Resources.Messages.CK() + record.AtasSymbol;
                 }
-                if (z.Volume.Length > 0)
+                if (record.Volume.Length > 0)
                 {
-                    text2 = text2 + Resources.Messages.CK() + z.Volume + Resources.Messages.Bmo();
+                    text2 = text2 + Resources.Messages.CK() + record.Volume + Resources.Messages.Bmo();
                 }
-                if (string.Equals(z.Status, Resources.Messages.Ez(), StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(record.Status, Resources.Messages.Ez(), StringComparison.OrdinalIgnoreCase))
                 {
                     // A blocked order with no code still shows TH() in that slot.
-                    text2 = text2 + Resources.Messages.BmP() + ((z.Code.Length > 0) ? z.Code : Resources.Messages.TH()) + Resources.Messages.bl();
+                    text2 = text2 + Resources.Messages.BmP() + ((record.Code.Length > 0) ? record.Code : Resources.Messages.TH()) + Resources.Messages.bl();
                 }
                 else
                 {
@@ -417,66 +417,66 @@ namespace Licensing
                 }
                 return text2;
             }
-            string text3 = text + Resources.Messages.BmQ() + z.Status;
-            if (z.MtSymbol.Length > 0)
+            string text3 = text + Resources.Messages.BmQ() + record.Status;
+            if (record.MtSymbol.Length > 0)
             {
-                text3 = text3 + Resources.Messages.CK() + z.MtSymbol;
+                text3 = text3 + Resources.Messages.CK() + record.MtSymbol;
             }
-            if (z.MtVolume.Length > 0)
+            if (record.MtVolume.Length > 0)
             {
-                text3 = text3 + Resources.Messages.CK() + z.MtVolume + Resources.Messages.Bmo();
+                text3 = text3 + Resources.Messages.CK() + record.MtVolume + Resources.Messages.Bmo();
             }
-            if (z.Ticket.Length > 0)
+            if (record.Ticket.Length > 0)
             {
-                text3 = text3 + Resources.Messages.Bmq() + z.Ticket;
+                text3 = text3 + Resources.Messages.Bmq() + record.Ticket;
             }
-            if (z.LatencyMs.Length > 0)
+            if (record.LatencyMs.Length > 0)
             {
-                text3 = text3 + Resources.Messages.he() + z.LatencyMs + Resources.Messages.L();
+                text3 = text3 + Resources.Messages.he() + record.LatencyMs + Resources.Messages.L();
             }
-            if (z.Code.Length > 0)
+            if (record.Code.Length > 0)
             {
-                text3 = text3 + Resources.Messages.BmR() + z.Code;
+                text3 = text3 + Resources.Messages.BmR() + record.Code;
             }
-            if (z.Detail.Length > 0)
+            if (record.Detail.Length > 0)
             {
-                text3 = text3 + Resources.Messages.he() + z.Detail;
+                text3 = text3 + Resources.Messages.he() + record.Detail;
             }
-            if (z.ErrorMsg.Length > 0)
+            if (record.ErrorMsg.Length > 0)
             {
-                text3 = text3 + Resources.Messages.he() + z.ErrorMsg;
+                text3 = text3 + Resources.Messages.he() + record.ErrorMsg;
             }
             return text3;
         }
 
-        internal static string ToCsvLine(TradeRecord z)
+        internal static string ToCsvLine(TradeRecord record)
         {
-            if (z == null)
+            if (record == null)
             {
                 return Resources.Messages.c();
             }
             System.Text.StringBuilder stringBuilder = new StringBuilder();
             // The timestamp format lp() is also used by ParseCsvLine's TryParseExact; both must
             // stay the same for lines to read back with their time.
-            stringBuilder.Append(EscapeCsvField(z.AtLocal.ToString(Resources.Messages.lp(), System.Globalization.CultureInfo.InvariantCulture)));
+            stringBuilder.Append(EscapeCsvField(record.AtLocal.ToString(Resources.Messages.lp(), System.Globalization.CultureInfo.InvariantCulture)));
             // ParseCsvLine treats a column containing BmS(), or equal to MO(), as FromEa.
-            stringBuilder.Append(',').Append(EscapeCsvField(z.FromEa ? Resources.Messages.BmS() : Resources.Messages.Bmr()));
-            stringBuilder.Append(',').Append(EscapeCsvField(z.Event));
-            stringBuilder.Append(',').Append(EscapeCsvField(z.Status));
-            stringBuilder.Append(',').Append(EscapeCsvField(z.Code));
-            stringBuilder.Append(',').Append(EscapeCsvField(z.Detail));
-            stringBuilder.Append(',').Append(EscapeCsvField(z.OrderId));
-            stringBuilder.Append(',').Append(EscapeCsvField(z.Ticket));
-            stringBuilder.Append(',').Append(EscapeCsvField(z.AtasSymbol));
-            stringBuilder.Append(',').Append(EscapeCsvField(z.MtSymbol));
-            stringBuilder.Append(',').Append(EscapeCsvField(z.Volume));
-            stringBuilder.Append(',').Append(EscapeCsvField(z.MtVolume));
-            stringBuilder.Append(',').Append(EscapeCsvField(z.Price));
-            stringBuilder.Append(',').Append(EscapeCsvField(z.MtPrice));
-            stringBuilder.Append(',').Append(EscapeCsvField(z.LatencyMs));
-            stringBuilder.Append(',').Append(EscapeCsvField(z.Target));
-            stringBuilder.Append(',').Append(EscapeCsvField(z.Source));
-            stringBuilder.Append(',').Append(EscapeCsvField(z.ErrorMsg));
+            stringBuilder.Append(',').Append(EscapeCsvField(record.FromEa ? Resources.Messages.BmS() : Resources.Messages.Bmr()));
+            stringBuilder.Append(',').Append(EscapeCsvField(record.Event));
+            stringBuilder.Append(',').Append(EscapeCsvField(record.Status));
+            stringBuilder.Append(',').Append(EscapeCsvField(record.Code));
+            stringBuilder.Append(',').Append(EscapeCsvField(record.Detail));
+            stringBuilder.Append(',').Append(EscapeCsvField(record.OrderId));
+            stringBuilder.Append(',').Append(EscapeCsvField(record.Ticket));
+            stringBuilder.Append(',').Append(EscapeCsvField(record.AtasSymbol));
+            stringBuilder.Append(',').Append(EscapeCsvField(record.MtSymbol));
+            stringBuilder.Append(',').Append(EscapeCsvField(record.Volume));
+            stringBuilder.Append(',').Append(EscapeCsvField(record.MtVolume));
+            stringBuilder.Append(',').Append(EscapeCsvField(record.Price));
+            stringBuilder.Append(',').Append(EscapeCsvField(record.MtPrice));
+            stringBuilder.Append(',').Append(EscapeCsvField(record.LatencyMs));
+            stringBuilder.Append(',').Append(EscapeCsvField(record.Target));
+            stringBuilder.Append(',').Append(EscapeCsvField(record.Source));
+            stringBuilder.Append(',').Append(EscapeCsvField(record.ErrorMsg));
             return stringBuilder.ToString();
         }
 
@@ -484,20 +484,20 @@ namespace Licensing
         /// Null and empty both become c(). A field is wrapped only when it contains a comma, double
         /// quote, CR or LF, and occurrences of Io() inside it are replaced with aZN().
         /// </summary>
-        internal static string EscapeCsvField(string z)
+        internal static string EscapeCsvField(string field)
         {
-            if (string.IsNullOrEmpty(z))
+            if (string.IsNullOrEmpty(field))
             {
                 return Resources.Messages.c();
             }
-            if (!(z.IndexOf(',') >= 0 || z.IndexOf('"') >= 0 || z.IndexOf('\n') >= 0 || z.IndexOf('\r') >= 0))
+            if (!(field.IndexOf(',') >= 0 || field.IndexOf('"') >= 0 || field.IndexOf('\n') >= 0 || field.IndexOf('\r') >= 0))
             {
-                return z;
+                return field;
             }
-            return Resources.Messages.Io() + z.Replace(Resources.Messages.Io(), Resources.Messages.aZN()) + Resources.Messages.Io();
+            return Resources.Messages.Io() + field.Replace(Resources.Messages.Io(), Resources.Messages.aZN()) + Resources.Messages.Io();
         }
 
-        private static void AppendToCsv(TradeRecord z)
+        private static void AppendToCsv(TradeRecord record)
         {
             if (!CsvWriteEnabled)
             {
@@ -506,7 +506,7 @@ namespace Licensing
             try
             {
                 Directory.CreateDirectory(GetLogDirectory());
-                string text = GetLogFilePath(z.AtLocal.Date);
+                string text = GetLogFilePath(record.AtLocal.Date);
                 // Checked before opening, because opening in append mode creates the file. A
                 // zero-length file also gets the header.
                 bool flag = !File.Exists(text) || new FileInfo(text).Length == 0;
@@ -517,7 +517,7 @@ namespace Licensing
                     {
                         streamWriter.WriteLine(Resources.Messages.aZn());
                     }
-                    streamWriter.WriteLine(ToCsvLine(z));
+                    streamWriter.WriteLine(ToCsvLine(record));
                 }
             }
             catch (System.Exception ex)
@@ -527,17 +527,17 @@ namespace Licensing
         }
 
         /// <summary>
-        /// Overwrites the file at aa. On success ab is null; on failure it holds the exception type
+        /// Overwrites the file at path. On success error is null; on failure it holds the exception type
         /// name, IJ() and the message, and the method returns false instead of throwing.
         /// </summary>
-        public static bool ExportDay(DateTime z, string aa, out string ab)
+        public static bool ExportDay(DateTime day, string path, out string error)
         {
-            ab = null;
+            error = null;
             try
             {
                 // Today's export comes from memory, so it is limited to the records Today holds.
                 // Other days are re-read from their CSV files.
-                List<TradeRecord> list = ((z.Date == DateTime.Today) ? GetTodayRecords() : ReadRecordsFromFile(GetLogFilePath(z)));
+                List<TradeRecord> list = ((day.Date == DateTime.Today) ? GetTodayRecords() : ReadRecordsFromFile(GetLogFilePath(day)));
                 System.Text.StringBuilder stringBuilder = new StringBuilder();
                 stringBuilder.AppendLine(Resources.Messages.aZn());
                 foreach (TradeRecord item in list)
@@ -546,12 +546,12 @@ namespace Licensing
                 }
                 // The export file is written with a UTF-8 byte order mark, unlike the daily
                 // journal.
-                File.WriteAllText(aa, stringBuilder.ToString(), new System.Text.UTF8Encoding(true));
+                File.WriteAllText(path, stringBuilder.ToString(), new System.Text.UTF8Encoding(true));
                 return true;
             }
             catch (System.Exception ex)
             {
-                ab = ex.GetType().Name + Resources.Messages.IJ() + ex.Message;
+                error = ex.GetType().Name + Resources.Messages.IJ() + ex.Message;
                 return false;
             }
         }
@@ -560,16 +560,16 @@ namespace Licensing
         /// A missing file or a read error gives an empty list, never null. Blank lines are dropped
         /// by ParseCsvLine.
         /// </summary>
-        private static List<TradeRecord> ReadRecordsFromFile(string z)
+        private static List<TradeRecord> ReadRecordsFromFile(string path)
         {
             List<TradeRecord> list = new List<TradeRecord>();
             try
             {
-                if (!File.Exists(z))
+                if (!File.Exists(path))
                 {
                     return list;
                 }
-                string[] array = JoinCsvRecords(File.ReadAllLines(z, new System.Text.UTF8Encoding(false)));
+                string[] array = JoinCsvRecords(File.ReadAllLines(path, new System.Text.UTF8Encoding(false)));
                 for (int i = 1; i < array.Length; i++)
                 {
                     TradeRecord item = ParseCsvLine(array[i]);
@@ -589,19 +589,19 @@ namespace Licensing
         /// Returns null for blank lines, lines starting with BmT(), and lines with fewer than 5
         /// fields. Column indexes follow ToCsvLine's order.
         /// </summary>
-        private static TradeRecord ParseCsvLine(string z)
+        private static TradeRecord ParseCsvLine(string line)
         {
             try
             {
-                if (string.IsNullOrWhiteSpace(z))
+                if (string.IsNullOrWhiteSpace(line))
                 {
                     return null;
                 }
-                if (z.StartsWith(Resources.Messages.BmT(), StringComparison.Ordinal))
+                if (line.StartsWith(Resources.Messages.BmT(), StringComparison.Ordinal))
                 {
                     return null;
                 }
-                string[] array = SplitCsvFields(z);
+                string[] array = SplitCsvFields(line);
                 if (array.Length < 5)
                 {
                     return null;
@@ -678,19 +678,19 @@ namespace Licensing
             }
         }
 
-        private static string[] SplitCsvFields(string z)
+        private static string[] SplitCsvFields(string line)
         {
             List<string> list = new List<string>();
             System.Text.StringBuilder stringBuilder = new StringBuilder();
             bool inQuotes = false;
-            for (int i = 0; i < z.Length; i++)
+            for (int i = 0; i < line.Length; i++)
             {
-                char c = z[i];
+                char c = line[i];
                 if (inQuotes)
                 {
                     if (c == '"')
                     {
-                        if (i + 1 < z.Length && z[i + 1] == '"')
+                        if (i + 1 < line.Length && line[i + 1] == '"')
                         {
                             stringBuilder.Append('"');
                             i++;
@@ -723,12 +723,12 @@ namespace Licensing
             return list.ToArray();
         }
 
-        private static string[] JoinCsvRecords(string[] z)
+        private static string[] JoinCsvRecords(string[] lines)
         {
             List<string> list = new List<string>();
             System.Text.StringBuilder stringBuilder = new StringBuilder();
             bool open = false;
-            foreach (string line in z)
+            foreach (string line in lines)
             {
                 if (open)
                 {
