@@ -473,7 +473,7 @@ namespace App
             }
             // One notch is 120, and positive deltas scroll up. At 3 lines per notch, one notch
             // moves 3 * LineHeight pixels.
-            int pixels = (int) ((long) -e.Delta * linesPerTick * LineHeight() / 120);
+            int pixels = -e.Delta * linesPerTick * LineHeight() / 120;
             if (pixels == 0)
             {
                 return;
