@@ -95,7 +95,7 @@ namespace App
                 int exitCode;
                 try
                 {
-                    exitCode = SelfCheckRunner.A(sink, out report);
+                    exitCode = SelfCheckRunner.Run(sink, out report);
                 }
                 catch (Exception ex)
                 {

@@ -297,12 +297,12 @@ namespace App
             }
         }
 
-        internal void ExecuteCaptionButton(CaptionButton ba)
+        internal void ExecuteCaptionButton(CaptionButton button)
         {
             if (_band == null) return;
-            if (ba == CaptionButton.Minimize) _band.RequestMinimize();
-            else if (ba == CaptionButton.Maximize) _band.RequestMaximize();
-            else if (ba == CaptionButton.Close) _band.RequestClose();
+            if (button == CaptionButton.Minimize) _band.RequestMinimize();
+            else if (button == CaptionButton.Maximize) _band.RequestMaximize();
+            else if (button == CaptionButton.Close) _band.RequestClose();
         }
         internal TitleBar CaptionBand() { return _band; }
 #if !MONO // Mono's WinForms has no DpiChangedEventArgs nor OnDpiChanged, and the override would keep MainForm from loading
@@ -410,9 +410,9 @@ namespace App
         /// the very same hit-test path. Masking with 0xFFFF keeps negative coordinates as
         /// two's-complement words.
         /// </summary>
-        internal string CursorNameAt(int a, int b)
+        internal string CursorNameAt(int x, int y)
         {
-            Point p = base.PointToScreen(new Point(a, b));
+            Point p = base.PointToScreen(new Point(x, y));
             long lp = ((long)p.X & 0xFFFF) | (((long)p.Y & 0xFFFF) << 16);
             switch (HitTestNonClient((IntPtr)lp))
             {
@@ -551,20 +551,20 @@ namespace App
         /// mode shows all five at 20%. Example: compact widths are 50, 0, 0, 0, 50. Hidden columns
         /// get 0%, so they collapse.
         /// </summary>
-        private void SetVitalsCompact(bool a)
+        private void SetVitalsCompact(bool compact)
         {
             try
             {
-                if (_vitalsStrip == null || _vitalsCompact == a) return;
-                _vitalsCompact = a;
+                if (_vitalsStrip == null || _vitalsCompact == compact) return;
+                _vitalsCompact = compact;
                 // Slots 0 and 4 are null, so those two cells are never hidden.
                 Control[] cells = new Control[] { null, _cellAtas, _cellEa, _cellToday, null };
                 for (int c = 0; c < 5; c++)
                 {
-                    bool vis = !a || c == 0 || c == 4;
+                    bool vis = !compact || c == 0 || c == 4;
                     if (cells[c] != null) cells[c].Visible = vis;
                     _vitalsStrip.ColumnStyles[c].SizeType = SizeType.Percent;
-                    _vitalsStrip.ColumnStyles[c].Width = vis ? (a ? 50f : 20f) : 0f;
+                    _vitalsStrip.ColumnStyles[c].Width = vis ? (compact ? 50f : 20f) : 0f;
                 }
                 _vitalsStrip.PerformLayout();
             }
@@ -586,34 +586,34 @@ namespace App
             catch (Exception e) { return Messages.mJ() + e.GetType().Name; }
         }
         /// <summary>
-        /// a is whether the relay runs; b and c are the downstream and upstream counts from
-        /// RefreshStatus. When stopped every cell is Idle; when running, a side with a count of
-        /// zero shows Warn.
+        /// running is whether the relay runs; downstreamCount and upstreamCount are the counts from
+        /// RefreshStatus. When stopped every cell is Idle; when running, a side with a count of zero
+        /// shows Warn.
         /// </summary>
-        private void UpdateVitals(bool a, int b, int c)
+        private void UpdateVitals(bool running, int downstreamCount, int upstreamCount)
         {
             try
             {
                 if (_sumRelay == null) return;
                 // Compact whenever the relay is not running.
-                SetVitalsCompact(!a);
-                _sumRelay.Text = a ? Messages.sE() : Messages.sd();
-                _sumRelay.ForeColor = a ? Theme.StatusOk() : Theme.TextMuted2();
-                SetDot(_dotRelay, a ? SlotState.Ok : SlotState.Idle, a);
-                SetCell(_cellRelay, a ? SlotState.Ok : SlotState.Idle);
-                _sumAtas.Text = a ? (b > 0 ? Messages.EN() : Messages.se()) : Messages.sd();
-                _sumAtas.ForeColor = b > 0 ? Theme.StatusOk() : (a ? Theme.StatusWarn() : Theme.TextMuted2());
-                SetDot(_dotAtas, b > 0 ? SlotState.Ok : (a ? SlotState.Warn : SlotState.Idle), a);
-                SetCell(_cellAtas, b > 0 ? SlotState.Ok : (a ? SlotState.Warn : SlotState.Idle));
-                _sumEa.Text = a ? (c > 0 ? Messages.EN() : Messages.se()) : Messages.sd();
-                _sumEa.ForeColor = c > 0 ? Theme.StatusOk() : (a ? Theme.StatusWarn() : Theme.TextMuted2());
-                SetDot(_dotEa, c > 0 ? SlotState.Ok : (a ? SlotState.Warn : SlotState.Idle), a);
-                SetCell(_cellEa, c > 0 ? SlotState.Ok : (a ? SlotState.Warn : SlotState.Idle));
+                SetVitalsCompact(!running);
+                _sumRelay.Text = running ? Messages.sE() : Messages.sd();
+                _sumRelay.ForeColor = running ? Theme.StatusOk() : Theme.TextMuted2();
+                SetDot(_dotRelay, running ? SlotState.Ok : SlotState.Idle, running);
+                SetCell(_cellRelay, running ? SlotState.Ok : SlotState.Idle);
+                _sumAtas.Text = running ? (downstreamCount > 0 ? Messages.EN() : Messages.se()) : Messages.sd();
+                _sumAtas.ForeColor = downstreamCount > 0 ? Theme.StatusOk() : (running ? Theme.StatusWarn() : Theme.TextMuted2());
+                SetDot(_dotAtas, downstreamCount > 0 ? SlotState.Ok : (running ? SlotState.Warn : SlotState.Idle), running);
+                SetCell(_cellAtas, downstreamCount > 0 ? SlotState.Ok : (running ? SlotState.Warn : SlotState.Idle));
+                _sumEa.Text = running ? (upstreamCount > 0 ? Messages.EN() : Messages.se()) : Messages.sd();
+                _sumEa.ForeColor = upstreamCount > 0 ? Theme.StatusOk() : (running ? Theme.StatusWarn() : Theme.TextMuted2());
+                SetDot(_dotEa, upstreamCount > 0 ? SlotState.Ok : (running ? SlotState.Warn : SlotState.Idle), running);
+                SetCell(_cellEa, upstreamCount > 0 ? SlotState.Ok : (running ? SlotState.Warn : SlotState.Idle));
                 int port = 0, http = 0;
                 try { port = _ctx.Conn.DownstreamPort; http = _ctx.Conn.HttpPort; } catch { }
                 // While running, the relay text is replaced by both configured ports; the ports
                 // stay 0 if the connection config cannot be read.
-                if (_sumRelay != null & a) _sumRelay.Text = Messages.sF() + port.ToString() + Messages.sf() + http.ToString();
+                if (_sumRelay != null & running) _sumRelay.Text = Messages.sF() + port.ToString() + Messages.sf() + http.ToString();
                 if (_sumToday != null)
                 {
                     TradeJournal.JournalSummary st = TradeJournal.GetTodaySummary();
@@ -627,18 +627,18 @@ namespace App
                 }
                 if (_statusConn != null)
                 {
-                    string r = a ? Messages.sI() : Messages.sh();
-                    string aS = a ? (b > 0 ? Messages.sj() : Messages.sJ()) : Messages.si();
-                    string e = a ? (c > 0 ? (Messages.sL() + c.ToString()) : Messages.sk()) : Messages.sK();
+                    string r = running ? Messages.sI() : Messages.sh();
+                    string aS = running ? (downstreamCount > 0 ? Messages.sj() : Messages.sJ()) : Messages.si();
+                    string e = running ? (upstreamCount > 0 ? (Messages.sL() + upstreamCount.ToString()) : Messages.sk()) : Messages.sK();
                     _statusConn.Text = r + Messages.IA() + aS + Messages.IA() + e;
                     // Green only while running with both counts above zero; a zero count while
                     // running shows the warning colour.
-                    _statusConn.ForeColor = !a ? Theme.TextMuted2() : (b > 0 && c > 0 ? Theme.StatusOk() : Theme.StatusWarn());
+                    _statusConn.ForeColor = !running ? Theme.TextMuted2() : (downstreamCount > 0 && upstreamCount > 0 ? Theme.StatusOk() : Theme.StatusWarn());
                 }
             }
             catch { }
         }
-        private static void SetDot(StatusDot d, SlotState s, bool l) { try { if (d != null) d.SetDotState(s, l); } catch { } }
+        private static void SetDot(StatusDot d, SlotState s, bool lit) { try { if (d != null) d.SetDotState(s, lit); } catch { } }
         private static void SetCell(SlotCell c, SlotState s) { try { if (c != null) c.SetCellSlot(s); } catch { } }
         /// <summary>
         /// Root table: row 0 is the caption band across both columns; row 1 holds the sidebar and
@@ -1683,18 +1683,18 @@ namespace App
         /// Asking for the current mode does nothing and is not counted. _inThemeSync marks layout
         /// work done during the switch for ThemeSyncHeavyWorkForDiagnostics.
         /// </summary>
-        public void ApplyTheme(bool l)
+        public void ApplyTheme(bool dark)
         {
-            if (Theme.IsDarkMode() == l) return;
+            if (Theme.IsDarkMode() == dark) return;
             _themeApplyCount++;
             _inThemeSync = true;
-            try { ApplyThemeCore(l); }
+            try { ApplyThemeCore(dark); }
             finally { _inThemeSync = false; }
         }
-        private void ApplyThemeCore(bool l)
+        private void ApplyThemeCore(bool dark)
         {
             Stopwatch sw = Stopwatch.StartNew();
-            Theme.SetDarkMode(l);
+            Theme.SetDarkMode(dark);
             ApplyThemeToSections();
 
             Theme.StyleToolStrip(_trayMenu);

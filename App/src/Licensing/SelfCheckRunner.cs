@@ -1812,8 +1812,6 @@ namespace Licensing
             return Finish(checks, write, watch);
         }
 
-        public static int A(Action<string> sink, out CheckReport report) => Run(sink, out report);
-
         /// <summary>
         /// Stops the timer and records the total. With no writer only the exit code is produced: 0
         /// when every check passed, otherwise 1.
