@@ -124,14 +124,14 @@ namespace App
             return null;
         }
 
-        private static void Sweep(Control parent, string tab, PageReport bi, int depth)
+        private static void Sweep(Control parent, string tab, PageReport report, int depth)
         {
             // Recursion stops below depth 24. Deeper controls are neither checked nor counted, and
             // hidden subtrees are skipped entirely.
             if (parent == null || depth > 24) return;
             if (!parent.Visible) return;
-            bi.ControlsChecked++;
-            CheckBackgroundContrast(parent, tab, bi);
+            report.ControlsChecked++;
+            CheckBackgroundContrast(parent, tab, report);
             Control gp = parent.Parent;
             // Under an AutoScroll parent, content past the client area can be scrolled to, so it
             // is not counted as clipped.
@@ -146,8 +146,8 @@ namespace App
                     string gD = "  [" + gp.GetType().Name + " " + gp.Width + "x" + gp.Height + " cli" + gp.ClientSize.Width + "x" + gp.ClientSize.Height + " ctrl " + parent.Width + "x" + parent.Height + " L" + parent.Left + "," + parent.Top + " D" + parent.Dock + "]";
                     // At most one clip per control is reported, and the bottom edge wins over the
                     // right edge.
-                    if (mB > gp.ClientSize.Height + 6) bi.Issues.Add(Rec(tab, parent, "vparent-clip", "below-client " + (mB - gp.ClientSize.Height) + "px" + gD));
-                    else if (mR > gp.ClientSize.Width + 6) bi.Issues.Add(Rec(tab, parent, "vparent-clip", "right-of-client " + (mR - gp.ClientSize.Width) + "px" + gD));
+                    if (mB > gp.ClientSize.Height + 6) report.Issues.Add(Rec(tab, parent, "vparent-clip", "below-client " + (mB - gp.ClientSize.Height) + "px" + gD));
+                    else if (mR > gp.ClientSize.Width + 6) report.Issues.Add(Rec(tab, parent, "vparent-clip", "right-of-client " + (mR - gp.ClientSize.Width) + "px" + gD));
                 }
                 catch { }
             }
@@ -200,20 +200,20 @@ namespace App
                     if (bottom > parent.ClientSize.Height + 4)
                     {
                         sb.Append(bottom).Append(" > client ").Append(parent.ClientSize.Height).Append("  Need-client=").Append(bottom - parent.ClientSize.Height).Append("px").Append("  AutoSize=").Append(parent.AutoSize);
-                        bi.Issues.Add(Rec(tab, parent, "class-stack", sb.ToString()));
+                        report.Issues.Add(Rec(tab, parent, "class-stack", sb.ToString()));
                     }
                 }
                 catch { }
             }
-            CheckTextFit(parent, tab, bi);
-            CheckExplainBoxWrap(parent, tab, bi);
-            ReadonlyTextFit(parent, tab, bi);
-            CheckCollapse(parent, tab, bi);
-            CheckEllipsized(parent, tab, bi);
-            foreach (Control ch in parent.Controls) Sweep(ch, tab, bi, depth + 1);
+            CheckTextFit(parent, tab, report);
+            CheckExplainBoxWrap(parent, tab, report);
+            ReadonlyTextFit(parent, tab, report);
+            CheckCollapse(parent, tab, report);
+            CheckEllipsized(parent, tab, report);
+            foreach (Control ch in parent.Controls) Sweep(ch, tab, report, depth + 1);
         }
 
-        private static void CheckBackgroundContrast(Control c, string tab, PageReport bi)
+        private static void CheckBackgroundContrast(Control c, string tab, PageReport report)
         {
             try
             {
@@ -228,7 +228,7 @@ namespace App
                 // dark theme only values above 0.75 are flagged.
                 double lum = (0.2126 * back.R + 0.7152 * back.G + 0.0722 * back.B) / 255d;
                 if (Theme.IsDarkMode() ? lum > 0.75 : lum < 0.25)
-                    bi.Issues.Add(Rec(tab, c, Theme.IsDarkMode() ? Messages.ph() : Messages.pH(), Messages.pI() + back.R.ToString(Messages.pi()) + back.G.ToString(Messages.pi()) + back.B.ToString(Messages.pi()) + Messages.pJ() + lum.ToString(Messages.FH()) + Messages.pj() + Theme.ThemeName() + Messages.pK()));
+                    report.Issues.Add(Rec(tab, c, Theme.IsDarkMode() ? Messages.ph() : Messages.pH(), Messages.pI() + back.R.ToString(Messages.pi()) + back.G.ToString(Messages.pi()) + back.B.ToString(Messages.pi()) + Messages.pJ() + lum.ToString(Messages.FH()) + Messages.pj() + Theme.ThemeName() + Messages.pK()));
             }
             catch { }
         }
@@ -263,7 +263,7 @@ namespace App
             return lbl != null && !lbl.AutoSize && !lbl.AutoEllipsis;
         }
 
-        private static void CheckExplainBoxWrap(Control c, string tab, PageReport bi)
+        private static void CheckExplainBoxWrap(Control c, string tab, PageReport report)
         {
             try
             {
@@ -282,12 +282,12 @@ namespace App
                 try { wrappedH = TextRenderer.MeasureText(t, c.Font, new Size(avail, int.MaxValue), WrapFlags).Height; } catch { }
                 if (wrappedH <= 0) wrappedH = Theme.MeasureLineHeight(c.Font);
                 if (c.Height >= wrappedH) return;
-                bi.Issues.Add(Rec(tab, c, Messages.pQ(), Messages.pq() + w + Messages.pR() + avail + Messages.pr() + wrappedH + Messages.pS() + c.Height + "px need-more=" + (wrappedH - c.Height) + Messages.pT()));
+                report.Issues.Add(Rec(tab, c, Messages.pQ(), Messages.pq() + w + Messages.pR() + avail + Messages.pr() + wrappedH + Messages.pS() + c.Height + "px need-more=" + (wrappedH - c.Height) + Messages.pT()));
             }
             catch { }
         }
 
-        private static void CheckEllipsized(Control c, string tab, PageReport bi)
+        private static void CheckEllipsized(Control c, string tab, PageReport report)
         {
             try
             {
@@ -299,12 +299,12 @@ namespace App
                 if (w <= 0 || avail <= 0) return;
                 // Goes to Ellipsized rather than Issues, so HasNoIssues and the failing-page count
                 // ignore it.
-                if (w > avail + 2) bi.Ellipsized.Add(Rec(tab, c, Messages.pt(), Messages.pq() + w + Messages.pU() + avail + "px need-more=" + (w - avail) + Messages.pu() + Trunc(t, 36) + Messages.pV()));
+                if (w > avail + 2) report.Ellipsized.Add(Rec(tab, c, Messages.pt(), Messages.pq() + w + Messages.pU() + avail + "px need-more=" + (w - avail) + Messages.pu() + Trunc(t, 36) + Messages.pV()));
             }
             catch { }
         }
 
-        private static void ReadonlyTextFit(Control c, string tab, PageReport bi)
+        private static void ReadonlyTextFit(Control c, string tab, PageReport report)
         {
             try
             {
@@ -317,18 +317,18 @@ namespace App
                 // A flat 6px allowance replaces Padding here. ComboBoxes are checked whether
                 // editable or not, even though the general text-fit check skips them.
                 int avail = c.ClientSize.Width - 6; if (avail <= 0) return;
-                if (w > avail) bi.Issues.Add(Rec(tab, c, "textbox-text-no-margin", "text " + Trunc(t, 28) + " needs " + w + "px bandwidth=" + avail + "px need-more=" + (w - avail) + "px"));
+                if (w > avail) report.Issues.Add(Rec(tab, c, "textbox-text-no-margin", "text " + Trunc(t, 28) + " needs " + w + "px bandwidth=" + avail + "px need-more=" + (w - avail) + "px"));
             }
             catch { }
         }
 
-        private static void CheckTextFit(Control c, string tab, PageReport bi)
+        private static void CheckTextFit(Control c, string tab, PageReport report)
         {
             if (c == null || !c.Visible) return;
             // Fixed-size explain-box labels are counted as skipped here because
             // CheckExplainBoxWrap measures them.
-            if (Theme.IsExplainBox(c) && IsSimpleText(c)) { bi.SkippedTextFit++; return; }
-            if (TextFitSkipReason(c) != null) { bi.SkippedTextFit++; return; }
+            if (Theme.IsExplainBox(c) && IsSimpleText(c)) { report.SkippedTextFit++; return; }
+            if (TextFitSkipReason(c) != null) { report.SkippedTextFit++; return; }
             string t = c.Text;
             if (string.IsNullOrEmpty(t)) return;
             try
@@ -342,10 +342,10 @@ namespace App
                     Size sz = TextRenderer.MeasureText(t, c.Font, new Size(avail, int.MaxValue), WrapFlags);
                     int availH = c.ClientSize.Height - c.Padding.Vertical;
                     if (sz.Height > availH + 2 || sz.Width > avail + 2)
-                        bi.Issues.Add(Rec(tab, c, "ctrl-text-fit", Messages.py() + sz.Width + "x" + sz.Height + Messages.pZ() + avail + "x" + availH + "px"));
+                        report.Issues.Add(Rec(tab, c, "ctrl-text-fit", Messages.py() + sz.Width + "x" + sz.Height + Messages.pZ() + avail + "x" + availH + "px"));
                     return;
                 }
-                if (w > avail + 2) bi.Issues.Add(Rec(tab, c, "ctrl-text-fit", Messages.pq() + w + Messages.pU() + avail + "px need-more=" + (w - avail) + Messages.pz() + Trunc(t, 24) + Messages.QA()));
+                if (w > avail + 2) report.Issues.Add(Rec(tab, c, "ctrl-text-fit", Messages.pq() + w + Messages.pU() + avail + "px need-more=" + (w - avail) + Messages.pz() + Trunc(t, 24) + Messages.QA()));
             }
             catch { }
         }
@@ -366,10 +366,10 @@ namespace App
             return null;
         }
 
-        private static void CheckCollapse(Control c, string tab, PageReport bi)
+        private static void CheckCollapse(Control c, string tab, PageReport report)
         {
             if (c == null || !c.Visible) return;
-            if (SkipLayoutGen(c) != null) { bi.SkippedCollapse++; return; }
+            if (SkipLayoutGen(c) != null) { report.SkippedCollapse++; return; }
             try
             {
                 // Controls with empty text are skipped, except text boxes, rich text boxes, combo
@@ -381,7 +381,7 @@ namespace App
                 if (c.Height < 8 || c.Height < lineH)
                 {
                     var metric = c.Parent?.Parent as MetricPanel;
-                    bi.Issues.Add(Rec(tab, c, Messages.QE(), Messages.Qe() + c.Height + Messages.QF() + lineH + Messages.Qf() + (metric == null ? "" : Messages.QG() + metric.Describe()) + Messages.Qg()));
+                    report.Issues.Add(Rec(tab, c, Messages.QE(), Messages.Qe() + c.Height + Messages.QF() + lineH + Messages.Qf() + (metric == null ? "" : Messages.QG() + metric.Describe()) + Messages.Qg()));
                 }
             }
             catch { }

@@ -8,19 +8,19 @@ public static class LogFormatter
 {
     public const string RepeatSuffix = "\u3000← 同样的行共 ";
 
-    public static int Severity(string aa) => AtasBridgeRelay.LogLevels.Classify(aa, 1);
+    public static int Severity(string line) => AtasBridgeRelay.LogLevels.Classify(line, 1);
 
-    public static bool IsWarning(string aa) => Severity(aa) >= 2;
+    public static bool IsWarning(string line) => Severity(line) >= 2;
 
-    public static string StripTimestamp(string aa)
+    public static string StripTimestamp(string line)
     {
-        if (string.IsNullOrEmpty(aa) || aa.Length < 24) return aa ?? Resources.Messages.c();
-        if (aa[4] != '-' || aa[7] != '-' || aa[10] != ' ' || aa[13] != ':' || aa[16] != ':')
-            return aa;
+        if (string.IsNullOrEmpty(line) || line.Length < 24) return line ?? Resources.Messages.c();
+        if (line[4] != '-' || line[7] != '-' || line[10] != ' ' || line[13] != ':' || line[16] != ':')
+            return line;
         // Only the separators are checked at fixed positions, not the digits; a matching
         // 24-character stamp prefix is dropped, otherwise the line is compared whole.
-        if (aa[19] != '.' || aa[23] != ' ') return aa;
-        return aa.Substring(24);
+        if (line[19] != '.' || line[23] != ' ') return line;
+        return line.Substring(24);
     }
 
     public sealed class Report
@@ -39,66 +39,66 @@ public static class LogFormatter
         public readonly List<string> Lines = new List<string>();
     }
 
-    public static Report Condense(string? aa, bool ab)
+    public static Report Condense(string? text, bool warningsOnly)
     {
-        var ac = new Report();
-        if (string.IsNullOrEmpty(aa)) return ac;
+        var report = new Report();
+        if (string.IsNullOrEmpty(text)) return report;
 
-        var ad = new List<int>();
-        string? ae = null;
+        var repeatCounts = new List<int>();
+        string? lastKey = null;
 
-        foreach (var ah in aa.Replace(Resources.Messages.bn(), Resources.Messages.aJ())
+        foreach (var line in text.Replace(Resources.Messages.bn(), Resources.Messages.aJ())
                               .Replace('\r', '\n')
                               .Split('\n', StringSplitOptions.None))
         {
             // Empty pieces, such as the gap a CR-LF pair leaves, are neither counted nor kept.
-            if (string.IsNullOrEmpty(ah)) continue;
+            if (string.IsNullOrEmpty(line)) continue;
 
-            var ai = Severity(ah);
+            var severity = Severity(line);
             // Counting comes before the filter, so Total, Warnings and Errors cover every
             // non-empty line even when only warnings are kept.
-            if (ai >= 3) ac.Errors++;
-            else if (ai >= 2) ac.Warnings++;
-            ac.Total++;
+            if (severity >= 3) report.Errors++;
+            else if (severity >= 2) report.Warnings++;
+            report.Total++;
 
-            if (ab && ai < 2) continue;
+            if (warningsOnly && severity < 2) continue;
 
-            var aj = StripTimestamp(ah);
+            var key = StripTimestamp(line);
             // Only a line equal to the previous kept one merges, so repeats separated by another
             // line stay apart; the first copy keeps its timestamp.
-            if (ae != null && string.Equals(aj, ae, StringComparison.Ordinal))
+            if (lastKey != null && string.Equals(key, lastKey, StringComparison.Ordinal))
             {
-                ad[ad.Count - 1]++;
+                repeatCounts[repeatCounts.Count - 1]++;
             }
             else
             {
-                ac.Lines.Add(ah);
-                ad.Add(1);
-                ae = aj;
+                report.Lines.Add(line);
+                repeatCounts.Add(1);
+                lastKey = key;
             }
         }
 
-        // ad[i] counts Lines[i]; suffixes go on after the loop so comparisons never see them.
-        for (var ak = 0; ak < ac.Lines.Count; ak++)
+        // repeatCounts[i] counts Lines[i]; suffixes go on after the loop so comparisons never see them.
+        for (var i = 0; i < report.Lines.Count; i++)
         {
-            if (ad[ak] > 1) ac.Lines[ak] = ac.Lines[ak] + Resources.Messages.SO() + ad[ak] + Resources.Messages.So();
+            if (repeatCounts[i] > 1) report.Lines[i] = report.Lines[i] + Resources.Messages.SO() + repeatCounts[i] + Resources.Messages.So();
         }
 
-        return ac;
+        return report;
     }
 
-    public static string ToText(Report? aa)
+    public static string ToText(Report? report)
     {
-        if (aa is null || aa.Lines.Count == 0) return Resources.Messages.c();
-        var ab = new StringBuilder();
-        foreach (var ad in aa.Lines) ab.Append(ad).Append(Resources.Messages.bn());
-        return ab.ToString();
+        if (report is null || report.Lines.Count == 0) return Resources.Messages.c();
+        var builder = new StringBuilder();
+        foreach (var line in report.Lines) builder.Append(line).Append(Resources.Messages.bn());
+        return builder.ToString();
     }
 
-    public static string Summarize(Report? aa, bool ab)
+    public static string Summarize(Report? report, bool warningsOnly)
     {
-        if (aa is null || aa.Total == 0) return Resources.Messages.SP();
-        if (!ab) return Resources.Messages.Sp() + aa.Total + Resources.Messages.SQ();
-        return Resources.Messages.Sq() + aa.Total + Resources.Messages.SR() + aa.Lines.Count + Resources.Messages.SQ();
+        if (report is null || report.Total == 0) return Resources.Messages.SP();
+        if (!warningsOnly) return Resources.Messages.Sp() + report.Total + Resources.Messages.SQ();
+        return Resources.Messages.Sq() + report.Total + Resources.Messages.SR() + report.Lines.Count + Resources.Messages.SQ();
     }
 }

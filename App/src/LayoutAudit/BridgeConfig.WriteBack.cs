@@ -10,42 +10,42 @@ namespace LayoutAudit
     public static partial class BridgeConfig
     {
         /// <summary>
-        /// Writes ab and ac into aa in place and returns aa. Keys that are not written here are
-        /// kept. ad gets the inertKeys warnings of the result.
+        /// Writes conn and volumeRules into root in place and returns root. Keys that are not written here are
+        /// kept. warnings gets the inertKeys warnings of the result.
         /// </summary>
-        public static JsonObject ApplySettings(JsonObject aa, ProxyConfig ab, List<VolumeRule> ac, out List<string> ad)
+        public static JsonObject ApplySettings(JsonObject root, ProxyConfig conn, List<VolumeRule> volumeRules, out List<string> warnings)
         {
-            JsonObject ae = GetOrCreateObject(aa, "field");
-            ae["role"] = ab.Role;
-            ae["upstreamPort"] = ab.UpstreamPort;
-            JsonObject af = GetOrCreateObject(aa, "platform");
-            af["clientId"] = ab.ClientId;
-            af["magic"] = ab.Magic;
-            GetOrCreateObject(aa, "inertKeys")["running"] = ab.DryRun;
+            JsonObject fieldSection = GetOrCreateObject(root, "field");
+            fieldSection["role"] = conn.Role;
+            fieldSection["upstreamPort"] = conn.UpstreamPort;
+            JsonObject platformSection = GetOrCreateObject(root, "platform");
+            platformSection["clientId"] = conn.ClientId;
+            platformSection["magic"] = conn.Magic;
+            GetOrCreateObject(root, "inertKeys")["running"] = conn.DryRun;
             // Disabled rules are written too, with their flag.
-            JsonArray ag = new JsonArray();
-            foreach (VolumeRule ah in ac)
+            JsonArray ruleArray = new JsonArray();
+            foreach (VolumeRule rule in volumeRules)
             {
-                ag.Add(new JsonObject
+                ruleArray.Add(new JsonObject
                 {
-                    ["enabled"] = ah.Enabled,
-                    ["atas"] = ah.Atas,
-                    ["mt"] = ah.Infix,
-                    ["suffix"] = ah.Suffix,
-                    ["ratio"] = ah.Ratio,
-                    ["volumeMin"] = ah.VolumeMin,
-                    ["note"] = ah.Note
+                    ["enabled"] = rule.Enabled,
+                    ["atas"] = rule.Atas,
+                    ["mt"] = rule.Infix,
+                    ["suffix"] = rule.Suffix,
+                    ["ratio"] = rule.Ratio,
+                    ["volumeMin"] = rule.VolumeMin,
+                    ["note"] = rule.Note
                 });
             }
-            aa["rules"] = ag;
-            ad = CollectInertValueWarnings(aa);
-            return aa;
+            root["rules"] = ruleArray;
+            warnings = CollectInertValueWarnings(root);
+            return root;
         }
 
         /// <summary> Settings derived from the ones read: none are derived; the ports stay as read. </summary>
         internal static object GetDerivedSettings() => null;
 
-        internal static void ApplyDerivedSettings(ProxyConfig ab, object ac)
+        internal static void ApplyDerivedSettings(ProxyConfig conn, object derived)
         {
         }
 

@@ -50,19 +50,19 @@ namespace LayoutAudit
         /// 时间从新到旧依次删除，返回被删除的文件数；非法参数返回 0，
         /// IO 异常不外抛，绝不让清理影响主备份流程。
         /// </summary>
-        internal static int DeleteOldBackups(string aa, int ab)
+        internal static int DeleteOldBackups(string path, int keep)
         {
             int ac = 0;
             try
             {
-                if (string.IsNullOrEmpty(aa) || ab < 1) return 0;
-                string ad = Path.GetDirectoryName(aa);
+                if (string.IsNullOrEmpty(path) || keep < 1) return 0;
+                string ad = Path.GetDirectoryName(path);
                 if (string.IsNullOrEmpty(ad) || !Directory.Exists(ad)) return 0;
                 // This matches only backups made by WriteConfigFiles for the same file name, in
                 // the same directory.
-                string[] ae = Directory.GetFiles(ad, Path.GetFileName(aa) + @".bak-*");
+                string[] ae = Directory.GetFiles(ad, Path.GetFileName(path) + @".bak-*");
                 // At or below the limit nothing is deleted.
-                if (ae.Length <= ab) return 0;
+                if (ae.Length <= keep) return 0;
                 List<string> af = new List<string>(ae);
                 // The comparison reads the later file's time against the earlier one's, so the
                 // list ends up newest first. If a timestamp can't be read, the pair counts as
@@ -76,10 +76,10 @@ namespace LayoutAudit
                     }
                     catch { return 0; }
                 });
-                // Indexes below ab are the newest files and are kept. Everything after them is
-                // deleted. For example, with 12 backups and ab = 10, indexes 10 and 11 are removed
+                // Indexes below keep are the newest files and are kept. Everything after them is
+                // deleted. For example, with 12 backups and keep = 10, indexes 10 and 11 are removed
                 // and 2 is returned. A failed delete is skipped and not counted.
-                for (int ak = ab; ak < af.Count; ak++)
+                for (int ak = keep; ak < af.Count; ak++)
                 {
                     try { File.Delete(af[ak]); ac++; }
                     catch { }
@@ -101,13 +101,13 @@ namespace LayoutAudit
         }
 
         /// <summary>返回指定 MT 终端目录下的配置文件完整路径；目标为空或类型不是 MT4/MT5 时返回 null。</summary>
-        public static string GetTerminalConfigPath(InstallTarget aa)
+        public static string GetTerminalConfigPath(InstallTarget target)
         {
-            if (aa == null) return null;
+            if (target == null) return null;
             // MT5 terminals keep the file under MQL5\Include, and MT4 terminals under
             // MQL4\Include.
-            if (aa.Kind == TargetKind.MT5) return BridgeEnvironment.CombinePaths(new string[] { aa.Root, @"MQL5", @"Include", EmbeddedTemplate });
-            if (aa.Kind == TargetKind.MT4) return BridgeEnvironment.CombinePaths(new string[] { aa.Root, @"MQL4", @"Include", EmbeddedTemplate });
+            if (target.Kind == TargetKind.MT5) return BridgeEnvironment.CombinePaths(new string[] { target.Root, @"MQL5", @"Include", EmbeddedTemplate });
+            if (target.Kind == TargetKind.MT4) return BridgeEnvironment.CombinePaths(new string[] { target.Root, @"MQL4", @"Include", EmbeddedTemplate });
             return null;
         }
 
@@ -130,10 +130,10 @@ namespace LayoutAudit
         /// 把 runtime 段里的日志相关键同步到进程内日志设置。
         /// 文件里缺键时保留当前值。
         /// </summary>
-        public static void ApplyLoggingSettings(JsonObject aa)
+        public static void ApplyLoggingSettings(JsonObject root)
         {
-            if (aa == null) return;
-            JsonObject ab = aa["runtime"] as JsonObject;
+            if (root == null) return;
+            JsonObject ab = root["runtime"] as JsonObject;
             if (ab == null) return;
 
             AppLogger.MaxFileMb = ReadValue(ab, "logMaxFileMB", AppLogger.MaxFileMb);
@@ -177,11 +177,11 @@ namespace LayoutAudit
         /// 检查 inertKeys 段里已不再生效的键：值非空且与缺省值不同的，每项返回一条提示；
         /// 配置里没有 inertKeys 段即返回空列表。
         /// </summary>
-        public static List<string> CollectInertValueWarnings(JsonObject aa)
+        public static List<string> CollectInertValueWarnings(JsonObject root)
         {
             List<string> ab = new List<string>();
-            if (aa == null) return ab;
-            JsonObject ac = aa["inertKeys"] as JsonObject;
+            if (root == null) return ab;
+            JsonObject ac = root["inertKeys"] as JsonObject;
             if (ac == null) return ab;
             foreach (string[] ad in InertKeys)
             {
@@ -203,9 +203,9 @@ namespace LayoutAudit
         /// 把 inertKeys 段里已不再生效的条目写入日志。
         /// 与上一次的提示完全相同时不再重复记录。
         /// </summary>
-        public static void WarnOnInertValueChanges(JsonObject aa)
+        public static void WarnOnInertValueChanges(JsonObject root)
         {
-            List<string> ab = CollectInertValueWarnings(aa);
+            List<string> ab = CollectInertValueWarnings(root);
             // Warnings count as changed when the count differs or any entry differs ordinally at
             // the same position. The same warnings in a new order count as changed.
             bool ac = (ab.Count != LastInertValueWarnings.Count);
@@ -356,42 +356,42 @@ namespace LayoutAudit
         }
 
         /// <summary>
-        /// 把配置树中 field / platform / inertKeys 段的值读入 ab，
-        /// 并在配置含 rules 数组时用它重建规则列表 ac。
+        /// 把配置树中 field / platform / inertKeys 段的值读入 conn，
+        /// 并在配置含 rules 数组时用它重建规则列表 volumeRules。
         /// </summary>
-        public static void ApplySettings(JsonObject aa, ProxyConfig ab, List<VolumeRule> ac)
+        public static void ApplySettings(JsonObject root, ProxyConfig conn, List<VolumeRule> volumeRules)
         {
-            if (aa == null) return;
+            if (root == null) return;
 
-            JsonObject ad = aa["field"] as JsonObject;
+            JsonObject ad = root["field"] as JsonObject;
             if (ad != null)
             {
-                ab.Role = ReadValue(ad, "role", ab.Role);
-                ab.UpstreamPort = ReadValue(ad, "upstreamPort", ab.UpstreamPort);
+                conn.Role = ReadValue(ad, "role", conn.Role);
+                conn.UpstreamPort = ReadValue(ad, "upstreamPort", conn.UpstreamPort);
             }
 
-            JsonObject ae = aa["platform"] as JsonObject;
+            JsonObject ae = root["platform"] as JsonObject;
             if (ae != null)
             {
-                ab.ClientId = ReadValue(ae, "clientId", ab.ClientId);
-                ab.Magic = ReadValue(ae, "magic", ab.Magic);
+                conn.ClientId = ReadValue(ae, "clientId", conn.ClientId);
+                conn.Magic = ReadValue(ae, "magic", conn.Magic);
             }
 
-            JsonObject af = aa["inertKeys"] as JsonObject;
+            JsonObject af = root["inertKeys"] as JsonObject;
             if (af != null)
             {
-                ab.DryRun = ReadValue(af, "running", ab.DryRun);
+                conn.DryRun = ReadValue(af, "running", conn.DryRun);
             }
 
             // This runs after the field, platform and inertKeys values are read in.
-            ApplyDerivedSettings(ab, GetDerivedSettings());
+            ApplyDerivedSettings(conn, GetDerivedSettings());
 
             // Rules are replaced only when the key holds an array. A missing key keeps the current
             // list, and an empty array clears it. Entries that are not objects are skipped.
-            JsonArray ag = aa["rules"] as JsonArray;
+            JsonArray ag = root["rules"] as JsonArray;
             if (ag != null)
             {
-                ac.Clear();
+                volumeRules.Clear();
                 foreach (JsonNode ah in ag)
                 {
                     JsonObject ai = ah as JsonObject;
@@ -407,7 +407,7 @@ namespace LayoutAudit
                             VolumeMin = ReadValue(ai, "volumeMin", 0.01m),
                             Note = ReadValue(ai, "note", string.Empty)
                         };
-                        ac.Add(aj);
+                        volumeRules.Add(aj);
                     }
                 }
             }
@@ -415,7 +415,7 @@ namespace LayoutAudit
         }
 
         /// <summary> 把配置树序列化成写文件用的文本形态（缩进、非 ASCII 不转义、结尾补 NewLine） </summary>
-        public static string SerializeSettings(JsonObject aa)
+        public static string SerializeSettings(JsonObject root)
         {
             JsonSerializerOptions ab = new JsonSerializerOptions
             {
@@ -424,37 +424,37 @@ namespace LayoutAudit
             };
             // The trailing newline is part of the text that WriteConfigFiles compares against the
             // file on disk.
-            return aa.ToJsonString(ab) + Environment.NewLine;
+            return root.ToJsonString(ab) + Environment.NewLine;
         }
 
         /// <summary>
         /// 描述两个配置快照之间 ATAS 端关键字段的差异及其后果。
         /// 只返回面向用户的一段话，无差异返回空串，由调用方决定要不要打扰用户。
         /// </summary>
-        public static string DescribeSettingsDiff(ProxyConfig aa, ProxyConfig ab)
+        public static string DescribeSettingsDiff(ProxyConfig before, ProxyConfig after)
         {
-            if (aa == null || ab == null) return string.Empty;
+            if (before == null || after == null) return string.Empty;
 
             List<string> ac = new List<string>();
             // Role is compared ignoring case, with null treated as empty. ClientId is trimmed and
             // compared ordinally.
-            if (!string.Equals(aa.Role ?? string.Empty, ab.Role ?? string.Empty, StringComparison.OrdinalIgnoreCase)) ac.Add(@"角色：" + DescribeRole(aa.Role) + @"→" + DescribeRole(ab.Role));
-            if (aa.UpstreamPort != ab.UpstreamPort) ac.Add(@"收下框架入口的连接端口：" + aa.UpstreamPort.ToString() + @"→" + ab.UpstreamPort.ToString());
-            if (aa.DownstreamPort != ab.DownstreamPort) ac.Add(@"转发端口：" + aa.DownstreamPort.ToString() + @"→" + ab.DownstreamPort.ToString());
-            if (aa.HttpPort != ab.HttpPort) ac.Add(@"通知端口：" + aa.HttpPort.ToString() + @"→" + ab.HttpPort.ToString());
-            if (!string.Equals((aa.ClientId ?? string.Empty).Trim(), (ab.ClientId ?? string.Empty).Trim(), StringComparison.Ordinal)) ac.Add(@"作用范围：" + aa.ClientId + @"→" + ab.ClientId);
-            if (aa.Magic != ab.Magic) ac.Add(@"环境编号：" + aa.Magic.ToString() + @"→" + ab.Magic.ToString());
+            if (!string.Equals(before.Role ?? string.Empty, after.Role ?? string.Empty, StringComparison.OrdinalIgnoreCase)) ac.Add(@"角色：" + DescribeRole(before.Role) + @"→" + DescribeRole(after.Role));
+            if (before.UpstreamPort != after.UpstreamPort) ac.Add(@"收下框架入口的连接端口：" + before.UpstreamPort.ToString() + @"→" + after.UpstreamPort.ToString());
+            if (before.DownstreamPort != after.DownstreamPort) ac.Add(@"转发端口：" + before.DownstreamPort.ToString() + @"→" + after.DownstreamPort.ToString());
+            if (before.HttpPort != after.HttpPort) ac.Add(@"通知端口：" + before.HttpPort.ToString() + @"→" + after.HttpPort.ToString());
+            if (!string.Equals((before.ClientId ?? string.Empty).Trim(), (after.ClientId ?? string.Empty).Trim(), StringComparison.Ordinal)) ac.Add(@"作用范围：" + before.ClientId + @"→" + after.ClientId);
+            if (before.Magic != after.Magic) ac.Add(@"环境编号：" + before.Magic.ToString() + @"→" + after.Magic.ToString());
 
             if (ac.Count == 0) return string.Empty;
 
             // Only port changes add the note about restarting.
-            bool ad = (aa.UpstreamPort != ab.UpstreamPort || aa.DownstreamPort != ab.DownstreamPort ||
-                          aa.HttpPort != ab.HttpPort);
+            bool ad = (before.UpstreamPort != after.UpstreamPort || before.DownstreamPort != after.DownstreamPort ||
+                          before.HttpPort != after.HttpPort);
             List<string> ae = new List<string>();
             ae.Add(@"ATAS 端读取到这次修改");
             ae.Add(@"ATAS 端会在这一轮转发交给下游框架");
             if (ad) ae.Add(@"收下框架只在重启后按新端口监听，重启前不在外部端口口上监听；噢提转发端口停止监听需要ATAS重启收下框架子进程才死验掉");
-            if (string.Equals(ab.Role, @"enemy", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(after.Role, @"enemy", StringComparison.OrdinalIgnoreCase))
                 ae.Add(@"从作意见面对真实ATAS交易的主账户观察到本轮发生下的猪场突伏的美国人脱");
 
             StringBuilder af = new StringBuilder();
@@ -495,12 +495,12 @@ namespace LayoutAudit
         /// 已有文件且内容不同时，先留一份带时间戳的备份再覆盖。
         /// 每个路径返回一条结果。
         /// </summary>
-        public static List<PathResult> WriteConfigFiles(string aa, IEnumerable<string> ab)
+        public static List<PathResult> WriteConfigFiles(string content, IEnumerable<string> paths)
         {
             List<PathResult> ac = new List<PathResult>();
             HashSet<string> ad = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-            foreach (string ae in ab)
+            foreach (string ae in paths)
             {
                 // Empty and repeated paths are skipped before any work and get no entry in the
                 // result. Repeats are matched as strings, ignoring case.
@@ -521,7 +521,7 @@ namespace LayoutAudit
                             // indentation or the trailing newline still counts as a change and
                             // makes a backup. Identical text gets no backup but is still rewritten
                             // below.
-                            if (!string.Equals(ah, aa, StringComparison.Ordinal))
+                            if (!string.Equals(ah, content, StringComparison.Ordinal))
                             {
                                 // 先留一份带时间戳的备份再覆盖；最多留 KeepBackups 份，防止目录越堆越多
                                 string ai = ae + @".bak-" + DateTime.Now.ToString(@"yyyyMMdd-HHmmss");
@@ -536,7 +536,7 @@ namespace LayoutAudit
                     }
 
                     // The file is written as UTF-8 without a byte order mark.
-                    ArtifactInstaller.WriteFileAtomically(ae, new UTF8Encoding(false).GetBytes(aa));
+                    ArtifactInstaller.WriteFileAtomically(ae, new UTF8Encoding(false).GetBytes(content));
                     ArtifactInstaller.WriteVersionMarker(ae);
                     af.Ok = true;
                     if (string.IsNullOrEmpty(af.Message)) af.Message = @"已保存：" + ae;
@@ -555,19 +555,19 @@ namespace LayoutAudit
 
         /// <summary>
         /// 只检查文本是否为合法 JSON 且根节点是对象（配置文件顶层必须是对象）；
-        /// 不合法时 ab 返回原因。
+        /// 不合法时 error 返回原因。
         /// </summary>
-        public static bool IsJsonObject(string aa, out string ab)
+        public static bool IsJsonObject(string text, out string error)
         {
-            ab = null;
+            error = null;
             try
             {
                 // Only the root kind is checked here. No keys or values are validated.
-                using (JsonDocument ac = JsonDocument.Parse(aa, default(JsonDocumentOptions)))
+                using (JsonDocument ac = JsonDocument.Parse(text, default(JsonDocumentOptions)))
                 {
                     if (ac.RootElement.ValueKind != JsonValueKind.Object)
                     {
-                        ab = @"根节点必须是写一个東西：大括号包舀";
+                        error = @"根节点必须是写一个東西：大括号包舀";
                         return false;
                     }
                 }
@@ -575,88 +575,88 @@ namespace LayoutAudit
             }
             catch (Exception ae)
             {
-                ab = ae.Message;
+                error = ae.Message;
                 return false;
             }
         }
 
-        private static JsonObject CloneObject(JsonObject aa)
+        private static JsonObject CloneObject(JsonObject source)
         {
-            if (aa == null) return new JsonObject();
+            if (source == null) return new JsonObject();
             try
             {
-                // This deep copy round-trips through text, so the result shares no nodes with aa.
+                // This deep copy round-trips through text, so the result shares no nodes with source.
                 // It returns an empty object if the copy fails.
-                JsonObject ab = JsonNode.Parse(aa.ToJsonString(), default(JsonNodeOptions?), default(JsonDocumentOptions)) as JsonObject;
+                JsonObject ab = JsonNode.Parse(source.ToJsonString(), default(JsonNodeOptions?), default(JsonDocumentOptions)) as JsonObject;
                 if (ab != null) return ab;
             }
             catch { }
             return new JsonObject();
         }
 
-        private static JsonObject GetOrCreateObject(JsonObject aa, string ab)
+        private static JsonObject GetOrCreateObject(JsonObject parent, string key)
         {
-            // A value under ab that is not an object is replaced with an empty object.
-            JsonObject ac = aa[ab] as JsonObject;
+            // A value under key that is not an object is replaced with an empty object.
+            JsonObject ac = parent[key] as JsonObject;
             if (ac == null)
             {
                 ac = new JsonObject();
-                aa[ab] = ac;
+                parent[key] = ac;
             }
             return ac;
         }
 
-        private static string ReadValue(JsonObject aa, string ab, string ac)
+        private static string ReadValue(JsonObject obj, string key, string fallback)
         {
-            JsonNode ad = aa[ab];
-            if (ad == null) return ac;
+            JsonNode ad = obj[key];
+            if (ad == null) return fallback;
             try
             {
                 // Non-string nodes fall back to their raw JSON text with the quotes trimmed. For
                 // example, the number 5 becomes "5".
-                return ad.GetValue<string>() ?? ac;
+                return ad.GetValue<string>() ?? fallback;
             }
             catch
             {
-                try { return ad.ToJsonString().Trim('"'); } catch { return ac; }
+                try { return ad.ToJsonString().Trim('"'); } catch { return fallback; }
             }
         }
 
-        private static int ReadValue(JsonObject aa, string ab, int ac)
+        private static int ReadValue(JsonObject obj, string key, int fallback)
         {
-            JsonNode ad = aa[ab];
-            if (ad == null) return ac;
+            JsonNode ad = obj[key];
+            if (ad == null) return fallback;
             // A fractional number fails the int read and is truncated through double, so 2.7
             // becomes 2. A string such as "5" fails both reads and the default is kept.
             try { return ad.GetValue<int>(); } catch { }
             try { return (int)ad.GetValue<double>(); } catch { }
-            return ac;
+            return fallback;
         }
 
-        private static long ReadValue(JsonObject aa, string ab, long ac)
+        private static long ReadValue(JsonObject obj, string key, long fallback)
         {
-            JsonNode ad = aa[ab];
-            if (ad == null) return ac;
+            JsonNode ad = obj[key];
+            if (ad == null) return fallback;
             try { return ad.GetValue<long>(); } catch { }
             try { return (long)ad.GetValue<double>(); } catch { }
-            return ac;
+            return fallback;
         }
 
-        private static bool ReadValue(JsonObject aa, string ab, bool ac)
+        private static bool ReadValue(JsonObject obj, string key, bool fallback)
         {
-            JsonNode ad = aa[ab];
-            if (ad == null) return ac;
+            JsonNode ad = obj[key];
+            if (ad == null) return fallback;
             try { return ad.GetValue<bool>(); }
-            catch { return ac; }
+            catch { return fallback; }
         }
 
-        private static decimal ReadValue(JsonObject aa, string ab, decimal ac)
+        private static decimal ReadValue(JsonObject obj, string key, decimal fallback)
         {
-            JsonNode ad = aa[ab];
-            if (ad == null) return ac;
+            JsonNode ad = obj[key];
+            if (ad == null) return fallback;
             try { return ad.GetValue<decimal>(); } catch { }
             try { return decimal.Parse(ad.ToJsonString(), NumberStyles.Float, CultureInfo.InvariantCulture); }
-            catch { return ac; }
+            catch { return fallback; }
         }
 
         /// <summary>

@@ -15,13 +15,13 @@ namespace LayoutAudit
         /// <summary>The descendant walk of Licensing.LayoutChecker, which the LayoutAudit checks call by this name.</summary>
         internal static System.Collections.Generic.IEnumerable<Control> GetDescendants(Control root) => global::Licensing.LayoutChecker.GetDescendants(root);
 
-        internal static void CheckLayout(global::App.MainForm aa, ref int ab)
+        internal static void CheckLayout(global::App.MainForm form, ref int failures)
         {
             // This runs before the snapshot, and it switches to section 0, so the snapshot sees
             // section 0.
-            CheckGhostButton(aa, ref ab);
+            CheckGhostButton(form, ref failures);
 
-            var E = aa.SnapshotLayoutState();
+            var E = form.SnapshotLayoutState();
             var F = E.Item1;
 
             try
@@ -38,49 +38,49 @@ namespace LayoutAudit
                 Report(oTitleBar != null && oTitleBar.Height >= global::Licensing.Theme.ScaleForDpi(36) && oTitleBar.Height <= global::Licensing.Theme.ScaleForDpi(44) && string.IsNullOrEmpty(oTitleBar.PageTitle),
                   L.Gy(),
                   L.GZ() + (oTitleBar?.Height ?? 0).ToString() + L.Gz() + (oTitleBar?.PageTitle ?? L.gA()) + L.cd(),
-                  ref ab);
+                  ref failures);
 
                 Report(Arrow == null || Arrow.Parent == null || !Arrow.Visible || Arrow.Height == 0,
                   L.ga(),
                   L.dc() + (Arrow != null && Arrow.Visible).ToString() + L.gB() + (Arrow?.Height ?? 0).ToString(),
-                  ref ab);
+                  ref failures);
 
-                var oCard = FindByName((System.Windows.Forms.Control)aa, L.gb());
+                var oCard = FindByName((System.Windows.Forms.Control)form, L.gb());
                 Report(oCard != null && oCard.Visible && oCard.Width > global::Licensing.Theme.ScaleForDpi(400) && oCard.Height >= global::Licensing.Theme.ScaleForDpi(64) && oCard.Height <= global::Licensing.Theme.ScaleForDpi(104),
                   L.gC(),
-                  L.gc() + (oCard == null ? L.gA() : BoundsIn(aa, oCard).ToString()),
-                  ref ab);
+                  L.gc() + (oCard == null ? L.gA() : BoundsIn(form, oCard).ToString()),
+                  ref failures);
 
                 Report(oCard != null && IsDescendantOf(Act, oCard) && IsDescendantOf(Can, oCard),
                   L.gD(),
                   L.gd() + (Act?.Parent?.GetType().Name ?? L.gA()) + L.gE() + (Can?.Parent?.GetType().Name ?? L.gA()),
-                  ref ab);
+                  ref failures);
 
-                var FrBound = Sep == null ? Rectangle.Empty : BoundsIn(aa, Sep);
-                var FooterBound = Footer == null ? Rectangle.Empty : BoundsIn(aa, Footer);
+                var FrBound = Sep == null ? Rectangle.Empty : BoundsIn(form, Sep);
+                var FooterBound = Footer == null ? Rectangle.Empty : BoundsIn(form, Footer);
                 // The separator's bottom may overhang the footer's top by at most 2 scaled pixels.
                 Report(Sep != null && Footer != null && Sep.Visible && Footer.Visible && FrBound.Bottom <= FooterBound.Top + global::Licensing.Theme.ScaleForDpi(2) && Footer.Height <= global::Licensing.Theme.ScaleForDpi(44),
                   L.ge(),
                   L.gF() + FrBound + L.gf() + FooterBound,
-                  ref ab);
+                  ref failures);
 
                 var Small = int.MaxValue;
                 var Big = 0;
-                for (int Idx = 0; Idx < aa.SectionCount(); Idx++)
+                for (int Idx = 0; Idx < form.SectionCount(); Idx++)
                 {
-                    aa.ShowSection(Idx);
+                    form.ShowSection(Idx);
                     // Lets the layout settle after the switch, before any bounds are measured.
                     Application.DoEvents();
-                    oCard = FindByName((System.Windows.Forms.Control)aa, L.gb());
+                    oCard = FindByName((System.Windows.Forms.Control)form, L.gb());
                     var oTitle = oCard == null ? null : FindByName(oCard, L.gG()) as Label;
                     var oBad = oCard == null ? null : FindByName(oCard, L.gg()) as Label;
-                    var CardB = oCard == null ? Rectangle.Empty : BoundsIn(aa, oCard);
-                    var BodyB = Body == null ? Rectangle.Empty : BoundsIn(aa, Body);
+                    var CardB = oCard == null ? Rectangle.Empty : BoundsIn(form, oCard);
+                    var BodyB = Body == null ? Rectangle.Empty : BoundsIn(form, Body);
                     var InBody = oTitle != null && !string.IsNullOrWhiteSpace(oTitle.Text) && oTitle.Width >= global::Licensing.Theme.ScaleForDpi(160) && oTitle.Height >= global::Licensing.Theme.MeasureLineHeight(oTitle.Font) && IsInsideClient(oTitle, oCard);
                     var BadInBody = oBad != null && !string.IsNullOrWhiteSpace(oBad.Text) && oBad.Height >= global::Licensing.Theme.MeasureLineHeight(oBad.Font) && IsInsideClient(oBad, oCard);
                     // The card must sit between the title bar's bottom and the body's top, with a
                     // tolerance of 2 scaled pixels.
-                    var Above = oTitleBar != null && CardB.Top >= BoundsIn(aa, oTitleBar).Bottom && CardB.Bottom <= BodyB.Top + global::Licensing.Theme.ScaleForDpi(2);
+                    var Above = oTitleBar != null && CardB.Top >= BoundsIn(form, oTitleBar).Bottom && CardB.Bottom <= BodyB.Top + global::Licensing.Theme.ScaleForDpi(2);
                     // Section 0 must show exactly one of the two buttons (XOR). Every other
                     // section must show neither.
                     var OneButton = Idx == 0
@@ -90,7 +90,7 @@ namespace LayoutAudit
                     Report(InBody && BadInBody && Above && OneButton,
                       L.GA() + Idx.ToString() + L.gH(),
                       L.gh() + CardB.ToString() + L.gI() + BodyB.ToString() + L.gi() + InBody.ToString() + L.gJ() + BadInBody.ToString() + L.cZ() + OneButton.ToString(),
-                      ref ab);
+                      ref failures);
 
                     if (Body != null)
                     {
@@ -104,38 +104,38 @@ namespace LayoutAudit
                 Report(Small > global::Licensing.Theme.ScaleForDpi(380) && Big - Small <= global::Licensing.Theme.ScaleForDpi(2),
                   L.gj(),
                   L.gK() + Small.ToString() + L.gk() + Big.ToString(),
-                  ref ab);
+                  ref failures);
 
                 var Copy = E.Rest.Item1.Item2;
-                var CtBound = Copy == null ? Rectangle.Empty : BoundsIn(aa, Copy);
-                var BodyBound = Body == null ? Rectangle.Empty : BoundsIn(aa, Body);
+                var CtBound = Copy == null ? Rectangle.Empty : BoundsIn(form, Copy);
+                var BodyBound = Body == null ? Rectangle.Empty : BoundsIn(form, Body);
                 // The top of the copy element must be within 2 scaled pixels of the body's bottom,
                 // either above or below it.
                 Report(Copy != null && Copy.Visible && Copy.Height <= global::Licensing.Theme.ScaleForDpi(32) && CtBound.Top >= BodyBound.Bottom - global::Licensing.Theme.ScaleForDpi(2) && CtBound.Top - BodyBound.Bottom <= global::Licensing.Theme.ScaleForDpi(2),
                   L.gL(),
                   L.gl() + BodyBound + L.gM() + CtBound,
-                  ref ab);
+                  ref failures);
             }
             catch (Exception Ite)
             {
                 // Any exception becomes a single failed report, and the checks after it are
                 // skipped.
-                Report(false, L.gm(), Ite.GetType().Name + L.ad() + Ite.Message, ref ab);
+                Report(false, L.gm(), Ite.GetType().Name + L.ad() + Ite.Message, ref failures);
             }
             finally
             {
                 // Switches back to the section index from the snapshot, even after an exception.
                 // The range check skips the restore when that index is negative or past the last
                 // section.
-                if (F >= 0 && F < aa.SectionCount()) aa.ShowSection(F);
+                if (F >= 0 && F < form.SectionCount()) form.ShowSection(F);
             }
         }
 
-        internal static void CheckGhostButton(global::App.MainForm aa, ref int ab)
+        internal static void CheckGhostButton(global::App.MainForm form, ref int failures)
         {
-            aa.ShowSection(0);
+            form.ShowSection(0);
 
-            var Btn = global::Licensing.LayoutChecker.GetDescendants((System.Windows.Forms.Control)aa).OfType<global::Licensing.Theme.FlatButton>().FirstOrDefault(Y => Y.Visible && Y.IsGhost && Y.Text.Contains(L.BsZ()));
+            var Btn = global::Licensing.LayoutChecker.GetDescendants((System.Windows.Forms.Control)form).OfType<global::Licensing.Theme.FlatButton>().FirstOrDefault(Y => Y.Visible && Y.IsGhost && Y.Text.Contains(L.BsZ()));
             if (Btn != null)
             {
                 Console.WriteLine(L.gN() + Btn.Enabled.ToString()
@@ -144,17 +144,17 @@ namespace LayoutAudit
                     + L.go() + Btn.Tag?.ToString());
 
                 Report(Btn.FlatStyle == FlatStyle.Flat && Btn.FlatAppearance.BorderSize == 0,
-                  L.gP(), Btn.Text, ref ab);
+                  L.gP(), Btn.Text, ref failures);
 
-                var oTop = aa.TopMost;
+                var oTop = form.TopMost;
                 try
                 {
                     // The window is brought to the front and given time to repaint. CopyFromScreen
                     // reads whatever is on screen, so an overlapping window would be counted as
                     // stray pixels. TopMost is put back in the finally block.
-                    aa.TopMost = true;
-                    aa.Activate();
-                    aa.Refresh();
+                    form.TopMost = true;
+                    form.Activate();
+                    form.Refresh();
                     Application.DoEvents();
                     System.Threading.Thread.Sleep(140);
                     Application.DoEvents();
@@ -170,12 +170,12 @@ namespace LayoutAudit
                         for (var X = global::Licensing.Theme.ScaleForDpi(8); X < oShot.Width - global::Licensing.Theme.ScaleForDpi(8); X++)
                             for (var Y = 0; Y < Math.Max(2, global::Licensing.Theme.ScaleForDpi(2)); Y++)
                                 if (oShot.GetPixel(X, Y).ToArgb() != InnerAlpha) Bright++;
-                        Report(Bright == 0, L.gp(), L.gQ() + Bright.ToString(), ref ab);
+                        Report(Bright == 0, L.gp(), L.gQ() + Bright.ToString(), ref failures);
                     }
                 }
                 finally
                 {
-                    aa.TopMost = oTop;
+                    form.TopMost = oTop;
                 }
             }
 
@@ -187,7 +187,7 @@ namespace LayoutAudit
                 oF.BackColor = global::Licensing.Theme.Background();
                 oF.ShowInTaskbar = false;
                 oF.StartPosition = FormStartPosition.Manual;
-                oF.Location = aa.Location;
+                oF.Location = form.Location;
                 oF.ClientSize = new System.Drawing.Size(global::Licensing.Theme.ScaleForDpi(300), global::Licensing.Theme.ScaleForDpi(140));
 
                 using (var oG = global::Licensing.Theme.CreateGhostButton(L.gq(), null))
@@ -202,7 +202,7 @@ namespace LayoutAudit
                     oG.TabStop = false;
                     oF.Controls.Add(oG);
 
-                    oF.Show(aa);
+                    oF.Show(form);
                     Application.DoEvents();
 
                     using (var oSot = new System.Drawing.Bitmap(oG.Width, oG.Height))
@@ -211,7 +211,7 @@ namespace LayoutAudit
                         var oSot2 = 0;
                         for (var X = global::Licensing.Theme.ScaleForDpi(8); X < oSot.Width - global::Licensing.Theme.ScaleForDpi(8); X++) for (var Y = 0; Y < Math.Max(2, global::Licensing.Theme.ScaleForDpi(2)); Y++)
                                 if (oSot.GetPixel(X, Y).ToArgb() != global::Licensing.Theme.Background().ToArgb()) oSot2++;
-                        Report(oSot2 == 0, L.gR(), L.gQ() + oSot2.ToString() + L.gn() + oG.FlatStyle.ToString() + L.gr() + oG.FlatAppearance.BorderSize.ToString(), ref ab);
+                        Report(oSot2 == 0, L.gR(), L.gQ() + oSot2.ToString() + L.gn() + oG.FlatStyle.ToString() + L.gr() + oG.FlatAppearance.BorderSize.ToString(), ref failures);
                     }
 
                     oF.Close();
@@ -219,24 +219,24 @@ namespace LayoutAudit
             }
         }
 
-        private static void Report(bool aa, string ab, string ac, ref int ad)
+        private static void Report(bool pass, string name, string detail, ref int failures)
         {
-            if (!aa) ad++;
-            Console.WriteLine((aa ? L.GP() : L.Go()) + L.gS() + ab + L.CK() + ac);
+            if (!pass) failures++;
+            Console.WriteLine((pass ? L.GP() : L.Go()) + L.gS() + name + L.CK() + detail);
         }
 
         /// <summary>
         /// Depth-first search that includes the root. It returns the first control whose name
         /// matches, or null.
         /// </summary>
-        private static System.Windows.Forms.Control FindByName(System.Windows.Forms.Control aa, string ab)
+        private static System.Windows.Forms.Control FindByName(System.Windows.Forms.Control root, string name)
         {
-            if (aa == null) return null;
-            if (aa.Name == ab) return aa;
-            foreach (System.Windows.Forms.Control ag in aa.Controls)
+            if (root == null) return null;
+            if (root.Name == name) return root;
+            foreach (System.Windows.Forms.Control child in root.Controls)
             {
-                var ad = FindByName(ag, ab);
-                if (ad != null) return ad;
+                var found = FindByName(child, name);
+                if (found != null) return found;
             }
             return null;
         }
@@ -245,10 +245,10 @@ namespace LayoutAudit
         /// Checks strict ancestry only: a control is not its own descendant. A null control returns
         /// false.
         /// </summary>
-        private static bool IsDescendantOf(System.Windows.Forms.Control aa, System.Windows.Forms.Control ab)
+        private static bool IsDescendantOf(System.Windows.Forms.Control control, System.Windows.Forms.Control ancestor)
         {
-            var ac = aa?.Parent;
-            while (ac != null) { if (ac == ab) return true; ac = ac.Parent; }
+            var parent = control?.Parent;
+            while (parent != null) { if (parent == ancestor) return true; parent = parent.Parent; }
             return false;
         }
 
@@ -256,18 +256,18 @@ namespace LayoutAudit
         /// The child's client area must be non-empty and lie wholly inside the parent's client
         /// area. A hidden child fails.
         /// </summary>
-        private static bool IsInsideClient(System.Windows.Forms.Control aa, System.Windows.Forms.Control ab)
+        private static bool IsInsideClient(System.Windows.Forms.Control child, System.Windows.Forms.Control parent)
         {
-            if (aa == null || ab == null || !aa.Visible) return false;
-            var oR2 = ab.RectangleToClient(aa.RectangleToScreen(aa.ClientRectangle));
-            return oR2.Width > 0 && oR2.Height > 0 && ab.ClientRectangle.Contains(oR2);
+            if (child == null || parent == null || !child.Visible) return false;
+            var oR2 = parent.RectangleToClient(child.RectangleToScreen(child.ClientRectangle));
+            return oR2.Width > 0 && oR2.Height > 0 && parent.ClientRectangle.Contains(oR2);
         }
 
         /// <summary>
         /// Maps a control's client area into the form's client coordinates, so controls with
         /// different parents can be compared.
         /// </summary>
-        private static System.Drawing.Rectangle BoundsIn(global::App.MainForm aa, System.Windows.Forms.Control ab)
-            => ((System.Windows.Forms.Control)aa).RectangleToClient(ab.RectangleToScreen(ab.ClientRectangle));
+        private static System.Drawing.Rectangle BoundsIn(global::App.MainForm form, System.Windows.Forms.Control control)
+            => ((System.Windows.Forms.Control)form).RectangleToClient(control.RectangleToScreen(control.ClientRectangle));
     }
 }

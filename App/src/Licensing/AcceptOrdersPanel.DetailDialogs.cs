@@ -11,7 +11,7 @@ namespace Licensing
         /// <summary>
         /// A null list is treated as empty, leaving only the intro text.
         /// </summary>
-        private void DescribeSessions(System.Collections.Generic.List<AccountSnapshot> ax)
+        private void DescribeSessions(System.Collections.Generic.List<AccountSnapshot> rows)
         {
             using var form = CreateDialogForm(Messages.vt());
             var host = new ScrollBarHidingPanel { Dock = System.Windows.Forms.DockStyle.Fill };
@@ -19,7 +19,7 @@ namespace Licensing
             var page = Theme.CreateScrollGrid(host, 1);
             Theme.AddRow(page, Theme.CreateWrappedProse(Messages.aTv(), Theme.TextMuted2()));
 
-            foreach (var row in ax ?? new System.Collections.Generic.List<AccountSnapshot>())
+            foreach (var row in rows ?? new System.Collections.Generic.List<AccountSnapshot>())
             {
                 var id = row.A();
                 var watchOnly = row.E();
@@ -105,11 +105,11 @@ namespace Licensing
         /// Every dialog starts at 600×510 scaled client pixels. FitDialogHeight can only shrink it
         /// from there, down to no less than 300 scaled pixels.
         /// </summary>
-        private static System.Windows.Forms.Form CreateDialogForm(string ax)
+        private static System.Windows.Forms.Form CreateDialogForm(string title)
         {
             return new System.Windows.Forms.Form
             {
-                Text = ax,
+                Text = title,
                 Font = Theme.BodyFont(),
                 BackColor = Theme.Background(), ForeColor = Theme.Text2(),
                 StartPosition = System.Windows.Forms.FormStartPosition.CenterParent,
@@ -131,29 +131,29 @@ namespace Licensing
         /// and form and host both 510 high, the wanted height is 200, raised to 300, and the form
         /// shrinks from 510 to 300. Any exception leaves the dialog at its current size.
         /// </summary>
-        private static void FitDialogHeight(System.Windows.Forms.Form ax, ScrollBarHidingPanel ay, System.Windows.Forms.TableLayoutPanel az)
+        private static void FitDialogHeight(System.Windows.Forms.Form form, ScrollBarHidingPanel host, System.Windows.Forms.TableLayoutPanel table)
         {
-            if (ax == null || ay == null || az == null) return;
+            if (form == null || host == null || table == null) return;
             try
             {
-                Theme.RelayoutSection(az);
-                var desired = az.PreferredSize.Height + az.Margin.Vertical + ay.Padding.Vertical
-                    + ax.ClientSize.Height - ay.ClientSize.Height;
+                Theme.RelayoutSection(table);
+                var desired = table.PreferredSize.Height + table.Margin.Vertical + host.Padding.Vertical
+                    + form.ClientSize.Height - host.ClientSize.Height;
                 var minimumHeight = Theme.ScaleForDpi(300);
                 desired = System.Math.Max(minimumHeight, desired);
-                var screen = System.Windows.Forms.Screen.FromControl(ax);
+                var screen = System.Windows.Forms.Screen.FromControl(form);
                 var maximumHeight = System.Math.Max(minimumHeight, screen.WorkingArea.Height - Theme.ScaleForDpi(80));
                 desired = System.Math.Min(desired, maximumHeight);
-                if (desired < ax.ClientSize.Height) ax.ClientSize = new System.Drawing.Size(ax.ClientSize.Width, desired);
+                if (desired < form.ClientSize.Height) form.ClientSize = new System.Drawing.Size(form.ClientSize.Width, desired);
             }
             catch { }
         }
 
-        private void ShowSessionDetails(string ax)
+        private void ShowSessionDetails(string sessionId)
         {
             // Looks the id up in freshly loaded snapshots, so the dialog shows current values. An
             // unknown id is reported to the owner and no dialog opens.
-            var row = LoadAccountSnapshots().FirstOrDefault(item => string.Equals(item.A(), ax, System.StringComparison.Ordinal));
+            var row = LoadAccountSnapshots().FirstOrDefault(item => string.Equals(item.A(), sessionId, System.StringComparison.Ordinal));
             if (row == null) { _ctx.Owner.SetStatusText(Messages.atf()); return; }
             ShowRowDetails(row, false);
         }
@@ -313,33 +313,33 @@ namespace Licensing
         /// The unit from g() is appended when it is non-empty, and a marker is appended when D() is
         /// set or b() is not.
         /// </summary>
-        private static string FormatOptionalValue(double? ax, AccountSnapshot ay)
+        private static string FormatOptionalValue(double? value, AccountSnapshot row)
         {
-            if (!ay.H()) return ay.a() == Messages.bc() ? Messages.aty() : Messages.atY();
-            if (!ax.HasValue) return Messages.atZ();
-            return ax.Value.ToString(Messages.rA(), System.Globalization.CultureInfo.InvariantCulture)
-                + (string.IsNullOrEmpty(ay.g()) ? Messages.c() : Messages.CK() + ay.g())
-                + (ay.D() || !ay.b() ? Messages.atz() : Messages.c());
+            if (!row.H()) return row.a() == Messages.bc() ? Messages.aty() : Messages.atY();
+            if (!value.HasValue) return Messages.atZ();
+            return value.Value.ToString(Messages.rA(), System.Globalization.CultureInfo.InvariantCulture)
+                + (string.IsNullOrEmpty(row.g()) ? Messages.c() : Messages.CK() + row.g())
+                + (row.D() || !row.b() ? Messages.atz() : Messages.c());
         }
 
         /// <summary>
         /// Each Inspect method opens a dialog on the calling thread and hands the resulting active
         /// form to the caller's callback through RunOnUiThread.
         /// </summary>
-        internal void InspectRuntimeDetails(System.Action<System.Windows.Forms.Form> ax)
-        { RunOnUiThread(new System.Action(this.ShowRuntimeDialog), ax); }
+        internal void InspectRuntimeDetails(System.Action<System.Windows.Forms.Form> inspect)
+        { RunOnUiThread(new System.Action(this.ShowRuntimeDialog), inspect); }
 
-        internal void InspectSessions(System.Action<System.Windows.Forms.Form> ax)
-        { RunOnUiThread(new System.Action(this.ApplyAccountSnapshots), ax); }
+        internal void InspectSessions(System.Action<System.Windows.Forms.Form> inspect)
+        { RunOnUiThread(new System.Action(this.ApplyAccountSnapshots), inspect); }
 
-        internal void InspectRows(System.Collections.Generic.List<AccountSnapshot> ax, System.Action<System.Windows.Forms.Form> ay)
-        { RunOnUiThread(() => DescribeSessions(ax), ay); }
+        internal void InspectRows(System.Collections.Generic.List<AccountSnapshot> rows, System.Action<System.Windows.Forms.Form> inspect)
+        { RunOnUiThread(() => DescribeSessions(rows), inspect); }
 
-        internal void InspectSession(string ax, System.Action<System.Windows.Forms.Form> ay)
-        { RunOnUiThread(() => ShowSessionDetails(ax), ay); }
+        internal void InspectSession(string session, System.Action<System.Windows.Forms.Form> inspect)
+        { RunOnUiThread(() => ShowSessionDetails(session), inspect); }
 
-        internal void InspectRow(AccountSnapshot ax, System.Action<System.Windows.Forms.Form> ay)
-        { RunOnUiThread(() => ShowRowDetails(ax), ay); }
+        internal void InspectRow(AccountSnapshot row, System.Action<System.Windows.Forms.Form> inspect)
+        { RunOnUiThread(() => ShowRowDetails(row), inspect); }
 
         /// <summary>
         /// Queues the callback with BeginInvoke, then runs the action synchronously. The callback
@@ -349,15 +349,15 @@ namespace Licensing
         /// messages (for example ShowRuntimeDialog with no runtime details), the callback runs
         /// later against whatever form is active, and its error is not rethrown here.
         /// </summary>
-        private void RunOnUiThread(System.Action ax, System.Action<System.Windows.Forms.Form> ay)
+        private void RunOnUiThread(System.Action action, System.Action<System.Windows.Forms.Form> inspect)
         {
             System.Exception inspectError = null;
             BeginInvoke(new System.Action(() =>
             {
-                try { ay(System.Windows.Forms.Form.ActiveForm); }
+                try { inspect(System.Windows.Forms.Form.ActiveForm); }
                 catch (System.Exception e) { inspectError = e; }
             }));
-            ax();
+            action();
             if (inspectError != null) throw new System.InvalidOperationException(Messages.aUA(), inspectError);
         }
 
@@ -487,22 +487,22 @@ namespace Licensing
 
         private static readonly string[] AcceptModes = { Messages.dz(), Messages.ED() };
 
-        private void OnRefreshRequested(object s, System.EventArgs ax)
+        private void OnRefreshRequested(object s, System.EventArgs e)
         { RefreshStatus(); }
 
-        private void OnPublishRequested(object ax, System.EventArgs ay) {
+        private void OnPublishRequested(object sender, System.EventArgs e) {
             try { _ctx.Owner.RefreshNow(); } catch { }
         }
 
-        private void OnRestartRequested(object ax, System.EventArgs ay) {
+        private void OnRestartRequested(object sender, System.EventArgs e) {
             try { StartRelay(false); } catch { }
         }
 
-        private void OnSuspendRequested(object ax, System.EventArgs ay) {
+        private void OnSuspendRequested(object sender, System.EventArgs e) {
             try { _ctx.Owner.ShowSection(3); } catch { }
         }
 
-        private void OnResumeRequested(object ax, System.EventArgs ay) {
+        private void OnResumeRequested(object sender, System.EventArgs e) {
             try { _ctx.Owner.ShowSection(4); } catch { }
         }
 
@@ -511,10 +511,10 @@ namespace Licensing
         /// is missing or shows no rows. If the limit were 120, then -5 gives 0 and 500 gives 120.
         /// An unchanged value returns early, skipping the resize.
         /// </summary>
-        private void SetTradeFillExtra(int ax) {
+        private void SetTradeFillExtra(int extra) {
             var target = _tradeTable == null || _tradeTable.DisplayCount() <= 0
                 ? 0
-                : System.Math.Min(TradeTableFillMaxExtra, System.Math.Max(0, ax));
+                : System.Math.Min(TradeTableFillMaxExtra, System.Math.Max(0, extra));
             if (target == _tradeFillExtra) return;
             _tradeFillExtra = target;
             ResizeTradeCard(_tradeTable != null && _tradeTable.DisplayCount() > 0);
@@ -523,14 +523,14 @@ namespace Licensing
         /// <summary>
         /// Clamped to 0..220, so 300 becomes 220. An unchanged value skips the status refresh.
         /// </summary>
-        private void SetRiskFillExtra(int ax) {
-            var target = System.Math.Min(220, System.Math.Max(0, ax));
+        private void SetRiskFillExtra(int extra) {
+            var target = System.Math.Min(220, System.Math.Max(0, extra));
             if (target == _riskFillExtra) return;
             _riskFillExtra = target;
             RefreshRiskStatus();
         }
 
-        private void OnStatusLayoutChanged(object s, System.Windows.Forms.LayoutEventArgs ax) {
+        private void OnStatusLayoutChanged(object s, System.Windows.Forms.LayoutEventArgs e) {
             FitRuntimeDetails();
         }
 
@@ -539,40 +539,40 @@ namespace Licensing
         /// buttons, and the second is auto-sized for the role warning, which starts empty. RowCount
         /// is raised before each control is added, so the cell exists.
         /// </summary>
-        private void AddRoleWarning(System.Windows.Forms.TableLayoutPanel ax) {
-            var r = ax.RowCount;
-            ax.RowCount = r + 1;
-            ax.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 48f));
-            ax.Controls.Add(BuildRuntimeButtons(), 0, r);
+        private void AddRoleWarning(System.Windows.Forms.TableLayoutPanel table) {
+            var r = table.RowCount;
+            table.RowCount = r + 1;
+            table.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 48f));
+            table.Controls.Add(BuildRuntimeButtons(), 0, r);
             _roleWarn = Theme.CreateWrappedProse(Messages.c(), Theme.MutedText());
             _roleWarn.Font = Theme.BodyStrongFont();
-            ax.RowCount = r + 2;
-            ax.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.AutoSize));
-            ax.Controls.Add(_roleWarn, 0, r + 1);
+            table.RowCount = r + 2;
+            table.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.AutoSize));
+            table.Controls.Add(_roleWarn, 0, r + 1);
         }
 
-        private void OnRefreshRowsRequested(object s, System.EventArgs ax) {
+        private void OnRefreshRowsRequested(object s, System.EventArgs e) {
             StopRelay(false);
         }
 
-        private void OnCloseRuntimeRequested(object s, System.EventArgs ax) {
+        private void OnCloseRuntimeRequested(object s, System.EventArgs e) {
             CloseRuntimeDialog();
         }
 
-        private void OnClearLogRequested(object s, System.EventArgs ax) {
+        private void OnClearLogRequested(object s, System.EventArgs e) {
             // The counter is reset together with the text, so the line count matches the cleared
             // log.
             _log.Clear();
             _logLineCount = 0;
         }
 
-        private void OnExportRequested(object s, System.EventArgs ax) {
+        private void OnExportRequested(object s, System.EventArgs e) {
             _ctx.Owner.OpenFolder(AppLogger.GetLogDirectory());
         }
 
-        private void OnFlushRequested(object s, System.EventArgs ax) { RunTestOrder(); }
+        private void OnFlushRequested(object s, System.EventArgs e) { RunTestOrder(); }
 
-        private void OnTrafficChanged(object s, System.EventArgs ax)
+        private void OnTrafficChanged(object s, System.EventArgs e)
         {
             // This setting is static, so it affects all relay logging, not just this panel.
             AtasBridgeRelay.Log.IncludeTraffic = _traffic.Checked;
