@@ -1,10 +1,9 @@
 using System.Windows.Forms;
-using App;
 
 namespace DeployUi
 {
     /// <summary>
-    /// The names the checks call on the deploy page, and the settings section's filler.
+    /// The settings section's filler.
     /// </summary>
     internal sealed partial class SetupPanel
     {
