@@ -512,7 +512,7 @@ internal static partial class LayoutChecks
 
 	private sealed class ButtonClicker
 	{
-		public Triple<string, CloseAction, Func<StartupDialog, Button>> ButtonSelector;
+		public Tuple<string, CloseAction, Func<StartupDialog, Button>> ButtonSelector;
 
 		public StartupDialog dlgCase;
 
@@ -536,7 +536,7 @@ internal static partial class LayoutChecks
 			}
 			try
 			{
-				ButtonSelector.Third().Invoke(dlgCase).PerformClick();
+				ButtonSelector.Item3.Invoke(dlgCase).PerformClick();
 			}
 			catch
 			{
@@ -554,7 +554,7 @@ internal static partial class LayoutChecks
 			catch
 			{
 			}
-			Console.Error.WriteLine(Resources.Messages.BUJ() + ButtonSelector.First() + Resources.Messages.BUj());
+			Console.Error.WriteLine(Resources.Messages.BUJ() + ButtonSelector.Item1 + Resources.Messages.BUj());
 		}
 	}
 

@@ -536,13 +536,13 @@ internal static partial class LayoutChecks
             form.ShowSection(1);
             form.ShowSection(0);
 
-            foreach (PairValue<string, Size> scenario in new[]
+            foreach (Tuple<string, Size> scenario in new[]
             {
-                new PairValue<string, Size>(Messages.aKz(), savedSize),
-                new PairValue<string, Size>(Messages.akA(), new Size(1150, 772))
+                new Tuple<string, Size>(Messages.aKz(), savedSize),
+                new Tuple<string, Size>(Messages.akA(), new Size(1150, 772))
             })
             {
-                form.Size = scenario.Second();
+                form.Size = scenario.Item2;
                 form.ShowSection(0);
                 Application.DoEvents();
                 orderTicketTab.ReloadAcceptOrders();
@@ -565,7 +565,7 @@ internal static partial class LayoutChecks
                 {
                     ok = false;
                 }
-                details.Append(scenario.First()).Append(Messages.ad()).Append(settingsMode)
+                details.Append(scenario.Item1).Append(Messages.ad()).Append(settingsMode)
                     .Append(Messages.akC()).Append(udpHeaderPosition)
                     .Append(Messages.akc()).Append(responsePosition)
                     .Append(columnsOk ? Messages.akd() : Messages.akD()).Append(Messages.cl());

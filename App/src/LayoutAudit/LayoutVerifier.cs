@@ -220,19 +220,19 @@ namespace LayoutAudit
             // Rows are not sorted here; order only affects how messages are listed.
             foreach (int row in Enumerable.Distinct(Enumerable.Select(Enumerable.OfType<TextBox>(table.Controls), (TextBox textBox) => table.GetRow(textBox))))
             {
-                Pair<int, string>[] pairs = new Pair<int, string>[2]
+                Tuple<int, string>[] pairs = new Tuple<int, string>[2]
                 {
-                    new Pair<int, string>(1, "首仓订单标题(XAUUSD)"),
-                    new Pair<int, string>(3, "平仓订单标题(XAUUSD)")
+                    new Tuple<int, string>(1, "首仓订单标题(XAUUSD)"),
+                    new Tuple<int, string>(3, "平仓订单标题(XAUUSD)")
                 };
-                foreach (Pair<int, string> pair in pairs)
+                foreach (Tuple<int, string> pair in pairs)
                 {
-                    TextBox textBox = FindTextBox(table, row, pair.First());
+                    TextBox textBox = FindTextBox(table, row, pair.Item1);
                     // SingleOrDefault throws if two labels in one row carry the same caption.
-                    Label label = Enumerable.SingleOrDefault(Enumerable.OfType<Label>(table.Controls), (Label candidate) => table.GetRow(candidate) == row && candidate.Text == pair.Second());
+                    Label label = Enumerable.SingleOrDefault(Enumerable.OfType<Label>(table.Controls), (Label candidate) => table.GetRow(candidate) == row && candidate.Text == pair.Item2);
                     if (textBox == null || label == null || !textBox.Visible || !label.Visible || Math.Abs(textBox.Left - label.Left) > 2 || label.Bottom > textBox.Top - Theme.ScaleForDpi(4) || !FitsInside(table, textBox) || !FitsInside(table, label))
                     {
-                        problems.Add("第" + row + Messages.Cn() + pair.Second());
+                        problems.Add("第" + row + Messages.Cn() + pair.Item2);
                     }
                 }
                 TextBox firstBox = FindTextBox(table, row, 1);

@@ -25,14 +25,4 @@ namespace Licensing
             return record;
         }
     }
-
-    /// <summary>
-    /// Two values kept together, for tables of test cases, as App.PairValue.
-    /// </summary>
-    internal sealed class PairRecord<T1, T2> : App.PairValue<T1, T2>
-    {
-        public PairRecord(T1 first, T2 second) : base(first, second)
-        {
-        }
-    }
 }

@@ -1387,21 +1387,21 @@ namespace Licensing
                     // The cases include negative coordinates, as for screens left of or above the
                     // primary, and both maximized states. Each must survive formatting and parsing
                     // unchanged.
-                    var layoutCases = new PairRecord<Rectangle, bool>[]
+                    var layoutCases = new Tuple<Rectangle, bool>[]
                     {
-                        new PairRecord<Rectangle, bool>(new Rectangle(120, 80, 1180, 860), false),
-                        new PairRecord<Rectangle, bool>(new Rectangle(0, 0, 1150, 660), true),
-                        new PairRecord<Rectangle, bool>(new Rectangle(-1920, -200, 1600, 900), false),
-                        new PairRecord<Rectangle, bool>(new Rectangle(300, -1080, 1280, 720), true),
+                        new Tuple<Rectangle, bool>(new Rectangle(120, 80, 1180, 860), false),
+                        new Tuple<Rectangle, bool>(new Rectangle(0, 0, 1150, 660), true),
+                        new Tuple<Rectangle, bool>(new Rectangle(-1920, -200, 1600, 900), false),
+                        new Tuple<Rectangle, bool>(new Rectangle(300, -1080, 1280, 720), true),
                     };
                     bool allRoundTrip = true;
                     var mismatches = new StringBuilder();
-                    foreach (PairRecord<Rectangle, bool> layoutCase in layoutCases)
+                    foreach (Tuple<Rectangle, bool> layoutCase in layoutCases)
                     {
-                        string spec = LayoutChecks.FormatLayoutSpec(layoutCase.First(), layoutCase.Second());
+                        string spec = LayoutChecks.FormatLayoutSpec(layoutCase.Item1, layoutCase.Item2);
                         Rectangle bounds;
                         bool maximized;
-                        bool layoutRoundTrip = LayoutChecks.TryParseLayoutSpec(spec, out bounds, out maximized) && bounds == layoutCase.First() && maximized == layoutCase.Second();
+                        bool layoutRoundTrip = LayoutChecks.TryParseLayoutSpec(spec, out bounds, out maximized) && bounds == layoutCase.Item1 && maximized == layoutCase.Item2;
                         if (!layoutRoundTrip)
                             allRoundTrip = false;
                         mismatches.Append(layoutRoundTrip ? Msg.c() : string.Concat(Msg.Pr(), spec, Msg.he()));
@@ -1538,25 +1538,25 @@ namespace Licensing
                     bool clicksOk = true;
                     string clickLog = Msg.c();
                     // The third field picks the button: 0 is Tray, 1 is Exit, 2 is Ask.
-                    var clickCases = new TripleRecord<string, CloseAction, int>[]
+                    var clickCases = new Tuple<string, CloseAction, int>[]
                     {
-                        new TripleRecord<string, CloseAction, int>(Msg.IY(), CloseAction.Tray, 0),
-                        new TripleRecord<string, CloseAction, int>(Msg.Iy(), CloseAction.Exit, 1),
-                        new TripleRecord<string, CloseAction, int>(Msg.IZ(), CloseAction.Ask, 2),
+                        new Tuple<string, CloseAction, int>(Msg.IY(), CloseAction.Tray, 0),
+                        new Tuple<string, CloseAction, int>(Msg.Iy(), CloseAction.Exit, 1),
+                        new Tuple<string, CloseAction, int>(Msg.IZ(), CloseAction.Ask, 2),
                     };
-                    foreach (TripleRecord<string, CloseAction, int> clickCase in clickCases)
+                    foreach (Tuple<string, CloseAction, int> clickCase in clickCases)
                     {
-                        using (StartupDialog clicked = StartupDialog.Create(string.Concat(Msg.Bit(), clickCase.First(), Msg.abt())))
+                        using (StartupDialog clicked = StartupDialog.Create(string.Concat(Msg.Bit(), clickCase.Item1, Msg.abt())))
                         {
                             clicked.StartPosition = FormStartPosition.Manual;
                             clicked.Location = new Point(-4000, -4000);
                             clicked.Show();
                             SettleUi();
-                            (clickCase.Third() == 0 ? clicked.TrayButton() : clickCase.Third() == 1 ? clicked.ExitButton() : clicked.AskButton()).PerformClick();
+                            (clickCase.Item3 == 0 ? clicked.TrayButton() : clickCase.Item3 == 1 ? clicked.ExitButton() : clicked.AskButton()).PerformClick();
                             SettleUi();
-                            if (clicked.ChosenAction() != clickCase.Second())
+                            if (clicked.ChosenAction() != clickCase.Item2)
                                 clicksOk = false;
-                            if (clickCase.Third() == 0)
+                            if (clickCase.Item3 == 0)
                             {
                                 using (StartupDialog remembered = StartupDialog.Create(Msg.BiU()))
                                 {
@@ -1576,7 +1576,7 @@ namespace Licensing
                             }
                             // Each case is put in front of the log, so the newest case reads
                             // first.
-                            clickLog = string.Concat(clickCase.First(), Msg.um(), clicked.ChosenAction().ToString(), Msg.CK(), clickLog);
+                            clickLog = string.Concat(clickCase.Item1, Msg.um(), clicked.ChosenAction().ToString(), Msg.CK(), clickLog);
                         }
                     }
                     Check(report, Msg.BiV(), clicksOk, clickLog.Trim());
