@@ -434,14 +434,18 @@ namespace AtasCtBridge.Bridge
                             }
                             else LogProtect(orderId, $"{(isTake ? "止盈" : "止损")}旧单撤销被拦（继续挂新单）：{protCancel.ErrorText}");
                         }
+                        // The old legs are already cancelled, so a refused or unsent stop is
+                        // answered only after the target has still been attempted.
+                        string stopAck = null;
                         if (sl.HasValue)
                         {
                             var d = BridgeToFix.NewProtectiveStop(_newClOrdId(), sym, side, lots, sl.Value, modifyPos, _utcNow());
-                            // If the stop is refused, the target is never attempted, even though
-                            // the old legs were already cancelled.
-                            if (!d.Ok) return Ack(msgId, orderId, "REJECTED", sym == null ? "SYMBOL_NOT_MAPPED" : d.ErrorCode, sym == null ? symErr : d.ErrorText, ev);
-                            string nslId = d.Body.Get(11); _map.OnOrderSent(nslId, orderId, ratio3); _map.NoteProtectiveLeg(orderId, isTp: false, nslId, null);
-                            if (!TrySend("D", d.Body, out var serr)) return Ack(msgId, orderId, "REJECTED", "FIX_SEND_FAILED", serr, ev);
+                            if (!d.Ok) stopAck = Ack(msgId, orderId, "REJECTED", sym == null ? "SYMBOL_NOT_MAPPED" : d.ErrorCode, sym == null ? symErr : d.ErrorText, ev);
+                            else
+                            {
+                                string nslId = d.Body.Get(11); _map.OnOrderSent(nslId, orderId, ratio3); _map.NoteProtectiveLeg(orderId, isTp: false, nslId, null);
+                                if (!TrySend("D", d.Body, out var serr)) stopAck = Ack(msgId, orderId, "REJECTED", "FIX_SEND_FAILED", serr, ev);
+                            }
                         }
                         if (tp.HasValue)
                         {
@@ -450,7 +454,7 @@ namespace AtasCtBridge.Bridge
                             string ntpId = d.Body.Get(11); _map.OnOrderSent(ntpId, orderId, ratio3); _map.NoteProtectiveLeg(orderId, isTp: true, ntpId, null);
                             if (!TrySend("D", d.Body, out var serr)) return Ack(msgId, orderId, "REJECTED", "FIX_SEND_FAILED", serr, ev);
                         }
-                        return null;
+                        return stopAck;
                     }
 
                 case "SYNC_REQUEST":

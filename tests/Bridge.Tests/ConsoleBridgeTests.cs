@@ -134,6 +134,36 @@ public sealed class ConsoleBridgeTests : IDisposable
         Assert.Equal("1003", pos);
     }
 
+    [Fact]
+    public void Modify_WhenTheStopCannotBeSent_StillPlacesTheTarget()
+    {
+        var map = new OrderMap();
+        map.OnOrderSent("ctb-1", "A1");
+        map.OnExecutionReport("ctb-1", "1002", "1003", "1");
+        var fix = new StopRefusingChannel();
+        int next = 0;
+        var logic = new host::AtasCtBridge.Bridge.DownstreamLogic(fix, map, (Func<string, string>)(s => s == "GC" ? "41" : null),
+            () => "ctb-m" + ++next, () => DateTime.UtcNow);
+
+        string ack = logic.Handle("{\"event\":\"MODIFY\",\"msg_id\":\"m1\",\"order_id\":\"A1\",\"symbol\":\"GC\",\"volume\":1,\"sl\":2300.5,\"tp\":2400}");
+
+        Assert.Contains("\"error_code\":\"FIX_SEND_FAILED\"", ack);
+        var target = Assert.Single(fix.Sent);
+        Assert.Equal(("2", "2400", "1003"), (target.Get(40), target.Get(44), target.Get(721)));
+    }
+
+    /// <summary>A FIX link whose send of a stop order (40=3) fails.</summary>
+    sealed class StopRefusingChannel : host::AtasCtBridge.Bridge.IFixChannel
+    {
+        public readonly List<FixBody> Sent = new();
+        public string Send(string msgType, FixBody body)
+        {
+            if (body.Get(40) == "3") throw new IOException("link broken");
+            Sent.Add(body);
+            return body.Get(11);
+        }
+    }
+
     static string Frame(string type, FixBody body) =>
         Encoding.ASCII.GetString(FixFraming.Build(type, 1, "cServer", "C", null, DateTime.UtcNow, body));
 
